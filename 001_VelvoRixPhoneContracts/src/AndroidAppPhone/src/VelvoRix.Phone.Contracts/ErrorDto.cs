@@ -1,0 +1,3 @@
+namespace VelvoRix.Phone.Contracts;
+
+public sealed record ErrorDto(string Message, string Code);

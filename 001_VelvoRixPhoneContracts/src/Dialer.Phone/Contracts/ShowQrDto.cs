@@ -1,0 +1,3 @@
+namespace VelvoRix.Phone.Contracts;
+
+public sealed record ShowQrDto(string Id, int ClientId, string Client);

@@ -1,0 +1,3 @@
+namespace VelvoRix.Phone.Contracts;
+
+public sealed record CatalogMakeDto(string Name, IReadOnlyList<string> Models);

@@ -1,0 +1,3 @@
+namespace VelvoRix.Phone.Contracts;
+
+public sealed record ClientSaveDto(bool IsCompany, string Name, string Phone, bool Anyway);

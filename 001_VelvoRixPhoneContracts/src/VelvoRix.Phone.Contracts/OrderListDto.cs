@@ -1,0 +1,5 @@
+namespace VelvoRix.Phone.Contracts;
+
+public sealed record OrderListDto(
+    IReadOnlyList<OrderListItemDto> Orders,
+    bool Truncated);

@@ -1,0 +1,3 @@
+namespace VelvoRix.Phone.Contracts;
+
+public sealed record PhoneOwnerDto(int Id, string Name, string Phone, IReadOnlyList<CarDto> Cars, int? ToldCarId);

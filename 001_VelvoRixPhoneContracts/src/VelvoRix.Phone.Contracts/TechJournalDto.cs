@@ -1,0 +1,3 @@
+namespace VelvoRix.Phone.Contracts;
+
+public sealed record ShiftNotesDto(string Notes, bool Open);

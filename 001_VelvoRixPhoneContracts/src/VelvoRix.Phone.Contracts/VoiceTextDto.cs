@@ -1,0 +1,4 @@
+namespace VelvoRix.Phone.Contracts;
+
+// Текстовый ответ для одной фразы.
+public sealed record VoiceTextDto(string Text);

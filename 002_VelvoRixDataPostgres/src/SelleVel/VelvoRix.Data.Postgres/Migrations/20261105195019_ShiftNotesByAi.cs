@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace VelvoRix.Data.Postgres.Migrations
+{
+    public partial class ShiftNotesByAi : Migration
+    {
+        public ShiftNotesByAi()
+        {
+        }
+    }
+}

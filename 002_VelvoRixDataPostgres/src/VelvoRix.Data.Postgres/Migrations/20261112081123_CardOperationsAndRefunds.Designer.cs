@@ -1,0 +1,17 @@
+using VelvoRix.Data.Postgres;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace VelvoRix.Data.Postgres.Migrations
+{
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20261112081123_CardOperationsAndRefunds")]
+    public partial class CardOperationsAndRefunds : Migration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace VelvoRix.Data.Postgres.Migrations
+{
+    public partial class OrderMarkingCodes : Migration
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace VelvoRix.App.ViewModels;
+
+public sealed record ClientRef(int Id);

@@ -1,0 +1,3 @@
+namespace VelvoRix.App.ViewModels;
+
+public sealed record PcFactRow(string Caption, string Value);

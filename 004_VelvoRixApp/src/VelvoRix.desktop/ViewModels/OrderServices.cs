@@ -1,0 +1,55 @@
+using VelvoRix.Data;
+using VelvoRix.Services;
+using VelvoRix.Services.Ai;
+using VelvoRix.Services.Documents;
+using VelvoRix.Services.Fleet;
+using VelvoRix.Services.Licensing;
+using VelvoRix.Services.Maintenance;
+using VelvoRix.Services.Orders;
+using VelvoRix.Services.Photos;
+using VelvoRix.Services.Printing;
+using VelvoRix.Services.Suppliers;
+using VelvoRix.Services.Tires;
+
+namespace VelvoRix.App.ViewModels;
+
+/// <summary>
+/// Все сервисы одного сеанса, собранные в одно значение.
+/// </summary>
+public sealed record OrderServices(
+    WorkOrderService Orders,
+    PaymentService Payments,
+    AppointmentService Appointments,
+    ClientService Clients,
+    CarService Cars,
+    CarCatalogService Catalog,
+    WorkCatalogService Works,
+    VelvoRix.Services.Stock.WorkPackageService Packages,
+    VelvoRix.Services.Stock.ProductService Products,
+    NamedReferenceService<VelvoRix.Data.Entities.Unit> Units,
+    NamedReferenceService<VelvoRix.Data.Entities.ProductGroup> Groups,
+    EmployeeService Employees,
+    NamedReferenceService<VelvoRix.Data.Entities.Post> Posts,
+    ShiftService Shifts,
+    WorkingHoursService WorkingHours,
+    WorkOrderPrintService Print,
+    AuditService Audit,
+    UserSession Session,
+    IClock Clock,
+    VelvoRix.Services.Stock.ReceiptService Receipts,
+    OrganizationService Organizations,
+    ClosingDocumentService Documents,
+    SettingsService Settings,
+    NormHoursService NormHours,
+    SupplierService Suppliers,
+    FleetService Fleet,
+    OrderPhotoService Photos,
+    LicenseGate License,
+    TireSupplierService TireSuppliers,
+    SupplierApiService SupplierApi,
+    CarHistoryService CarHistory,
+    SmartSearchService Smart,
+    OrderDraftStore Drafts,
+    SpeechService Speech,
+    VoiceBookingService VoiceBooking,
+    VoiceOrderService VoiceOrders);

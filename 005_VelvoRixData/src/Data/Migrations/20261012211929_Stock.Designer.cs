@@ -1,0 +1,16 @@
+using VelvoRix.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace VelvoRix.Data.Migrations
+{
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20261012211929_Stock")]
+    public partial class Stock : Migration
+    {
+    }
+}

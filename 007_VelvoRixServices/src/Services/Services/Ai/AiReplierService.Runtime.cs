@@ -1,0 +1,3 @@
+namespace VelvoRix.Services.Ai;
+
+public sealed record SmartHit(int Id, float Score, bool Remembered);

@@ -1,0 +1,3 @@
+namespace VelvoRix.Services.Ai;
+
+public sealed record ClientPhraseData(string Words, string Meaning);

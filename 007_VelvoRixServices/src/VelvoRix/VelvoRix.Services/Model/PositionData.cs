@@ -1,0 +1,21 @@
+namespace VelvoRix.Services;
+
+using VelvoRix.Data.Entities;
+
+public sealed record PositionData(
+    int Id,
+    string Name,
+    PayScheme PayScheme,
+    decimal? WorkPercent,
+    long? MonthlySalary,
+    decimal? RevenuePercent,
+    decimal? PartsIncomePercent,
+    long? MinDailyPay = null,
+    long? RevenuePlan = null,
+    long? HourPay = null,
+    SalaryAccrual SalaryAccrual = SalaryAccrual.PerWorkDay,
+    long? ShiftPay = null)
+{
+    public DateTime? Since { get; init; }
+    public Grant? Grants { get; init; }
+};
