@@ -1,6 +1,6 @@
 namespace VelvoRix.Phone.Contracts;
 
-public sealed record DialResultDto(string Id, bool Ok, string Error)
+public sealed record DialResultDto(string Id, bool Ok, string? Error)
 {
-    public string Note { get; init; }
+    public string? Note { get; init; }
 }
