@@ -18,6 +18,7 @@ internal sealed class TableElement : Element
     internal readonly List<(bool Relative, float Size)> Columns = [];
     internal readonly List<TableCell> Header = [], Cells = [];
     private int from, to;
+    private readonly Dictionary<(List<TableCell>, float), float[]> measured = [];
 
     internal override void Inherit(TextStyle style)
     {
@@ -58,9 +59,10 @@ internal sealed class TableElement : Element
     private static float Width(TableCell cell, float[] widths) => widths.Skip(cell.Col).Take(cell.ColSpan).Sum();
 
     /// <summary>Высоты строк: сначала по ячейкам в одну строку, затем объединённым по строкам добирается последняя их строка.</summary>
-    private static float[] Heights(List<TableCell> cells, float[] widths)
+    private float[] Heights(List<TableCell> cells, float[] widths)
     {
-        var heights = new float[Rows(cells)];
+        if (measured.TryGetValue((cells, widths.Sum()), out var known)) return known;
+        var heights = measured[(cells, widths.Sum())] = new float[Rows(cells)];
         foreach (var cell in cells.OrderBy(c => c.RowSpan))
         {
             float need = cell.Measure(Width(cell, widths), Free).H;

@@ -94,7 +94,9 @@ internal sealed partial class TextElement : Element
 
     private List<Line> Lines(float w)
     {
-        if (laid.TryGetValue((w, Pages.Current, Pages.Total), out var done)) return done;
+        // номер страницы меняет только текст, где он есть
+        var key = Spans.Any(s => s.Kind != SpanKind.Text) ? (w, Pages.Current, Pages.Total) : (w, 0, 0);
+        if (laid.TryGetValue(key, out var done)) return done;
         var lines = new List<Line> { new() };
         var style = TextStyle.Default.Over(outer).Over(Own);
         foreach (var span in Spans)
@@ -144,7 +146,7 @@ internal sealed partial class TextElement : Element
             }
         }
         foreach (var line in lines) TrimEnd(line);
-        return laid[(w, Pages.Current, Pages.Total)] = lines;
+        return laid[key] = lines;
     }
 
     private static void TrimEnd(Line line)
