@@ -76,7 +76,7 @@ public enum FiscalCheckState
 
 public enum CardOperationKind
 {
-   [Caption("Оплата картой")] Charge,
+   [Caption("Оплата картой")] Payment,
    [Caption("Возврат на карту")] Refund,
 }
 

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations.Schema;
-using VelvoRix.Common;
 
 namespace VelvoRix.Data.Entities;
 
