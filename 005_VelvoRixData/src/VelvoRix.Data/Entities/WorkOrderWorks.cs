@@ -43,6 +43,9 @@ public class WorkOrderExecutor : EntityBase, IHasTitle
    public Employee? PaySetBy { get; set; }
    [Caption("Особая оплата поставлена")] public DateTime? PaySetAt { get; set; }
 
+   /// <summary>Поставлена особая оплата: свой процент или своя сумма.</summary>
+   [NotMapped] public bool HasSpecialPay => PayPercent != null || PayAmount != null;
+
    [NotMapped] public string Title => (Employee?.FullName ?? $"Сотрудник № {EmployeeId}")
       + (WorkOrderWork != null ? " — " + WorkOrderWork.Name : "");
 }
