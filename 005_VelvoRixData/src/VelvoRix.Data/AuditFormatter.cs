@@ -49,7 +49,7 @@ public static class AuditFormatter
     /// Подпись значения перечисления — из [Caption] его поля, иначе имя.
     /// Для комбинации флагов — подписи установленных флагов через запятую.
     /// </summary>
-    public static string EnumCaption(Enum value)
+    public static string EnumCaption(this Enum value)
     {
         var field = value.GetType().GetField(value.ToString());
         if (field == null && value.GetType().IsDefined(typeof(FlagsAttribute), false))
