@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using VelvoRix.Data.Entities;
+using Entity = VelvoRix.Data.Entities.SoftDeletableEntity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 
@@ -48,7 +49,7 @@ public static class AuditFormatter
     /// Подпись значения перечисления — из [Caption] его поля, иначе имя.
     /// Для комбинации флагов — подписи установленных флагов через запятую.
     /// </summary>
-    public static string EnumCaption(Enum value)
+    public static string EnumCaption(this Enum value)
     {
         var field = value.GetType().GetField(value.ToString());
         if (field == null && value.GetType().IsDefined(typeof(FlagsAttribute), false))
