@@ -139,6 +139,58 @@ public sealed class YandexBackupService
         return local;
     }
 
+    /// <summary>
+    /// Отправляет на Диск самую свежую копию из папки копий, если её там ещё нет, и оставляет
+    /// на Диске не больше <see cref="Keep"/> копий. Без входа в Яндекс ничего не делает.
+    /// Возвращает текст ошибки, а при удаче — <c>null</c>; ошибка помнится до следующей удачи.
+    /// </summary>
+    public async Task<string?> UploadNewestAsync(CancellationToken cancel = default)
+    {
+        await _busy.WaitAsync(cancel);
+        try
+        {
+            var stored = await ReadAsync();
+            if (stored?.Token is null) return null;
+
+            var newest = Directory.Exists(_paths.BackupsDir)
+                ? Directory.GetFiles(_paths.BackupsDir)
+                    .Select(f => (File: f, Made: BackupService.ParseName(Path.GetFileName(f))))
+                    .Where(f => f.Made is not null)
+                    .OrderByDescending(f => f.Made!.Value.Item1)
+                    .Select(f => f.File).FirstOrDefault()
+                : null;
+            if (newest is null || (Path.GetFileName(newest) == stored.LastFile && stored.Error is null)) return null;
+
+            try
+            {
+                var token = await TokenAsync(stored, cancel);
+                var folder = await FolderAsync();
+                await _disk.EnsureFolderAsync(token, folder, cancel);
+                await _disk.UploadAsync(token, folder + "/" + Path.GetFileName(newest), newest, cancel);
+                foreach (var old in (await _disk.ListAsync(token, folder, cancel))
+                             .Where(f => BackupService.ParseName(f.Name) is not null)
+                             .OrderByDescending(f => BackupService.ParseName(f.Name)!.Value.Item1).Skip(Keep))
+                    await _disk.DeleteAsync(token, folder + "/" + old.Name, cancel);
+                stored.LastFile = Path.GetFileName(newest);
+                stored.LastAt = _clock.Now;
+                stored.Error = null;
+                _logger.LogInformation("Backup uploaded to Yandex Disk: {File}", stored.LastFile);
+            }
+            catch (Exception e) when (e is ServiceException or HttpRequestException or IOException
+                                      || e is TaskCanceledException && !cancel.IsCancellationRequested)
+            {
+                stored.Error = e is ServiceException ? e.Message : "Нет связи с Яндекс Диском — копия уйдёт в следующий раз.";
+                _logger.LogWarning(e, "Backup was not uploaded to Yandex Disk");
+            }
+            await WriteAsync(stored);
+            return stored.Error;
+        }
+        finally
+        {
+            _busy.Release();
+        }
+    }
+
     private async Task<string> SignedInTokenAsync(CancellationToken cancel)
     {
         var stored = await ReadAsync();

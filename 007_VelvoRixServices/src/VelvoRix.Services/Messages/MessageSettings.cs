@@ -13,25 +13,25 @@ public sealed partial record MessageSettings(IReadOnlyDictionary<ClientMessageKi
     /// <summary>Шаблоны и расписания, которыми можно распоряжаться.</summary>
     public static readonly IReadOnlyList<ClientMessageKind> Settable =
     [
-        ClientMessageKind.BookingConfirmed,
-        ClientMessageKind.Reminder,
-        ClientMessageKind.OrderReady,
-        ClientMessageKind.Storage,
-        ClientMessageKind.StorageOverdue,
+        ClientMessageKind.RecordConfirmed,
+        ClientMessageKind.RecordReminder,
+        ClientMessageKind.CarReady,
+        ClientMessageKind.TiresEnding,
+        ClientMessageKind.TiresOverdue,
     ];
 
     /// <summary>Начальные тексты и расписания.</summary>
     public static readonly MessageSettings Default = new(new Dictionary<ClientMessageKind, MessageKindSettings>
     {
-        [ClientMessageKind.BookingConfirmed] = new(true,
+        [ClientMessageKind.RecordConfirmed] = new(true,
             "Здравствуйте, {имя}! Вы записаны на {дата} в {время}: {машина}. {сервис}, {телефон сервиса}"),
-        [ClientMessageKind.Reminder] = new(true,
+        [ClientMessageKind.RecordReminder] = new(true,
             "Напоминаем: {дата} в {время} ждём вас — {машина}. Если планы изменились, позвоните: {телефон сервиса}. {сервис}"),
-        [ClientMessageKind.OrderReady] = new(true,
+        [ClientMessageKind.CarReady] = new(true,
             "Здравствуйте, {имя}! {машина} готова, можно забирать. К оплате {к оплате}. {сервис}, {телефон сервиса}"),
-        [ClientMessageKind.Storage] = new(true,
+        [ClientMessageKind.TiresEnding] = new(true,
             "Напоминаем: срок хранения ваших шин № {номер шин} — до {срок}. Заберите их или продлите хранение. {сервис}, {телефон сервиса}"),
-        [ClientMessageKind.StorageOverdue] = new(true,
+        [ClientMessageKind.TiresOverdue] = new(true,
             "Срок хранения ваших шин № {номер шин} закончился {срок}. Хранение сверх срока оплачивается — заберите их, пожалуйста. {сервис}, {телефон сервиса}"),
     }, ReminderHour: 10, TireDaysBefore: 7, QuietFrom: 21, QuietTo: 9, QrOnOrder: true, QrOnTireAct: true);
 }

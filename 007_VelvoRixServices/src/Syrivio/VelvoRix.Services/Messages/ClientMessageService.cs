@@ -84,8 +84,8 @@ public sealed class ClientMessageService
                     throw new ServiceException($"Текст «{CaptionOf(kind)}»: не пустой и не длиннее 3500 знаков.");
                 }
             }
-            var reminder = value.Of(ClientMessageKind.ReminderAppointment);
-            if (value.DaysOf(ClientMessageKind.ReminderAppointment) is < 0 or > 14)
+            var reminder = value.Of(ClientMessageKind.RecordReminder);
+            if (value.DaysOf(ClientMessageKind.RecordReminder) is < 0 or > 14)
             {
                 throw new ServiceException("Напоминание о записи — от 0 (в день записи) до 14 дней до неё.");
             }
@@ -97,17 +97,17 @@ public sealed class ClientMessageService
             {
                 throw new ServiceException("«Срок кончается» — от 1 до 60 дней до конца срока хранения.");
             }
-            if (value.DaysOf(ClientMessageKind.TiresExpired) is < 1 or > 30)
+            if (value.DaysOf(ClientMessageKind.TiresOverdue) is < 1 or > 30)
             {
                 throw new ServiceException("«Срок истёк» — от 1 до 30 дней после срока хранения.");
             }
             // A message set for the quiet hours would never go out, so it is refused here.
             // The «за X часов» reminder has no fixed hour and is not checked.
             foreach (var kind in new[] {
-                ClientMessageKind.ReminderAppointment, ClientMessageKind.TiresEnding,
-                ClientMessageKind.TiresExpired })
+                ClientMessageKind.RecordReminder, ClientMessageKind.TiresEnding,
+                ClientMessageKind.TiresOverdue })
             {
-                if (!value.Of(kind).Enabled || (kind == ClientMessageKind.ReminderAppointment
+                if (!value.Of(kind).Enabled || (kind == ClientMessageKind.RecordReminder
                     && reminder.HoursBefore is not null))
                 {
                     continue;
@@ -120,7 +120,7 @@ public sealed class ClientMessageService
             }
             // «завтра» in the text is only true when the reminder goes out the day before.
             if (reminder.Enabled && reminder.Text.Contains("завтра", StringComparison.OrdinalIgnoreCase)
-                && (reminder.HoursBefore is not null || value.DaysOf(ClientMessageKind.ReminderAppointment) != 1))
+                && (reminder.HoursBefore is not null || value.DaysOf(ClientMessageKind.RecordReminder) != 1))
             {
                 throw new ServiceException("В тексте напоминания о записи стоит «завтра», а оно "
                     + "уходит не накануне — поправьте текст (например, «Напоминаем: {дата} в {время} ждём вас…»).");
@@ -284,7 +284,7 @@ public sealed class ClientMessageService
         var client = await db.Clients.AsNoTracking().FirstOrDefaultAsync(c => c.Id == clientId)
             ?? throw new ServiceException("Клиент не найден.");
         if (client.MaxUserId is null) throw new ServiceException("Клиент не подписан на сообщения в МАКС.");
-        return await QueueAsync(db, ClientMessageKind.FreeText, client, text.Trim());
+        return await QueueAsync(db, ClientMessageKind.Free, client, text.Trim());
     }
 
     private async Task<ClientMessage> QueueAsync(AppDbContext db, ClientMessageKind kind, Client client, string text,
@@ -294,7 +294,7 @@ public sealed class ClientMessageService
         {
             ClientId = client.Id, Kind = kind, Text = text,
             WorkOrderId = orderId, AppointmentId = appointmentId, TireStorageId = tireId,
-            State = client.MaxUserId is null ? ClientMessageState.NoRecipient : ClientMessageState.Queued,
+            State = client.MaxUserId is null ? ClientMessageState.NotSubscribed : ClientMessageState.Queued,
             MaxUserId = client.MaxUserId,
         };
         db.ClientMessages.Add(message);
@@ -326,37 +326,37 @@ public sealed class ClientMessageService
             var done = (await db.ClientMessages.Where(m => m.AppointmentId != null || m.TireStorageId != null)
                 .Select(m => new { m.Kind, Target = m.AppointmentId ?? m.TireStorageId }).ToListAsync())
                 .Select(m => (m.Kind, m.Target)).ToHashSet();
-            if (settings.Of(ClientMessageKind.BookingConfirmed).Enabled)
+            if (settings.Of(ClientMessageKind.RecordConfirmed).Enabled)
             {
                 var recent = await db.Appointments.AsNoTracking()
                     .Include(a => a.Client).Include(a => a.Car)
                     .Where(a => a.ClientId != null && !a.IsCanceled && a.CreatedAt >= since && a.Start > now)
                     .ToListAsync();
                 // One confirmation per booking, whatever became of the first one.
-                foreach (var appointment in recent.Where(a => !done.Contains((ClientMessageKind.BookingConfirmed, a.Id))))
+                foreach (var appointment in recent.Where(a => !done.Contains((ClientMessageKind.RecordConfirmed, a.Id))))
                 {
                     var client = appointment.Client!;
-                    var text = await RenderAsync(settings.Of(ClientMessageKind.BookingConfirmed).Text,
+                    var text = await RenderAsync(settings.Of(ClientMessageKind.RecordConfirmed).Text,
                         appointment.Client!, appointment.Car!, null, appointment);
-                    await QueueAsync(db, ClientMessageKind.BookingConfirmed, client, text, null, appointment.Id);
+                    await QueueAsync(db, ClientMessageKind.RecordConfirmed, client, text, null, appointment.Id);
                 }
             }
-            if (settings.Of(ClientMessageKind.ReminderAppointment).Enabled)
+            if (settings.Of(ClientMessageKind.RecordReminder).Enabled)
             {
-                var horizon = now.Date.AddDays(settings.DaysOf(ClientMessageKind.ReminderAppointment) + 4);
+                var horizon = now.Date.AddDays(settings.DaysOf(ClientMessageKind.RecordReminder) + 4);
                 var upcoming = await db.Appointments.AsNoTracking()
                     .Include(a => a.Client).Include(a => a.Car)
                     .Where(a => a.ClientId != null && !a.IsCanceled && a.Start > now && a.Start < horizon)
                     .ToListAsync();
                 // One reminder per appointment; the confirmation of the same booking does not count.
-                foreach (var appointment in upcoming.Where(a => !done.Contains((ClientMessageKind.ReminderAppointment, a.Id))))
+                foreach (var appointment in upcoming.Where(a => !done.Contains((ClientMessageKind.RecordReminder, a.Id))))
                 {
                     if (now < settings.ReminderOf(appointment.Start)) continue;
                     if (appointment.CreatedAt > settings.ReminderOf(appointment.Start)) continue;    // booked after its reminder time
                     var client = appointment.Client!;
-                    var text = await RenderAsync(settings.Of(ClientMessageKind.ReminderAppointment).Text,
+                    var text = await RenderAsync(settings.Of(ClientMessageKind.RecordReminder).Text,
                         appointment.Client!, appointment.Car!, null, appointment);
-                    await QueueAsync(db, ClientMessageKind.ReminderAppointment, client, text, null, appointment.Id);
+                    await QueueAsync(db, ClientMessageKind.RecordReminder, client, text, null, appointment.Id);
                 }
             }
             var tires = await db.TireStorages.AsNoTracking()
@@ -365,7 +365,7 @@ public sealed class ClientMessageService
                 .ToListAsync();
             foreach (var t in tires)
             {
-                var kind = now >= settings.OverdueOf(t.Until) ? ClientMessageKind.TiresExpired
+                var kind = now >= settings.OverdueOf(t.Until) ? ClientMessageKind.TiresOverdue
                     : now >= settings.EndingOf(t.Until) && now.Date <= t.Until.Date ? ClientMessageKind.TiresEnding
                     : (ClientMessageKind?)null;
                 if (kind is null || !settings.Of(kind.Value).Enabled || done.Contains((kind.Value, t.Id))) continue;
@@ -386,7 +386,7 @@ public sealed class ClientMessageService
             using var db = await dbFactory.CreateDbContextAsync();
             var batch = await db.ClientMessages.Include(m => m.Client).Where(m => m.State == ClientMessageState.Queued)
                 .OrderBy(m => m.Id).Take(30).ToListAsync(cancel);
-            var records = batch.Where(m => m.Kind is ClientMessageKind.BookingConfirmed or ClientMessageKind.ReminderAppointment)
+            var records = batch.Where(m => m.Kind is ClientMessageKind.RecordConfirmed or ClientMessageKind.RecordReminder)
                 .Where(m => m.AppointmentId != null).Select(m => m.AppointmentId!.Value).ToList();
             var cancelled = records.Count == 0 ? new Dictionary<int, bool>()
                 : await db.Appointments
@@ -399,7 +399,7 @@ public sealed class ClientMessageService
                 // appointment has already begun: the message is not sent.
                 if (message.AppointmentId is int entry
                     && cancelled.TryGetValue(entry, out var dead)
-                    && (dead || message.Kind == ClientMessageKind.ReminderAppointment))
+                    && (dead || message.Kind == ClientMessageKind.RecordReminder))
                 {
                     message.State = ClientMessageState.Failed;
                     message.Error = dead ? "запись отменена — сообщение не отправлено"
@@ -407,7 +407,7 @@ public sealed class ClientMessageService
                     continue;
                 }
                 var userId = message.Client?.MaxUserId ?? message.MaxUserId;
-                if (userId is null) { message.State = ClientMessageState.NoRecipient; continue; }
+                if (userId is null) { message.State = ClientMessageState.NotSubscribed; continue; }
                 try
                 {
                     await bot.SendAsync(userId.Value, message.Text, ButtonsOf(message), cancel);
@@ -455,8 +455,8 @@ public sealed class ClientMessageService
     /// <summary>«Позвоните мне» under reminders, the ready car and the tire-storage notices.</summary>
     private static IReadOnlyList<MaxButton>? ButtonsOf(ClientMessage message) => message.Kind switch
     {
-        ClientMessageKind.ReminderAppointment or ClientMessageKind.CarReady
-        or ClientMessageKind.TiresEnding or ClientMessageKind.TiresExpired =>
+        ClientMessageKind.RecordReminder or ClientMessageKind.CarReady
+        or ClientMessageKind.TiresEnding or ClientMessageKind.TiresOverdue =>
             [new("Позвоните мне", $"{CallMePayload}:{message.Id}")],
         _ => null,
     };
@@ -493,7 +493,7 @@ public sealed class ClientMessageService
                     await bot.SendAsync(update.UserId,
                         "Здравствуйте! Чтобы получать сообщения о вашей машине, поделитесь номером телефона — мы "
                         + "найдём вас среди клиентов сервиса.",
-                        [new("Поделиться номером", Requested: true)], cancel);
+                        [new("Поделиться номером", null, RequestContact: true)], cancel);
                 return false;
 
             case MaxUpdateKind.Contact:
@@ -516,7 +516,7 @@ public sealed class ClientMessageService
                     : null;
                 db.ClientMessages.Add(new ClientMessage
                 {
-                    ClientId = client?.Id, Kind = ClientMessageKind.CallBack, State = ClientMessageState.Read,
+                    ClientId = client?.Id, Kind = ClientMessageKind.CallMe, State = ClientMessageState.Received,
                     MaxUserId = update.UserId,
                     Text = "Просит перезвонить" + (original is null ? ""
                         : " — про «" + CaptionOf(original.Kind) + "»" + About(original)),
@@ -544,7 +544,7 @@ public sealed class ClientMessageService
                     && m.Kind == ClientMessageKind.Incoming && m.CreatedAt >= lately, cancel);
                 db.ClientMessages.Add(new ClientMessage
                 {
-                    ClientId = client?.Id, Kind = ClientMessageKind.Incoming, State = ClientMessageState.Read,
+                    ClientId = client?.Id, Kind = ClientMessageKind.Incoming, State = ClientMessageState.Received,
                     MaxUserId = update.UserId,
                     Text = client is null ? update.Name + ": " + update.Text : update.Text,
                 });
@@ -576,7 +576,7 @@ public sealed class ClientMessageService
             + (car is null ? "" : " о " + CarText(car)) + ". Отписаться — напишите «Стоп».";
         db.ClientMessages.Add(new ClientMessage
         {
-            ClientId = client.Id, Kind = ClientMessageKind.Subscribed, Text = hello,
+            ClientId = client.Id, Kind = ClientMessageKind.Welcome, Text = hello,
             State = ClientMessageState.Sent, SentAt = clock.Now, MaxUserId = userId,
         });
         await db.SaveChangesAsync(cancel);
@@ -610,7 +610,7 @@ public sealed class ClientMessageService
     {
         using var db = await dbFactory.CreateDbContextAsync();
         var list = await db.ClientMessages.IgnoreQueryFilters().AsNoTracking().Include(m => m.Client)
-            .Where(m => m.State == ClientMessageState.Read && !m.Handled)
+            .Where(m => m.State == ClientMessageState.Received && !m.Handled)
             .OrderByDescending(m => m.Id).Take(20).ToListAsync();
         return list.Select(m => new ClientMessageRow(m, m.Client?.Name, m.Client?.Phone)).ToList();
     }
@@ -628,14 +628,14 @@ public sealed class ClientMessageService
 
     public static string CaptionOf(ClientMessageKind kind) => kind switch
     {
-        ClientMessageKind.BookingConfirmed => "Запись подтверждена",
-        ClientMessageKind.ReminderAppointment => "Напоминание о записи",
+        ClientMessageKind.RecordConfirmed => "Запись подтверждена",
+        ClientMessageKind.RecordReminder => "Напоминание о записи",
         ClientMessageKind.CarReady => "Машина готова",
         ClientMessageKind.TiresEnding => "Хранение шин: срок кончается",
-        ClientMessageKind.TiresExpired => "Хранение шин: срок истёк",
-        ClientMessageKind.FreeText => "Сообщение мастера",
-        ClientMessageKind.Subscribed => "Подписка",
-        ClientMessageKind.CallBack => "Просит перезвонить",
+        ClientMessageKind.TiresOverdue => "Хранение шин: срок истёк",
+        ClientMessageKind.Free => "Сообщение мастера",
+        ClientMessageKind.Welcome => "Подписка",
+        ClientMessageKind.CallMe => "Просит перезвонить",
         _ => "Написал",
     };
 
