@@ -117,12 +117,12 @@ public sealed class ClientService(IDbContextFactory<AppDbContext> dbFactory)
     public async Task<Client> SaveAsync(ClientData data)
     {
         if (string.IsNullOrWhiteSpace(data.Name))
-            throw new ServiceException(data.Type == ClientType.Organization ? "Укажите название организации." : "Укажите ФИО клиента.");
+            throw new ServiceException(data.Type == ClientType.Company ? "Укажите название организации." : "Укажите ФИО клиента.");
         var name = data.Name.Trim();
         var inn = Clean(data.Inn);
         if (inn is not null && !RequisitesValidator.IsValidInn(inn))
             throw new ServiceException("ИНН неверный: 10 цифр для организации или 12 для ИП и частного лица.");
-        var kpp = data.Type == ClientType.Organization ? Clean(data.Kpp) : null; // КПП есть только у организаций
+        var kpp = data.Type == ClientType.Company ? Clean(data.Kpp) : null; // КПП есть только у организаций
         if (kpp is not null && (kpp.Length != 9 || !kpp.All(char.IsAsciiDigit)))
             throw new ServiceException("КПП должен состоять из 9 цифр.");
 

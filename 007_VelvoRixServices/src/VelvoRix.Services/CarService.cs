@@ -151,7 +151,7 @@ public sealed class CarService
         await using var db = await dbFactory.CreateDbContextAsync();
         var car = await db.Cars.FindAsync(carId) ?? throw new ServiceException("Автомобиль не найден.");
 
-        var open = await db.WorkOrders.Where(o => o.CarId == carId && o.Status != OrderStatus.Closed)
+        var open = await db.WorkOrders.Where(o => o.CarId == carId && o.Status != WorkOrderStatus.Closed)
             .Select(o => o.Id).ToListAsync();
         if (open.Count > 0)
             throw new ServiceException($"Автомобиль {car.Title} — в нарядах в работе: " +

@@ -18,8 +18,10 @@ public sealed record CarData(
 
 public sealed record OwnershipItem(string ClientName, DateTime From, DateTime? To);
 
-public sealed class CarBelongsToAnotherClientException : ServiceException
+/// <summary>Госномер или VIN новой машины уже записан за машиной другого клиента.</summary>
+public sealed class CarBelongsToAnotherClientException(int carId, string carTitle, string ownerName)
+	: ServiceException($"Автомобиль {carTitle} уже есть у клиента «{ownerName}».")
 {
-	public int CarId { get; }
-	public string OwnerName { get; }
+	public int CarId { get; } = carId;
+	public string OwnerName { get; } = ownerName;
 }

@@ -94,7 +94,7 @@ public sealed class NormHoursService(IDbContextFactory<AppDbContext> dbFactory)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
         var names = await db.Positions.AsNoTracking()
-            .Where(p => p.PayScheme == Data.Entities.PayScheme.Hourly)
+            .Where(p => p.PayScheme == Data.Entities.PayScheme.PerHour)
             .Select(p => p.Name).ToListAsync();
         return names.Order(StringComparer.CurrentCultureIgnoreCase).ToList();
     }

@@ -9,4 +9,4 @@ public sealed record MaintenanceItemData(
     int? IntervalKm,
     int? IntervalMonths,
     string? Keywords,
-    bool IsActive);
+    bool IsActive = true);

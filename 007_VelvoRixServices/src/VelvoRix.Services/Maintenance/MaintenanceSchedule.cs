@@ -1,3 +1,4 @@
+using System.Globalization;
 using VelvoRix.Data.Entities;
 
 namespace VelvoRix.Services.Maintenance;

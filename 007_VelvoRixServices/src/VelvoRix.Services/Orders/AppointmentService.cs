@@ -168,8 +168,8 @@ public sealed class AppointmentService(IDbContextFactory<AppDbContext> dbFactory
                 + "(или добавьте его) в карточке записи.");
         var order = await orders.SaveAsync(new WorkOrderData(
             0, now, clientId, appointment.CarId,
-            ResponsibleEmployeeId: null, Description: appointment.Reason, ClientContact: null,
-            Discount: 0, Markup: 0, Note: null, Works: [], Parts: []));
+            Mileage: null, Complaint: appointment.Reason ?? "", Recommendations: null,
+            WorksDiscountPercent: 0, PartsDiscountPercent: 0, Comment: null, Works: [], Parts: []));
         appointment.WorkOrderId = order.Id;
         await db.SaveChangesAsync();
         return order;

@@ -29,9 +29,9 @@ internal static class PartsDelivery
         var tracked = await TrackedAsync(db, parts.Select(p => p.Id).ToList());
 
         var reservable = await db.ReceiptLines.AsNoTracking()
-            .Where(l => !l.Receipt.IsPosted && l.Receipt.Delivery != Delivery.None && !l.IsCancelled)
+            .Where(l => !l.Receipt.IsPosted && l.Receipt.Delivery != ReceiptDelivery.None && !l.IsCancelled)
             .Select(l => new Draft(l.ReceiptId, l.ProductId, l.Quantity,
-                l.Receipt.Delivery == Delivery.Delivered || l.IsDelivered,
+                l.Receipt.Delivery == ReceiptDelivery.Delivered || l.IsDelivered,
                 l.SupplierStatus, l.ExpectedDate ?? l.Receipt.ExpectedDate,
                 l.Receipt.Supplier.Name, l.Receipt.OrderedAt))
             .ToListAsync();
@@ -163,9 +163,9 @@ internal static class PartsDelivery
 
         return await db.PartReservations.AsNoTracking()
             .Where(r => partIds.Contains(r.WorkOrderPartId) && r.Batch.ReceiptLineId != null
-                && r.Batch.ReceiptLine!.Receipt.Delivery != Delivery.None)
+                && r.Batch.ReceiptLine!.Receipt.Delivery != ReceiptDelivery.None)
             .Select(r => new Tracked(r.WorkOrderPartId,
-                r.Batch.ReceiptLine!.IsDelivered || (r.Batch.ReceiptLine.Receipt.Delivery == Delivery.Delivered && !r.Batch.ReceiptLine.IsCancelled),
+                r.Batch.ReceiptLine!.IsDelivered || (r.Batch.ReceiptLine.Receipt.Delivery == ReceiptDelivery.Delivered && !r.Batch.ReceiptLine.IsCancelled),
                 r.Batch.ReceiptLine.IsCancelled, r.Batch.ReceiptLine.SupplierStatus,
                 r.Batch.ReceiptLine.ExpectedDate ?? r.Batch.ReceiptLine.Receipt.ExpectedDate,
                 r.Batch.ReceiptLine.Receipt.Supplier.Name))

@@ -38,10 +38,10 @@ internal static class WorkOrderMath
         order.PartsTotal = order.Parts.Sum(p => LineSum(p.Price ?? 0, p.Quantity));
         order.DiscountTotal = WorksDiscount(order) + PartsDiscount(order);
         order.Total = order.WorksTotal + order.PartsTotal - order.DiscountTotal;
-        order.HasShortage = order.Status != WorkOrderStatus.Canceled && order.Parts.Any(p => p.Secured < p.Quantity);
-        if (order.Status != WorkOrderStatus.Canceled)
+        order.HasShortage = order.Status != WorkOrderStatus.Closed && order.Parts.Any(p => p.Secured < p.Quantity);
+        if (order.Status != WorkOrderStatus.Closed)
             order.Status = order.Works.Count + order.Parts.Count > 0 && order.PaidTotal >= order.Total
                 ? WorkOrderStatus.Paid
-                : WorkOrderStatus.Open;
+                : WorkOrderStatus.New;
     }
 }

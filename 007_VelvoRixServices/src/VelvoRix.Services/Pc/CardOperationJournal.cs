@@ -24,7 +24,7 @@ public sealed record CardOperationRow(CardOperation Operation, string Client)
     /// Почему операция не прошла – её собственный текст либо, для операции
     /// в работе, признание, что терминал не ответил.
     /// </summary>
-    public string? Error => Operation.Error ?? (Operation.State is CardOperationState.Running
+    public string? Error => Operation.Error ?? (Operation.State is CardOperationState.Sending
         ? "Программа не дождалась ответа терминала."
         : null);
 }

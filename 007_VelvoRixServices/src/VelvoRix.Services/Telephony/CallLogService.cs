@@ -5,19 +5,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace VelvoRix.Services;
 
-/// <summary>
-/// What the system knows about a caller: the client card, the cars the
-/// client owns now, their orders and today's appointments.
-/// </summary>
-public sealed record CallerInfo(
-    string Number,
-    Client? Client,
-    IReadOnlyList<string> Cars,
-    IReadOnlyList<WorkOrderListItem> Orders,
-    IReadOnlyList<Appointment> Appointments,
-    IReadOnlyList<int>? CarIds = null
-);
-
 /// <summary>One line of the call journal.</summary>
 public sealed record CallListItem(
     PhoneCall Call,
@@ -27,13 +14,6 @@ public sealed record CallListItem(
 {
     public bool Missed => Call.Direction == CallDirection.Incoming && !Call.Answered;
 }
-
-/// <summary>One call as a list shows it, with how many calls the line stands for.</summary>
-public sealed record CallLogItem(
-    PhoneCall Last,
-    string? ClientName,
-    string? Handler,
-    int Times);
 
 /// <summary>
 /// Call events and the journal that holds them.

@@ -45,7 +45,7 @@ public sealed class MarkupService
     /// Двух строк с одинаковым порогом быть не может.</summary>
     public async Task SaveRuleAsync(int id, long fromPrice, decimal percent, long roundTo)
     {
-        await _grants.DemandAsync(Grant.ManageDocuments, "менять шкалу наценки");
+        await _grants.DemandAsync(Grant.Markup, "менять шкалу наценки");
 
         if (fromPrice < 0)
         {
@@ -79,7 +79,7 @@ public sealed class MarkupService
     /// <summary>Удалить строку шкалы.</summary>
     public async Task DeleteRuleAsync(int id)
     {
-        await _grants.DemandAsync(Grant.ManageDocuments, "менять шкалу наценки");
+        await _grants.DemandAsync(Grant.Markup, "менять шкалу наценки");
 
         await using var db = await _db.CreateDbContextAsync();
         var rule = await db.MarkupRules.FindAsync(id)

@@ -35,11 +35,11 @@ public sealed class PositionService
             ? data.Name.Trim()
             : throw new ServiceException("Укажите название должности.");
 
-        if (data.PayScheme == PayScheme.Percent && data.WorkPercent is null)
+        if (data.PayScheme == PayScheme.PercentOfWorks && data.WorkPercent is null)
             throw new ServiceException("Укажите процент от работ.");
 
-        bool perShift = data.PayScheme == PayScheme.Monthly && data.SalaryAccrual == SalaryAccrual.PerShift;
-        if (data.PayScheme == PayScheme.Monthly && !perShift && data.MonthlySalary is null)
+        bool perShift = data.PayScheme == PayScheme.MasterSalary && data.SalaryAccrual == SalaryAccrual.PerShift;
+        if (data.PayScheme == PayScheme.MasterSalary && !perShift && data.MonthlySalary is null)
             throw new ServiceException("Укажите оклад (можно 0).");
         if (perShift && data.ShiftPay is null)
             throw new ServiceException("Укажите, сколько платить за смену.");
@@ -47,7 +47,7 @@ public sealed class PositionService
         if (data.ShiftPay < 0 || data.MonthlySalary < 0)
             throw new ServiceException("Оклад и ставка за смену не могут быть отрицательными.");
 
-        if (data.PayScheme == PayScheme.Hourly && data.HourPay is null)
+        if (data.PayScheme == PayScheme.PerHour && data.HourPay is null)
             throw new ServiceException("Укажите, сколько платить за нормо-час.");
         if (data.HourPay < 0)
             throw new ServiceException("Ставка за нормо-час не может быть отрицательной.");
@@ -71,8 +71,8 @@ public sealed class PositionService
 
         position.Name = name;
         position.PayScheme = data.PayScheme;
-        bool monthly = data.PayScheme == PayScheme.Monthly;
-        bool per_hour = data.PayScheme == PayScheme.Hourly;
+        bool monthly = data.PayScheme == PayScheme.MasterSalary;
+        bool per_hour = data.PayScheme == PayScheme.PerHour;
         position.WorkPercent = monthly || per_hour ? null : data.WorkPercent;
         position.HourPay = per_hour ? data.HourPay : null;
         position.SalaryAccrual = monthly ? data.SalaryAccrual : default;
@@ -89,7 +89,7 @@ public sealed class PositionService
 
         if (db.Entry(position).State == EntityState.Added
             || db.Entry(position).Properties.Any(p => p.IsModified && p.Metadata.Name != nameof(Position.Name)))
-            await grants.DemandAsync(Grant.Positions, "менять должности и условия оплаты");
+            await grants.DemandAsync(Grant.PayTerms, "менять должности и условия оплаты");
 
         if (data.Grants is { } given && given != position.Grants)
         {
@@ -110,7 +110,7 @@ public sealed class PositionService
 
     public async Task DeleteAsync(int id)
     {
-        await grants.DemandAsync(Grant.Positions, "менять должности и условия оплаты");
+        await grants.DemandAsync(Grant.PayTerms, "менять должности и условия оплаты");
         await using AppDbContext db = await dbFactory.CreateDbContextAsync();
         Position position = await db.Positions.FindAsync(id) ?? throw new ServiceException("Должность не найдена.");
         List<string> holders = await db.Employees.Where(e => e.PositionId == id).Select(e => e.FullName).ToListAsync();

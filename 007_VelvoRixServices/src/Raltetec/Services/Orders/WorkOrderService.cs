@@ -159,7 +159,7 @@ public sealed class WorkOrderService(
                         "в среднем по резерву");
         }
 
-        var unstocked = (await StockLedger.LastPurchasePricesAsync(db, productIds, capital: false))
+        var unstocked = (await StockLedger.LastPurchasePricesAsync(db, productIds, byInvoice: false))
             .ToDictionary(p => p.Key, p => new PartPurchase(p.Value, "по последнему приходу"));
         return (stock, unstocked);
     }
@@ -175,7 +175,7 @@ public sealed class WorkOrderService(
         var open = db.WorkOrders.Where(o => o.Status != WorkOrderStatus.Closed);
         return new OrderCounters(
             await open.CountAsync(),
-            await open.CountAsync(o => o.Status == WorkOrderStatus.Ready),
+            await open.CountAsync(o => o.Status == WorkOrderStatus.Paid),
             await open.CountAsync(o => o.HasShortage));
     }
 
@@ -191,7 +191,7 @@ public sealed class WorkOrderService(
     }
 
     /// <summary>История нарядов клиента и/или машины.</summary>
-    public Task<List<WorkOrderListItem>> HistoryAsync(int? clientId, int? carId) =>
+    public Task<List<WorkOrderListItem>> HistoryAsync(int? clientId = null, int? carId = null) =>
         ListAsync(new WorkOrderFilter(DateTime.MinValue, DateTime.MaxValue, ClientId: clientId, CarId: carId));
 
     /// <summary>Наряд целиком — со всеми строками и оплатами (коллекции подгружаем отдельными запросами: несколько коллекций в одном — декартово произведение строк).</summary>
@@ -374,7 +374,7 @@ public sealed class WorkOrderService(
             order.PaidTotal = await PaidAsync(db, id);
             WorkOrderMath.Recalculate(order);
         }
-        if (order.Status != WorkOrderStatus.Ready)
+        if (order.Status != WorkOrderStatus.Paid)
             await fleet.DemandCloseUnpaidAsync(db, order, overLimit);
         if (!overpaid && order.PaidTotal > order.Total)
             throw new OverpaidException(order.PaidTotal, order.Total);
@@ -418,7 +418,7 @@ public sealed class WorkOrderService(
         await StockLedger.ReverseOutgoingAsync(db, Document(order), clock.Now);
         await db.SaveChangesAsync();
 
-        order.Status = WorkOrderStatus.Confirmed;
+        order.Status = WorkOrderStatus.New;
         order.ClosedAt = null;
         foreach (var line in order.Parts)
         {
@@ -495,7 +495,7 @@ public sealed class WorkOrderService(
             ?? throw new ServiceException("Комплекс не найден.");
 
         var productIds = package.Items.Where(i => i.ProductId != null).Select(i => i.ProductId!.Value).ToList();
-        var lastPrices = await StockLedger.LastPurchasePricesAsync(db, productIds, capital: false);
+        var lastPrices = await StockLedger.LastPurchasePricesAsync(db, productIds, byInvoice: false);
         var rules = await db.MarkupRules.AsNoTracking().ToListAsync();
         var norms = await NormHoursService.ReadAsync(db);
 
@@ -751,7 +751,7 @@ public sealed class WorkOrderService(
                 continue;
             }
 
-            if (received.Count > 0 && product.Marking != MarkingKind.Marked)
+            if (received.Count > 0 && product.Marking != MarkingKind.Piece)
                 throw new ServiceException($"«{product.Name}» — не маркированный товар: коды «Честного знака» ему не нужны.");
 
             var codes = PartCodes.Check(product, line.Quantity, received, seen);

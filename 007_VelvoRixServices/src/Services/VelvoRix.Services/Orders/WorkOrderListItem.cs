@@ -24,14 +24,14 @@ public sealed record WorkOrderListItem(WorkOrder Order, string Client, string Ca
     /// <summary>
     /// Text of the payment recorded today in the cash, as shown in the grid; <c>null</c> when there is none.
     /// </summary>
-    public string? RecordToday { get; init; }
+    public string? RecordToday { get; set; }
 
     /// <summary>
     /// Local start-of-day timestamp of the payment recorded today in the cash—the day the list was opened
     /// (computed in the load). Unlike the boolean <see cref="IsRecordedToday"/>, the timestamp itself
     /// participates in the grid sort: among entries paid today you want to find the latest.
     /// </summary>
-    public DateTime? RecordTodayStart { get; init; }
+    public DateTime? RecordTodayStart { get; set; }
 
     /// <summary>
     /// The order was paid today (the cash has an entry with <c>Source=Sale, RefId=Order.Id, CreatedAt</c>

@@ -13,7 +13,7 @@ public sealed record PositionData(
     long? MinDailyPay = null,
     long? RevenuePlan = null,
     long? HourPay = null,
-    SalaryAccrual SalaryAccrual = SalaryAccrual.PerWorkDay,
+    SalaryAccrual SalaryAccrual = SalaryAccrual.PerShift,
     long? ShiftPay = null)
 {
     public DateTime? Since { get; init; }

@@ -85,7 +85,7 @@ public sealed class ShiftBriefService
             todayItems.Add(new BriefItem(BriefKind.Due,
                 o.DueDate!.Value.Date == today ? "Выдать сегодня: " + Name(o) : $"Срок выдачи прошёл ({o.DueDate:dd.MM}): {Name(o)}",
                 PayText(o), o.Id, null, null));
-        foreach (var o in open.Where(o => o.Status == WorkOrderStatus.Done && todayItems.All(i => i.OrderId != o.Id)).OrderBy(o => o.Id))
+        foreach (var o in open.Where(o => o.Status == WorkOrderStatus.Paid && todayItems.All(i => i.OrderId != o.Id)).OrderBy(o => o.Id))
             todayItems.Add(new BriefItem(BriefKind.Paid, "Оплачен, ждёт выдачи: " + Name(o), "проведите наряд при выдаче", o.Id, null, null));
         todayItems.AddRange(await DeliveriesAsync(db, today));
 
@@ -145,7 +145,7 @@ public sealed class ShiftBriefService
 
         // Что выдать: готовые и с наступившим сроком выдачи.
         var give = open
-            .Where(o => o.Status == WorkOrderStatus.Done || (o.DueDate != null && o.DueDate.Value.Date <= today))
+            .Where(o => o.Status == WorkOrderStatus.Paid || (o.DueDate != null && o.DueDate.Value.Date <= today))
             .OrderBy(o => o.DueDate ?? DateTime.MaxValue).ThenBy(o => o.Id)
             .Select(o => NameWithClient(o) + ": " + (o.DueDate is { } due && due.Date < today
                     ? $"срок выдачи прошёл {due:dd.MM}"
@@ -171,7 +171,7 @@ public sealed class ShiftBriefService
         }).ToList();
         var deliveries = (await DeliveriesAsync(db, today)).Select(i => i.Title.Replace("Ждём доставку: ", "") + ": " + i.Detail).ToList();
         var cancelled = (await CancelledAsync(db, shortage)).Select(i => i.Title).ToList();
-        var stuck = open.Where(o => !o.HasShortage && o.Status != WorkOrderStatus.Done && o.Date.Date <= today.AddDays(-StuckDays))
+        var stuck = open.Where(o => !o.HasShortage && o.Status != WorkOrderStatus.Paid && o.Date.Date <= today.AddDays(-StuckDays))
             .OrderBy(o => o.Date)
             .Select(o => $"{NameWithClient(o)}: стоит с {o.Date:dd.MM}, {(today - o.Date.Date).Days} дн.").ToList();
 
@@ -189,7 +189,7 @@ public sealed class ShiftBriefService
         var receipts = await db.Receipts.AsNoTracking()
             .Include(r => r.Supplier)
             .Include(r => r.Lines)
-            .Where(r => r.Delivery == ReceiptDelivery.Delivery && r.ExpectedDate != null && r.ExpectedDate < today.AddDays(1))
+            .Where(r => r.Delivery == ReceiptDelivery.Awaiting && r.ExpectedDate != null && r.ExpectedDate < today.AddDays(1))
             .OrderBy(r => r.ExpectedDate)
             .ToListAsync();
         var items = new List<BriefItem>();
@@ -263,7 +263,7 @@ public sealed class ShiftBriefService
                 .Where(l => l.ProductId == part.ProductId && l.Receipt.OrderedAt >= order.Date.Date)
                 .ToList();
             var cancelled = ordered.Where(l => l.IsCancelled).MaxBy(l => l.Receipt.OrderedAt);
-            var reordered = ordered.Any(l => !l.IsCancelled && !l.IsDelivered && l.Receipt.Delivery == ReceiptDelivery.Delivery);
+            var reordered = ordered.Any(l => !l.IsCancelled && !l.IsDelivered && l.Receipt.Delivery == ReceiptDelivery.Awaiting);
             if (cancelled == null || reordered)
                 continue;
             items.Add(new BriefItem(BriefKind.PartCancelled,
