@@ -6,7 +6,7 @@ namespace VelvoRix.Services.Orders;
 /// customer's request) — via a repeat with <see cref="RecordPayment.AllowOverpay"/>; it is declined also without
 /// acceptance — to the cash.
 /// </summary>
-public sealed class OverpaidException(long total, long paid)
+public sealed class OverpaidException(long paid, long total)
     : ServiceException($"Поступление +{Money.Format(paid - total)} ₽ сверх суммы заказа (оплачено {Money.Format(paid)} из {Money.Format(total)} ₽).")
 {
     /// <summary>Оплачено с учётом вносимой суммы.</summary>

@@ -58,7 +58,7 @@ public sealed class PaymentService
         await using var db = await _dbFactory.CreateDbContextAsync();
         var order = await LoadAsync(db, orderId);
 
-        if (order.Status == WorkOrderStatus.Posted && order.ContractId is null)
+        if (order.Status == WorkOrderStatus.Closed && order.ContractId is null)
             throw new ServiceException("Наряд проведён. Чтобы принять оплату, сначала переоткройте его.");
 
         var account = await db.CashAccounts.FindAsync(cashAccountId);
@@ -69,8 +69,8 @@ public sealed class PaymentService
         {
             // По карте платёж не записывается сразу: его пишет RecordAsync,
             // когда терминал ответит «одобрено».
-            CardOperation op = _kkt.NewOperation(plan, CardOperationKind.Pay, amount, null);
-            op.For = PaymentKind.Payment;
+            CardOperation op = _kkt.NewOperation(plan, CardOperationKind.Payment, amount, null);
+            op.For = PaymentKind.Order;
             op.ClientId = order.ClientId;
             op.WorkOrderId = orderId;
             op.CashAccountId = cashAccountId;
@@ -112,7 +112,7 @@ public sealed class PaymentService
 
     private async Task<string?> WhyNotDeleteAsync(AppDbContext db, Payment payment)
     {
-        if (payment.Kind == PaymentKind.OrderUse || payment.IsCanceled) return null;
+        if (payment.Kind == PaymentKind.AdvanceOffset || payment.IsCanceled) return null;
 
         // Возврат удаляется только в тот же день и пока смена не сдана.
         if (payment.Kind is PaymentKind.AdvanceRefund or PaymentKind.Refund)
@@ -122,7 +122,7 @@ public sealed class PaymentService
             return atTheSameTime ? null : "Возврат уже отдан клиенту и попал в кассу своего дня — удалить его нельзя.";
         }
 
-        string back = payment.Kind == PaymentKind.AdvanceWritten
+        string back = payment.Kind == PaymentKind.Advance
             ? "Деньги клиенту возвращаются в его карточке: «Вернуть аванс…»."
             : "Деньги клиенту возвращаются кнопкой «Вернуть деньги…» — возврат запишется сегодняшним днём.";
 
@@ -167,7 +167,7 @@ public sealed class PaymentService
         var order = await OrderOfAsync(db, payment, "удалить оплату");
 
         // Аванс удаляется, только пока он целиком на балансе клиента.
-        bool backBalance = payment.Kind == PaymentKind.AdvanceWritten
+        bool backBalance = payment.Kind == PaymentKind.Advance
             && await BalanceAsync(db, payment.ClientId) < payment.Amount;
         if (backBalance)
             throw new ServiceException("Этот аванс уже зачтён в наряд или возвращён. Сначала удалите зачёт (в наряде) или возврат.");
@@ -191,7 +191,7 @@ public sealed class PaymentService
         Cancel(payment, why);
 
         FiscalCheck? check = plan is { } planned
-            ? db.FiscalChecks.Add(_kkt.NewCheck(planned.Plan, payment, receipt: planned.Receipt)).Entity
+            ? db.FiscalChecks.Add(_kkt.NewCheck(planned.Plan, payment, returnOf: planned.Receipt)).Entity
             : null;
 
         if (order is not null) await RecalculateAsync(db, order, -payment.Amount);
@@ -219,9 +219,9 @@ public sealed class PaymentService
             ?? throw new ServiceException("Оплата не найдена.");
         if (payment.IsCanceled)
             throw new ServiceException("Оплата удалена — возвращать нечего.");
-        if (payment.Kind != PaymentKind.Payment
+        if (payment.Kind != PaymentKind.Order
             || payment.CashAccountId is not { } deskId)
-            throw new ServiceException(payment.Kind == PaymentKind.AdvanceWritten
+            throw new ServiceException(payment.Kind == PaymentKind.Advance
                 ? "Аванс возвращается в карточке клиента: «Вернуть аванс…»."
                 : "Вернуть можно только оплату наряда.");
 
@@ -250,7 +250,7 @@ public sealed class PaymentService
         var refund = db.Payments.Add(RefundOf(payment, deskId, payment.Amount, why, _clock.Now)).Entity;
 
         FiscalCheck? check = plan is { } planned
-            ? db.FiscalChecks.Add(_kkt.NewCheck(planned.Plan, refund, receipt: planned.Receipt)).Entity
+            ? db.FiscalChecks.Add(_kkt.NewCheck(planned.Plan, refund, returnOf: planned.Receipt)).Entity
             : null;
 
         if (order is not null) await RecalculateAsync(db, order, -payment.Amount);
@@ -286,7 +286,7 @@ public sealed class PaymentService
     {
         if (payment.WorkOrderId is not { } workOrderId) return null;
         var order = await LoadAsync(db, workOrderId);
-        if (order.Status == WorkOrderStatus.Posted && order.ContractId is null)
+        if (order.Status == WorkOrderStatus.Closed && order.ContractId is null)
             throw new ServiceException("Наряд проведён. Чтобы " + what + ", сначала переоткройте его.");
         return order;
     }
@@ -294,7 +294,7 @@ public sealed class PaymentService
     /// <summary>После возврата по проведённому наряду договора досчитывает долги договора из предоплаты.</summary>
     private async Task AfterReturnAsync(AppDbContext db, WorkOrder? order)
     {
-        if (order?.Status == WorkOrderStatus.Posted && order.ContractId is { } contractId)
+        if (order?.Status == WorkOrderStatus.Closed && order.ContractId is { } contractId)
         {
             var contract = await db.FleetContracts.FirstOrDefaultAsync(c => c.Id == contractId);
             if (contract is not null)
@@ -334,12 +334,12 @@ public sealed class PaymentService
     {
         var payments = await db.Payments
             .Where(p => p.ClientId == clientId && !p.IsCanceled
-                && p.Kind != PaymentKind.Payment && p.Kind != PaymentKind.Refund)
+                && p.Kind != PaymentKind.Order && p.Kind != PaymentKind.Refund)
             .Select(p => new { p.Kind, p.Amount })
             .ToListAsync();
 
         // Зачёт — списание аванса в наряд, вычитается.
-        return payments.Sum(r => r.Kind == PaymentKind.OrderUse ? -r.Amount : r.Amount);
+        return payments.Sum(r => r.Kind == PaymentKind.AdvanceOffset ? -r.Amount : r.Amount);
     }
 
     /// <summary>Движения аванса клиента: взносы, возвраты и зачёты в наряды.</summary>
@@ -350,7 +350,7 @@ public sealed class PaymentService
             .Include(p => p.CashAccount)
             .Include(p => p.CanceledBy)
             .Where(p => p.ClientId == clientId
-                && p.Kind != PaymentKind.Payment
+                && p.Kind != PaymentKind.Order
                 && p.Kind != PaymentKind.Refund)
             .OrderByDescending(p => p.Date)
             .ToListAsync();
@@ -379,8 +379,8 @@ public sealed class PaymentService
         // Аванс по карте — через операцию: платёж запишется после одобрения терминала.
         if (plan is { ByTerminal: true })
         {
-            CardOperation op = _kkt.NewOperation(plan, CardOperationKind.Pay, amount, null);
-            op.For = PaymentKind.AdvanceWritten;
+            CardOperation op = _kkt.NewOperation(plan, CardOperationKind.Payment, amount, null);
+            op.For = PaymentKind.Advance;
             op.ClientId = clientId;
             op.CashAccountId = cashAccountId;
             op.Comment = Clean(comment);
@@ -390,7 +390,7 @@ public sealed class PaymentService
         var payment = db.Payments.Add(new Payment
         {
             Date = _clock.Now,
-            Kind = PaymentKind.AdvanceWritten,
+            Kind = PaymentKind.Advance,
             ClientId = clientId,
             CashAccountId = cashAccountId,
             Amount = amount,
@@ -454,7 +454,7 @@ public sealed class PaymentService
 
         await using var db = await _dbFactory.CreateDbContextAsync();
         var order = await LoadAsync(db, orderId);
-        if (order.Status == WorkOrderStatus.Posted)
+        if (order.Status == WorkOrderStatus.Closed)
             throw new ServiceException("Наряд проведён — зачитывать в него аванс нельзя.");
 
         long balance = await BalanceAsync(db, order.ClientId);
@@ -473,7 +473,7 @@ public sealed class PaymentService
         var payment = db.Payments.Add(new Payment
         {
             Date = _clock.Now,
-            Kind = PaymentKind.OrderUse,
+            Kind = PaymentKind.AdvanceOffset,
             ClientId = order.ClientId,
             WorkOrderId = orderId,
             Amount = amount,
@@ -509,7 +509,7 @@ public sealed class PaymentService
         CardOperationState outcome = await _kkt.TerminalAsync(plan, op);
 
         try { await db.SaveChangesAsync(); }
-        catch (Exception e) when ((e is DbUpdateException or ServiceException) && outcome != CardOperationState.Declined)
+        catch (Exception e) when ((e is DbUpdateException or ServiceException) && outcome != CardOperationState.Refused)
         {
             throw new CardOutcomeUnknownException(Unheard(op,
                 (outcome == CardOperationState.Approved ? "терминал одобрил, но " : "")
@@ -519,19 +519,19 @@ public sealed class PaymentService
         return outcome switch
         {
             CardOperationState.Approved => await RecordAsync(op.Id),
-            CardOperationState.Declined => throw new KktException(op.Error ?? "Терминал отказал.", false),
+            CardOperationState.Refused => throw new KktException(op.Error ?? "Терминал отказал.", false),
             _ => throw new CardOutcomeUnknownException(Unheard(op, op.Error)),
         };
     }
 
     /// <summary>Сообщение кассиру о неизвестном исходе операции по карте.</summary>
     private static string Unheard(CardOperation op, string? why) =>
-        (op.Kind == CardOperationKind.Pay
+        (op.Kind == CardOperationKind.Payment
             ? "Неизвестно, списал ли терминал " + Money.FormatRub(op.Amount) + " с карты"
             : "Неизвестно, вернул ли терминал " + Money.FormatRub(op.Amount) + " на карту")
         + (string.IsNullOrWhiteSpace(why) ? "." : ": " + why.Trim().TrimEnd('.') + ".")
         + "\n\n"
-        + (op.Kind == CardOperationKind.Pay ? "Не принимайте оплату" : "Не возвращайте деньги") + " ещё раз: посмотрите чек терминала. "
+        + (op.Kind == CardOperationKind.Payment ? "Не принимайте оплату" : "Не возвращайте деньги") + " ещё раз: посмотрите чек терминала. "
         + "Программа сама спросит терминал при следующем входе; решить вручную — «Деньги» → «Непробитые чеки».";
 
     /// <summary>
@@ -577,8 +577,8 @@ public sealed class PaymentService
                 }
 
                 foreach (FiscalCheck pending in await db.FiscalChecks
-                    .Where(c => c.PaymentId == refunded.Id && c.State == FiscalCheckState.Printed).ToListAsync())
-                    pending.State = FiscalCheckState.NotPrinted;
+                    .Where(c => c.PaymentId == refunded.Id && c.State == FiscalCheckState.Pending).ToListAsync())
+                    pending.State = FiscalCheckState.Dropped;
 
                 if (order is not null)
                     await RecalculateAsync(db, order, !op.Cancels ? -op.Amount : wasCanceled ? 0L : -refunded.Amount);
@@ -610,7 +610,7 @@ public sealed class PaymentService
         await _kkt.PrintAsync(check.Id);
 
         // Проведённый наряд после возврата досчитывается, как в CancelAsync.
-        if (order is not null && order.Status == WorkOrderStatus.Posted
+        if (order is not null && order.Status == WorkOrderStatus.Closed
             && (payment.Kind == PaymentKind.Refund || payment.IsCanceled))
         {
             await using AppDbContext after = await _dbFactory.CreateDbContextAsync();
@@ -627,7 +627,7 @@ public sealed class PaymentService
     {
         await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         var rows = await db.CardOperations.AsNoTracking()
-            .Where(o => o.State == CardOperationState.Created || o.State == CardOperationState.Disputed
+            .Where(o => o.State == CardOperationState.Sending || o.State == CardOperationState.Unknown
                 || o.State == CardOperationState.Approved)
             .OrderByDescending(o => o.Date)
             .ToListAsync();
@@ -655,7 +655,7 @@ public sealed class PaymentService
         List<int> open;
         await using (AppDbContext db = await _dbFactory.CreateDbContextAsync())
             open = await db.CardOperations.AsNoTracking()
-                .Where(o => o.State == CardOperationState.Created || o.State == CardOperationState.Disputed || o.State == CardOperationState.Approved)
+                .Where(o => o.State == CardOperationState.Sending || o.State == CardOperationState.Unknown || o.State == CardOperationState.Approved)
                 .Where(o => o.Pc == here.Pc)
                 .Select(o => o.Id)
                 .ToListAsync();
@@ -688,14 +688,14 @@ public sealed class PaymentService
             op = await db.CardOperations.FirstOrDefaultAsync(o => o.Id == operationId)
                 ?? throw new ServiceException("Операция не найдена.");
 
-            if (op.State is CardOperationState.Declined or CardOperationState.Recorded or CardOperationState.Completed)
+            if (op.State is CardOperationState.Refused or CardOperationState.Recorded or CardOperationState.Dropped)
                 return null;
             if (op.State != CardOperationState.Approved)
             {
                 if (verdict is { } v)
                 {
                     _session.Demand("решать за терминал");
-                    op.State = v == CardVerdict.Approved ? CardOperationState.Approved : CardOperationState.Completed;
+                    op.State = v == CardVerdict.Approved ? CardOperationState.Approved : CardOperationState.Dropped;
                     op.Error = v == CardVerdict.Approved ? "Деньги прошли — со слов кассира" : "Деньги не прошли — со слов кассира";
                 }
                 else

@@ -108,7 +108,7 @@ public sealed class SalaryService
         return period.Rows.FirstOrDefault(r => r.Employee.Id == employeeId)?.DebtAtEnd ?? 0;
     }
 
-    private static readonly CashOperationKind[] PayoutKinds = [CashOperationKind.Payout, CashOperationKind.Advance];
+    private static readonly CashOperationKind[] PayoutKinds = [CashOperationKind.SalaryPayout, CashOperationKind.SalaryAdvance];
 
     /// <summary>Выплаты сотрудникам из кассы за период.</summary>
     public async Task<List<CashOperation>> PayoutsAsync(DateTime from, DateTime to)
@@ -180,7 +180,7 @@ public sealed class SalaryService
         List<CashDifferenceReview> deductions = await db.CashDifferenceReviews.AsNoTracking()
             .Include(r => r.CashOperation)
             .Include(r => r.ResolvedBy)
-            .Where(r => r.Resolution == ReviewResolution.Charged && r.ChargedEmployeeId != null && r.ResolvedAt >= month && r.ResolvedAt < to)
+            .Where(r => r.Resolution == DifferenceResolution.Charged && r.ChargedEmployeeId != null && r.ResolvedAt >= month && r.ResolvedAt < to)
             .ToListAsync();
 
         return new MonthData(
@@ -269,7 +269,7 @@ public sealed class SalaryService
         var lines = new List<SalaryLineView>();
         switch (terms.Scheme)
         {
-            case PayScheme.Percent:
+            case PayScheme.PercentOfWorks:
             {
                 decimal percent = terms.WorkPercent ?? 0;
                 foreach (OrderData order in data.Orders.Where(o => segment.Covers(o.ClosedAt)))
@@ -284,7 +284,7 @@ public sealed class SalaryService
                     long sum = mine.Sum(m => Pct(m.Work.Sum, m.Share));
                     string text = $"Наряд № {order.Id} от {order.ClosedAt:dd.MM}: "
                         + string.Join(", ", mine.Select(m => m.Share == 100 ? m.Work.Name : $"{m.Work.Name} ({m.Share:0.##} %)"));
-                    lines.Add(new SalaryLineView(SalaryLineKind.ByWorks, sum, percent, Pct(sum, percent), text, order.Id, order.ClosedAt.Date, null));
+                    lines.Add(new SalaryLineView(SalaryLineKind.Works, sum, percent, Pct(sum, percent), text, order.Id, order.ClosedAt.Date, null));
                     lines.AddRange(SpecialLines(employeeId, order, Usual.ByPercent(percent)));
                 }
                 if (Working(employee, segment) is { } working)
@@ -293,7 +293,7 @@ public sealed class SalaryService
                 }
                 break;
             }
-            case PayScheme.HourCommission:
+            case PayScheme.PerHour:
             {
                 long rate = terms.HourPay ?? 0;
                 foreach (OrderData order in data.Orders.Where(o => segment.Covers(o.ClosedAt)))
@@ -309,7 +309,7 @@ public sealed class SalaryService
                     string text = $"Наряд № {order.Id} от {order.ClosedAt:dd.MM}: "
                         + string.Join(", ", mine.Select(m => m.Work.Name + " " + NormHours.Format(m.Hours) + " ч" + (m.Share == 100 ? "" : $" ({m.Share:0.##} %)")))
                         + " — " + NormHours.Format(hours) + " ч × " + Money.FormatRub(rate);
-                    lines.Add(new SalaryLineView(SalaryLineKind.ByWorks, 0, null, HoursPay(hours, rate), text, order.Id, order.ClosedAt.Date, hours));
+                    lines.Add(new SalaryLineView(SalaryLineKind.Works, 0, null, HoursPay(hours, rate), text, order.Id, order.ClosedAt.Date, hours));
                     lines.AddRange(SpecialLines(employeeId, order, Usual.ByHour(rate)));
                 }
                 if (Working(employee, segment) is { } working)
@@ -318,7 +318,7 @@ public sealed class SalaryService
                 }
                 break;
             }
-            case PayScheme.Salary:
+            case PayScheme.MasterSalary:
             {
                 Segment? at = Working(employee, segment);
                 if (at is null)
@@ -344,11 +344,11 @@ public sealed class SalaryService
                         string text = $"Выручка по работам с {month.FirstDay:dd.MM} по {at.To:dd.MM}: {Money.FormatRub(revenue)}, план месяца {Money.FormatRub(plan)}"
                             + (over > 0 ? " — сверх плана " + Money.FormatRub(over) : " — план ещё не превышен")
                             + (carried ? $" (нарастающим итогом, без уже начисленного до {at.From:dd.MM})" : "");
-                        lines.Add(new SalaryLineView(SalaryLineKind.RevenuePercent, over, revenuePercent, Bonus(at.To) - Bonus(at.From.AddDays(-1)), text, null, null, null));
+                        lines.Add(new SalaryLineView(SalaryLineKind.RevenueBonus, over, revenuePercent, Bonus(at.To) - Bonus(at.From.AddDays(-1)), text, null, null, null));
                     }
                     else
                     {
-                        lines.Add(new SalaryLineView(SalaryLineKind.RevenuePercent, 0, revenuePercent, 0,
+                        lines.Add(new SalaryLineView(SalaryLineKind.RevenueBonus, 0, revenuePercent, 0,
                             "Выручка по работам " + Money.FormatRub(revenue) + "; план не задан в должности — процент не начислен", null, null, null));
                     }
                 }
@@ -356,14 +356,14 @@ public sealed class SalaryService
                 if (terms.PartsIncomePercent is { } partsPercent && partsPercent > 0)
                 {
                     long income = data.Orders.Where(o => at.Covers(o.ClosedAt)).Sum(o => o.PartsIncome);
-                    lines.Add(new SalaryLineView(SalaryLineKind.PartsIncome, Math.Max(0L, income), partsPercent, Pct(Math.Max(0L, income), partsPercent),
+                    lines.Add(new SalaryLineView(SalaryLineKind.PartsBonus, Math.Max(0L, income), partsPercent, Pct(Math.Max(0L, income), partsPercent),
                         "Доход с запчастей (продажа − закупка) по сервису " + Money.FormatRub(income), null, null, null));
                 }
                 break;
             }
         }
 
-        if (terms.Scheme is not (PayScheme.Percent or PayScheme.HourCommission))
+        if (terms.Scheme is not (PayScheme.PercentOfWorks or PayScheme.PerHour))
         {
             foreach (OrderData order in data.Orders.Where(o => segment.Covers(o.ClosedAt)))
             {
@@ -373,7 +373,7 @@ public sealed class SalaryService
 
         foreach (Deduction deduction in data.Deductions.Where(d => d.EmployeeId == employeeId && segment.Covers(d.Day)))
         {
-            lines.Add(new SalaryLineView(SalaryLineKind.Deduction, deduction.Amount, null, -deduction.Amount, deduction.Text, null, deduction.Day, null));
+            lines.Add(new SalaryLineView(SalaryLineKind.ShortageDeduction, deduction.Amount, null, -deduction.Amount, deduction.Text, null, deduction.Day, null));
         }
         return lines;
     }
@@ -388,17 +388,17 @@ public sealed class SalaryService
 
         switch (terms.Accrual)
         {
-            case SalaryAccrual.ByShift:
+            case SalaryAccrual.PerShift:
             {
                 if (terms.ShiftPay is { } shift && shift > 0)
                 {
                     int days = segment.Shifts(employeeId, segment.From, segment.To);
-                    lines.Add(new SalaryLineView(SalaryLineKind.ByShift, shift, null, shift * days,
+                    lines.Add(new SalaryLineView(SalaryLineKind.Salary, shift, null, shift * days,
                         $"Смены {span} по графику: {days} × {Money.FormatRub(shift)}", null, null, null));
                 }
                 break;
             }
-            case SalaryAccrual.Monthly:
+            case SalaryAccrual.ByShifts:
             {
                 if (terms.MonthlySalary is { } salary && salary > 0)
                 {
@@ -416,12 +416,12 @@ public sealed class SalaryService
                     }
                     int before = segment.Shifts(employeeId, month.FirstDay, segment.From.AddDays(-1));
                     int count = before + segment.Shifts(employeeId, segment.From, segment.To);
-                    lines.Add(new SalaryLineView(SalaryLineKind.ByShift, salary, null, Share(salary, count, days) - Share(salary, before, days),
+                    lines.Add(new SalaryLineView(SalaryLineKind.Salary, salary, null, Share(salary, count, days) - Share(salary, before, days),
                         $"Оклад за {span}: смен по графику {count - before} из {days} рабочих дней месяца", null, null, null));
                 }
                 break;
             }
-            case SalaryAccrual.Daily:
+            case SalaryAccrual.Fixed:
             {
                 if (terms.MonthlySalary is { } fixedSalary && fixedSalary > 0)
                 {
@@ -431,7 +431,7 @@ public sealed class SalaryService
                     string basis = count - before == daysInMonth
                         ? "Оклад за месяц" + (month.From.Day == 1 ? "" : $" {month.From:dd.MM}–{month.To:dd.MM}")
                         : $"Оклад за {span}: {count - before} из {daysInMonth} дн.";
-                    lines.Add(new SalaryLineView(SalaryLineKind.ByShift, fixedSalary, null, Share(fixedSalary, count, daysInMonth) - Share(fixedSalary, before, daysInMonth), basis, null, null, null));
+                    lines.Add(new SalaryLineView(SalaryLineKind.Salary, fixedSalary, null, Share(fixedSalary, count, daysInMonth) - Share(fixedSalary, before, daysInMonth), basis, null, null, null));
                 }
                 break;
             }
@@ -452,7 +452,7 @@ public sealed class SalaryService
         foreach (DateTime day in days)
         {
             long earned = lines
-                .Where(l => l.Kind is SalaryLineKind.ByWorks or SalaryLineKind.Charge && l.Day == day)
+                .Where(l => l.Kind is SalaryLineKind.Works or SalaryLineKind.SpecialPay && l.Day == day)
                 .Sum(l => l.Amount);
             if (earned >= minimum)
             {
@@ -496,7 +496,7 @@ public sealed class SalaryService
                         : $"своя сумма {Money.FormatRub(paid)} вместо {normalText} ({Money.FormatRub(normal)})")
                     + ". Причина: " + special.Reason
                     + (special.SetBy is null ? "" : ". Поставил(а): " + special.SetBy);
-                yield return new SalaryLineView(SalaryLineKind.Charge, amount, special.Percent, paid - normal, text, order.Id, order.ClosedAt.Date, null);
+                yield return new SalaryLineView(SalaryLineKind.SpecialPay, amount, special.Percent, paid - normal, text, order.Id, order.ClosedAt.Date, null);
             }
         }
     }

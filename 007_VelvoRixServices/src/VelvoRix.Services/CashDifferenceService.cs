@@ -26,7 +26,7 @@ public sealed class CashDifferenceService
 
         var operations = await db.CashOperations.AsNoTracking()
             .Include(o => o.CashShift).ThenInclude(s => s.Employee) // смена и её владелец
-            .Where(o => o.Kind == CashOperationKind.Difference && !o.IsCanceled
+            .Where(o => o.Kind == CashOperationKind.ShiftDifference && !o.IsCanceled
                         && o.Amount != 0 && !reviewed.Contains(o.Id))
             .OrderBy(o => o.Date).ThenBy(o => o.Id)
             .ToListAsync();
@@ -61,7 +61,7 @@ public sealed class CashDifferenceService
         await using var db = await _dbFactory.CreateDbContextAsync();
         await using var transaction = await db.BeginWorkAsync();
         var operation = await db.CashOperations
-            .FirstOrDefaultAsync(o => o.Id == operationId && o.Kind == CashOperationKind.Difference)
+            .FirstOrDefaultAsync(o => o.Id == operationId && o.Kind == CashOperationKind.ShiftDifference)
             ?? throw new ServiceException("Расхождение не найдено.");
         if (operation.IsCanceled || await db.CashDifferenceReviews.AnyAsync(r => r.CashOperationId == operationId))
             throw new ServiceException("Это расхождение уже разобрано.");
@@ -78,7 +78,7 @@ public sealed class CashDifferenceService
         {
             throw new ServiceException("Напишите, в чём разобрались: что нашли и как внесли.");
         }
-        if (moneyReturned && (resolution != DifferenceResolution.WrittenOff || shortage <= 0))
+        if (moneyReturned && (resolution != DifferenceResolution.Explained || shortage <= 0))
             throw new ServiceException("«Деньги вернули в кассу» — только для недостачи без санкции.");
 
         var responsible = await EmployeeService.CheckResponsiblePinAsync(db, responsiblePin);
@@ -103,7 +103,7 @@ public sealed class CashDifferenceService
             {
                 Date = now,
                 CashAccountId = operation.CashAccountId,
-                Kind = CashOperationKind.CashDeposit,
+                Kind = CashOperationKind.Deposit,
                 Amount = shortage,
                 Comment = $"недостача при пересменке {operation.Date:dd.MM HH:mm} нашлась — возвращена в кассу ({responsible.FullName})"
             }).Entity;

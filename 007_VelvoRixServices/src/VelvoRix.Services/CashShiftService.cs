@@ -178,7 +178,7 @@ public sealed class CashShiftService
         {
             Date = now,
             CashAccountId = desk.Id,
-            Kind = CashOperationKind.Correction,
+            Kind = CashOperationKind.ShiftDifference,
             Amount = difference,
             CashShiftId = shift.Id,
             Comment = (difference > 0 ? "излишек " : "недостача ") + when + $" ({session.EmployeeName})",

@@ -40,18 +40,18 @@ public sealed record SalaryTerms(
     private string SalaryText => Accrual switch
     {
         SalaryAccrual.PerShift => $"{Money.FormatRubShort(ShiftPay ?? 0)} за смену",
-        SalaryAccrual.Minimum => $"оклад {Money.FormatRubShort(MonthlySalary ?? 0)} в месяц по отработанным сменам",
+        SalaryAccrual.ByShifts => $"оклад {Money.FormatRubShort(MonthlySalary ?? 0)} в месяц по отработанным сменам",
         _ => $"оклад {Money.FormatRubShort(MonthlySalary ?? 0)} в месяц",
     };
 
     public string Describe() => Scheme switch
     {
-        PayScheme.Work => $"{PositionName}: {WorkPercent ?? 0:0.##} % от работ"
+        PayScheme.PercentOfWorks => $"{PositionName}: {WorkPercent ?? 0:0.##} % от работ"
                           + (MinDailyPay is > 0 ? $", не меньше {Money.FormatRubShort(MinDailyPay.Value)} за смену" : ""),
-        PayScheme.Hourly =>
+        PayScheme.PerHour =>
             $"{PositionName}: {Money.FormatRubShort(HourPay ?? 0)} за нормо-час"
             + (MinDailyPay is > 0 ? $", не меньше {Money.FormatRubShort(MinDailyPay.Value)} за смену" : ""),
-        PayScheme.Plan =>
+        PayScheme.MasterSalary =>
             $"{PositionName}: {SalaryText}"
             + (RevenuePercent is > 0 ? $" + {RevenuePercent:0.##} % с выручки сверх плана {(RevenuePlan is long p ? Money.FormatRubShort(p) : "(план не задан)")}" : "")
             + (PartsIncomePercent is > 0 ? $" + {PartsIncomePercent:0.##} % с дохода от запчастей" : ""),

@@ -135,7 +135,7 @@ public sealed class ShiftService(
             extended[user.EmployeeId] = to;
             changed++;
             var name = await db.Employees.Where(e => e.Id == user.EmployeeId).Select(e => e.FullName).FirstAsync();
-            await audit.WriteAsync(AuditAction.Settings,
+            await audit.WriteAsync(AuditAction.Update,
                 $"{first:dd.MM.yyyy}–{last:dd.MM.yyyy}: продлён программой по прежнему порядку",
                 "График смен", user.EmployeeId, name);
         }
@@ -251,7 +251,7 @@ public sealed class ShiftService(
     {
         var date = day.Date;
         CheckEditable(date);
-        await grants.DemandAsync(Grant.ManageTimetable, "менять график смен");
+        await grants.DemandAsync(Grant.Schedule, "менять график смен");
 
         await using var db = await dbFactory.CreateDbContextAsync();
         var employee = await FindEmployeeAsync(db, employeeId);
@@ -262,7 +262,7 @@ public sealed class ShiftService(
         else db.WorkShifts.Remove(shift!);
         await db.SaveChangesAsync();
 
-        await audit.WriteAsync(AuditAction.Settings, $"{date:dd.MM.yyyy} — {(works ? "рабочий день" : "выходной")}",
+        await audit.WriteAsync(AuditAction.Update, $"{date:dd.MM.yyyy} — {(works ? "рабочий день" : "выходной")}",
             "График смен", employeeId, employee.FullName);
     }
 
@@ -276,7 +276,7 @@ public sealed class ShiftService(
         var first = from.Date;
         var last = to.Date;
         if (last < first) throw new ServiceException("Конец периода раньше начала.");
-        await grants.DemandAsync(Grant.ManageTimetable, "менять график смен");
+        await grants.DemandAsync(Grant.Schedule, "менять график смен");
 
         if ((last - first).Days + 1 > MaxDays)
             throw new ServiceException("Заполнять можно не больше года за раз.");
@@ -304,7 +304,7 @@ public sealed class ShiftService(
 
         var how = fill switch { ShiftFill.ServiceDays => "по рабочим дням сервиса", ShiftFill.Cycle =>
             $"{workDays} через {offDays}", _ => "очищен" };
-        await audit.WriteAsync(AuditAction.Settings, $"{first:dd.MM.yyyy}–{last:dd.MM.yyyy}: {how}",
+        await audit.WriteAsync(AuditAction.Update, $"{first:dd.MM.yyyy}–{last:dd.MM.yyyy}: {how}",
             "График смен", employeeId, employee.FullName);
     }
 

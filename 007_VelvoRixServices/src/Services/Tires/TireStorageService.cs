@@ -86,7 +86,7 @@ public sealed partial class TireStorageService(IDbContextFactory<AppDbContext> d
         var price = tariff is null ? 0 : (onRims ? tariff.OnRims : tariff.WithoutRims);
         var what = $"Хранение шин R{diameter} {(onRims ? "на дисках" : "без дисков")}";
 
-        if (s.Mode == TireStorageMode.Monthly)
+        if (s.Mode == TireStorageMode.Days)
         {
             var n = months ?? s.DefaultMonths;
             var expiry = day.AddMonths(n);
@@ -99,7 +99,7 @@ public sealed partial class TireStorageService(IDbContextFactory<AppDbContext> d
         var summerMonth = day.Month >= s.SummerFrom && day.Month <= s.SummerTo;
         var isSummer = season switch
         {
-            TireSeason.Winter or TireSeason.WinterStud => true,
+            TireSeason.WinterNonStudded or TireSeason.WinterStudded => true,
             TireSeason.Summer => false,
             _ => summerMonth
         };
@@ -171,12 +171,12 @@ public sealed partial class TireStorageService(IDbContextFactory<AppDbContext> d
     public static string SeasonText(TireSeason season) => season switch
     {
         TireSeason.Summer => "летние",
-        TireSeason.WinterStud => "зимние шипованные",
-        TireSeason.Winter => "зимние нешипованные",
+        TireSeason.WinterStudded => "зимние шипованные",
+        TireSeason.WinterNonStudded => "зимние нешипованные",
         _ => "всесезонные"
     };
 
-    public static bool IsWinter(TireSeason season) => season is TireSeason.Winter or TireSeason.WinterStud;
+    public static bool IsWinter(TireSeason season) => season is TireSeason.WinterNonStudded or TireSeason.WinterStudded;
 
     /// <summary>Подсказки имён и размеров шин по всей базе хранения.</summary>
     public async Task<TireNames> NamesAsync()
@@ -258,11 +258,11 @@ public sealed partial class TireStorageService(IDbContextFactory<AppDbContext> d
         var taken = rows.Select(r => r.Storage.Place)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         return new TireCounters(
-            Active: rows.Count,
+            Stored: rows.Count,
             EndingSoon: rows.Count(r => r.State == TireState.EndingSoon),
             Overdue: rows.Count(r => r.State == TireState.Overdue),
             FreePlaces: places.Count(p => !taken.Contains(p)),
-            TotalPlaces: places.Count);
+            Places: places.Count);
     }
 
     /// <summary>Есть ли хранящиеся шины — для подсказки об импорте.</summary>
@@ -324,7 +324,7 @@ public sealed partial class TireStorageService(IDbContextFactory<AppDbContext> d
         var storage = new TireStorage
         {
             AcceptedAt = now, Until = until,
-            Months = s.Mode == TireStorageMode.Monthly ? (data.Months ?? s.DefaultMonths) : null,
+            Months = s.Mode == TireStorageMode.Days ? (data.Months ?? s.DefaultMonths) : null,
             Price = data.Price, WorkOrderId = orderId
         };
         Apply(storage, data, diameter);
@@ -421,7 +421,7 @@ public sealed partial class TireStorageService(IDbContextFactory<AppDbContext> d
         if (order is null) return;
         if (await db.Payments.AnyAsync(p => p.WorkOrderId == orderId && !p.IsCanceled))
             throw new ServiceException($"По наряду № {orderId} уже есть оплата — отменять нельзя.");
-        if (order.Status == WorkOrderStatus.Completed || order.Works.Count != 1 || order.Parts.Count > 0)
+        if (order.Status == WorkOrderStatus.Closed || order.Works.Count != 1 || order.Parts.Count > 0)
             throw new ServiceException($"В наряде № {orderId} уже есть и другое — отменять нельзя.");
         db.WorkOrders.Remove(order);
     }

@@ -108,7 +108,7 @@ public static class CheckBuilder
         var part = 0;
         foreach (var l in doc.Lines)
         {
-            if (l.Kind == Documents.DocumentLineKind.Service)
+            if (l.Kind == Documents.LineKind.Work)
             {
                 lines.Add(new CheckLine(Short(l.Name), l.Quantity, l.Gross, tax, MethodFull, SubjectService));
                 continue;
@@ -136,7 +136,7 @@ public static class CheckBuilder
             throw new ServiceException(
                 $"Сумма чека {Money.FormatRub(sum)} не равна оплатам {Money.FormatRub(cash + electronic + prepaid)}.");
 
-        return new CheckDraft(FiscalCheckKind.Sale, lines, cash, electronic, prepaid)
+        return new CheckDraft(FiscalCheckKind.Full, lines, cash, electronic, prepaid)
         {
             Texts = OrderTexts(order),
         };
@@ -197,7 +197,7 @@ public static class CheckBuilder
     /// </summary>
     public static CheckDraft For(this CheckDraft draft, Client client, bool send)
     {
-        if (client.Type == ClientType.Legal)
+        if (client.Type == ClientType.Company)
             return draft with
             {
                 BuyerName = client.Name.Trim(),

@@ -2,6 +2,7 @@ using VelvoRix.Data;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services.Documents;
 using VelvoRix.Services.Licensing;
+using VelvoRix.Services.Orders;
 using Microsoft.EntityFrameworkCore;
 
 namespace VelvoRix.Services.Fleet;
@@ -82,7 +83,7 @@ public sealed class FleetRules(SettingsService settings, LicenseGate license, Ap
         if (!license.Works("fleet"))
             return null;
         return await db.FleetContracts.AsNoTracking()
-            .Where(c => c.ClientId == clientId && c.IsActive && c.Client.Type == ClientType.Corporate)
+            .Where(c => c.ClientId == clientId && c.IsActive && c.Client.Type == ClientType.Company)
             .OrderByDescending(c => c.Date).ThenByDescending(c => c.Id)
             .FirstOrDefaultAsync();
     }
@@ -105,7 +106,7 @@ public sealed class FleetRules(SettingsService settings, LicenseGate license, Ap
         long unpaid = order.Total - order.PaidTotal;
         if (order.ContractId is not { } contractId
             || await ContractAsync(db, order.ClientId) is not { } contract || contract.Id != contractId)
-            throw new VelvoRix.Services.Documents.ServiceException(
+            throw new ServiceException(
                 $"Провести без полной оплаты нельзя. К оплате ещё {Money.FormatRub(unpaid)}.");
         if (contract.DebtLimit is not { } limit)
             return;
@@ -123,6 +124,25 @@ public sealed class FleetRules(SettingsService settings, LicenseGate license, Ap
                 false);
         if (!overLimit)
             throw new FleetLimitException(message + " Провести всё равно?", true);
+    }
+
+    /// <summary>Перед проведением наряд договора оплачивается из предоплаты клиента — как проведённые
+    /// в <see cref="FleetService.PayDebtsAsync"/>. <c>true</c> — оплата добавлена.</summary>
+    internal async Task<bool> PrepareCloseAsync(AppDbContext db, WorkOrder order)
+    {
+        if (order.ContractId is not { } contractId
+            || await ContractAsync(db, order.ClientId) is not { } contract || contract.Id != contractId)
+            return false;
+        long pay = Math.Min(await PaymentService.BalanceAsync(db, order.ClientId), order.Total - order.PaidTotal);
+        if (pay <= 0)
+            return false;
+        db.Payments.Add(new Payment
+        {
+            Date = clock.Now, Kind = PaymentKind.AdvanceOffset, ClientId = order.ClientId, WorkOrderId = order.Id,
+            Amount = pay, Comment = "Оплата из предоплаты, договор № " + contract.Number,
+        });
+        await db.SaveChangesAsync();
+        return true;
     }
 
     /// <summary>Новую машину клиента с действующим договором добавляют в разделе «Автопарки»,

@@ -149,7 +149,7 @@ public sealed class FleetService
 
         // Входящие за период: без наряда или по нарядам с договором.
         var payments = await db.Payments.AsNoTracking()
-            .Where(p => clientIds.Contains(p.ClientId) && !p.IsCanceled && p.Kind != PaymentKind.Credit
+            .Where(p => clientIds.Contains(p.ClientId) && !p.IsCanceled && p.Kind != PaymentKind.AdvanceOffset
                         && p.Date >= start && p.Date < end
                         && (p.WorkOrderId == null || p.WorkOrder!.ContractId != null))
             .Select(p => new { p.ClientId, p.WorkOrderId, ContractId = p.WorkOrder != null ? p.WorkOrder.ContractId : null, p.Amount })
@@ -158,11 +158,11 @@ public sealed class FleetService
         // Аванс клиента: всё, кроме оплат и возвратов в нарядах; разнесённое по нарядам — в минус.
         var advances = (await db.Payments.AsNoTracking()
                 .Where(p => clientIds.Contains(p.ClientId) && !p.IsCanceled
-                            && p.Kind != PaymentKind.Payment && p.Kind != PaymentKind.CreditReturn)
+                            && p.Kind != PaymentKind.Order && p.Kind != PaymentKind.Refund)
                 .Select(p => new { p.ClientId, p.Kind, p.Amount })
                 .ToListAsync())
             .GroupBy(p => p.ClientId)
-            .ToDictionary(g => g.Key, g => g.Sum(p => p.Kind == PaymentKind.Credit ? -p.Amount : p.Amount));
+            .ToDictionary(g => g.Key, g => g.Sum(p => p.Kind == PaymentKind.AdvanceOffset ? -p.Amount : p.Amount));
 
         // Машины парка — у клиента, без удалённых.
         var carOwners = await db.CarOwnerships.AsNoTracking()
@@ -256,7 +256,7 @@ public sealed class FleetService
         await using var db = await this.db.CreateDbContextAsync();
 
         var client = await db.Clients.FindAsync(data.ClientId) ?? throw new ServiceException("Выберите организацию.");
-        if (client.Type != ClientType.Organization)
+        if (client.Type != ClientType.Company)
             throw new ServiceException($"«{client.Name}» — частное лицо. Договор автопарка заключается с организацией или ИП: поменяйте тип клиента в его карточке.");
 
         if (data.IsActive && await db.FleetContracts.AnyAsync(c => c.ClientId == data.ClientId && c.IsActive && c.Id != data.Id))
@@ -400,16 +400,16 @@ public sealed class FleetService
             .ToListAsync();
 
         // Новые сверху; в один момент поступление — раньше своих оплат.
-        return payments.OrderByDescending(p => p.Date).ThenBy(p => p.Kind == PaymentKind.In ? 0 : 1).ThenBy(p => p.Id)
+        return payments.OrderByDescending(p => p.Date).ThenBy(p => p.Kind == PaymentKind.Advance ? 0 : 1).ThenBy(p => p.Id)
             .Select(p => new ContractPaymentRow(p.Id, p.Date, p.WorkOrderId, p.CashCaption, p.Amount, p.Comment, p.IsCanceled)
             {
-                IsReceipt = p.Kind == PaymentKind.In,
+                IsReceipt = p.Kind == PaymentKind.Advance,
                 What = p.Kind switch
                 {
-                    PaymentKind.In => "Поступление по безналу",
-                    PaymentKind.Credit => $"→ в наряд № {p.WorkOrderId}",
-                    PaymentKind.Returned => "Возврат",
-                    PaymentKind.CreditReturn => $"Возврат оплаты в наряде № {p.WorkOrderId}",
+                    PaymentKind.Advance => "Поступление по безналу",
+                    PaymentKind.AdvanceOffset => $"→ в наряд № {p.WorkOrderId}",
+                    PaymentKind.AdvanceRefund => "Возврат",
+                    PaymentKind.Refund => $"Возврат оплаты в наряде № {p.WorkOrderId}",
                     _ => $"Оплата в наряде № {p.WorkOrderId}",
                 }
             }).ToList();
@@ -444,7 +444,7 @@ public sealed class FleetService
         var receipt = db.Payments.Add(new Payment
         {
             Date = when,
-            Kind = PaymentKind.In,
+            Kind = PaymentKind.Advance,
             ClientId = contract.ClientId,
             CashAccountId = cashAccountId,
             Amount = amount,
@@ -485,13 +485,13 @@ public sealed class FleetService
 
         // Здесь — только платёжки. Оплата наряда решается там, где наряд:
         // иначе её закрыли бы из контекста договора, минуя проверки наряда.
-        if (payment.Kind != PaymentKind.In)
+        if (payment.Kind != PaymentKind.Advance)
             throw new ServiceException(payment.WorkOrderId is { } n
                 ? $"Это оплата наряда № {n} — её удаляют в наряде, на вкладке «Оплаты»."
                 : "Удалить здесь можно только платёжку.");
 
         var now = clock.Now;
-        var laid = await db.Payments.Where(p => p.ReceiptId == payment.Id && p.Kind == PaymentKind.Credit && !p.IsCanceled).ToListAsync();
+        var laid = await db.Payments.Where(p => p.ReceiptId == payment.Id && p.Kind == PaymentKind.AdvanceOffset && !p.IsCanceled).ToListAsync();
         foreach (var credit in laid)
         {
             credit.IsCanceled = true;
@@ -547,7 +547,7 @@ public sealed class FleetService
             db.Payments.Add(new Payment
             {
                 Date = when,
-                Kind = PaymentKind.Credit,
+                Kind = PaymentKind.AdvanceOffset,
                 ClientId = contract.ClientId,
                 WorkOrderId = order.Id,
                 Amount = pay,

@@ -169,7 +169,7 @@ public sealed partial class KktService
     internal static bool Needed(ClientType client, CashAccountType desk) => desk switch
     {
         CashAccountType.Cash or CashAccountType.Bank or CashAccountType.Card => true,
-        CashAccountType.Order => client == ClientType.Legal,
+        CashAccountType.Transfer => client == ClientType.Company,
         _ => false
     };
 
@@ -230,7 +230,7 @@ public sealed partial class KktService
     {
         WorkOrder order = await LoadOrderAsync(db, orderId);
         long paid = await WorkOrderService.PaidAsync(db, orderId);
-        if (order.Client.Type != ClientType.Legal || amount < order.Total - paid || await PlaceForAsync() is not (var settings, var place))
+        if (order.Client.Type != ClientType.Company || amount < order.Total - paid || await PlaceForAsync() is not (var settings, var place))
         {
             return null;
         }
@@ -263,14 +263,14 @@ public sealed partial class KktService
     /// <summary>Есть ли по оплате пробитый чек, который ещё не возвращён.</summary>
     internal static async Task<bool> HasPrintedCheckAsync(AppDbContext db, int paymentId)
     {
-        List<int> printed = await db.FiscalChecks.AsNoTracking().Where(c => c.PaymentId == paymentId && c.State == FiscalCheckState.Printed && c.Kind != CheckKind.Return).Select(c => c.Id).ToListAsync();
+        List<int> printed = await db.FiscalChecks.AsNoTracking().Where(c => c.PaymentId == paymentId && c.State == FiscalCheckState.Done && c.Kind != CheckKind.Return).Select(c => c.Id).ToListAsync();
         if (printed.Count == 0)
         {
             return false;
         }
 
         // Каждый из них уже возвращён – тогда возвращать нечего.
-        List<int> returned = await db.FiscalChecks.AsNoTracking().Where(c => c.ReturnOfId != null && printed.Contains(c.ReturnOfId.Value) && c.State != FiscalCheckState.Canceled).Select(c => c.ReturnOfId!.Value).ToListAsync();
+        List<int> returned = await db.FiscalChecks.AsNoTracking().Where(c => c.ReturnOfId != null && printed.Contains(c.ReturnOfId.Value) && c.State != FiscalCheckState.Dropped).Select(c => c.ReturnOfId!.Value).ToListAsync();
         return !printed.All(returned.Contains);
     }
 
@@ -279,7 +279,7 @@ public sealed partial class KktService
     private static async Task DemandNoFullCheckAsync(AppDbContext db, int orderId, string? then = null)
     {
         List<int> fulls = await db.FiscalChecks.AsNoTracking()
-            .Where(c => c.Payment.WorkOrderId == orderId && !c.Payment.IsCanceled && c.Kind == CheckKind.Full && c.State != FiscalCheckState.Canceled)
+            .Where(c => c.Payment.WorkOrderId == orderId && !c.Payment.IsCanceled && c.Kind == CheckKind.Full && c.State != FiscalCheckState.Dropped)
             .Select(c => c.Id).ToListAsync();
         if (fulls.Count == 0)
         {
@@ -287,7 +287,7 @@ public sealed partial class KktService
         }
 
         var returned = await db.FiscalChecks.AsNoTracking()
-            .Where(c => c.ReturnOfId != null && fulls.Contains(c.ReturnOfId.Value) && c.State != FiscalCheckState.Canceled)
+            .Where(c => c.ReturnOfId != null && fulls.Contains(c.ReturnOfId.Value) && c.State != FiscalCheckState.Dropped)
             .Select(c => c.ReturnOfId!.Value).ToListAsync();
         if (fulls.All(returned.Contains))
         {
@@ -309,7 +309,7 @@ public sealed partial class KktService
         // Один код – одна единица по всему наряду.
         HashSet<string> seen = [];
         List<string> missing = [];
-        foreach (WorkOrderPart part in order.Parts.Where(p => p.Product?.Marking == MarkingKind.ClothingShoes))
+        foreach (WorkOrderPart part in order.Parts.Where(p => p.Product?.Marking == MarkingKind.Piece))
         {
             // Не пришло ни одного кода – берут сохранённые в позиции.
             Product product = part.Product!;
@@ -364,7 +364,7 @@ public sealed partial class KktService
         Date = _clock.Now,
         Pc = plan.Place.Pc,
         Kind = kind,
-        State = CardOperationState.Requested,
+        State = CardOperationState.Sending,
         Amount = amount,
         IdCommand = Guid.NewGuid().ToString("N"),
         CheckKind = plan.Draft.Kind,
@@ -425,7 +425,7 @@ public sealed partial class KktService
     /// <summary>Операция прошла. У оплаты запоминают идентификатор карты и слип.</summary>
     private static void Approve(CardOperation op, KkmAnswer answer)
     {
-        op.State = CardOperationState.Done;
+        op.State = CardOperationState.Approved;
         op.Error = null;
         if (op.Kind == CardOperationKind.Payment)
         {
@@ -437,7 +437,7 @@ public sealed partial class KktService
     /// <summary>Спрашивает терминал, что стало с операцией, ответ на которую не пришёл или был непонятен.</summary>
     internal async Task<CardOperationState> AskTerminalAsync(CardOperation op)
     {
-        if (op.State is not (CardOperationState.Requested or CardOperationState.Unknown))
+        if (op.State is not (CardOperationState.Sending or CardOperationState.Unknown))
         {
             return op.State;
         }
@@ -470,7 +470,7 @@ public sealed partial class KktService
     }
 
     /// <summary>Новый чек по оплате.</summary>
-    internal FiscalCheck NewCheck(CheckPlan plan, Payment payment, string? cardId, string? slip, FiscalCheck? returnOf = null) => Check(
+    internal FiscalCheck NewCheck(CheckPlan plan, Payment payment, string? cardId = null, string? slip = null, FiscalCheck? returnOf = null) => Check(
         payment, plan.Draft.Kind, plan.Place.Pc,
         returnOf is null ? CheckBuilder.ToRequest(plan.Draft) : CheckBuilder.ReturnOf(returnOf.Request),
         slip, returnOf?.Id, returnOf?.Amount ?? plan.Draft.Amount,
@@ -504,7 +504,7 @@ public sealed partial class KktService
             Date = _clock.Now,
             Payment = payment,
             Kind = kind,
-            State = FiscalCheckState.Draft,
+            State = FiscalCheckState.Pending,
             Pc = pcName,
             ReturnOfId = returnOfId,
             Amount = amount,
@@ -525,7 +525,7 @@ public sealed partial class KktService
     {
         await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         FiscalCheck check = await db.FiscalChecks.FirstOrDefaultAsync(c => c.Id == checkId) ?? throw new ServiceException("Чек не найден.");
-        if (check.State is FiscalCheckState.Printed or FiscalCheckState.Canceled)
+        if (check.State is FiscalCheckState.Done or FiscalCheckState.Dropped)
         {
             return check;
         }
@@ -555,7 +555,7 @@ public sealed partial class KktService
                 // Касса ещё отвечает на прежнюю команду – заново чек не отправляют.
                 if (sent is Sent.Running)
                 {
-                    check.State = FiscalCheckState.Draft;
+                    check.State = FiscalCheckState.Pending;
                     check.Error = "Касса ещё выполняет прежнюю команду этого чека. Подождите и нажмите «Пробить чек» ещё раз — заново он не отправляется.";
                     await db.SaveChangesAsync();
                     return check;
@@ -575,7 +575,7 @@ public sealed partial class KktService
 
             check.IdCommand = Guid.NewGuid().ToString("N"); // На одну попытку – иначе повтор вернул бы старый чек.
             check.Pc = place.Pc;
-            check.State = FiscalCheckState.Draft;
+            check.State = FiscalCheckState.Pending;
             check.Error = null;
 
             // Команду запоминают до отправки – иначе после сбоя не узнать, что с ней стало.
@@ -618,7 +618,7 @@ public sealed partial class KktService
 
         await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         FiscalCheck check = await db.FiscalChecks.FirstOrDefaultAsync(c => c.Id == checkId) ?? throw new ServiceException("Чек не найден.");
-        if (check.State is FiscalCheckState.Printed or FiscalCheckState.Canceled)
+        if (check.State is FiscalCheckState.Done or FiscalCheckState.Dropped)
         {
             return check;
         }
@@ -628,7 +628,7 @@ public sealed partial class KktService
             throw new ServiceException("Этот чек на кассу не уходил — его нужно пробить, а не отмечать.");
         }
 
-        check.State = FiscalCheckState.Printed;
+        check.State = FiscalCheckState.Done;
         check.Number = number;
         check.Error = null;
         await db.SaveChangesAsync();
@@ -640,7 +640,7 @@ public sealed partial class KktService
 
     private static void Done(FiscalCheck check, KkmAnswer answer)
     {
-        check.State = FiscalCheckState.Printed;
+        check.State = FiscalCheckState.Done;
         check.Number = answer.Int("CheckNumber");
         check.Session = answer.Int("SessionNumber");
         check.Url = answer.Text("URL");
@@ -830,7 +830,7 @@ public sealed partial class KktService
         await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         return await db.FiscalChecks.AsNoTracking()
             .Include(c => c.Payment).ThenInclude(p => p.Client)
-            .Where(c => c.State == FiscalCheckState.Failed || c.State == FiscalCheckState.Draft)
+            .Where(c => c.State == FiscalCheckState.Failed || c.State == FiscalCheckState.Pending)
             .OrderBy(c => c.Id).ToListAsync();
     }
 

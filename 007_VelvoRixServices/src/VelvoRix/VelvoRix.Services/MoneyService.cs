@@ -11,7 +11,7 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
 
     private static readonly CashOperationKind[] ManualKinds =
     [
-        CashOperationKind.Income,
+        CashOperationKind.Deposit,
         CashOperationKind.Withdrawal,
         CashOperationKind.Expense,
         CashOperationKind.TransferOut,
@@ -104,7 +104,7 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
         await using var db = await dbFactory.CreateDbContextAsync();
         var payments = await db.Payments.AsNoTracking()
             .Include(p => p.CashAccount).Include(p => p.Client).Include(p => p.CanceledBy)
-            .Where(p => p.Date >= from && p.Date <= to && (withDeleted || !p.IsCanceled) && p.Kind != PaymentKind.AdvanceRefund)
+            .Where(p => p.Date >= from && p.Date <= to && (withDeleted || !p.IsCanceled) && p.Kind != PaymentKind.AdvanceOffset)
             .ToListAsync();
         var operations = await db.CashOperations.AsNoTracking()
             .Include(o => o.CashAccount).Include(o => o.CanceledBy).Include(o => o.ExpenseCategory).Include(o => o.Employee)
@@ -120,13 +120,13 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
                 p.WorkOrderId, null, p.Id,
                 AuditFormatter.EnumCaption(p.Kind)) { AccountType = p.CashAccount?.Type })
             .Concat(operations.Select(o => new MoneyJournalRow(o.Date,
-                    o.CashAccount?.Name ?? (o.Kind == CashOperationKind.PaidBySupplier ? "На счету у поставщика" : CashlessCaption),
+                    o.CashAccount?.Name ?? (o.Kind == CashOperationKind.SupplierRefund ? "На счету у поставщика" : CashlessCaption),
                     o.Amount, OperationText(o, o.PairId is int id ? pairAccounts.GetValueOrDefault(id) : null),
                     o.IsCanceled, Deleted(o.IsCanceled, o.CanceledAt, o.CanceledBy, o.CancelReason),
                     null, ManualKinds.Contains(o.Kind) ? o.Id : null, null,
                     AuditFormatter.EnumCaption(o.Kind))
                 {
-                    AccountType = o.CashAccount?.Type ?? (o.Kind == CashOperationKind.PaidBySupplier ? (CashAccountType?)null : CashAccountType.Cashless),
+                    AccountType = o.CashAccount?.Type ?? (o.Kind == CashOperationKind.SupplierRefund ? (CashAccountType?)null : CashAccountType.Bank),
                     OperationKind = o.Kind, PairId = o.PairId
                 }))
             .OrderByDescending(r => r.Date)
@@ -152,9 +152,9 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
     /// <summary>Краткое описание оплаты для журнала денег — как оно появилось.</summary>
     private static string PaymentText(Payment p) => (p.Kind switch
     {
-        PaymentKind.Advance => p.CashAccount?.Type == CashAccountType.Cashless ? "Поступление по безналу" : "Аванс клиента",
-        PaymentKind.AdvanceReturn => "Возврат аванса",
-        PaymentKind.AdvanceRefund => $"Зачёт аванса в наряд № {p.WorkOrderId}",
+        PaymentKind.Advance => p.CashAccount?.Type == CashAccountType.Bank ? "Поступление по безналу" : "Аванс клиента",
+        PaymentKind.AdvanceRefund => "Возврат аванса",
+        PaymentKind.AdvanceOffset => $"Зачёт аванса в наряд № {p.WorkOrderId}",
         PaymentKind.Refund => $"Возврат оплаты по наряду № {p.WorkOrderId}",
         _ => p.WorkOrderId is int n ? $"Оплата по наряду № {n}" : "Оплата",
     }) + " — " + p.Client?.Name + (p.Comment is null ? "" : $" ({p.Comment})");
@@ -167,16 +167,16 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
             CashOperationKind.Expense => "Расход: " + (o.ExpenseCategory?.Name ?? "без статьи"),
             CashOperationKind.TransferOut => "Перемещение в «" + pairAccount + "»",
             CashOperationKind.TransferIn => "Перемещение из «" + pairAccount + "»",
-            CashOperationKind.AdvancedToEmployee or CashOperationKind.PaidToEmployee => AuditFormatter.EnumCaption(o.Kind) + ": " + o.Employee?.FullName,
+            CashOperationKind.SalaryAdvance or CashOperationKind.SalaryPayout => AuditFormatter.EnumCaption(o.Kind) + ": " + o.Employee?.FullName,
             _ => AuditFormatter.EnumCaption(o.Kind),
         };
         if (o.Kind == CashOperationKind.Expense && o.Employee is not null) kind += ", " + o.Employee.FullName;
-        return kind + (o.Comment is null ? "" : (o.Kind is CashOperationKind.PaidToSupplier or CashOperationKind.PaidBySupplier ? ": " : " — ") + o.Comment);
+        return kind + (o.Comment is null ? "" : (o.Kind is CashOperationKind.SupplierPayment or CashOperationKind.SupplierRefund ? ": " : " — ") + o.Comment);
     }
 
     /// <summary>Внесение денег в кассу — выручка без наряда.</summary>
     public Task<CashOperation> DepositAsync(int accountId, long amount, string? comment)
-        => AddAsync(CashOperationKind.Income, accountId, amount, comment);
+        => AddAsync(CashOperationKind.Deposit, accountId, amount, comment);
 
     /// <summary>Выдача денег из кассы — нельзя выдать больше, чем в кассе есть.</summary>
     public Task<CashOperation> WithdrawAsync(int accountId, long amount, string? comment)
@@ -216,7 +216,7 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
                       + ". Выдавать больше (сотрудник отработает) — Справочники → «Должности»."
                     : "Сотруднику сейчас ничего не причитается. Выдавать больше начисленного (сотрудник отработает) — Справочники → «Должности».");
         }
-        return await AddAsync(isAdvance ? CashOperationKind.AdvancedToEmployee : CashOperationKind.PaidToEmployee,
+        return await AddAsync(isAdvance ? CashOperationKind.SalaryAdvance : CashOperationKind.SalaryPayout,
             accountId, -amount, comment, o => o.EmployeeId = employeeId);
     }
 
@@ -263,8 +263,8 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
         if (!ManualKinds.Contains(operation.Kind))
             throw new ServiceException(operation.Kind switch
             {
-                CashOperationKind.PaidToSupplier => "Оплата поставщику удаляется вместе с приходом: распроведите приход.",
-                CashOperationKind.PaidBySupplier => "Эти деньги убираются отменой возврата поставщику (Склад → Возвраты поставщику).",
+                CashOperationKind.SupplierPayment => "Оплата поставщику удаляется вместе с приходом: распроведите приход.",
+                CashOperationKind.SupplierRefund => "Эти деньги убираются отменой возврата поставщику (Склад → Возвраты поставщику).",
                 _ => "Расхождение при пересменке удалить нельзя.",
             });
         var rows = new List<CashOperation> { operation };
@@ -288,7 +288,7 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
     {
         session.Demand("работать с деньгами");
         session.DemandReception("вносить, выдавать и перемещать деньги");
-        if (signedAmount == 0 || kind == CashOperationKind.Income != (signedAmount > 0))
+        if (signedAmount == 0 || kind == CashOperationKind.Deposit != (signedAmount > 0))
             throw new ServiceException("Сумма должна быть больше нуля.");
         if (requireComment && string.IsNullOrWhiteSpace(comment))
             throw new ServiceException("Напишите, кому и зачем выданы деньги.");

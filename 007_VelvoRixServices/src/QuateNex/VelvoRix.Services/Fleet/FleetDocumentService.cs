@@ -260,7 +260,7 @@ public sealed class FleetDocumentService
         IEnumerable<ReconciliationLine> pays = (await db.Payments.AsNoTracking()
                 .Where(p => p.ClientId == contract.ClientId
                             && !p.IsCanceled
-                            && p.Kind != PaymentKind.Bonus
+                            && p.Kind != PaymentKind.AdvanceOffset
                             && (p.WorkOrderId == null
                                 || p.WorkOrder!.ContractId == contractId))
                 .Select(p => new

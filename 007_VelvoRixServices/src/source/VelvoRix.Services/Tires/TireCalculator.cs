@@ -6,7 +6,7 @@ namespace VelvoRix.Services.Tires;
 public enum TireStorageMode { Seasons, Days }
 
 /// <summary>Шаг просрочки: день или месяц.</summary>
-public enum TireOverdueStep { Day, Month }
+public enum TireOverdueStep { Day, Month, Week }
 
 /// <summary>
 /// Прайс хранения: в диапазоне диаметра — без дисков и с дисками.
