@@ -32,15 +32,15 @@ public sealed record ReceiptListItem(Receipt Receipt, string Supplier, int Lines
 
         switch (receipt.Delivery)
         {
-            case ReceiptDelivery.Forming:
+            case ReceiptDelivery.Sending:
                 return ("заказ отправляется поставщику", false);
-            case ReceiptDelivery.Unknown:
+            case ReceiptDelivery.Unsure:
                 return ("неизвестно, принят ли заказ — проверьте кабинет поставщика", true);
-            case ReceiptDelivery.Ordered when receipt.IsPosted:
+            case ReceiptDelivery.Awaiting when receipt.IsPosted:
                 return ("едет" + eta, false);
-            case ReceiptDelivery.Ordered:
+            case ReceiptDelivery.Awaiting:
                 return ("ждёт доставку и оплату" + eta, true);
-            case ReceiptDelivery.Reserved when !receipt.IsPosted:
+            case ReceiptDelivery.Delivered when !receipt.IsPosted:
                 return ("поступил — проведите и оплатите", true);
             default:
                 return (null, false);

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using VelvoRix.Data;
 using VelvoRix.Data.Entities;
-using VelvoRix.Services.Reg;
 using VelvoRix.Services.Stock;
 using Microsoft.EntityFrameworkCore;
 
@@ -26,7 +25,7 @@ public sealed partial class TableImportService(Microsoft.EntityFrameworkCore.IDb
         .SelectMany(n => n.Value.Select(h => (Key: TableFile.Key(h), Field: n.Key)))
         .DistinctBy(n => n.Key).ToDictionary(n => n.Key, n => n.Field);
 
-    private static readonly Dictionary<string, ClientField> ClientHeaders = Headers(new()
+    private static readonly Dictionary<string, ClientField> ClientHeaders = Headers<ClientField>(new()
     {
         [ClientField.Name] = ["Наименование", "Контрагент", "Клиент", "Покупатель", "Заказчик", "Партнер", "ФИО", "Имя", "Название", "Краткое наименование", "Наименование краткое",
             "Наименование в программе", "Клиент ФИО"],
@@ -41,7 +40,7 @@ public sealed partial class TableImportService(Microsoft.EntityFrameworkCore.IDb
         [ClientField.Comment] = ["Комментарий", "Примечание", "Дополнительная информация", "Заметки", "Описание"],
     });
 
-    private static readonly Dictionary<string, ProductField> ProductHeaders = Headers(new()
+    private static readonly Dictionary<string, ProductField> ProductHeaders = Headers<ProductField>(new()
     {
         [ProductField.Article] = ["Артикул", "Арт", "Каталожный номер", "Номер детали", "Партномер", "Артикул производителя", "Код производителя", "Оригинальный номер",
             "Part number", "Article"],
@@ -124,7 +123,7 @@ public sealed partial class TableImportService(Microsoft.EntityFrameworkCore.IDb
             if (inn != null && !RequisitesValidator.IsValidInn(inn)) { fields.Add($"ИНН в прежней программе: {TableFile.Text(rawInn)}"); notes.Add($"ИНН {TableFile.Text(rawInn)} неверный — записан в комментарий"); inn = null; }
             var kpp = Requisite(values.Raw(ClientField.Kpp), 9);
             var type = TypeOf(values.Text(ClientField.Kind), inn, kpp, name, notes);
-            if (kpp != null && (type != ClientType.Org || kpp.Length != 9)) { fields.Add($"КПП в прежней программе: {kpp}"); kpp = null; }
+            if (kpp != null && (type != ClientType.Company || kpp.Length != 9)) { fields.Add($"КПП в прежней программе: {kpp}"); kpp = null; }
 
             var phones = new List<string>();
             foreach (var (_, raw) in values.All(ClientField.Phone))
@@ -143,7 +142,7 @@ public sealed partial class TableImportService(Microsoft.EntityFrameworkCore.IDb
             fields.AddRange(addresses.Skip(1).Where(a => a.Clean != addresses[0].Clean).Select(a => $"{a.Header}: {a.Clean}"));
 
             var full = Clean(values.Text(ClientField.FullName));
-            if (type == ClientType.Org && full != null && SearchNormalizer.Key(full) != SearchNormalizer.Key(name)) fields.Insert(0, $"Полное наименование: {full}");
+            if (type == ClientType.Company && full != null && SearchNormalizer.Key(full) != SearchNormalizer.Key(name)) fields.Insert(0, $"Полное наименование: {full}");
             fields.InsertRange(0, values.All(ClientField.Comment).Select(v => TableFile.Text(v.Value)));
             fields.AddRange(values.All(ClientField.Note).Select(v => $"{v.Header}: {TableFile.Text(v.Value)}"));
             problems.AddRange(notes.Select(n => $"{where}: {n}"));
@@ -173,7 +172,7 @@ public sealed partial class TableImportService(Microsoft.EntityFrameworkCore.IDb
             clean.SearchText = ClientService.SearchTextOf(clean);
             ctx.Clients.Add(clean);
             added++;
-            if (type == ClientType.Org) addedCompanies++;
+            if (type == ClientType.Company) addedCompanies++;
             var cleanSeen = new Seen(0, name, false);
             if (inn != null) seenInn.Add((inn, kpp, cleanSeen));
             else if (phones.Count > 0) foreach (var p in phones) seenPhone.TryAdd((nameKey, SearchNormalizer.QueryKey(p)), cleanSeen);
@@ -205,12 +204,12 @@ public sealed partial class TableImportService(Microsoft.EntityFrameworkCore.IDb
     {
         var k = kind?.Trim().ToLowerInvariant() ?? "";
         var entrepreneur = inn?.Length == 12 && Entrepreneur().IsMatch(name.ToLowerInvariant());
-        if (k is "юл" or "ип" || k.Contains("юр") || k.Contains("организ") || k.Contains("предприн") || k.Contains("подраздел") || k.Contains("гос") || k.Contains("компан")) return ClientType.Org;
-        if (k is "фл" || k.Contains("физ") || k.Contains("частн")) return entrepreneur ? ClientType.Org : ClientType.Person;
+        if (k is "юл" or "ип" || k.Contains("юр") || k.Contains("организ") || k.Contains("предприн") || k.Contains("подраздел") || k.Contains("гос") || k.Contains("компан")) return ClientType.Company;
+        if (k is "фл" || k.Contains("физ") || k.Contains("частн")) return entrepreneur ? ClientType.Company : ClientType.Person;
         // Вид не указан или не понят — решаем по реквизитам и по форме собственности в названии.
         bool company = inn?.Length == 10 || kpp != null || entrepreneur || OrganizationForm().IsMatch(name);
         if (k.Length > 0) notes.Add($"«{kind}» не понятно — загружен как {(company ? "организация" : "частное лицо")}");
-        return company ? ClientType.Org : ClientType.Person;
+        return company ? ClientType.Company : ClientType.Person;
     }
 
     /// <summary>Единица измерения таблицы пишется как угодно: «ШТ», «шт.», «ШТУКА», «кт», «КОМПЛ», «ЛИТР», «литра».<br />

@@ -114,8 +114,8 @@ public sealed class InventoryService(IDbContextFactory<AppDbContext> dbFactory, 
 
         var productIds = counted.Select(l => l.ProductId).ToList();
         var stock = await StockLedger.StockAsync(db, productIds);
-        var lastCosts = await StockLedger.LastPurchasePricesAsync(db, productIds, priceOnly: false);
-        var lastPrices = await StockLedger.LastPurchasePricesAsync(db, productIds, priceOnly: true);
+        var lastCosts = await StockLedger.LastPurchasePricesAsync(db, productIds, byInvoice: false);
+        var lastPrices = await StockLedger.LastPurchasePricesAsync(db, productIds, byInvoice: true);
 
         var date = clock.Now;
         var document = new StockDocument(StockDocumentType.Inventory, inventory.Id, inventory.Title, session.EmployeeId);
@@ -126,8 +126,8 @@ public sealed class InventoryService(IDbContextFactory<AppDbContext> dbFactory, 
             long delta = line.ActualQuantity!.Value - book;
             if (delta > 0)
                 StockLedger.AddBatch(db, document, date, line.ProductId, delta,
-                    lastCosts.GetValueOrDefault(line.ProductId), movementType: StockMovementType.InventorySurplus,
-                    retailPrice: lastPrices.GetValueOrDefault(line.ProductId));
+                    lastCosts.GetValueOrDefault(line.ProductId), supplierId: null, type: StockMovementType.InventorySurplus,
+                    invoicePrice: lastPrices.GetValueOrDefault(line.ProductId));
             else if (delta < 0)
                 await StockLedger.ConsumeFifoAsync(db, document, date, line.ProductId, -delta, StockMovementType.InventoryShortage);
 

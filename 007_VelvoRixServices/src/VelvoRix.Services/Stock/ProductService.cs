@@ -51,7 +51,7 @@ public sealed class ProductService(IDbContextFactory<AppDbContext> dbFactory, Us
         var products = await db.Products.AsNoTracking()
             .Include(p => p.Unit)
             .Include(p => p.ProductGroup)
-            .Where(p => p.Gtin == gtin && p.Marking == MarkingKind.Required)
+            .Where(p => p.Gtin == gtin && p.Marking == MarkingKind.Piece)
             .ToListAsync();
         var items = await ItemsAsync(db, products);
         return items;

@@ -36,13 +36,13 @@ public sealed class ReorderService(IDbContextFactory<AppDbContext> dbFactory, IC
 
         // ── Сколько по нарядам в работе не хватает сверх закреплённого ──────────
         var shortage = await ctx.WorkOrderParts.AsNoTracking()
-            .Where(p => p.Secured < p.Quantity && p.WorkOrder.Status != WorkOrderStatus.Cancelled && !p.WorkOrder.IsDeleted)
+            .Where(p => p.Secured < p.Quantity && p.WorkOrder.Status != WorkOrderStatus.Closed && !p.WorkOrder.IsDeleted)
             .Select(p => new { p.ProductId, p.WorkOrderId, Missing = p.Quantity - p.Secured })
             .ToListAsync();
 
         // ── Что скоро придёт по непроведённым поступлениям ──────────────────────
         var arriving = await ctx.ReceiptLines.AsNoTracking()
-            .Where(l => !l.Receipt.IsPosted && l.Receipt.Delivery != DeliveryKind.PickedUp && !l.IsCancelled)
+            .Where(l => !l.Receipt.IsPosted && l.Receipt.Delivery != ReceiptDelivery.Delivered && !l.IsCancelled)
             .Select(l => new { l.ProductId, l.Quantity }).ToListAsync();
         var incoming = arriving.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
 

@@ -171,10 +171,10 @@ public sealed class SupplierReturnService(
             {
                 Date = clock.Now,
                 CashAccountId = cash?.Id,
-                Kind = CashOperationKind.Income,
+                Kind = CashOperationKind.SupplierRefund,
                 Amount = money,
                 SupplierReturnId = doc.Id,
-                Comment = supplier.Name + ", " + doc.Title + (money == cost ? "" : " (по возврату " + Money.FormatRub(cost) + ")") + (refund.Method == SupplierRefundMethod.Account ? " — остались на счету у поставщика" : ""),
+                Comment = supplier.Name + ", " + doc.Title + (money == cost ? "" : " (по возврату " + Money.FormatRub(cost) + ")") + (refund.Method == SupplierRefundMethod.OnAccount ? " — остались на счету у поставщика" : ""),
             });
         }
 

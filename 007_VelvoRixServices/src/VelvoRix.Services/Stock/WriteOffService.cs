@@ -48,9 +48,9 @@ public sealed class WriteOffService(IDbContextFactory<AppDbContext> dbFactory, U
             writeOff.Title, session.EmployeeId);
         foreach (var line in merged)
         {
-            // Себестоимость — по FIFO, остаток разрешено увести в минус.
+            // Себестоимость — по FIFO.
             var cost = await StockLedger.ConsumeFifoAsync(
-                db, document, date, line.ProductId, line.Quantity, StockMovementType.Outgoing, allowNegative: true);
+                db, document, date, line.ProductId, line.Quantity, StockMovementType.WriteOff);
             writeOff.Lines.Add(new WriteOffLine
             {
                 ProductId = line.ProductId,

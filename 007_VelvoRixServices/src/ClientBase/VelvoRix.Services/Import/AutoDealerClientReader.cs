@@ -126,7 +126,7 @@ public static partial class AutoDealerClientReader
         var documentName = Name(Value("Наименование для документов"));
         var programName = Name(Value("Наименование в программе"));
         var type = TypeOf(Value("Тип клиента"), inn, kpp, documentName ?? programName, notes);
-        if (kpp != null && (type != ClientType.Organization || kpp.Length != 9))
+        if (kpp != null && (type != ClientType.Company || kpp.Length != 9))
         {
             comment.Add($"КПП в прежней программе: {kpp}");
             kpp = null;
@@ -334,15 +334,15 @@ public static partial class AutoDealerClientReader
     {
         var known = type?.Trim().ToLowerInvariant() ?? "";
         if (known == "фл") return ClientType.Person;
-        if (known == "юл" || known == "ип") return ClientType.Organization;
+        if (known == "юл" || known == "ип") return ClientType.Company;
         if (known.Contains("юр") || known.Contains("организ") || known.Contains("предприн") || known.Contains("компан") || Ip().IsMatch(known))
-            return ClientType.Organization;
+            return ClientType.Company;
         if (known.Contains("физ") || known.Contains("частн") || known.Contains("личн")) return ClientType.Person;
 
         var kind = inn?.Length == 10 || kpp != null || name != null && OrganizationForm().IsMatch(name)
-            ? ClientType.Organization : ClientType.Person;
+            ? ClientType.Company : ClientType.Person;
         if (known.Length > 0) notes.Add($"тип клиента «{type}» не знаком — загружен как " +
-            (kind == ClientType.Organization ? "организация" : "частное лицо"));
+            (kind == ClientType.Company ? "организация" : "частное лицо"));
         return kind;
     }
 

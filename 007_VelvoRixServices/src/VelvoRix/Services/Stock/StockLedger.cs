@@ -88,7 +88,7 @@ internal static class StockLedger
         batch.QuantityLeft -= quantity;
         var cost = CostOf(quantity, batch.PurchasePrice);
         db.StockMovements.Add(Movement(document, date, batch.ProductId, batch, -quantity, -cost,
-            StockMovementType.Из_резерва));
+            StockMovementType.WorkOrder));
         return cost;
     }
 
@@ -126,7 +126,7 @@ internal static class StockLedger
                 ?? throw new ServiceException("Партия, из которой списан товар, не найдена — отмена невозможна.");
             batch.QuantityLeft += -net;
             db.StockMovements.Add(Movement(document, date, batch.ProductId, batch, -net, -netCost,
-                StockMovementType.Отмена));
+                StockMovementType.Reversal));
         }
     }
 

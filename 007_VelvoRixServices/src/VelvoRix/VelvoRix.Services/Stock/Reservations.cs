@@ -66,7 +66,7 @@ internal static class Reservations
             .Include(p => p.WorkOrder)
             .Where(p => productIds.Contains(p.ProductId)
                 && p.Secured < p.Quantity
-                && p.WorkOrder.Status != WorkOrderStatus.Canceled
+                && p.WorkOrder.Status != WorkOrderStatus.Closed
                 && !p.WorkOrder.IsDeleted)
             .OrderBy(p => p.WorkOrder.Date)
             .ThenBy(p => p.WorkOrderId)
