@@ -43,9 +43,9 @@ public sealed class ClosingDocumentService
     {
         return (docs, vat) switch
         {
-            (ClosingDocs.Upd, VatMode.WithoutVat) => "УПД (статус 2 — передаточный документ)",
+            (ClosingDocs.Upd, VatMode.None) => "УПД (статус 2 — передаточный документ)",
             (ClosingDocs.Upd, _) => "УПД (статус 1 — счёт-фактура и передаточный документ)",
-            (_, VatMode.WithoutVat) => "Акт и накладная ТОРГ-12",
+            (_, VatMode.None) => "Акт и накладная ТОРГ-12",
             _ => "Акт, накладная ТОРГ-12 и счёт-фактура",
         };
     }
@@ -80,15 +80,15 @@ public sealed class ClosingDocumentService
             problems.Add("В наряде нет ни работ, ни запчастей.");
         }
         problems.AddRange(SellerWarnings(organization));
-        if (client.Type == ClientType.Organization)
+        if (client.Type == ClientType.Company)
         {
             problems.AddRange(BuyerWarnings(client));
         }
 
         // Электронный документ — для организаций и предпринимателей.
-        var xmlFunction = client.Type == ClientType.Organization ? UpdXml.FunctionFor(organization.VatMode, used) : null;
+        var xmlFunction = client.Type == ClientType.Company ? UpdXml.FunctionFor(organization.VatMode, used) : null;
         var xml = new List<string>();
-        if (client.Type != ClientType.Organization)
+        if (client.Type != ClientType.Company)
         {
             xml.Add("Электронные документы — для организаций и предпринимателей.");
         }
@@ -110,7 +110,7 @@ public sealed class ClosingDocumentService
         // а номер уже отдан сводному.
         if (order.FleetDocumentId == null)
         {
-            info.Changed = await ChangedSinceIssuedAsync(order, organization, contract);
+            info = info with { Changed = await ChangedSinceIssuedAsync(order, organization, contract) };
         }
         return info;
     }
@@ -425,7 +425,7 @@ public sealed class ClosingDocumentService
                 ? "Реквизиты: впишите в «Руководитель» ФИО предпринимателя — для подписей."
                 : "Реквизиты: не указан руководитель — подписи останутся без расшифровки.";
         }
-        if (!entrepreneur && org.VatMode != VatMode.WithoutVat && string.IsNullOrWhiteSpace(org.ChiefAccountantName))
+        if (!entrepreneur && org.VatMode != VatMode.None && string.IsNullOrWhiteSpace(org.ChiefAccountantName))
         {
             yield return "Реквизиты: не указан главный бухгалтер — его строку в счёте-фактуре заполните от руки.";
         }

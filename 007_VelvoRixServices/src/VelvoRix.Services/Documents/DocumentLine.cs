@@ -41,7 +41,7 @@ public sealed record DocumentLine(
     /// Наименование с артикулом и производителем.
     /// К услугам артикул и марка не относятся.
     /// </summary>
-    public string FullName => (Kind == LineKind.Service
+    public string FullName => (Kind == LineKind.Work
         ? Name
         : string.Join(" ", new[] { Name, Article, Brand }.Where(s => !string.IsNullOrWhiteSpace(s))))
         + Tail;

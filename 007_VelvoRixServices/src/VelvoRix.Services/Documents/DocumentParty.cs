@@ -32,7 +32,7 @@ public sealed record DocumentParty(
     public DateTime? OgrnDate { get; init; }
 
     /// <summary>ФИО из Name — у всех, кроме юрлица.</summary>
-    public PersonName? Person => Kind != PartyKind.LegalEntity ? PersonName.Parse(Name) : null;
+    public PersonName? Person => Kind != PartyKind.Company ? PersonName.Parse(Name) : null;
 
     /// <summary>«ИНН/КПП» через наклонную; без КПП — один ИНН, без ИНН — прочерк.</summary>
     public string InnKpp => string.IsNullOrWhiteSpace(Inn) ? "—"
@@ -65,7 +65,7 @@ public sealed record DocumentParty(
     /// Из организации. Двенадцатизначный ИНН — у предпринимателя.
     /// </summary>
     public static DocumentParty From(Data.Entities.Organization org) => new(
-        org.Inn.Length == 12 ? PartyKind.Entrepreneur : PartyKind.LegalEntity,
+        org.Inn.Length == 12 ? PartyKind.Entrepreneur : PartyKind.Company,
         org.Name,
         org.Inn,
         org.Kpp,
@@ -86,7 +86,7 @@ public sealed record DocumentParty(
     /// </summary>
     public static DocumentParty From(Data.Entities.Client client) => new(
         client.Type == Data.Entities.ClientType.Person ? PartyKind.Person
-            : (client.Inn?.Trim().Length == 12 ? PartyKind.Entrepreneur : PartyKind.LegalEntity),
+            : (client.Inn?.Trim().Length == 12 ? PartyKind.Entrepreneur : PartyKind.Company),
         client.Name,
         Clean(client.Inn),
         Clean(client.Kpp),

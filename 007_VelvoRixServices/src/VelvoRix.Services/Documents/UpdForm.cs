@@ -217,7 +217,7 @@ internal sealed class UpdForm : IDocument
     }
 
     private static string NameWithoutArticle(DocumentLine line) =>
-        (line.Kind == DocumentLineKind.Service ? line.Name : string.Join(" ", new[] { line.Name, line.Brand }.Where(s => !string.IsNullOrWhiteSpace(s)))) +
+        (line.Kind == LineKind.Work ? line.Name : string.Join(" ", new[] { line.Name, line.Brand }.Where(s => !string.IsNullOrWhiteSpace(s)))) +
         line.Tail;
 
     private void Signatures(IContainer container)

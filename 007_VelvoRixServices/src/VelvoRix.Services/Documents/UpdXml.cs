@@ -54,9 +54,9 @@ public static class UpdXml
     /// </summary>
     public static UpdFunction? FunctionFor(VatMode vat, ClosingDocs docs) => (vat, docs) switch
     {
-        (VatMode.None, ClosingDocs.Both) => UpdFunction.Transfer,
+        (VatMode.None, ClosingDocs.Upd) => UpdFunction.Transfer,
         (VatMode.None, _) => null,
-        (_, ClosingDocs.Both) => UpdFunction.InvoiceAndTransfer,
+        (_, ClosingDocs.Upd) => UpdFunction.InvoiceAndTransfer,
         _ => UpdFunction.Invoice
     };
 

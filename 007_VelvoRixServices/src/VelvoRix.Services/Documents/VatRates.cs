@@ -9,9 +9,9 @@ public static class VatRates
 {
     public static int Of(VatMode mode) => mode switch
     {
-        VatMode.Vat5 => 5,
-        VatMode.Vat7 => 7,
-        VatMode.Vat22 => 22,
+        VatMode.Rate5 => 5,
+        VatMode.Rate7 => 7,
+        VatMode.Rate22 => 22,
         _ => 0
     };
 

@@ -4,6 +4,7 @@ using QuestPDF;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Unit = QuestPDF.Infrastructure.Unit;
 using IContainer = QuestPDF.Infrastructure.IContainer;
 
 namespace VelvoRix.Services.Printing;

@@ -10,14 +10,14 @@ public sealed class PrintedDocument
 {
     private readonly IDocument _document;
 
-    /// <param name="copies">Сколько экземпляров печатать.</param>
-    /// <param name="landscape">Печатать альбомом.</param>
-    public PrintedDocument(IDocument document, string title, int copies, bool landscape = false)
+    /// <param name="Copies">Сколько экземпляров печатать.</param>
+    /// <param name="IsForm">Бланк на альбомном листе (УПД, ТОРГ-12, акт сверки, график смен) — печатать альбомом.</param>
+    public PrintedDocument(IDocument document, string title, int Copies = 1, bool IsForm = false)
     {
         _document = document;
         Title = title;
-        Copies = copies;
-        Landscape = landscape;
+        this.Copies = Copies;
+        Landscape = IsForm;
     }
 
     public string Title { get; }

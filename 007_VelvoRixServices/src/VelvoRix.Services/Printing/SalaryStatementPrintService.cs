@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Unit = QuestPDF.Infrastructure.Unit;
 
 namespace VelvoRix.Services.Printing;
 

@@ -4,6 +4,7 @@ using VelvoRix.Services.Tires;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Unit = QuestPDF.Infrastructure.Unit;
 
 namespace VelvoRix.Services.Printing;
 
@@ -31,7 +32,7 @@ internal sealed class TireStorageDocument : IDocument
     }
 
     /// <summary>Ссылка подписки на уведомления в мессенджере, печатается QR-кодом в акте приёма.</summary>
-    public string? SubscribeLink { get; init; }
+    public string? SubscribeLink { get; set; }
 
     public DocumentMetadata GetMetadata() => new()
     {

@@ -104,7 +104,7 @@ public sealed class WorkOrderPrintService
         {
             CashAccountType.Cash => "наличными",
             CashAccountType.Card => "банковской картой",
-            CashAccountType.BankAccount => "безналичным переводом на расчётный счёт",
+            CashAccountType.Bank => "безналичным переводом на расчётный счёт",
             _ => "переводом на карту",
         }).ToList();
         return "Оплата: " + (methods.Count == 0 ? "наличными" : string.Join(", ", methods))

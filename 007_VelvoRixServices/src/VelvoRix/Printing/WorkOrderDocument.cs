@@ -4,6 +4,7 @@ using VelvoRix.Services.Stock;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Unit = QuestPDF.Infrastructure.Unit;
 
 namespace VelvoRix.Services.Printing;
 
@@ -148,7 +149,7 @@ internal sealed class WorkOrderDocument : IDocument
         c.Item().Text("Заказчик").FontSize(10).Bold();
         c.Item().PaddingTop(2).Text(client.Name).SemiBold();
         if (client.Phone is not null) c.Item().Text(Join(", ", client.Phone, client.Phone2));
-        if (client.Type == ClientType.Business)
+        if (client.Type == ClientType.Company)
             c.Item().Text(Join("   ", Labeled("ИНН", client.Inn), Labeled("КПП", client.Kpp)));
         if (client.Address is not null) c.Item().Text(client.Address);
     });
