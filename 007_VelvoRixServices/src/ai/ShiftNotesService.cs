@@ -181,9 +181,9 @@ public sealed class ShiftNotesService(
             if (who.Length == 0 && details.Length == 0) continue;
             result.Add(new NoteItem(who, Text(raw["action"]) switch
             {
-                "выдать" => NoteAction.GiveBack,
+                "выдать" => NoteAction.Issue,
                 "ждём_запчасти" or "ждем_запчасти" => NoteAction.WaitParts,
-                "перезвонить" => NoteAction.CallBack,
+                "перезвонить" => NoteAction.Call,
                 _ => NoteAction.Other,
             }, details));
         }
@@ -207,7 +207,7 @@ public sealed class ShiftNotesService(
         // «Выдать» говорят только об уже готовой машине, «ждём запчасти» — о машине с нехваткой запчастей.
         var preferred = top.Where(o => item.Action switch
         {
-            NoteAction.GiveBack => o.Status == WorkOrderStatus.Ready,
+            NoteAction.Issue => o.Status == WorkOrderStatus.Paid,
             NoteAction.WaitParts => o.Shortage,
             _ => false,
         }).ToList();

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using VelvoRix.Services;
@@ -329,5 +330,3 @@ public sealed class AiModelStore
     }
 }
 
-/// <summary>Скачано <paramref name="Downloaded"/> из <paramref name="Total"/> байт, сейчас — файл <paramref name="File"/>.</summary>
-public sealed record AiProgress(string File, long Downloaded, long Total);

@@ -360,7 +360,7 @@ public sealed class LanguageModelService
                     return job.Answer ?? "";
                 case AiJobState.Failed:
                     throw new ServiceException(job.Error ?? "Компьютер с языковой моделью не смог ответить.");
-                case AiJobState.Canceled:
+                case AiJobState.Cancelled:
                 case null:
                     throw new ServiceException("Задачу для компьютера с языковой моделью отменили — попробуйте ещё раз.");
             }
@@ -391,7 +391,7 @@ public sealed class LanguageModelService
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
         await db.AiJobs.Where(j => j.Id == id && j.State == AiJobState.Waiting)
-            .ExecuteUpdateAsync(s => s.SetProperty(j => j.State, AiJobState.Canceled));
+            .ExecuteUpdateAsync(s => s.SetProperty(j => j.State, AiJobState.Cancelled));
     }
 
     private async Task<string?> KeptAsync(string key)
@@ -455,7 +455,7 @@ public sealed class LanguageModelService
         // Tasks nobody picked up are canceled; this computer's own tasks stuck in work are failed.
         await db.AiJobs.Where(j => j.State == AiJobState.Waiting
                                    && j.CreatedAt < now - LongestWait - TimeSpan.FromMinutes(5))
-            .ExecuteUpdateAsync(s => s.SetProperty(j => j.State, AiJobState.Canceled));
+            .ExecuteUpdateAsync(s => s.SetProperty(j => j.State, AiJobState.Cancelled));
 
         await db.AiJobs.Where(j => j.State == AiJobState.Working
                                    && j.AnsweredBy == _pc.Name

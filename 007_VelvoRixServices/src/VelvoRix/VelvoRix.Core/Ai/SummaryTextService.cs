@@ -348,7 +348,7 @@ public sealed partial class SummaryTextService(LanguageModelService model, Repor
         if (parts.HasFlag(MorningPart.Record)) foreach (var a in (await appointments.ListAsync(today, today.AddDays(1)))
             .Where(a => !a.IsCanceled && a.Start.Date == today).OrderBy(a => a.Start))
             facts.Add(new("Приедет сегодня", $"{a.Start:HH:mm} — " + string.Join(", ",
-                (string?[])[a.Car?.Title ?? a.CarText, a.Client?.Name ?? a.ClientName, a.Reason]
+                ((string?[])[a.Car?.Title ?? a.CarText, a.Client?.Name ?? a.ClientName, a.Reason])
                 .Where(t => !string.IsNullOrWhiteSpace(t)))));
         // Итоги последнего рабочего дня: выходные перед сегодняшним днём пропускаются.
         if (parts.HasFlag(MorningPart.Yesterday))
