@@ -79,16 +79,16 @@ public sealed class AuditService(IDbContextFactory<AppDbContext> dbFactory, User
     /// <summary>Название действия по-русски.</summary>
     public static string ActionCaption(AuditAction action) => action switch
     {
-        AuditAction.Создание => "Создание",
-        AuditAction.Изменение => "Изменение",
-        AuditAction.Удаление => "Удаление",
-        AuditAction.Восстановление => "Восстановление",
-        AuditAction.Вход => "Вход",
-        AuditAction.Выход => "Выход",
-        AuditAction.Резервная_копия => "Резервная копия",
-        AuditAction.Восстановление_из_копии => "Восстановление из копии",
-        AuditAction.Переоткрытие => "Переоткрытие",
-        AuditAction.Очистка_базы => "Очистка базы",
+        AuditAction.Create => "Создание",
+        AuditAction.Update => "Изменение",
+        AuditAction.Delete => "Удаление",
+        AuditAction.Restore => "Восстановление",
+        AuditAction.Login => "Вход",
+        AuditAction.Logout => "Выход",
+        AuditAction.Backup => "Резервная копия",
+        AuditAction.RestoreBackup => "Восстановление из копии",
+        AuditAction.Reopen => "Переоткрытие",
+        AuditAction.Cleanup => "Очистка базы",
         _ => action.ToString(),
     };
 

@@ -48,14 +48,14 @@ public sealed class AuthService(
             _wrong.Remove(employeeId);
 
         session.SignIn(e.Id, e.FullName, limited: !e.CanLogin);
-        await audit.WriteAsync(AuditAction.SignIn);
+        await audit.WriteAsync(AuditAction.Login);
         return true;
     }
 
     public async Task SignOutAsync()
     {
         if (!session.IsSignedIn) return;
-        await audit.WriteAsync(AuditAction.SignOut);
+        await audit.WriteAsync(AuditAction.Logout);
         session.SignOut();
     }
 }

@@ -18,6 +18,9 @@ public sealed record BaseCheck(
 /// <summary>Программа старее версии, записанной в базе.</summary>
 public sealed class ProgramOutdatedException : ServiceException
 {
+    public ProgramOutdatedException(string baseVersion)
+        : base($"С базой работает более новая версия программы ({baseVersion}).") => BaseVersion = baseVersion;
+
     public string BaseVersion { get; }
 }
 
@@ -41,6 +44,9 @@ public sealed class BaseStateService(IDbContextFactory<AppDbContext> dbFactory, 
     public async Task<BaseCheck> CheckAsync()
     {
         await using var db = await dbFactory.CreateDbContextAsync();
+        // Новая пустая база на сервере: таблиц ещё нет, их создаст DatabaseInitializer.
+        if (!(await db.Database.GetAppliedMigrationsAsync()).Any())
+            return new BaseCheck(null, null, false, "нет", false);
         var keys = new[] { BusyKey, "Base.ProgramVersion", "Base.Restored" };
         var values = await db.Settings
             .Where(s => keys.Contains(s.Key))

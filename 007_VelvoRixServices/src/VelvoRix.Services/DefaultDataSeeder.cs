@@ -168,9 +168,9 @@ public sealed class DefaultDataSeeder
     private static readonly (string Name, CashAccountType Type)[] DefaultCashAccounts =
     [
         ("Наличные", CashAccountType.Cash),
-        ("Терминал", CashAccountType.Terminal),
-        ("Расчётный счёт", CashAccountType.BankAccount),
-        ("Перевод на карту", CashAccountType.CardTransfer),
+        ("Терминал", CashAccountType.Card),
+        ("Расчётный счёт", CashAccountType.Bank),
+        ("Перевод на карту", CashAccountType.Transfer),
     ];
 
     private async Task SeedCashAccountsAsync()

@@ -115,7 +115,7 @@ public sealed class GrantService(
 
         // Кем подкреплён допуск, — строкой самого действия не написать:
         // в нём до подтверждения тот ещё не втянули.
-        await audit.WriteAsync(AuditAction.Settings, "Допуск «" + Caption(grant) + "» подтвердил(а) "
+        await audit.WriteAsync(AuditAction.Permit, "Допуск «" + Caption(grant) + "» подтвердил(а) "
             + match.FullName + (session.EmployeeName is { } name && match.Id != session.EmployeeId ? " для " + name : null));
     }
 }

@@ -44,8 +44,8 @@ public sealed record SalaryLineView(
 
     private static string Short(string text) => Regex.Replace(text, @"(\d),00 ₽", "$1 ₽");
 
-    public bool IsSpecial => Kind == SalaryLineKind.Special;
-    public bool IsDeduction => Kind == SalaryLineKind.Deduction;
+    public bool IsSpecial => Kind == SalaryLineKind.SpecialPay;
+    public bool IsDeduction => Kind == SalaryLineKind.ShortageDeduction;
 }
 
 /// <summary>Начисление одного сотрудника за период.</summary>

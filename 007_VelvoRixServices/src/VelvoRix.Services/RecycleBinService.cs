@@ -46,7 +46,7 @@ public sealed class RecycleBinService
     /// <summary>Восстановить запись. Только с правом «Удаление» — как и удалять.</summary>
     public async Task RestoreAsync(RecycleBinItem item)
     {
-        await this.grants.DemandAsync(Grant.Delete, "восстанавливать из корзины");
+        await this.grants.DemandAsync(Grant.RecycleBin, "восстанавливать из корзины");
         using var db = await this.dbFactory.CreateDbContextAsync();
         await (Task)RestoreOfMethod.MakeGenericMethod(item.EntityType).Invoke(null, [db, item.Id])!;
     }

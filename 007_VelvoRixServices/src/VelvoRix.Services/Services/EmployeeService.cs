@@ -196,7 +196,7 @@ public sealed class EmployeeService(
 
         // Сменить PIN другому сотруднику — только с допуском; себе — без него.
         if (newPin != null && data.Id != 0 && employee.PinHash != null && data.Id != session.EmployeeId)
-            await grants.DemandAsync(Grant.ChangePin, "сменить PIN другому сотруднику");
+            await grants.DemandAsync(Grant.OtherPin, "сменить PIN другому сотруднику");
 
         if (newPin != null) employee.PinHash = PinHasher.Hash(newPin);
 
@@ -204,7 +204,7 @@ public sealed class EmployeeService(
         if (data.GrantsAdded is { } added && added != employee.GrantsAdded ||
             data.GrantsRemoved is { } removed2 && removed2 != employee.GrantsRemoved)
         {
-            await grants.DemandAsync(Grant.EditGrants, "менять допуски");
+            await grants.DemandAsync(Grant.Grants, "менять допуски");
             employee.GrantsAdded = data.GrantsAdded ?? employee.GrantsAdded;
             employee.GrantsRemoved = data.GrantsRemoved ?? employee.GrantsRemoved;
         }
@@ -216,7 +216,7 @@ public sealed class EmployeeService(
 
             if (termsNow != termsBefore)
             {
-                await grants.DemandAsync(Grant.EditSalarySetup, "менять должность или ставку сотрудника");
+                await grants.DemandAsync(Grant.PayTerms, "менять должность или ставку сотрудника");
 
                 await PayTermsHistory.ChangeAsync(db, employee.Id, termsBefore, termsNow,
                     data.TermsSince ?? await periods.PartStartAsync());

@@ -72,7 +72,7 @@ public sealed class BaseCleaner(
     {
         session.Demand("очищать базу");
         session.DemandReception("очищать базу");
-        await grants.DemandAsync(Grant.AdvancedAdmin, "очистить базу");
+        await grants.DemandAsync(Grant.Base, "очистить базу");
         if (!license.CleanupAllowed)
             throw new ServiceException("Очистка базы — только после пробного периода, пока не введён ключ, или сразу после ввода первого ключа.");
         var choice = chosen.WithDependencies();
@@ -122,7 +122,7 @@ public sealed class BaseCleaner(
         await license.CleanupDoneAsync();
 
         var details = string.Join(", ", removed.Where(r => r.Rows > 0).Select(r => $"{r.What}: {r.Rows}"));
-        await audit.WriteAsync(AuditAction.ClearBase, details.Length > 0 ? details : "нечего было удалять", null, null);
+        await audit.WriteAsync(AuditAction.Cleanup, details.Length > 0 ? details : "нечего было удалять", null, null);
         logger.LogWarning("The base cleared ({Details}), a copy before: {Copy}", details, copy.LocalPath);
         return (details.Length > 0 ? "Удалено — " + details + "." : "Удалять было нечего.")
             + "\n\nКопия базы до очистки — в «Резервных копиях» (" + Path.GetFileName(copy.LocalPath) + ").";

@@ -10,6 +10,9 @@ public sealed class UserSession : ICurrentUser
     public int? EmployeeId { get; private set; }
     public string? EmployeeName { get; private set; }
 
+    /// <summary>Кто-то вошёл.</summary>
+    public bool IsSignedIn => EmployeeId is not null;
+
     /// <summary>Урезанный вход.</summary>
     public bool IsLimited { get; private set; }
 

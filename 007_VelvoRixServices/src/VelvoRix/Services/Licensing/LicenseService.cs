@@ -100,7 +100,7 @@ public sealed class LicenseService(
         {
             KeyMisfit? misfit = Misfit(key, keyPc, organization);
             problem = misfit?.Problem;
-            status = misfit is not null ? LicenseStatus.Refused : key.IsOverOn(counted) ? LicenseStatus.KeyOver : LicenseStatus.Active;
+            status = misfit is not null ? LicenseStatus.Misfit : key.IsOverOn(counted) ? LicenseStatus.Ended : LicenseStatus.Active;
             if (misfit is { OtherPc: true } && !key.IsOverOn(counted))
             {
                 DateOnly start = await MoveStartAsync(keyPc!, counted);
@@ -177,7 +177,7 @@ public sealed class LicenseService(
             DateOnly ends = begun.AddDays(ModuleTrialDays - 1);
             return new ModuleState(module, today <= ends ? ModuleStatus.Trial : ModuleStatus.TrialOver, today, ends, false);
         }
-        return new ModuleState(module, ModuleStatus.Off, today, null, byKey);
+        return new ModuleState(module, ModuleStatus.Absent, today, null, byKey);
     }
 
     /// <summary>
@@ -289,7 +289,7 @@ public sealed class LicenseService(
         KeyMisfit? misfit = Misfit(key, keyPc, organization);
         if (misfit is not null
             // A private «Мульти» key is accepted on a server base whose server computer is not known yet.
-            && !(paths.IsServerBase && keyPc is null && key.Edition == LicenseEdition.Team && key.Inn is null))
+            && !(paths.IsServerBase && keyPc is null && key.Edition == LicenseEdition.Multi && key.Inn is null))
         {
             throw new ServiceException(misfit.Problem);
         }
@@ -366,11 +366,11 @@ public sealed class LicenseService(
     {
         LicenseState state = Current ?? await RefreshAsync();
         LicenseKey? key = state.Key;
-        if (action != LicenseAction.NewKey && key is null)
+        if (action != LicenseAction.New && key is null)
         {
             throw new ServiceException("Лицензии ещё нет — сначала «Купить лицензию…».");
         }
-        string? mail = LicenseRequest.NormalizeEmail(action != LicenseAction.NewKey && string.IsNullOrWhiteSpace(email) ? key?.Email : email);
+        string? mail = LicenseRequest.NormalizeEmail(action != LicenseAction.New && string.IsNullOrWhiteSpace(email) ? key?.Email : email);
         if (mail is null)
         {
             if (!draft)
@@ -381,22 +381,22 @@ public sealed class LicenseService(
         }
         Organization? savedOrganization = await organizations.GetAsync();
         bool wasPrivate = savedOrganization?.IsPrivate ?? false;
-        if (action == LicenseAction.Edition && wasPrivate)
+        if (action == LicenseAction.Multi && wasPrivate)
         {
             throw new ServiceException(SupportText);
         }
         LicenseEdition edition = action switch
         {
-            LicenseAction.NewKey => Editions.For(wasPrivate),
-            LicenseAction.Edition or LicenseAction.SetInn => LicenseEdition.Team,
+            LicenseAction.New => Editions.For(wasPrivate),
+            LicenseAction.Multi or LicenseAction.ToInn => LicenseEdition.Multi,
             _ => key!.Edition,
         };
-        if (action == LicenseAction.Edition && key!.Edition == LicenseEdition.Team)
+        if (action == LicenseAction.Multi && key!.Edition == LicenseEdition.Multi)
         {
             throw new ServiceException("Лицензия уже «Мульти».");
         }
         string? mailedInn = Inn.Normalize(inn);
-        if (action == LicenseAction.SetInn)
+        if (action == LicenseAction.ToInn)
         {
             if (key!.Inn is not null)
             {
@@ -407,14 +407,14 @@ public sealed class LicenseService(
                 throw new ServiceException("Укажите ИНН — 10 цифр у организации, 12 у ИП, как в документах из налоговой.");
             }
         }
-        if (action == LicenseAction.NewKey && edition == LicenseEdition.Solo && paths.IsServerBase)
+        if (action == LicenseAction.New && edition == LicenseEdition.Solo && paths.IsServerBase)
         {
             throw new ServiceException("База на сервере (несколько компьютеров), а лицензия частного мастера — «Соло», на один компьютер. " +
                 "Нужно больше компьютеров или сотрудников — напишите в поддержку.");
         }
         IReadOnlyList<string> screenModules = action switch
         {
-            LicenseAction.NewKey => LicenseModules.Known(modules),
+            LicenseAction.New => LicenseModules.Known(modules),
             LicenseAction.AddModules => LicenseModules.Known(modules).Where(m => !key!.Has(m)).ToList(),
             _ => [],
         };
@@ -423,19 +423,19 @@ public sealed class LicenseService(
             throw new ServiceException("Отметьте пакет дополнений — из тех, что ещё не куплены.");
         }
         string licensedPc = await KeyPcAsync() ?? throw new ServiceException("Ключ «Мульти» выдаётся на компьютер, где стоит сервер базы. Откройте программу на нём и сделайте заявку там (или откройте её там один раз — тогда заявку можно сделать здесь).");
-        string? licensedInn = action == LicenseAction.SetInn ? mailedInn
+        string? licensedInn = action == LicenseAction.ToInn ? mailedInn
             : savedOrganization is { IsPrivate: false } me && Inn.IsValid(me.Inn) ? me.Inn : null;
-        string? ownerName = (action == LicenseAction.SetInn && !string.IsNullOrWhiteSpace(name)) switch
+        string? ownerName = (action == LicenseAction.ToInn && !string.IsNullOrWhiteSpace(name)) switch
         {
             true => name!.Trim(),
             false when savedOrganization is { IsPrivate: true, OwnerName: { } owner } => savedOrganization.Name + " (" + owner + ")",
             _ => savedOrganization?.Name,
         };
         return new LicenseRequest(mail, PhoneFormatter.Format(string.IsNullOrWhiteSpace(phone) ? key?.Phone : phone), ownerName, licensedInn, edition, licensedPc, version,
-            LicenseNumber: action == LicenseAction.NewKey ? null : key!.LicenseNumber,
+            License: action == LicenseAction.New ? null : key!.LicenseNumber,
             Modules: screenModules.Count > 0 ? screenModules : null,
             Action: action,
-            Term: action is LicenseAction.NewKey or LicenseAction.Renew ? term ?? KeyTerm.Quarter : null);
+            Term: action is LicenseAction.New or LicenseAction.Renew ? term ?? KeyTerm.ThreeMonths : null);
     }
 
     /// <summary>The first key was entered in this run and the cleanup has not been done yet.</summary>
