@@ -13,9 +13,7 @@ public static partial class ErrorScrubber
         if (string.IsNullOrEmpty(text)) return "";
         var clean = Password().Replace(text, m => m.Groups[1].Value + "***");
         clean = NetworkPath().Replace(clean, @"\\***");
-        clean = UserFolder().Replace(clean, m => m.Groups[1].Value + "***");
-        var user = Environment.UserName;
-        return user.Length >= 3 ? clean.Replace(user, "***", StringComparison.OrdinalIgnoreCase) : clean;
+        return UserFolder().Replace(clean, m => m.Groups[1].Value + "***");
     }
 
     [GeneratedRegex(@"((?:Password|Pwd)\s*=\s*)[^;""'\s]*", RegexOptions.IgnoreCase)]
