@@ -44,17 +44,18 @@ public sealed partial class ReportService
 
             }
 
-            var reportCalls = calls.Where(c => c.DurationSec > 0 || c.Missed).ToList();
+            var reportCalls = calls.Where(c => c.StartedAt < end && (c.DurationSeconds > 0 || c.Missed)).ToList();
 
             var contacts = reportCalls.Where(c => c.Missed)
 
-                .ToDictionary(c => c.Id, c => c);
+                .ToDictionary(c => c.Id, c => Contact(c, calls));
+            System.Func<VelvoRix.Data.Entities.PhoneCall, bool> lost = c => contacts[c.Id] is not { } k || k.StartedAt - c.StartedAt > System.TimeSpan.FromMinutes(30);
 
             result = lostOnly
 
-                ? LostCalls(from, to, reportCalls.Where(c => c.Missed).ToList(), contacts)
+                ? LostCalls(from, to, reportCalls.Where(c => c.Missed && lost(c)).ToList(), contacts)
 
-                : CallsByDay(from, to, reportCalls, c => true);
+                : CallsByDay(from, to, reportCalls, lost);
 
             return result;
         }

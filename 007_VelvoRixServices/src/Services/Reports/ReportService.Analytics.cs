@@ -44,16 +44,15 @@ public sealed partial class ReportService
             var clients = bucket.Select(o => o.ClientId).Distinct().ToList();
             // первый проведённый наряд попал в эту строку, а не раньше — иначе «вернулся», а не «новый»
             var fresh = clients.Count(id => firsts.TryGetValue(id, out var f) && f >= lowerBound);
-            table.Rows.Add(new ReportRow(
-                [label, n, n == 0 ? null : revenue, n == 0 ? null : (decimal)revenue / n, clients.Count, fresh, clients.Count - fresh],
-                Bold: total));
+            object?[] values = [label, n, n == 0 ? null : revenue, n == 0 ? null : (decimal)revenue / n, clients.Count, fresh, clients.Count - fresh];
+            if (total) table.AddTotals(values); else table.Add(values);
         }
 
         var fact = (end.AddDays(-1) < Today ? end.AddDays(-1) : Today);
         if (fact >= start)
             foreach (var bucketStart in Buckets(start, fact, grouping))
                 add(false, BucketCaption(bucketStart, grouping, start, fact),
-                    [.. orders.Where(o => BucketStart(o.ClosedAt!.Value.Date, grouping) == bucketStart)],
+                    [.. orders.Where(o => BucketOf(o.ClosedAt!.Value.Date, grouping) == bucketStart)],
                     bucketStart < start ? start : bucketStart);
         if (orders.Count > 0)
             add(true, "", orders, start);

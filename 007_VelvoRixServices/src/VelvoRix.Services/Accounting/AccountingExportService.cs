@@ -9,12 +9,6 @@ using System.Text.Json;
 
 namespace VelvoRix.Services.Accounting;
 
-/// <param name="Sales">Гражданам сводятся в одну строку «Розничный покупатель» — так естественнее для бухгалтерии, чем корешки с ФИО.</param>
-public sealed record AccountingExport(DateTime From, DateTime To, ExportOrganization Organization, IReadOnlyList<ExportNomenclatureGroup> Groups, IReadOnlyList<ExportSale> Sales, IReadOnlyList<ExportPayment> Payments, IReadOnlyList<ExportReceipt> Receipts)
-{
-    public bool IsEmpty => Sales.Count == 0 && Payments.Count == 0 && Receipts.Count == 0;
-}
-
 /// <summary>
 /// Выгрузка для учётной программы предприятия в обмене 1С.
 /// </summary>
@@ -40,7 +34,7 @@ public sealed partial class AccountingExportService(
 
     public async Task SaveSettingsAsync(AccountingExportSettings value)
     {
-        if (value.Period == ExportPeriodKind.Custom && value is { From: { } from, To: { } to } && to.Date < from.Date)
+        if (value.Period == ExportPeriodKind.Arbitrary && value is { From: { } from, To: { } to } && to.Date < from.Date)
             throw new ServiceException("Конец срока раньше начала.");
         if (!EnterpriseData.Versions.Contains(value.FormatVersion))
             throw new ServiceException($"Версии формата {value.FormatVersion} нет среди проверенных: {string.Join(", ", EnterpriseData.Versions)}.");
@@ -61,7 +55,7 @@ public sealed partial class AccountingExportService(
         var payments = await db.Payments.AsNoTracking()
             .IgnoreQueryFilters()
             .Include(p => p.CashAccount).Include(p => p.Client).Include(p => p.WorkOrder)
-            .Where(p => !p.IsCanceled && p.Kind != PaymentKind.ManualWaiting && p.CashAccountId != null
+            .Where(p => !p.IsCanceled && p.Kind != PaymentKind.AdvanceOffset && p.CashAccountId != null
                 && p.Date >= start && p.Date < end)
             .OrderBy(p => p.Date).ThenBy(p => p.Id)
             .ToListAsync();
@@ -73,15 +67,15 @@ public sealed partial class AccountingExportService(
             if (account is null || !options.Includes(account.Type)) continue;
 
             var summaryId = p.WorkOrder is { Status: WorkOrderStatus.Closed } order
-                ? order.FleetDocumentId is { } docId ? StableId.Of(inn, $"summary|{docId}")
+                ? order.FleetDocumentId is { } docId ? (Guid?)StableId.Of(inn, $"summary|{docId}")
                     : order.ContractId is not null && monthlyParks ? null
                     : StableId.Of(inn, $"order|{order.Id}")
                 : null;
 
             var what = p.Kind switch
             {
-                PaymentKind.Return => "Возврат аванса",
-                PaymentKind.RefundOverpayment when p.WorkOrderId is { } id => $"Возврат оплаты по заказ-наряду № {id}",
+                PaymentKind.AdvanceRefund => "Возврат аванса",
+                PaymentKind.Refund when p.WorkOrderId is { } id => $"Возврат оплаты по заказ-наряду № {id}",
                 PaymentKind.Advance => string.IsNullOrWhiteSpace(p.Comment) ? "Аванс" : p.Comment.Trim(),
                 _ => p.WorkOrderId is { } id2 ? $"Оплата по заказ-наряду № {id2}" : "Оплата",
             };
@@ -111,7 +105,7 @@ public sealed partial class AccountingExportService(
                 warnings.Add($"У поставщика «{supplier.Name}» нет верного ИНН — 1С заведёт его новым контрагентом.");
 
             var party = new ExportParty(StableId.Of(inn, $"supplier|{supplier.Id}"),
-                kpp?.Length == 12 ? PartyKind.Person : PartyKind.Organization,
+                kpp?.Length == 12 ? PartyKind.Person : PartyKind.Company,
                 supplier.Name.Trim(), kpp, null, null);
 
             var lines = r.Lines.Select(l =>
@@ -126,7 +120,7 @@ public sealed partial class AccountingExportService(
                 r.Date.Date,
                 party,
                 lines,
-                r.PaymentMethod == SupplierPaymentMethod.Prepaid));
+                r.PaymentMethod == SupplierPaymentMethod.Cashless));
         }
         return result;
     }

@@ -82,5 +82,15 @@ public sealed partial class ReportService
         table.Notes.Add("Продано — по проведённым нарядам; переоткрытый наряд возвращает товар и уменьшает «Продано». Распроведённый приход уменьшает «Приход».");
         table.Notes.Add("Инвентаризация: + излишек, − недостача.");
         return table;
+
+        // Движение одного товара за период по видам документов: в штуках или по закупке.
+        Flow Flows(int productId, bool byPurchase)
+        {
+            long Sum(StockDocumentType type) =>
+                byProduct[productId].Where(m => m.DocumentType == type).Sum(m => byPurchase ? m.Cost : m.Quantity);
+            var start = opening.GetValueOrDefault(productId);
+            return new Flow(byPurchase ? start.Cost : start.Quantity, Sum(StockDocumentType.Receipt), -Sum(StockDocumentType.WorkOrder),
+                -Sum(StockDocumentType.WriteOff), -Sum(StockDocumentType.SupplierReturn), Sum(StockDocumentType.Inventory));
+        }
     }
 }

@@ -3,7 +3,6 @@ namespace VelvoRix.Services.Reports;
 using System.Globalization;
 using VelvoRix.Data;
 using VelvoRix.Data.Entities;
-using VelvoRix.Services.Salary;
 using Microsoft.EntityFrameworkCore;
 
 /// <summary>Все отчёты. Каждый строит <see cref="ReportTable"/> — а как его печатать и выгружать,
@@ -11,8 +10,6 @@ using Microsoft.EntityFrameworkCore;
 public sealed partial class ReportService
 {
     private static readonly TimeSpan LaterContact = TimeSpan.FromDays(7);
-    private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
-    private static readonly string[] ByTime = ["По дням", "По неделям", "По месяцам"];
 
     /// <summary>Зарплатная ведомость за период: строка за сотрудником, начисления по видам — разными
     /// колонками, выплаты за период и долг на конец.</summary>
@@ -41,16 +38,16 @@ public sealed partial class ReportService
             }
 
             table.Add(row.Employee.FullName, row.Terms.PositionName,
-                Amount(SalaryLineKind.Work), Amount(SalaryLineKind.WorkSpecial),
-                Amount(SalaryLineKind.MonthGuarantee), Amount(SalaryLineKind.Salary),
-                Amount(SalaryLineKind.Revenue), Amount(SalaryLineKind.PartsProfit),
-                Amount(SalaryLineKind.Fine),
+                Amount(SalaryLineKind.Works), Amount(SalaryLineKind.SpecialPay),
+                Amount(SalaryLineKind.ShiftMinimum), Amount(SalaryLineKind.Salary),
+                Amount(SalaryLineKind.RevenueBonus), Amount(SalaryLineKind.PartsBonus),
+                Amount(SalaryLineKind.ShortageDeduction),
                 row.Total, row.PaidInPeriod, row.DebtAtEnd);
         }
 
         table.AddTotals("Итого", null, table.Sum(2), table.Sum(3), table.Sum(4), table.Sum(5), table.Sum(6),
             table.Sum(7), table.Sum(8), table.Sum(9), table.Sum(10), table.Sum(11));
-        var hours = view.Rows.Any(r => r.Terms.Scheme == PayScheme.HourlyMiddle);
+        var hours = view.Rows.Any(r => r.Terms.Scheme == PayScheme.PerHour);
         table.Notes.Add("Как на странице «Зарплата»: механикам — % с их доли работ по полной цене" +
                         (hours ? " (или их доля нормо-часов × ставка за час)" : "") +
                         " и доплата до минимума за смены по графику; мастерам — оклад по дням, % с выручки " +
@@ -106,9 +103,6 @@ public sealed partial class ReportService
     /// <summary>Сводка за период.</summary>
     public Task<SummaryFigures> SummaryAsync(DateTime from, DateTime to,
         (DateTime From, DateTime To)? before = null) => SummaryAsync(from, to, true, before);
-
-    /// <summary>Товар в продаже.</summary>
-    private sealed record PartSale(Product Product, long Quantity, long Revenue, long Cost);
 
     /// <summary>Изменение остатка по позиции за период.</summary>
     private sealed record Flow(long Opening, long Receipt, long Sold, long WrittenOff, long Returned, long Inventory)

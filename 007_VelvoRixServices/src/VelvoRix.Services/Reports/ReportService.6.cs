@@ -25,7 +25,7 @@ public sealed partial class ReportService
         await using var db = await _dbFactory.CreateDbContextAsync();
         // Выручка — по закрытию, а не по посадке: иначе месяц «выполняемостью плана мастера» не описать.
         var orders = await PostedOrdersAsync(db, months[0].FirstDay, months[^1].LastDay.AddDays(1));
-        var plans = (await db.Positions.AsNoTracking().Where(p => p.PayScheme == PayScheme.SalaryPlusPercent && p.RevenuePlan != null
+        var plans = (await db.Positions.AsNoTracking().Where(p => p.PayScheme == PayScheme.MasterSalary && p.RevenuePlan != null
             && p.RevenuePlan > 0).ToListAsync())
             .GroupBy(p => p.RevenuePlan!.Value).OrderBy(g => g.Key)
             .Select(g => ((long?)g.Key, string.Join(", ", g.Select(p => p.Name).Order(StringComparer.CurrentCultureIgnoreCase))))

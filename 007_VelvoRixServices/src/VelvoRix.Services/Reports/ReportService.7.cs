@@ -53,7 +53,7 @@ public sealed partial class ReportService
         {
             var mine = appointments.Where(a => a.PostId == post.Id).ToList();
             var minutes = mine.Sum(MinutesIn);
-            report.Add(post.Name, mine.Count, mine.Count(a => a.Status == AppointmentStatus.Converted),
+            report.Add(post.Name, mine.Count, mine.Count(a => a.WorkOrderId != null),
                 Hours(minutes), Hours(workingMinutes), Percent(minutes, workingMinutes));
         }
 

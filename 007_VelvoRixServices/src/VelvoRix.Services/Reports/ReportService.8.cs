@@ -38,7 +38,7 @@ public sealed partial class ReportService
 
         var outs = await db.CashOperations.AsNoTracking()
             .Where(o => !o.IsCanceled
-                && o.Kind == (int)CashOperationKind.Расход
+                && o.Kind == CashOperationKind.SupplierPayment
                 && o.ReceiptId != null && ids.Contains(o.ReceiptId.Value))
             .Select(o => new { ReceiptId = o.ReceiptId.Value, Paid = -o.Amount, Cash = o.CashAccountId != null })
             .ToListAsync();
@@ -65,7 +65,7 @@ public sealed partial class ReportService
                     receipt.Supplier?.Name,
                     receipt.SupplierDocNumber,
                     receipt.Lines.Count,
-                    ReportService.Money(receipt),
+                    ReceiptTotal(receipt),
                     receipt.PaymentMethod is { } payment ? AuditFormatter.EnumCaption(payment) : null,
                     outs.Where(p => p.ReceiptId == receipt.Id).Sum(p => p.Paid));
             }
@@ -107,7 +107,7 @@ public sealed partial class ReportService
                 var mine = receipts.Where(r => r.SupplierId == supplierId).ToList();
                 var paid = outs.Where(p => mine.Any(r => r.Id == p.ReceiptId)).ToList();
 
-                var received = mine.Sum(r => ReportService.Money(r));
+                var received = mine.Sum(r => ReceiptTotal(r));
                 var returned = returns.Where(r => r.SupplierId == supplierId)
                     .Sum(r => r.Lines.Sum(l => Qty.Sum(l.Quantity, l.Price)));
 

@@ -2,9 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using VelvoRix.Data;
 using VelvoRix.Data.Entities;
-using VelvoRix.Services.Cars;
-using VelvoRix.Services.Entities;
-using VelvoRix.Services.Service;
 using VelvoRix.Services.Stock;
 using Microsoft.EntityFrameworkCore;
 
@@ -28,7 +25,7 @@ public sealed partial class ReportService
             .Include(e => e.PaySetBy)
             .Include(e => e.WorkOrderWork).ThenInclude(w => w.WorkOrder).ThenInclude(o => o.Car)
             .Where(e => e.PayPercent != null || e.PayAmount != null)
-            .Where(e => e.WorkOrderWork.WorkOrder.Status == WorkOrderStatus.Conducted
+            .Where(e => e.WorkOrderWork.WorkOrder.Status == WorkOrderStatus.Closed
                 ? e.WorkOrderWork.WorkOrder.ClosedAt >= start && e.WorkOrderWork.WorkOrder.ClosedAt < end
                 : e.WorkOrderWork.WorkOrder.Date >= start && e.WorkOrderWork.WorkOrder.Date < end)
             .ToListAsync();
@@ -59,8 +56,8 @@ public sealed partial class ReportService
             long full = Qty.Sum(work.Quantity, work.Price);
             long share = Pct(full, executor.SharePercent);
             Position? position = executor.Employee?.Position;
-            decimal workPercent = position is { PayScheme: PayScheme.PercentOfWork } ? position.WorkPercent ?? 0 : 0;
-            long? hourPay = position is { PayScheme: PayScheme.HourNorm }
+            decimal workPercent = position is { PayScheme: PayScheme.PercentOfWorks } ? position.WorkPercent ?? 0 : 0;
+            long? hourPay = position is { PayScheme: PayScheme.PerHour }
                 ? executor.Employee!.HourPay ?? position.HourPay ?? 0 : null;
             long regular = work.NormHours is { } hours
                 ? (long)Math.Round((decimal)hours * work.Quantity / 1000m * executor.SharePercent / 100,
@@ -74,8 +71,8 @@ public sealed partial class ReportService
                 : $"{workPercent:0.##} %";
             long set = executor.PayPercent is { } percent ? Pct(share, percent) : executor.PayAmount ?? 0;
 
-            table.AddOrder(order.Id, order.Status == WorkOrderStatus.Conducted ? order.ClosedAt!.Value.Date : order.Date.Date,
-                $"№ {order.Id}{(order.Status == WorkOrderStatus.Conducted ? "" : " (не проведён)")}",
+            table.AddOrder(order.Id, order.Status == WorkOrderStatus.Closed ? order.ClosedAt!.Value.Date : order.Date.Date,
+                $"№ {order.Id}{(order.Status == WorkOrderStatus.Closed ? "" : " (не проведён)")}",
                 order.Car?.Title, work.Name, executor.Employee?.FullName,
                 full, executor.SharePercent,
                 normal, executor.PayPercent is { } percentSet ? $"{percentSet:0.##} % вместо {normalText}"
@@ -87,7 +84,7 @@ public sealed partial class ReportService
             table.Sum(9), table.Sum(10), null, null, null);
         table.Notes.Add("Проведённые наряды — по дню проведения (так они попадают в зарплату), непроведённые — по дате наряда: в зарплату они войдут после «Провести».");
         table.Notes.Add("«Обычно» — доля сотрудника в полной цене работы × процент его должности сейчас"
-            + (marked.Any(e => e.Employee?.Position is { PayScheme: PayScheme.HourNorm })
+            + (marked.Any(e => e.Employee?.Position is { PayScheme: PayScheme.PerHour })
                 ? " (у механика «за нормо-час» — его доля нормо-часов × его ставка)" : "")
             + ". «Разница» входит в зарплату строкой «Особая оплата». Двойной щелчок — открыть наряд.");
         return table;

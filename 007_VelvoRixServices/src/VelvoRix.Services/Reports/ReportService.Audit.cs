@@ -1,5 +1,6 @@
 #nullable disable
 using Microsoft.EntityFrameworkCore;
+using VelvoRix.Data.Entities;
 
 namespace VelvoRix.Services.Reports;
 
@@ -23,9 +24,9 @@ public sealed partial class ReportService
 
     static string PaymentCaption(PaymentKind kind) => kind switch
     {
-        PaymentKind.Prepayment => "Авансы клиентов",
-        PaymentKind.PrepaymentRefund => "Возвраты авансов",
-        PaymentKind.WorkRefund => "Возвраты оплат",
+        PaymentKind.Advance => "Авансы клиентов",
+        PaymentKind.AdvanceRefund => "Возвраты авансов",
+        PaymentKind.Refund => "Возвраты оплат",
         _ => "Оплаты нарядов",
     };
 }

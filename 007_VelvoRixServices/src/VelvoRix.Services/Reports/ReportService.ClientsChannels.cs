@@ -6,33 +6,6 @@ namespace VelvoRix.Services.Reports;
 
 public sealed partial class ReportService
 {
-    /// <summary>Клиенты за период: наряды, выручка, средний чек, первый и последний визит.</summary>
-    public async Task<ReportTable> TopClientsAsync(DateTime from, DateTime to)
-    {
-        var (start, end) = Range(from, to);
-        await using var db = await _dbFactory.CreateDbContextAsync();
-        var rows = await db.Orders.AsNoTracking()
-            .Where(o => o.ClosedAt >= start && o.ClosedAt < end && o.Status == OrderStatus.Closed)
-            .Select(o => new { o.ClientId, ClientName = o.Client!.Name, o.ClosedAt, o.Total })
-            .ToListAsync();
-
-        var table = new ReportTable("Клиенты по выручке", Period(from, to), [
-            new("Клиент"), new("Нарядов", ReportColumnKind.Number), new("Выручка", ReportColumnKind.Money),
-            new("Средний чек", ReportColumnKind.Money), new("Первый визит", ReportColumnKind.Date),
-            new("Последний визит", ReportColumnKind.Date), new("Дней с последнего визита", ReportColumnKind.Number)]);
-        foreach (var g in rows.GroupBy(r => r.ClientId is long id ? $"{ClientComponent.FormatCard(id)}  {r.ClientName}" : "Без клиента")
-            .OrderByDescending(g => g.Sum(r => r.Total)))
-        {
-            var total = g.Sum(r => r.Total);
-            var last = g.Max(r => r.ClosedAt);
-            table.Add(g.Key, g.Count(), total, total / g.Count(), g.Min(r => r.ClosedAt), last,
-                (int)(_clock.UtcNow - last).TotalDays);
-        }
-        table.AddTotals("Итого", table.Sum(1), table.Sum(2), null, null, null, null);
-        table.Notes.Add(PostedNote);
-        return table;
-    }
-
     /// <summary>Первый более поздний звонок с того же номера: наш исходящий или отвеченный входящий.</summary>
     static PhoneCall Contact(PhoneCall missed, IEnumerable<PhoneCall> calls) =>
         missed.NumberKey.Length == 0

@@ -1,6 +1,5 @@
 using VelvoRix.Data;
 using VelvoRix.Data.Entities;
-using VelvoRix.Domain;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -75,7 +74,7 @@ public sealed partial class ReportService
         // в списке расходов остался только расход.
         var others = await operations
             .Where(o => o.Kind == CashOperationKind.Withdrawal || o.Kind == CashOperationKind.SupplierPayment
-                || o.Kind == CashOperationKind.Salary || o.Kind == CashOperationKind.Advance)
+                || o.Kind == CashOperationKind.SalaryPayout || o.Kind == CashOperationKind.SalaryAdvance)
             .Select(o => new { o.Kind, o.Amount })
             .ToListAsync();
 
@@ -84,7 +83,7 @@ public sealed partial class ReportService
 
         table.Notes.Add(
             "Кроме расходов по статьям, за период: выплаты зарплаты и авансы — "
-            + Money.FormatRub(OthersSum(CashOperationKind.Salary, CashOperationKind.Advance))
+            + Money.FormatRub(OthersSum(CashOperationKind.SalaryPayout, CashOperationKind.SalaryAdvance))
             + "; оплата поставщикам — " + Money.FormatRub(OthersSum(CashOperationKind.SupplierPayment))
             + "; изъятия денег — " + Money.FormatRub(OthersSum(CashOperationKind.Withdrawal)) + ".");
 

@@ -7,16 +7,16 @@ namespace VelvoRix.Services.Reports;
 public sealed partial class ReportService
 {
     /// <summary>Итоговые показатели по заказ-нарядам, созданным за период.</summary>
-    public async Task<SummaryFigures> SummaryAsync(DateTime from, DateTime to, bool withPrevious = true, (DateTime From, DateTime To)? before = null)
+    public async Task<SummaryFigures> SummaryAsync(DateTime from, DateTime to, bool withPrevious, (DateTime From, DateTime To)? before = null)
     {
         var (start, end) = Range(from, to);
 
         await using var db = await _dbFactory.CreateDbContextAsync();
         var orders = await PostedOrdersAsync(db, start, end, true);
-        var costs = await PartsCostAsync(db, orders.Select(o => o.Id));
+        var costs = await PartsCostByOrderAsync(orders.Select(o => o.Id), db);
 
         var statuses = await db.WorkOrders.AsNoTracking()
-            .Where(o => o.Status != WorkOrderStatus.Deleted)
+            .Where(o => o.Status != WorkOrderStatus.Closed)
             .Select(o => new { o.Status, o.HasShortage, o.Total, o.PaidTotal })
             .ToListAsync();
 
@@ -28,7 +28,7 @@ public sealed partial class ReportService
             .CountAsync(a => !a.IsCanceled && a.Start >= tomorrow && a.Start < tomorrow.AddDays(1));
 
         var cashIn = await db.CashOperations.AsNoTracking()
-            .Where(o => !o.IsCanceled && o.Kind == CashOperationKind.Refund && o.Date >= start && o.Date < end)
+            .Where(o => !o.IsCanceled && o.Kind == CashOperationKind.Expense && o.Date >= start && o.Date < end)
             .SumAsync(o => (long?)o.Amount) ?? 0;
 
         var works = orders.SelectMany(o => o.Works).GroupBy(w => w.Work?.Name ?? w.Name)
@@ -50,7 +50,7 @@ public sealed partial class ReportService
         {
             var length = (end - start).Days;
             var (prevFrom, prevTo) = before is { } range
-                ? (range.From.Date, Min(range.From.Date.AddDays((complete - start).Days), range.To.Date.AddDays(1)))
+                ? (range.From.Date, new[] { range.From.Date.AddDays((complete - start).Days), range.To.Date.AddDays(1) }.Min())
                 : length == 1 ? (start.AddDays(-7), complete.AddDays(-7))
                 : start.Day == 1 && end.Day == 1 ? (start.AddMonths(-1), complete.AddMonths(-1))
                 : (start.AddDays(-length), complete.AddDays(-length));
@@ -65,7 +65,7 @@ public sealed partial class ReportService
             orders.Count(o => o.DiscountTotal > 0),
             await _money.PeriodAsync(start, end.AddDays(-1)),
             -cashIn,
-            statuses.Count, statuses.Count(o => o.HasShortage), statuses.Count(o => o.Status == WorkOrderStatus.Issued),
+            statuses.Count, statuses.Count(o => o.HasShortage), statuses.Count(o => o.Status == WorkOrderStatus.Paid),
             created,
             statuses.Where(o => o.Total > o.PaidTotal).Sum(o => o.Total - o.PaidTotal),
             statuses.Count(o => o.Total > o.PaidTotal),

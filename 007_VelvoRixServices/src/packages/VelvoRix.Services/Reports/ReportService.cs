@@ -15,7 +15,7 @@ public sealed partial class ReportService
 
         await using var db = await _dbFactory.CreateDbContextAsync();
         var orders = await PostedOrdersAsync(db, start, end);
-        var costs = await PartsCostAsync(db, orders.Select(o => o.Id));
+        var costs = await PartsCostByOrderAsync(orders.Select(o => o.Id), db);
 
         var table = new ReportTable("Выручка и прибыль",
             $"{Period(from, to)}, {GroupingCaption(grouping)}",
@@ -67,7 +67,7 @@ public sealed partial class ReportService
 
         await using var db = await _dbFactory.CreateDbContextAsync();
         var orders = await PostedOrdersAsync(db, start, end);
-        var costs = await PartsCostAsync(db, orders.Select(o => o.Id));
+        var costs = await PartsCostByOrderAsync(orders.Select(o => o.Id), db);
 
         var table = new ReportTable("Прибыль по нарядам", Period(from, to),
             new ReportColumn("№ наряда", ReportColumnKind.Number),

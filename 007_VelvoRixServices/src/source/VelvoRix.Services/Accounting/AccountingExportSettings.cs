@@ -9,16 +9,16 @@ public sealed record AccountingExportSettings
     public static AccountingExportSettings Default { get; } = new();
 
     /// <summary>The period exported: the previous month by default.</summary>
-    public ExportPeriodKind Period { get; init; } = ExportPeriodKind.PreviousMonth;
+    public ExportPeriodKind Period { get; init; } = ExportPeriodKind.LastMonth;
 
-    /// <summary>The first day of a <see cref="ExportPeriodKind.Custom"/> period.</summary>
+    /// <summary>The first day of a <see cref="ExportPeriodKind.Arbitrary"/> period.</summary>
     public DateTime? From { get; init; }
 
-    /// <summary>The last day of a <see cref="ExportPeriodKind.Custom"/> period.</summary>
+    /// <summary>The last day of a <see cref="ExportPeriodKind.Arbitrary"/> period.</summary>
     public DateTime? To { get; init; }
 
     /// <summary>The buyers to include.</summary>
-    public PersonBuyers Persons { get; init; } = PersonBuyers.Both;
+    public PersonBuyers Persons { get; init; } = PersonBuyers.NotIndividuals;
 
     /// <summary>Whether payments on cash accounts are exported.</summary>
     public bool Cash { get; init; } = true;
@@ -45,10 +45,10 @@ public sealed record AccountingExportSettings
         DateTime quarter = new(today.Year, ((today.Month - 1) / 3 * 3) + 1, 1);
         return Period switch
         {
-            ExportPeriodKind.ThisMonth     => (month, month.AddMonths(1).AddDays(-1)),
+            ExportPeriodKind.CurrentMonth  => (month, month.AddMonths(1).AddDays(-1)),
             ExportPeriodKind.LastQuarter   => (quarter.AddMonths(-3), quarter.AddDays(-1)),
-            ExportPeriodKind.ThisQuarter   => (quarter, quarter.AddMonths(3).AddDays(-1)),
-            ExportPeriodKind.Custom => From is { } a && To is { } b ? (a.Date, b.Date) : (month.AddMonths(-1), month.AddDays(-1)),
+            ExportPeriodKind.CurrentQuarter => (quarter, quarter.AddMonths(3).AddDays(-1)),
+            ExportPeriodKind.Arbitrary => From is { } a && To is { } b ? (a.Date, b.Date) : (month.AddMonths(-1), month.AddDays(-1)),
             _                              => (month.AddMonths(-1), month.AddDays(-1)),
         };
     }
