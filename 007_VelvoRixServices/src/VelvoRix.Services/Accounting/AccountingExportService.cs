@@ -50,6 +50,62 @@ public sealed partial class AccountingExportService(
         return (export, EnterpriseData.Write(export, clock.Now, options.FormatVersion));
     }
 
+    /// <summary>Всё для выгрузки за период: проведённые наряды (и сводные документы автопарков) —
+    /// реализациями, оплаты по выбранным кассам, по желанию — приходы от поставщиков.
+    /// <paramref name="preview"/> — только посмотреть: номера документам не назначаются и не запоминаются.</summary>
+    public async Task<AccountingExport> BuildAsync(DateTime from, DateTime to, AccountingExportSettings options, bool preview = false)
+    {
+        if (to.Date < from.Date)
+            throw new ServiceException("Конец срока раньше начала.");
+        var (start, end) = (from.Date, to.Date.AddDays(1));
+
+        await using var db = await dbFactory.CreateDbContextAsync();
+        var organization = await ClosingDocumentService.SellerAsync(db);
+        var inn = organization.Inn.Trim();
+        var warnings = new List<string>();
+        var monthlyParks = (await fleet.SettingsAsync()).Docs == FleetDocsMode.Monthly;
+
+        // Граждане — одной строкой «Розничный покупатель» или каждый своим контрагентом.
+        var retail = new ExportParty(StableId.Of(inn, "retail"), PartyKind.Person, RetailBuyerName, null, null, null) { IsRetail = true };
+        ExportParty Buyer(Client client) =>
+            options.Persons == PersonBuyers.NotIndividuals && client.Type == ClientType.Person ? retail : ClientParty(inn, client);
+
+        var posted = await db.WorkOrders.AsNoTracking()
+            .Where(o => !o.IsDeleted && o.Status == WorkOrderStatus.Closed && o.ClosedAt >= start && o.ClosedAt < end)
+            .OrderBy(o => o.ClosedAt).ThenBy(o => o.Id)
+            .Select(o => new { o.Id, o.FleetDocumentId, o.ContractId }).ToListAsync();
+
+        var sales = new List<ExportSale>();
+        foreach (var fleetId in posted.Where(o => o.FleetDocumentId != null).Select(o => o.FleetDocumentId!.Value).Distinct())
+        {
+            var doc = await fleetDocs.SummaryDocumentAsync(fleetId);
+            var parked = await db.FleetDocuments.AsNoTracking().Include(d => d.Contract).ThenInclude(c => c!.Client).FirstAsync(d => d.Id == fleetId);
+            sales.Add(Sale(inn, $"summary|{fleetId}", doc.Number.ToString(), doc.Date, Buyer(parked.Contract!.Client!), doc, doc.SummaryOrders));
+        }
+        foreach (var o in posted.Where(o => o.FleetDocumentId == null))
+        {
+            if (o.ContractId != null && monthlyParks)
+            {
+                warnings.Add($"Наряд № {o.Id} — по договору со сводными документами за месяц: выгрузится со сводным документом.");
+                continue;
+            }
+            var order = await orders.GetAsync(o.Id);
+            var contract = o.ContractId is { } contractId ? await db.FleetContracts.AsNoTracking().FirstOrDefaultAsync(c => c.Id == contractId) : null;
+            var (number, date) = order.DocNumber is { } n && order.DocDate is { } d ? (n, d)
+                : preview ? (0, order.ClosedAt!.Value.Date) : await closing.AssignNumberAsync(o.Id);
+            var doc = await closing.ForExportAsync(order, organization, contract, number, date, preview);
+            sales.Add(Sale(inn, $"order|{o.Id}", doc.Number > 0 ? doc.Number.ToString() : $"ЗН-{o.Id}", doc.Date, Buyer(order.Client), doc, [o.Id]));
+        }
+
+        var payments = await PaymentsAsync(db, inn, start, end, options, Buyer, monthlyParks);
+        var receipts = options.Receipts ? await ReceiptsAsync(db, inn, start, end, warnings) : [];
+        return new AccountingExport(start, to.Date, OrganizationParty(inn, organization), organization.VatMode, sales, payments, receipts, warnings)
+        {
+            BankAccount = organization.SettlementAccount is null ? null
+                : new ExportBankAccount(organization.SettlementAccount, organization.Bik, organization.BankName, organization.CorrespondentAccount),
+        };
+    }
+
     private static async Task<List<ExportPayment>> PaymentsAsync(AppDbContext db, string inn, DateTime start, DateTime end, AccountingExportSettings options, Func<Client, ExportParty> buyer, bool monthlyParks)
     {
         var payments = await db.Payments.AsNoTracking()
