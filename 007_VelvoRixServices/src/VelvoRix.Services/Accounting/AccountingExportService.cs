@@ -9,12 +9,6 @@ using System.Text.Json;
 
 namespace VelvoRix.Services.Accounting;
 
-/// <param name="Sales">Гражданам сводятся в одну строку «Розничный покупатель» — так естественнее для бухгалтерии, чем корешки с ФИО.</param>
-public sealed record AccountingExport(DateTime From, DateTime To, ExportOrganization Organization, IReadOnlyList<ExportNomenclatureGroup> Groups, IReadOnlyList<ExportSale> Sales, IReadOnlyList<ExportPayment> Payments, IReadOnlyList<ExportReceipt> Receipts)
-{
-    public bool IsEmpty => Sales.Count == 0 && Payments.Count == 0 && Receipts.Count == 0;
-}
-
 /// <summary>
 /// Выгрузка для учётной программы предприятия в обмене 1С.
 /// </summary>
@@ -40,7 +34,7 @@ public sealed partial class AccountingExportService(
 
     public async Task SaveSettingsAsync(AccountingExportSettings value)
     {
-        if (value.Period == ExportPeriodKind.Custom && value is { From: { } from, To: { } to } && to.Date < from.Date)
+        if (value.Period == ExportPeriodKind.Arbitrary && value is { From: { } from, To: { } to } && to.Date < from.Date)
             throw new ServiceException("Конец срока раньше начала.");
         if (!EnterpriseData.Versions.Contains(value.FormatVersion))
             throw new ServiceException($"Версии формата {value.FormatVersion} нет среди проверенных: {string.Join(", ", EnterpriseData.Versions)}.");
@@ -56,12 +50,68 @@ public sealed partial class AccountingExportService(
         return (export, EnterpriseData.Write(export, clock.Now, options.FormatVersion));
     }
 
+    /// <summary>Всё для выгрузки за период: проведённые наряды (и сводные документы автопарков) —
+    /// реализациями, оплаты по выбранным кассам, по желанию — приходы от поставщиков.
+    /// <paramref name="preview"/> — только посмотреть: номера документам не назначаются и не запоминаются.</summary>
+    public async Task<AccountingExport> BuildAsync(DateTime from, DateTime to, AccountingExportSettings options, bool preview = false)
+    {
+        if (to.Date < from.Date)
+            throw new ServiceException("Конец срока раньше начала.");
+        var (start, end) = (from.Date, to.Date.AddDays(1));
+
+        await using var db = await dbFactory.CreateDbContextAsync();
+        var organization = await ClosingDocumentService.SellerAsync(db);
+        var inn = organization.Inn.Trim();
+        var warnings = new List<string>();
+        var monthlyParks = (await fleet.SettingsAsync()).Docs == FleetDocsMode.Monthly;
+
+        // Граждане — одной строкой «Розничный покупатель» или каждый своим контрагентом.
+        var retail = new ExportParty(StableId.Of(inn, "retail"), PartyKind.Person, RetailBuyerName, null, null, null) { IsRetail = true };
+        ExportParty Buyer(Client client) =>
+            options.Persons == PersonBuyers.NotIndividuals && client.Type == ClientType.Person ? retail : ClientParty(inn, client);
+
+        var posted = await db.WorkOrders.AsNoTracking()
+            .Where(o => !o.IsDeleted && o.Status == WorkOrderStatus.Closed && o.ClosedAt >= start && o.ClosedAt < end)
+            .OrderBy(o => o.ClosedAt).ThenBy(o => o.Id)
+            .Select(o => new { o.Id, o.FleetDocumentId, o.ContractId }).ToListAsync();
+
+        var sales = new List<ExportSale>();
+        foreach (var fleetId in posted.Where(o => o.FleetDocumentId != null).Select(o => o.FleetDocumentId!.Value).Distinct())
+        {
+            var doc = await fleetDocs.SummaryDocumentAsync(fleetId);
+            var parked = await db.FleetDocuments.AsNoTracking().Include(d => d.Contract).ThenInclude(c => c!.Client).FirstAsync(d => d.Id == fleetId);
+            sales.Add(Sale(inn, $"summary|{fleetId}", doc.Number.ToString(), doc.Date, Buyer(parked.Contract!.Client!), doc, doc.SummaryOrders));
+        }
+        foreach (var o in posted.Where(o => o.FleetDocumentId == null))
+        {
+            if (o.ContractId != null && monthlyParks)
+            {
+                warnings.Add($"Наряд № {o.Id} — по договору со сводными документами за месяц: выгрузится со сводным документом.");
+                continue;
+            }
+            var order = await orders.GetAsync(o.Id);
+            var contract = o.ContractId is { } contractId ? await db.FleetContracts.AsNoTracking().FirstOrDefaultAsync(c => c.Id == contractId) : null;
+            var (number, date) = order.DocNumber is { } n && order.DocDate is { } d ? (n, d)
+                : preview ? (0, order.ClosedAt!.Value.Date) : await closing.AssignNumberAsync(o.Id);
+            var doc = await closing.ForExportAsync(order, organization, contract, number, date, preview);
+            sales.Add(Sale(inn, $"order|{o.Id}", doc.Number > 0 ? doc.Number.ToString() : $"ЗН-{o.Id}", doc.Date, Buyer(order.Client), doc, [o.Id]));
+        }
+
+        var payments = await PaymentsAsync(db, inn, start, end, options, Buyer, monthlyParks);
+        var receipts = options.Receipts ? await ReceiptsAsync(db, inn, start, end, warnings) : [];
+        return new AccountingExport(start, to.Date, OrganizationParty(inn, organization), organization.VatMode, sales, payments, receipts, warnings)
+        {
+            BankAccount = organization.SettlementAccount is null ? null
+                : new ExportBankAccount(organization.SettlementAccount, organization.Bik, organization.BankName, organization.CorrespondentAccount),
+        };
+    }
+
     private static async Task<List<ExportPayment>> PaymentsAsync(AppDbContext db, string inn, DateTime start, DateTime end, AccountingExportSettings options, Func<Client, ExportParty> buyer, bool monthlyParks)
     {
         var payments = await db.Payments.AsNoTracking()
             .IgnoreQueryFilters()
             .Include(p => p.CashAccount).Include(p => p.Client).Include(p => p.WorkOrder)
-            .Where(p => !p.IsCanceled && p.Kind != PaymentKind.ManualWaiting && p.CashAccountId != null
+            .Where(p => !p.IsCanceled && p.Kind != PaymentKind.AdvanceOffset && p.CashAccountId != null
                 && p.Date >= start && p.Date < end)
             .OrderBy(p => p.Date).ThenBy(p => p.Id)
             .ToListAsync();
@@ -73,15 +123,15 @@ public sealed partial class AccountingExportService(
             if (account is null || !options.Includes(account.Type)) continue;
 
             var summaryId = p.WorkOrder is { Status: WorkOrderStatus.Closed } order
-                ? order.FleetDocumentId is { } docId ? StableId.Of(inn, $"summary|{docId}")
+                ? order.FleetDocumentId is { } docId ? (Guid?)StableId.Of(inn, $"summary|{docId}")
                     : order.ContractId is not null && monthlyParks ? null
                     : StableId.Of(inn, $"order|{order.Id}")
                 : null;
 
             var what = p.Kind switch
             {
-                PaymentKind.Return => "Возврат аванса",
-                PaymentKind.RefundOverpayment when p.WorkOrderId is { } id => $"Возврат оплаты по заказ-наряду № {id}",
+                PaymentKind.AdvanceRefund => "Возврат аванса",
+                PaymentKind.Refund when p.WorkOrderId is { } id => $"Возврат оплаты по заказ-наряду № {id}",
                 PaymentKind.Advance => string.IsNullOrWhiteSpace(p.Comment) ? "Аванс" : p.Comment.Trim(),
                 _ => p.WorkOrderId is { } id2 ? $"Оплата по заказ-наряду № {id2}" : "Оплата",
             };
@@ -111,7 +161,7 @@ public sealed partial class AccountingExportService(
                 warnings.Add($"У поставщика «{supplier.Name}» нет верного ИНН — 1С заведёт его новым контрагентом.");
 
             var party = new ExportParty(StableId.Of(inn, $"supplier|{supplier.Id}"),
-                kpp?.Length == 12 ? PartyKind.Person : PartyKind.Organization,
+                kpp?.Length == 12 ? PartyKind.Person : PartyKind.Company,
                 supplier.Name.Trim(), kpp, null, null);
 
             var lines = r.Lines.Select(l =>
@@ -126,7 +176,7 @@ public sealed partial class AccountingExportService(
                 r.Date.Date,
                 party,
                 lines,
-                r.PaymentMethod == SupplierPaymentMethod.Prepaid));
+                r.PaymentMethod == SupplierPaymentMethod.Cashless));
         }
         return result;
     }
