@@ -12,6 +12,9 @@ public static class Qty
 {
     private static readonly System.Globalization.CultureInfo Ru = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
 
+    /// <summary>Тысячных в одной единице учёта: целое количество делится на него без остатка.</summary>
+    public const long Scale = 1000;
+
     /// <summary>Показать: 12_500 → «12,5», 3_000 → «3».</summary>
     public static string Format(long thousandths) => (thousandths / 1000m).ToString("0.###", Ru);
 

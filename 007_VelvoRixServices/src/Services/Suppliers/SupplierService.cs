@@ -206,7 +206,7 @@ public sealed class SupplierOrderingService(
         {
             Date = today,
             SupplierId = supplierId,
-            Source = ReceiptSource.Supplier,
+            Source = ReceiptSource.Api,
             Comment = $"Заказ от {today:dd.MM.yyyy} отправляется поставщику",
             Delivery = ReceiptDelivery.Sending,
             OrderedAt = clock.Now,
@@ -286,7 +286,7 @@ public sealed class SupplierOrderingService(
             {
                 Date = today,
                 SupplierId = supplierId,
-                Source = ReceiptSource.Supplier,
+                Source = ReceiptSource.Api,
                 OrderedAt = receipt.OrderedAt,
                 PlannedPayment = payment,
                 ExpectedDate = receipt.ExpectedDate,
@@ -329,13 +329,13 @@ public sealed class SupplierOrderingService(
         receipt.Comment = $"Заказ № {numbers} от {today:dd.MM.yyyy} — оформлен из программы, " +
                           (payment == SupplierPaymentMethod.Cashless ? "безнал" : "наличными при доставке") +
                           (checkout.Message is { } msg ? $". {supplier.Name}: {msg}" : "");
-        receipt.Delivery = ReceiptDelivery.Ordered;
+        receipt.Delivery = ReceiptDelivery.Awaiting;
         receipt.ExpectedDate = ordered.Max(o => o.Purchase.Choice.Offer.Arrives(today));
         foreach (var (purchase, quantity, price) in ordered)
             await SupplierApiService.RememberAsync(db, supplierId,
                 new SupplierOrderLine(
                     SupplierParsing.PlainArticle(purchase.Choice.Article), purchase.Choice.Brand,
-                    purchase.Product.Name, quantity, price),
+                    purchase.Product.Name, quantity, price, null),
                 purchase.Product.Id);
         try
         {

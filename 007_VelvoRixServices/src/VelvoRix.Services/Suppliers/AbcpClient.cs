@@ -33,7 +33,7 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
     private string Name => site.Name;
 
     public SupplierApiKind Kind => site.Kind;
-    public SupplierOrderingNeeds Needs { get; } = new(CancelPositions: true, AlwaysAddress: true, AlwaysFingerprint: false, DeliveryFollowsAddress: false);
+    public SupplierOrderingNeeds Needs { get; } = new(Address: true, Payment: true, Requisite: false, Contact: false);
     public bool AsksToCancel => true;
 
     /// <summary>Пароль в том виде, в каком его требует сайт: MD5 от пароля (см. документацию).</summary>
@@ -153,7 +153,7 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
         SupplierApiSettings settings, SupplierOrderOptions options, SupplierPaymentMethod payment,
         IReadOnlyList<SupplierCheckoutLine> lines, SupplierApiLog log, CancellationToken cancel)
     {
-        var ostatok = lines.FirstOrDefault(l => l.Quantity % Qty.Thousand != 0);
+        var ostatok = lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0);
         if (ostatok is not null)
             throw new ServiceException($"{Name} принимает только целое количество: {ostatok.Article} — {Qty.Format(ostatok.Quantity)}.");
 
@@ -170,7 +170,7 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
                 ($"positions[{i}][supplierCode]", fix),
                 ($"positions[{i}][itemKey]", item),
                 // Целым числом штук.
-                ($"positions[{i}][quantity]", (line.Quantity / Qty.Thousand).ToString(CultureInfo.InvariantCulture)),
+                ($"positions[{i}][quantity]", (line.Quantity / Qty.Scale).ToString(CultureInfo.InvariantCulture)),
             ]);
         }
         var payment2 = options.PaymentId(payment);
@@ -356,7 +356,7 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
             SupplierParsing.Number(SupplierJson.Str(row, "availability")) is decimal units and > 0 ? Qty.FromUnits(units) : null,
             days is >= 0 ? (int)Math.Ceiling(days.Value / 24) : null,
             null,
-            SupplierParsing.Number(SupplierJson.Str(row, "packing")) is decimal p and > 1 ? Qty.FromUnits(p) : Qty.Thousand,
+            SupplierParsing.Number(SupplierJson.Str(row, "packing")) is decimal p and > 1 ? Qty.FromUnits(p) : Qty.Scale,
             // Пометка предложения: описание поставщика или его код и отметка «без возврата».
             ((SupplierJson.Str(row, "supplierDescription", "distributorCode")?.Trim() is { Length: > 0 } d ? d : null) +
                 (Flag(SupplierJson.Str(row, "noReturn")) ? " · без возврата" : "")).Trim([' ', '·']) is { Length: > 0 } batch
@@ -470,7 +470,7 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
         // Нет цены — считаем её из суммы по позиции, делённой на количество.
         var unit = SupplierParsing.Kopecks(SupplierJson.Str(position, "price", "priceOut"))
             ?? (SupplierParsing.Kopecks(SupplierJson.Str(position, "sum", "totalPrice")) is { } sum
-                ? (long)Math.Round((decimal)sum * Qty.Thousand / quantity)
+                ? (long)Math.Round((decimal)sum * Qty.Scale / quantity)
                 : 0);
         return new SupplierOrderLine(
             number.Trim(),

@@ -22,8 +22,8 @@ public sealed class AutoEuroClient : ISupplierOrdersClient, ISupplierOrderingCli
     public AutoEuroClient(SupplierHttp http)
     {
         this.http = http;
-        Needs = new SupplierOrderingNeeds(FileSalt: false, Warehouse: false,
-            Delivery: true, Office: false, Payment: null, Bonus: null);
+        Needs = new SupplierOrderingNeeds(Address: false, Payment: false,
+            Requisite: true, Contact: false, RequisiteCaption: null, RequisitesWord: null);
     }
 
     public VelvoRix.Data.Entities.SupplierApiKind Kind =>
@@ -288,11 +288,11 @@ public sealed class AutoEuroClient : ISupplierOrdersClient, ISupplierOrderingCli
         var where_ = SupplierJson.Str(offer, "warehouse_name")?.Trim() is { Length: > 0 } w ? w
                      : here ? "склад АвтоЕвро" : "под заказ";
         return new SupplierOffer(id, price,
-            Quantity: SupplierParsing.Quantity(SupplierJson.Str(offer, "amount")), // доступно
-            DispatchAfterDays: availableOn is null ? 0 : null,
-            AvailableOn: availableOn,
-            Package: packing,
-            Warehouse: where_ + rejects);
+            Available: SupplierParsing.Quantity(SupplierJson.Str(offer, "amount")), // доступно
+            Days: availableOn is null ? 0 : null,
+            Date: availableOn,
+            Multiplicity: packing,
+            Place: where_ + rejects);
     }
 
     /// <summary>
@@ -308,7 +308,7 @@ public sealed class AutoEuroClient : ISupplierOrdersClient, ISupplierOrderingCli
             throw new ServiceException("АвтоЕвро не принял заказ" + (reason is { Length: > 0 } ? ": " + reason : ".") + " Подробности — в журнале обмена.");
         return new SupplierCheckoutResult(
             Numbers: [id.Trim()],
-            Message: string.IsNullOrEmpty(reason) ? null : reason, Rejected: null, Waiting: null, Credit: 0);
+            Message: string.IsNullOrEmpty(reason) ? null : reason, Taken: null, Refused: null, Delivery: 0);
     }
 
     /// <summary>
@@ -338,7 +338,7 @@ public sealed class AutoEuroClient : ISupplierOrdersClient, ISupplierOrderingCli
             SupplierJson.Str(position, "brand")?.Trim(),
             SupplierJson.Str(position, "name")?.Trim() ?? code.Trim(), quantity,
             SupplierParsing.Kopecks(SupplierJson.Str(position, "price")) ?? 0,
-            Status: SupplierJson.Str(position, "status")?.Trim(), Reserved: null, Archived: false, Note: null);
+            Status: SupplierJson.Str(position, "status")?.Trim(), Cancelled: null, Delivered: false, Unit: null);
     }
 
     // ------------------------------------------------------------------ misc

@@ -201,7 +201,7 @@ public sealed class AutotradeClient : ISupplierOrdersClient, ISupplierOrderingCl
         else
         {
             method = "createDocUnconfirmedOrder";
-            parameters["payment_type"] = payment == SupplierPaymentMethod.OnDelivery ? "at_receive" : "with_balance";
+            parameters["payment_type"] = payment == SupplierPaymentMethod.Cash ? "at_receive" : "with_balance";
             parameters["items"] = lines.Select(l =>
             {
                 Dictionary<string, object?> item = new() { ["article"] = l.Article };

@@ -105,7 +105,7 @@ public sealed class CheaperReorderService(IDbContextFactory<AppDbContext> dbFact
         await using var db = await dbFactory.CreateDbContextAsync();
         var pending = await db.Receipts.AsNoTracking()
             .Include(r => r.Lines).ThenInclude(l => l.Product)
-            .Where(r => r.Delivery == ReceiptDelivery.FromSupplier && r.ExternalOrderId != null)
+            .Where(r => r.Delivery == ReceiptDelivery.Awaiting && r.ExternalOrderId != null)
             .ToListAsync(cancel);
         var lines = pending.SelectMany(r => r.Lines.Select(l => new { Receipt = r, Line = l, l.Product }))
             .Where(x => !x.Line.IsDelivered && !x.Line.IsCancelled && x.Line.SupplierArticle != null
@@ -222,7 +222,7 @@ public sealed class CheaperReorderService(IDbContextFactory<AppDbContext> dbFact
         try
         {
             result = await ordering.OrderAsync(suggestion.ToSupplierId, [new PurchaseLine(product, offer, quantity)],
-                old?.PlannedPayment ?? SupplierPaymentMethod.Invoice, cancel);
+                old?.PlannedPayment ?? SupplierPaymentMethod.Cashless, cancel);
         }
         catch (ServiceException ex) when (ex is not SupplierOrderUnsureException)
         {
@@ -253,14 +253,14 @@ public sealed class CheaperReorderService(IDbContextFactory<AppDbContext> dbFact
     public static string? Cabinet(SupplierApiKind kind) => kind switch
     {
         SupplierApiKind.Rossko => "https://rossko.ru",
-        SupplierApiKind.Europarts => "https://shop.autoeuro.ru",
+        SupplierApiKind.AutoEuro => "https://shop.autoeuro.ru",
         SupplierApiKind.Armtek => "https://etp.armtek.ru",
         SupplierApiKind.Autotrade => "https://sklad.autotrade.su",
-        SupplierApiKind.Autopartner => "https://forum-auto.ru",
-        SupplierApiKind.Intertool => "https://shate-m.ru",
-        SupplierApiKind.Autokontinent => "https://autopiter.ru",
-        SupplierApiKind.Leader => "https://b2b.ixora-auto.ru",
-        SupplierApiKind.Cherrycar => "https://b2b.4tochki.ru",
+        SupplierApiKind.ForumAuto => "https://forum-auto.ru",
+        SupplierApiKind.ShateM => "https://shate-m.ru",
+        SupplierApiKind.Autopiter => "https://autopiter.ru",
+        SupplierApiKind.Ixora => "https://b2b.ixora-auto.ru",
+        SupplierApiKind.FourTochki => "https://b2b.4tochki.ru",
         _ => AbcpSite.Of(kind)?.Cabinet,
     };
 

@@ -33,8 +33,8 @@ public sealed class FourTochkiClient(SupplierHttp http) : ISupplierOrdersClient,
 
     public VelvoRix.Data.Entities.SupplierApiKind Kind => VelvoRix.Data.Entities.SupplierApiKind.FourTochki;
 
-    public SupplierOrderingNeeds Needs { get; } = new(Certificate: false, CertificateOnlyBcc: false,
-        PickupId: false, DeliveryId: false, ClientCode: null, Credentials: null);
+    public SupplierOrderingNeeds Needs { get; } = new(Address: false, Payment: false,
+        Requisite: false, Contact: false, RequisiteCaption: null, RequisitesWord: null);
 
     /// <summary>Тестовый заказ (<c>is_test</c>): <c>false</c> — настоящий.</summary>
     internal bool TestOrders { get; set; }

@@ -31,8 +31,8 @@ public sealed partial class ShateMClient : ISupplierOrdersClient, ISupplierOrder
 	public ShateMClient(SupplierHttp http)
 	{
 		_http = http;
-		Needs = new SupplierOrderingNeeds(HasRequisites: true, HasPick: false, HasDelivery: true, HasDeliveryAddress: true,
-			RequisiteLabel: "Договор *", RequisiteNoun: "договоров");
+		Needs = new SupplierOrderingNeeds(Address: true, Payment: false, Requisite: true, Contact: true,
+			RequisiteCaption: "Договор *", RequisitesWord: "договоров");
 	}
 
 	public SupplierApiKind Kind => SupplierApiKind.ShateM;

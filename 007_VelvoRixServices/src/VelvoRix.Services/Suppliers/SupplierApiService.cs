@@ -19,7 +19,7 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
         SupplierApiKind.AutoEuro => "api.autoeuro.ru",
         SupplierApiKind.Armtek => "ws.armtek.ru",
         SupplierApiKind.Autotrade => "api2.autotrade.su",
-        SupplierApiKind.Forum => "api.forum-auto.ru",
+        SupplierApiKind.ForumAuto => "api.forum-auto.ru",
         SupplierApiKind.ShateM => "api.shate-m.ru",
         SupplierApiKind.Autopiter => "service.autopiter.ru",
         SupplierApiKind.Ixora => "ws.ixora-auto.ru",
@@ -32,7 +32,7 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
         k => DefaultAddress(k) is { } a && string.Equals(a, address?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Нужны ли логин и пароль помимо ключей.</summary>
-    public static bool UsesLogin(SupplierApiKind kind) => kind is SupplierApiKind.Armtek or SupplierApiKind.Forum
+    public static bool UsesLogin(SupplierApiKind kind) => kind is SupplierApiKind.Armtek or SupplierApiKind.ForumAuto
         or SupplierApiKind.Autopiter or SupplierApiKind.FourTochki || AbcpSite.Of(kind) is not null;
 
     /// <summary>Поставщики, у которых загрузка заказов по API настроена.</summary>
@@ -280,7 +280,7 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
             {
                 Date = clock.Now.Date,
                 SupplierId = supplier.Id,
-                Source = order.File is null ? ReceiptSource.Matching : ReceiptSource.Invoice,
+                Source = order.File is null ? ReceiptSource.Api : ReceiptSource.Excel,
                 ExternalOrderId = number,
                 SupplierDocNumber = number,
                 Comment = order.File is null
@@ -290,8 +290,8 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
                         (order.Delivery > 0 ? $". Доставка {Money.FormatRub(order.Delivery)} — добавьте её к отданной сумме при проведении" : ""),
                 Lines = lines,
                 // Счёт из файла — электронный документ; заказ по API ждёт у поставщика, пока выдано не всё.
-                Delivery = order.File is not null ? ReceiptDelivery.Electronic
-                    : withdrawal ? ReceiptDelivery.AtSupplier : ReceiptDelivery.Complete,
+                Delivery = order.File is not null ? ReceiptDelivery.None
+                    : withdrawal ? ReceiptDelivery.Awaiting : ReceiptDelivery.Delivered,
                 OrderedAt = order.File is null ? order.Date ?? clock.Now : null,
                 DeliveredAt = order.File is { } || withdrawal ? null : clock.Now,
             }).Entity;
@@ -339,7 +339,7 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
     {
         draft.ExternalOrderId = order.Number;
         draft.SupplierDocNumber = order.Number;
-        draft.Delivery = ReceiptDelivery.AtSupplier;
+        draft.Delivery = ReceiptDelivery.Awaiting;
         draft.Comment = $"Заказ № {order.Number} от {draft.OrderedAt:dd.MM.yyyy} — оформлен из программы; " +
             $"ответ поставщика не пришёл, заказ найден у него {now:dd.MM HH:mm}" +
             (draft.PlannedPayment == SupplierPaymentMethod.Cashless ? ". Безнал — проведите приход" : "");
@@ -445,7 +445,7 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
                 throw new ServiceException("Иксора: введите ключ безопасности (AuthCode) — его выдаёт менеджер после заявки на веб-сервис.");
             case SupplierApiKind.ShateM when settings.Secret1 is null:
                 throw new ServiceException("Шате-М: введите ключ API — его выдаёт менеджер Шате-М.");
-            case SupplierApiKind.Forum when settings.Login is null || settings.Secret1 is null:
+            case SupplierApiKind.ForumAuto when settings.Login is null || settings.Secret1 is null:
                 throw new ServiceException("Форум-Авто: укажите логин и пароль от веб-сервиса Форум-Авто (их дают при подключении к сервису).");
         }
         if (AbcpSite.Of(settings.Kind) is { } site && (settings.Login is null || settings.Secret1 is null))

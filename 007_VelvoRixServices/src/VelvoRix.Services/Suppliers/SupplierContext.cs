@@ -17,7 +17,7 @@ internal static class SupplierJson
         }
     }
 
-    public static JsonElement? Property(JsonElement obj, string name)
+    public static JsonElement? Property(this JsonElement obj, string name)
     {
         if (obj.ValueKind != JsonValueKind.Object) return null;
         foreach (var prop in obj.EnumerateObject())
@@ -25,7 +25,7 @@ internal static class SupplierJson
         return null;
     }
 
-    public static string? Str(JsonElement obj, params string[] names)
+    public static string? Str(this JsonElement obj, params string[] names)
     {
         foreach (var name in names)
         {

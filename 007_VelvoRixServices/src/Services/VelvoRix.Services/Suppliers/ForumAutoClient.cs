@@ -149,12 +149,12 @@ public sealed class ForumAutoClient(SupplierHttp http) : ISupplierOrdersClient, 
                     var row = order.Rows.FirstOrDefault(r => SupplierJson.Str(r, "gid")?.Trim() == line.StockId);
                     if (row.ValueKind == JsonValueKind.Object)
                     {
-                        taken.Add(new SupplierCheckoutItem(SupplierJson.Str(row, "nr")?.Trim() ?? line.Article, SupplierJson.Str(row, "brand")?.Trim() ?? line.Brand, line.StockId, SupplierParsing.Quantity(SupplierJson.Str(row, "k1")), SupplierParsing.Kopecks(SupplierJson.Str(row, "price")) is > 0 and var price ? price : null));
+                        taken.Add(new SupplierCheckoutItem(SupplierJson.Str(row, "nr")?.Trim() ?? line.Article, SupplierJson.Str(row, "brand")?.Trim() ?? line.Brand, line.StockId, SupplierParsing.Quantity(SupplierJson.Str(row, "k1")), SupplierParsing.Kopecks(SupplierJson.Str(row, "price")) is > 0 and var price ? price : null, null));
                     }
                 }
                 if (!taken.Any(t => t.StockId == line.StockId))
                 {
-                    taken.Add(new SupplierCheckoutItem(line.Article, line.Brand, line.StockId, line.Quantity, null));
+                    taken.Add(new SupplierCheckoutItem(line.Article, line.Brand, line.StockId, line.Quantity, null, null));
                 }
             }
             catch (ForumAutoException e) when (e.Code is not ServiceDown and not (>= WrongLogin and <= Blocked))
@@ -234,7 +234,7 @@ public sealed class ForumAutoClient(SupplierHttp http) : ISupplierOrdersClient, 
         var parameters = new List<(string, string)> { ("login", settings.Login.Trim()), ("pass", settings.Secret1) };
         parameters.AddRange(query);
         var url = new Uri(server, "v2/" + method + "?" + string.Join("&", parameters.Select(p => Uri.EscapeDataString(p.Item1) + "=" + Uri.EscapeDataString(p.Item2))));
-        log.Add("Запрос GET " + log.Mask(url.ToString()));
+        log.Add("Запрос GET " + log.Mask(url.ToString()), null);
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         var body = await http.SendAsync(request, Name, cancel);
         log.Add("Ответ", body);

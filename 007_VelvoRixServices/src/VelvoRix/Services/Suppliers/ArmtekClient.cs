@@ -23,8 +23,8 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
     private readonly ConcurrentDictionary<string, Dictionary<string, string>> _stores = new();
 
     public SupplierApiKind Kind => SupplierApiKind.Armtek;
-    public SupplierOrderingNeeds Needs { get; } = new(AskDelivery: false, AskPayment: false, AskRequisite: true,
-        AskProgram: false, RequisiteLabel: "Покупатель (на кого оформляется заказ) *", RequisitesPlural: "покупателей");
+    public SupplierOrderingNeeds Needs { get; } = new(Address: false, Payment: false, Requisite: true,
+        Contact: false, RequisiteCaption: "Покупатель (на кого оформляется заказ) *", RequisitesWord: "покупателей");
 
     private const string DefaultDelivery = "-";
 
@@ -105,7 +105,7 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
     }
 
     public async Task<SupplierCheckoutResult> CheckoutAsync(SupplierApiSettings settings, SupplierOrderOptions options,
-        SupplierPaymentMethod? payment, IReadOnlyList<SupplierCheckoutLine> lines,
+        SupplierPaymentMethod payment, IReadOnlyList<SupplierCheckoutLine> lines,
         SupplierApiLog log, CancellationToken cancel)
     {
         if (lines.FirstOrDefault(l => l.Quantity % 1000 != 0) is { } bad)

@@ -51,14 +51,14 @@ internal static class SupplierSoap
             : (doc, (Text(fault, "faultstring") ?? Text(fault, "Text") ?? fault.Value).Trim());
     }
 
-    public static XElement? Find(XContainer root, string name) =>
+    public static XElement? Find(this XContainer root, string name) =>
         root.Descendants().FirstOrDefault(e => e.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase));
 
-    public static IEnumerable<XElement> All(XContainer root, string name) =>
+    public static IEnumerable<XElement> All(this XContainer root, string name) =>
         root.Descendants().Where(e => e.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Текст дочернего элемента по первому совпавшему имени (имена поставщика разнятся).</summary>
-    public static string? Text(XElement parent, params string[] names)
+    public static string? Text(this XElement parent, params string[] names)
     {
         foreach (var name in names)
         {

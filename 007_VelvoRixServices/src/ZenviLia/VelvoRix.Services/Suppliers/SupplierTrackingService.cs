@@ -45,7 +45,7 @@ public sealed class SupplierTrackingService
 
             await using var db = await _dbFactory.CreateDbContextAsync();
             var candidates = await db.Receipts.Include(r => r.Lines).Include(r => r.Supplier)
-                .Where(r => r.Delivery == ReceiptDelivery.Pending && r.ExternalOrderId != null && r.Supplier.ApiKind != SupplierApiKind.None)
+                .Where(r => r.Delivery == ReceiptDelivery.Awaiting && r.ExternalOrderId != null && r.Supplier.ApiKind != SupplierApiKind.None)
                 .ToListAsync(cancel);
 
             var changed = 0;
@@ -118,9 +118,9 @@ public sealed class SupplierTrackingService
                     pool.Remove(claimed[0]);
                     settled++;
                 }
-                else if (draft.Delivery == ReceiptDelivery.Cancelled)
+                else if (draft.Delivery == ReceiptDelivery.Sending)
                 {
-                    draft.Delivery = ReceiptDelivery.Draft;
+                    draft.Delivery = ReceiptDelivery.Unsure;
                     foreach (var line in draft.Lines) { line.SupplierStatus = "неизвестно, принят ли заказ"; }
                     settled++;
                 }
