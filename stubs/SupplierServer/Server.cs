@@ -1,0 +1,72 @@
+// Стенд поставщиков: один HTTP-сервер на loopback (127.0.0.1, свободный порт). Отвечает на вызовы клиентов
+// Шате-М (api/v1/…), Иксоры (soap/ApiService.asmx/…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
+// Адрес сервера (Address) ставится клиентам адресом API в карточке поставщика.
+using System.Collections.Specialized;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Web;
+
+namespace SupplierServer;
+
+/// <summary>Запрос, как его видит стенд: метод, путь без первой «/», параметры адреса и тело.</summary>
+public sealed record Call(string Method, string Path, NameValueCollection Query, string Body, string? Authorization)
+{
+    public NameValueCollection Form => HttpUtility.ParseQueryString(Body);
+}
+
+public sealed record Reply(int Status, string Body, string ContentType = "application/json");
+
+public sealed class Server : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly object _gate = new();
+
+    public Server()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Address = $"http://127.0.0.1:{port}";
+        _listener.Prefixes.Add(Address + "/");
+        _listener.Start();
+        _ = Task.Run(LoopAsync);
+    }
+
+    public string Address { get; }
+    public Shop ShateM { get; } = new("Шате-М");
+    public Shop Ixora { get; } = new("Иксора");
+    public Shop Abcp { get; } = new("Авторусь");
+
+    private async Task LoopAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { return; }
+            _ = Task.Run(() => Answer(context));
+        }
+    }
+
+    private void Answer(HttpListenerContext context)
+    {
+        var request = context.Request;
+        using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+        var call = new Call(request.HttpMethod, request.Url!.AbsolutePath.TrimStart('/'),
+            HttpUtility.ParseQueryString(request.Url.Query), reader.ReadToEnd(), request.Headers["Authorization"]);
+        Reply reply;
+        lock (_gate)
+            reply = call.Path.StartsWith("api/v1/", StringComparison.Ordinal) ? ShateMApi.Answer(ShateM, call)
+                : call.Path.StartsWith(IxoraApi.Prefix, StringComparison.Ordinal) ? IxoraApi.Answer(Ixora, call)
+                : AbcpApi.Answer(Abcp, call);
+        var bytes = Encoding.UTF8.GetBytes(reply.Body);
+        context.Response.StatusCode = reply.Status;
+        context.Response.ContentType = reply.ContentType + "; charset=utf-8";
+        context.Response.OutputStream.Write(bytes);
+        context.Response.Close();
+    }
+
+    public void Dispose() => _listener.Close();
+}
