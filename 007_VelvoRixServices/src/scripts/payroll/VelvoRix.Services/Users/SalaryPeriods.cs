@@ -234,5 +234,11 @@ public sealed class SalaryCalendar
         public int Days => (To - From).Days + 1;
 
         public bool Covers(DateTime moment) => moment.Date >= FirstDay && moment.Date <= LastDay;
+
+        /// <summary>How the month is named in reports: «Май» for a calendar month, otherwise its dates.</summary>
+        public string Title => SalaryPeriods.Caption(From, To, DateTime.Today);
+
+        /// <summary>The day the month is paid: the one after its last day.</summary>
+        public DateTime? PayedOn => To.AddDays(1);
     }
 }
