@@ -40,8 +40,9 @@ internal sealed class Torg12Form(ClosingDocument doc) : IDocument
                     .Text($"ТОВАРНАЯ НАКЛАДНАЯ № {doc.Number} от {doc.Date:dd.MM.yyyy}").Bold().FontSize(10);
                 c.Item().Element(Table);
 
-                c.Item().PaddingTop(4).Text($"Товарная накладная имеет приложение на ____ листах и содержит " +
-                                            $"{RuWords.Number(parts.Count, female: true)} порядковых номеров записей");
+                c.Item().PaddingTop(4).Text("Товарная накладная имеет приложение на ____ листах и содержит " +
+                                            RuWords.Number(parts.Count) + " " + RuWords.Plural(parts.Count, "порядковый номер",
+                                                "порядковых номера", "порядковых номеров") + " записей");
                 c.Item().Text("Всего отпущено на сумму: " + RuWords.Money(parts.Sum(l => l.Gross))).Bold();
 
                 c.Item().PaddingTop(6).Row(row =>
