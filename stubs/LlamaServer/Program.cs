@@ -1,0 +1,89 @@
+// Простая замена llama-server (llama.cpp) для тестов: языковой модели здесь нет.
+// Слушает 127.0.0.1:--port, отвечает на GET /health и POST /v1/chat/completions. Ответ собирается по JSON-схеме
+// из response_format и по тексту вопроса: строки «— …» вопроса — предложения, слова в «…» — сказанное;
+// поле, которое вопрос описывает как фамилию или имя, получает слова сказанного с большой буквы, прочее — пусто.
+using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+string? Arg(string name) => Array.IndexOf(args, name) is >= 0 and var i && i + 1 < args.Length ? args[i + 1] : null;
+
+if (args.Contains("--list-devices"))
+{
+    Console.WriteLine("Available devices:"); // видеокарт здесь нет
+    return 0;
+}
+if (Arg("--model") is not { } model || !File.Exists(model))
+{
+    Console.Error.WriteLine($"error: failed to load model '{Arg("--model")}'");
+    return 1;
+}
+
+using var listener = new HttpListener();
+listener.Prefixes.Add($"http://{Arg("--host") ?? "127.0.0.1"}:{Arg("--port") ?? "8080"}/");
+listener.Start();
+Console.Error.WriteLine("server is listening");
+while (true)
+{
+    var context = await listener.GetContextAsync();
+    var (code, body) = context.Request.Url!.AbsolutePath switch
+    {
+        "/health" => (200, new JsonObject { ["status"] = "ok" }),
+        "/v1/chat/completions" when context.Request.HttpMethod == "POST" => Complete(
+            JsonNode.Parse(await new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEndAsync())!),
+        _ => (404, new JsonObject { ["error"] = new JsonObject { ["message"] = "File Not Found" } }),
+    };
+    var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
+    context.Response.StatusCode = code;
+    context.Response.ContentType = "application/json; charset=utf-8";
+    await context.Response.OutputStream.WriteAsync(bytes);
+    context.Response.Close();
+}
+
+static (int, JsonObject) Complete(JsonNode request)
+{
+    var prompt = request["messages"]!.AsArray().Last(m => (string?)m?["role"] == "user")?["content"]!.GetValue<string>();
+    var schema = request["response_format"]?["json_schema"]?["schema"] ?? request["response_format"]?["schema"];
+    var answer = schema is null ? prompt : Fill(schema, prompt).ToJsonString();
+    return (200, new JsonObject
+    {
+        ["object"] = "chat.completion",
+        ["choices"] = new JsonArray(new JsonObject
+        {
+            ["index"] = 0,
+            ["finish_reason"] = "stop",
+            ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = answer },
+        }),
+    });
+}
+
+static JsonNode? Fill(JsonNode schema, string prompt, string name = "")
+{
+    var quoted = Regex.Matches(prompt, "«([^«»]*)»");
+    var said = quoted.Count > 0 ? quoted[^1].Groups[1].Value : prompt;
+    var items = schema["items"]?["type"]?.GetValue<string>();
+    switch ((string?)schema["type"])
+    {
+        case "object":
+            var result = new JsonObject();
+            foreach (var (key, property) in schema["properties"]?.AsObject() ?? [])
+                result[key] = Fill(property!, prompt, key);
+            return result;
+        case "array" when items == "string":
+            var lines = prompt.Split('\n').Where(l => l.StartsWith("— ")).Select(l => l[2..].Trim() + ".").ToList();
+            if (lines.Count == 0) lines = said.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            return new JsonArray(lines.Take((int?)schema["maxItems"] ?? lines.Count).Select(l => (JsonNode)l!).ToArray());
+        case "array":
+            return new JsonArray();
+        case "integer" or "number":
+            return 0;
+        case "string" when schema["enum"] is JsonArray values:
+            return values.FirstOrDefault(v => said.Contains((string)v!, StringComparison.OrdinalIgnoreCase))?.DeepClone()
+                ?? values[^1]!.DeepClone();
+        default:
+            var described = Regex.Match(prompt, Regex.Escape(name) + @" — ([^;]*)");
+            if (name.Length == 0 || !described.Success || !Regex.IsMatch(described.Groups[1].Value, "фамили|имя")) return "";
+            return string.Join(' ', Regex.Matches(said, @"\p{L}+").Skip(1).Select(m => m.Value).Where(w => char.IsUpper(w[0])));
+    }
+}
