@@ -3,6 +3,8 @@
 // из response_format и по тексту вопроса: строки «— …» вопроса — предложения, слова в «…» — сказанное;
 // поле, которое вопрос описывает как фамилию или имя, получает слова сказанного с большой буквы, прочее — пусто.
 using System.Net;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -34,7 +36,7 @@ while (true)
             JsonNode.Parse(await new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEndAsync())!),
         _ => (404, new JsonObject { ["error"] = new JsonObject { ["message"] = "File Not Found" } }),
     };
-    var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
+    var bytes = Encoding.UTF8.GetBytes(body.ToJsonString(Plain));
     context.Response.StatusCode = code;
     context.Response.ContentType = "application/json; charset=utf-8";
     await context.Response.OutputStream.WriteAsync(bytes);
@@ -45,7 +47,7 @@ static (int, JsonObject) Complete(JsonNode request)
 {
     var prompt = request["messages"]!.AsArray().Last(m => (string?)m?["role"] == "user")?["content"]!.GetValue<string>();
     var schema = request["response_format"]?["json_schema"]?["schema"] ?? request["response_format"]?["schema"];
-    var answer = schema is null ? prompt : Fill(schema, prompt).ToJsonString();
+    var answer = schema is null ? prompt : Fill(schema, prompt)!.ToJsonString(Plain);
     return (200, new JsonObject
     {
         ["object"] = "chat.completion",
@@ -86,4 +88,10 @@ static JsonNode? Fill(JsonNode schema, string prompt, string name = "")
             if (name.Length == 0 || !described.Success || !Regex.IsMatch(described.Groups[1].Value, "фамили|имя")) return "";
             return string.Join(' ', Regex.Matches(said, @"\p{L}+").Skip(1).Select(m => m.Value).Where(w => char.IsUpper(w[0])));
     }
+}
+
+partial class Program
+{
+    // Как настоящий сервер: русские буквы в JSON — как есть, не \uXXXX.
+    private static readonly JsonSerializerOptions Plain = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 }
