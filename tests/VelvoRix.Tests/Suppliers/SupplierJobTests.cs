@@ -1,0 +1,131 @@
+using System.Xml.Linq;
+using Microsoft.EntityFrameworkCore;
+using VelvoRix.Data.Entities;
+using VelvoRix.Services;
+using VelvoRix.Services.Reports;
+using VelvoRix.Services.Suppliers;
+
+namespace VelvoRix.Tests.Suppliers;
+
+/// <summary>Работа с поставщиками через службы программы; сайты поставщиков — стенд на loopback.</summary>
+public sealed class SupplierJobTests : IAsyncLifetime
+{
+    private SupplierStand _stand = null!;
+
+    public async Task InitializeAsync() => _stand = await SupplierStand.StartAsync();
+
+    public async Task DisposeAsync() => await _stand.DisposeAsync();
+
+    [Fact]
+    public async Task Article_is_searched_at_two_suppliers_and_the_fastest_covering_offer_is_chosen()
+    {
+        var shate = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
+        var abcp = await _stand.SupplierAsync("Авторусь", SupplierApiKind.Autorus);
+        var product = await _stand.ProductAsync("OC 90", "KNECHT", "Фильтр масляный");
+        _stand.Server.ShateM.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 2);
+        _stand.Server.ShateM.Add("OC 90", "KNECHT", "Фильтр", 800m, 5, 2);
+        _stand.Server.ShateM.Add("OC90", "KNECHT", "Фильтр", 500m, 5, 9);
+        _stand.Server.Abcp.Add("OC 90", "KNECHT", "Фильтр", 600m, 1, 1);      // одной штуки мало
+        _stand.Server.Abcp.Add("OC 90", "KNECHT", "Фильтр", 700m, 10, 4);
+        _stand.Server.Abcp.Add("OC 90", "MAHLE", "Фильтр", 100m, 10, 1);      // чужая марка
+
+        var ordering = _stand.Get<SupplierOrderingService>();
+        var atShate = (await ordering.OffersAsync(shate, [new OrderWish(product, 2000)])).Rows.Single();
+        var atAbcp = (await ordering.OffersAsync(abcp, [new OrderWish(product, 2000)])).Rows.Single();
+
+        Assert.Equal(3, atShate.Offers.Count);
+        Assert.Equal(80000, atShate.Chosen.Offer.Price);
+        Assert.Equal(2, atAbcp.Offers.Count);
+        Assert.Equal(70000, atAbcp.Chosen.Offer.Price);
+    }
+
+    [Fact]
+    public async Task Order_placed_with_a_supplier_becomes_a_receipt_and_is_tracked_to_delivered()
+    {
+        var shate = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
+        var product = await _stand.ProductAsync("OC 90", "KNECHT", "Фильтр масляный");
+        _stand.Server.ShateM.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 3);
+        var ordering = _stand.Get<SupplierOrderingService>();
+        var row = (await ordering.OffersAsync(shate, [new OrderWish(product, 2000)])).Rows.Single();
+
+        var result = await ordering.OrderAsync(shate, [new PurchaseLine(product, row.Chosen, 2000)], SupplierPaymentMethod.Cash);
+        var number = Assert.Single(result.Numbers);
+        Assert.Equal(3, _stand.Server.ShateM.Catalog[0].Stock);
+        _stand.Server.ShateM.Deliver(number);
+        Assert.True(await _stand.Get<SupplierTrackingService>().RefreshAsync() > 0);
+
+        await using var db = await _stand.OpenAsync();
+        var receipt = await db.Receipts.Include(r => r.Lines).SingleAsync();
+        Assert.Equal((number, ReceiptDelivery.Delivered), (receipt.ExternalOrderId, receipt.Delivery));
+        Assert.Equal((product.Id, 2000L, 100000L, true), (receipt.Lines[0].ProductId, receipt.Lines[0].Quantity, receipt.Lines[0].Price, receipt.Lines[0].IsDelivered));
+    }
+
+    [Fact]
+    public async Task Cheaper_offer_for_a_part_already_ordered_is_found_at_another_supplier()
+    {
+        var shate = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
+        await _stand.SupplierAsync("Авторусь", SupplierApiKind.Autorus);
+        var product = await _stand.ProductAsync("OC 90", "KNECHT", "Фильтр масляный");
+        _stand.Server.ShateM.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 5);
+        _stand.Server.Abcp.Add("OC 90", "KNECHT", "Фильтр", 300m, 5, 2);
+        var ordering = _stand.Get<SupplierOrderingService>();
+        var row = (await ordering.OffersAsync(shate, [new OrderWish(product, 1000)])).Rows.Single();
+        await ordering.OrderAsync(shate, [new PurchaseLine(product, row.Chosen, 1000)], SupplierPaymentMethod.Cash);
+
+        var cheaper = _stand.Get<CheaperReorderService>();
+        Assert.Equal(1, await cheaper.CheckFollowedAsync());
+        var suggestion = Assert.Single(await cheaper.SuggestionsAsync());
+        Assert.Equal(("Авторусь", 30000L, 70000L), (suggestion.ToSupplierName, suggestion.Price, suggestion.Saving));
+    }
+
+    [Fact]
+    public async Task Invoice_files_become_receipts_with_lines_matched_to_products()
+    {
+        var supplier = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
+        var filter = await _stand.ProductAsync("OC 90", "KNECHT", "Фильтр масляный");
+        var mann = await _stand.ProductAsync("W 712/75", "MANN", "Фильтр масляный MANN");
+        var dir = Directory.CreateTempSubdirectory("velvorix-invoices").FullName;
+        var upd = Path.Combine(dir, "ON_NSCHFDOPPR_5.xml");
+        new XElement("Файл", new XElement("Документ",
+            new XElement("СвСчФакт", new XAttribute("НомерДок", "УПД-5"), new XAttribute("ДатаДок", "01.12.2026")),
+            new XElement("ТаблСчФакт",
+                new XElement("СведТов", new XAttribute("НаимТов", "Фильтр масляный"), new XAttribute("КолТов", "2"),
+                    new XAttribute("СтТовУчНал", "2400.00"), new XAttribute("ОКЕИ_Тов", "796"),
+                    new XElement("ДопСведТов", new XAttribute("АртикулТов", "OC 90")),
+                    new XElement("ИнфПолФХЖ2", new XAttribute("Идентиф", "бренд"), new XAttribute("Значен", "KNECHT"))),
+                new XElement("СведТов", new XAttribute("НаимТов", "Доставка"), new XAttribute("КолТов", "1"), new XAttribute("СтТовУчНал", "300"))))).Save(upd);
+        var table = new ReportTable("Счёт № 77 от 01.12.2026", "", new ReportColumn("Артикул"), new ReportColumn("Производитель"),
+            new ReportColumn("Наименование"), new ReportColumn("Кол-во", ReportColumnKind.Number), new ReportColumn("Цена", ReportColumnKind.Money));
+        table.Add("W 712/75", "MANN", "Фильтр масляный MANN", 3, 50000L);
+        var xlsx = Path.Combine(dir, "invoice.xlsx");
+        XlsxWriter.Save(table, xlsx);
+
+        var api = _stand.Get<SupplierApiService>();
+        var files = SupplierApiService.ReadInvoices([upd, xlsx]);
+        Assert.Empty(files.Errors);
+        var views = await api.ViewsAsync(supplier, [.. files.Invoices.Select(i => i.Order)]);
+        var receipts = await api.CreateReceiptsAsync(supplier,
+            [.. views.Select(v => new SupplierOrderImport(v.Order, [.. v.Lines.Select(l => new SupplierLineImport(l.Line, l.Product?.Id))]))]);
+
+        Assert.Equal(["УПД-5", "77"], receipts.Select(r => r.ExternalOrderId));
+        Assert.Equal([(filter.Id, 2000L, 120000L), (mann.Id, 3000L, 50000L)],
+            receipts.Select(r => (r.Lines[0].ProductId, r.Lines[0].Quantity, r.Lines[0].Price)));
+    }
+
+    [Theory]
+    [InlineData(SupplierApiKind.ShateM, "Шате-М: ключ API не подходит — проверьте его или попросите новый у менеджера Шате-М.")]
+    [InlineData(SupplierApiKind.Autorus, "Авторусь: Неверный логин или пароль (код 102).")]
+    [InlineData(SupplierApiKind.Ixora, "Иксора: ключ безопасности (AuthCode) не принят")]
+    public async Task Connection_test_with_a_wrong_password_is_reported_as_the_client_words_it(SupplierApiKind kind, string said)
+    {
+        var api = _stand.Get<SupplierApiService>();
+        var supplier = await _stand.SupplierAsync("Поставщик", kind);
+
+        var saved = await api.TestAsync(supplier, "Поставщик", _stand.Form(kind, "client", null));
+        var wrong = await api.TestAsync(supplier, "Поставщик", _stand.Form(kind, "client", "wrong"));
+
+        Assert.True(saved.Ok, saved.Message);
+        Assert.False(wrong.Ok);
+        Assert.StartsWith(said, wrong.Message);
+    }
+}

@@ -1,0 +1,70 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SecretProtector;
+using VelvoRix.Data;
+using VelvoRix.Data.Entities;
+using VelvoRix.Services;
+using VelvoRix.Services.Stock;
+using VelvoRix.Services.Suppliers;
+
+namespace VelvoRix.Tests.Suppliers;
+
+/// <summary>Службы программы, как их собирает AddVelvoRixCore, на новой базе в temp и со стендом поставщиков на loopback.</summary>
+public sealed class SupplierStand : IAsyncDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"velvorix-suppliers-{Guid.NewGuid():N}");
+
+    private SupplierStand()
+    {
+        var paths = new AppPaths(_dir);
+        paths.EnsureCreated();
+        var services = new ServiceCollection().AddLogging().AddVelvoRixCore(paths);
+        services.AddSingleton<ISecretProtector, AesSecretProtector>();
+        Services = services.BuildServiceProvider();
+    }
+
+    public SupplierServer.Server Server { get; } = new();
+    public ServiceProvider Services { get; }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public static async Task<SupplierStand> StartAsync()
+    {
+        var stand = new SupplierStand();
+        await stand.Get<DatabaseInitializer>().InitializeAsync();
+        await stand.Get<DefaultDataSeeder>().SeedAsync();
+        return stand;
+    }
+
+    public async Task<AppDbContext> OpenAsync() => await Get<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
+
+    /// <summary>Поставщик, подключённый к стенду через карточку: ключи сохраняет SupplierApiService.</summary>
+    public async Task<int> SupplierAsync(string name, SupplierApiKind kind, string? login = "client", string secret = "secret")
+    {
+        await using var db = await OpenAsync();
+        var supplier = db.Suppliers.Add(new Supplier { Name = name }).Entity;
+        await db.SaveChangesAsync();
+        await Get<SupplierApiService>().SaveAsync(supplier.Id, Form(kind, login, secret));
+        await Get<SupplierOrderingService>().SaveOptionsAsync(supplier.Id,
+            new SupplierOrderOptions(DeliveryId: "1", AddressId: "7", CashPaymentId: "-", CashlessPaymentId: "-",
+                RequisiteId: "A1", ContactName: "Иван", ContactPhone: "+79990000000"));
+        return supplier.Id;
+    }
+
+    public SupplierApiForm Form(SupplierApiKind kind, string? login, string? secret) => new(kind, Server.Address, login!, secret!, null!);
+
+    public async Task<Product> ProductAsync(string article, string brand, string name)
+    {
+        await using var db = await OpenAsync();
+        var unit = await db.Units.FirstAsync(u => u.Name == "шт");
+        return await Get<ProductService>().SaveAsync(new ProductData(0, article, brand, name, unit.Id, null, null, null));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Server.Dispose();
+        await Services.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+}
