@@ -28,7 +28,8 @@ public sealed class MaxBotClient : IMaxBot
     private readonly HttpClient _http;
 
     /// <param name="token">The bot's key, as given in MAX for Partners.</param>
-    public MaxBotClient(string token)
+    /// <param name="address">Where the API answers; <c>null</c> — the MAX host.</param>
+    public MaxBotClient(string token, string? address = null)
     {
         var messenger = new HttpClientHandler
         {
@@ -37,7 +38,7 @@ public sealed class MaxBotClient : IMaxBot
         };
         _http = new HttpClient(messenger)
         {
-            BaseAddress = new Uri("https://" + Host + "/"),
+            BaseAddress = new Uri(address ?? "https://" + Host + "/"),
             Timeout = TimeSpan.FromSeconds(100),
         };
 

@@ -11,7 +11,7 @@ namespace VelvoRix.Services.Cloud;
 /// Ссылки на загрузку и скачивание короткоживущие: на каждый шаг выписывается своя — загружать
 /// копии больших баз долго, готовый адрес тем временем протухает.
 /// </summary>
-public sealed class YandexDiskClient(HttpClient http)
+public sealed class YandexDiskClient(HttpClient http, string api = YandexDiskClient.Api)
 {
     public const string Api = "https://cloud-api.yandex.net/v1/disk";
 
@@ -110,7 +110,7 @@ public sealed class YandexDiskClient(HttpClient http)
     private Task<HttpResponseMessage> SendAsync(HttpMethod method, string token, string pathAndQuery,
         CancellationToken cancel)
     {
-        var request = new HttpRequestMessage(method, Api + pathAndQuery);
+        var request = new HttpRequestMessage(method, api + pathAndQuery);
         request.Headers.Authorization = new AuthenticationHeaderValue("OAuth", token);
         return http.SendAsync(request, cancel);
     }

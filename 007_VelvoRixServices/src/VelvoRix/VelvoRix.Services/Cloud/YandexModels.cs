@@ -20,7 +20,7 @@ public sealed class YandexAuthException(string message) : ServiceException(messa
 /// ya.ru/device, устройство ждёт разрешения. Без нашего сервера: client_id приложения лежит
 /// в приложении, так задумано самим Яндексом.
 /// </summary>
-public sealed class YandexOAuth(HttpClient http, YandexApp app, Data.IClock clock)
+public sealed class YandexOAuth(HttpClient http, YandexApp app, Data.IClock clock, string host = YandexOAuth.Host)
 {
     public const string Host = "https://oauth.yandex.ru";
 
@@ -94,7 +94,7 @@ public sealed class YandexOAuth(HttpClient http, YandexApp app, Data.IClock cloc
 
     private Task<HttpResponseMessage> PostAsync(string path, Dictionary<string, string> form,
         CancellationToken cancel) =>
-        http.PostAsync(Host + path, new FormUrlEncodedContent(form), cancel);
+        http.PostAsync(host + path, new FormUrlEncodedContent(form), cancel);
 
     private static async Task<OAuthAnswer> ReadAsync(HttpResponseMessage response, CancellationToken cancel)
     {
