@@ -234,5 +234,11 @@ public sealed class SalaryCalendar
         public int Days => (To - From).Days + 1;
 
         public bool Covers(DateTime moment) => moment.Date >= FirstDay && moment.Date <= LastDay;
+
+        /// <summary>The month as shown: "Май 2026" for a calendar month, else its dates — always with the year.</summary>
+        public string Title => SalaryPeriods.Caption(From, To, today: default);
+
+        /// <summary>The day the month is paid: the one after its last day.</summary>
+        public DateTime? PayedOn => To.AddDays(1);
     }
 }
