@@ -235,8 +235,8 @@ public sealed class SalaryCalendar
 
         public bool Covers(DateTime moment) => moment.Date >= FirstDay && moment.Date <= LastDay;
 
-        /// <summary>The month as shown: "Май 2026" for a calendar month, else its dates — always with the year.</summary>
-        public string Title => SalaryPeriods.Caption(From, To, today: default);
+        /// <summary>How the month is named in reports: «Май» for a calendar month, otherwise its dates.</summary>
+        public string Title => SalaryPeriods.Caption(From, To, DateTime.Today);
 
         /// <summary>The day the month is paid: the one after its last day.</summary>
         public DateTime? PayedOn => To.AddDays(1);
