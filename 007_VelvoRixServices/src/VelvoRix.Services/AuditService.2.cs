@@ -18,7 +18,7 @@ public sealed class AuditService(IDbContextFactory<AppDbContext> dbFactory, User
             Timestamp = clock.Now,
             EmployeeId = session.EmployeeId,
             Action = action,
-            EntityType = entityType,
+            EntityType = entityType ?? "",
             EntityId = entityId,
             EntityTitle = entityTitle,
             Details = details,
