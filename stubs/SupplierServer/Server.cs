@@ -1,5 +1,5 @@
 // Стенд поставщиков: один HTTP-сервер на loopback (127.0.0.1, свободный порт). Отвечает на вызовы клиентов
-// Шате-М (api/v1/…), Иксоры (soap/ApiService.asmx/…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
+// Шате-М (api/v1/…), АвтоЕвро (api/v2/json/…), Иксоры (soap/ApiService.asmx/…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
 // Адрес сервера (Address) ставится клиентам адресом API в карточке поставщика.
 using System.Collections.Specialized;
 using System.Net;
@@ -10,7 +10,7 @@ using System.Web;
 namespace SupplierServer;
 
 /// <summary>Запрос, как его видит стенд: метод, путь без первой «/», параметры адреса и тело.</summary>
-public sealed record Call(string Method, string Path, NameValueCollection Query, string Body, string? Authorization)
+public sealed record Call(string Method, string Path, NameValueCollection Query, string Body, NameValueCollection Headers)
 {
     public NameValueCollection Form => HttpUtility.ParseQueryString(Body);
 }
@@ -38,6 +38,7 @@ public sealed class Server : IDisposable
     public Shop ShateM { get; } = new("Шате-М");
     public Shop Ixora { get; } = new("Иксора");
     public Shop Abcp { get; } = new("Авторусь");
+    public Shop AutoEuro { get; } = new("АвтоЕвро");
 
     private async Task LoopAsync()
     {
@@ -55,10 +56,11 @@ public sealed class Server : IDisposable
         var request = context.Request;
         using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
         var call = new Call(request.HttpMethod, request.Url!.AbsolutePath.TrimStart('/'),
-            HttpUtility.ParseQueryString(request.Url.Query), reader.ReadToEnd(), request.Headers["Authorization"]);
+            HttpUtility.ParseQueryString(request.Url.Query), reader.ReadToEnd(), request.Headers);
         Reply reply;
         lock (_gate)
             reply = call.Path.StartsWith("api/v1/", StringComparison.Ordinal) ? ShateMApi.Answer(ShateM, call)
+                : call.Path.StartsWith(AutoEuroApi.Prefix, StringComparison.Ordinal) ? AutoEuroApi.Answer(AutoEuro, call)
                 : call.Path.StartsWith(IxoraApi.Prefix, StringComparison.Ordinal) ? IxoraApi.Answer(Ixora, call)
                 : AbcpApi.Answer(Abcp, call);
         var bytes = Encoding.UTF8.GetBytes(reply.Body);

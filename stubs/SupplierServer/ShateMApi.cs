@@ -20,7 +20,7 @@ internal static class ShateMApi
             shop.Tokens.Add(token);
             return Json(200, new { access_token = token, expires_in = 3600 });
         }
-        if (call.Authorization is not { } bearer || !shop.Tokens.Contains(bearer.Replace("Bearer ", "")))
+        if (call.Headers["Authorization"] is not { } bearer || !shop.Tokens.Contains(bearer.Replace("Bearer ", "")))
             return Json(401, new { code = "Unauthorized" });
         return (call.Method, path) switch
         {

@@ -115,6 +115,7 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [Theory]
     [InlineData(SupplierApiKind.ShateM, "Шате-М: ключ API не подходит — проверьте его или попросите новый у менеджера Шате-М.")]
     [InlineData(SupplierApiKind.Autorus, "Авторусь: Неверный логин или пароль (код 102).")]
+    [InlineData(SupplierApiKind.AutoEuro, "АвтоЕвро: API-ключ не подходит (Unauthorized).")]
     [InlineData(SupplierApiKind.Ixora, "Иксора: ключ безопасности (AuthCode) не принят")]
     public async Task Connection_test_with_a_wrong_password_is_reported_as_the_client_words_it(SupplierApiKind kind, string said)
     {
