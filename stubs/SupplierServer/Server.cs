@@ -1,5 +1,5 @@
 // Стенд поставщиков: один HTTP-сервер на loopback (127.0.0.1, свободный порт). Отвечает на вызовы клиентов
-// Шате-М (api/v1/…), АвтоЕвро (api/v2/json/…), Иксоры (soap/ApiService.asmx/…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
+// Шате-М (api/v1/…), АвтоЕвро (api/v2/json/…), Иксоры (soap/ApiService.asmx/…), 4tochki (WCF/ClientService.svc) и сайтов на ABCP (остальные пути) — из их складов в памяти.
 // Адрес сервера (Address) ставится клиентам адресом API в карточке поставщика.
 using System.Collections.Specialized;
 using System.Net;
@@ -39,6 +39,7 @@ public sealed class Server : IDisposable
     public Shop Ixora { get; } = new("Иксора");
     public Shop Abcp { get; } = new("Авторусь");
     public Shop AutoEuro { get; } = new("АвтоЕвро");
+    public Shop FourTochki { get; } = new("4tochki");
 
     private async Task LoopAsync()
     {
@@ -62,6 +63,7 @@ public sealed class Server : IDisposable
             reply = call.Path.StartsWith("api/v1/", StringComparison.Ordinal) ? ShateMApi.Answer(ShateM, call)
                 : call.Path.StartsWith(AutoEuroApi.Prefix, StringComparison.Ordinal) ? AutoEuroApi.Answer(AutoEuro, call)
                 : call.Path.StartsWith(IxoraApi.Prefix, StringComparison.Ordinal) ? IxoraApi.Answer(Ixora, call)
+                : call.Path == FourTochkiApi.Path ? FourTochkiApi.Answer(FourTochki, call)
                 : AbcpApi.Answer(Abcp, call);
         var bytes = Encoding.UTF8.GetBytes(reply.Body);
         context.Response.StatusCode = reply.Status;

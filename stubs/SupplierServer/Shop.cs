@@ -6,6 +6,8 @@ namespace SupplierServer;
 public sealed record Item(int Id, string Article, string Brand, string Name, decimal Price, int Days)
 {
     public int Stock { get; set; }
+    /// <summary>Размер шины вида «205/55R16» — для подбора по размеру.</summary>
+    public string? Size { get; init; }
 }
 
 public sealed class OrderLine(int id, Item item, int quantity)
@@ -40,9 +42,9 @@ public sealed class Shop(string name)
     public List<Order> Orders { get; } = [];
     public HashSet<string> Tokens { get; } = [];
 
-    public Item Add(string article, string brand, string name, decimal price, int stock, int days)
+    public Item Add(string article, string brand, string name, decimal price, int stock, int days, string? size = null)
     {
-        var item = new Item(++_next, article, brand, name, price, days) { Stock = stock };
+        var item = new Item(++_next, article, brand, name, price, days) { Stock = stock, Size = size };
         Catalog.Add(item);
         return item;
     }

@@ -4,6 +4,7 @@ using VelvoRix.Data.Entities;
 using VelvoRix.Services;
 using VelvoRix.Services.Reports;
 using VelvoRix.Services.Suppliers;
+using VelvoRix.Services.Tires;
 
 namespace VelvoRix.Tests.Suppliers;
 
@@ -112,10 +113,26 @@ public sealed class SupplierJobTests : IAsyncLifetime
             receipts.Select(r => (r.Lines[0].ProductId, r.Lines[0].Quantity, r.Lines[0].Price)));
     }
 
+    [Fact]
+    public async Task New_tyres_are_found_by_size_at_4tochki_cheapest_covering_offer_first()
+    {
+        var supplier = await _stand.SupplierAsync("4tochki", SupplierApiKind.FourTochki);
+        _stand.Server.FourTochki.Add("T1", "Nokian", "Hakkapeliitta", 6000m, 8, 1, "205/55R16");
+        _stand.Server.FourTochki.Add("T2", "Cordiant", "Snow Cross", 4000m, 2, 1, "205/55R16");    // четырёх нет
+        _stand.Server.FourTochki.Add("T2", "Cordiant", "Snow Cross", 4500m, 10, 3, "205/55R16");
+        _stand.Server.FourTochki.Add("T3", "Kama", "Euro", 3000m, 10, 1, "195/65R15");            // другой размер
+
+        var (items, _) = await _stand.Get<TireSupplierService>().FindTyresAsync(supplier, new TyreQuery(205, 55, 16), 4000);
+
+        Assert.Equal([("Cordiant", 450000L), ("Nokian", 600000L)], items.Select(i => (i.Item.Brand, i.Best.Price)));
+        Assert.Equal(12000, items[0].Available);
+    }
+
     [Theory]
     [InlineData(SupplierApiKind.ShateM, "Шате-М: ключ API не подходит — проверьте его или попросите новый у менеджера Шате-М.")]
     [InlineData(SupplierApiKind.Autorus, "Авторусь: Неверный логин или пароль (код 102).")]
     [InlineData(SupplierApiKind.AutoEuro, "АвтоЕвро: API-ключ не подходит (Unauthorized).")]
+    [InlineData(SupplierApiKind.FourTochki, "4tochki: логин или пароль не подходят")]
     [InlineData(SupplierApiKind.Ixora, "Иксора: ключ безопасности (AuthCode) не принят")]
     public async Task Connection_test_with_a_wrong_password_is_reported_as_the_client_words_it(SupplierApiKind kind, string said)
     {
