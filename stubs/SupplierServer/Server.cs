@@ -1,5 +1,6 @@
 // Стенд поставщиков: один HTTP-сервер на loopback (127.0.0.1, свободный порт). Отвечает на вызовы клиентов
-// Шате-М (api/v1/…), АвтоЕвро (api/v2/json/…), Иксоры (soap/ApiService.asmx/…), 4tochki (WCF/ClientService.svc) и сайтов на ABCP (остальные пути) — из их складов в памяти.
+// Шате-М (api/v1/…), АвтоЕвро (api/v2/json/…), Иксоры (soap/ApiService.asmx/…), 4tochki (WCF/ClientService.svc),
+// Форум-Авто (v2/…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
 // Адрес сервера (Address) ставится клиентам адресом API в карточке поставщика.
 using System.Collections.Specialized;
 using System.Net;
@@ -40,6 +41,7 @@ public sealed class Server : IDisposable
     public Shop Abcp { get; } = new("Авторусь");
     public Shop AutoEuro { get; } = new("АвтоЕвро");
     public Shop FourTochki { get; } = new("4tochki");
+    public Shop ForumAuto { get; } = new("Форум-Авто");
 
     private async Task LoopAsync()
     {
@@ -64,6 +66,7 @@ public sealed class Server : IDisposable
                 : call.Path.StartsWith(AutoEuroApi.Prefix, StringComparison.Ordinal) ? AutoEuroApi.Answer(AutoEuro, call)
                 : call.Path.StartsWith(IxoraApi.Prefix, StringComparison.Ordinal) ? IxoraApi.Answer(Ixora, call)
                 : call.Path == FourTochkiApi.Path ? FourTochkiApi.Answer(FourTochki, call)
+                : call.Path.StartsWith(ForumAutoApi.Prefix, StringComparison.Ordinal) ? ForumAutoApi.Answer(ForumAuto, call)
                 : AbcpApi.Answer(Abcp, call);
         var bytes = Encoding.UTF8.GetBytes(reply.Body);
         context.Response.StatusCode = reply.Status;

@@ -133,6 +133,7 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [InlineData(SupplierApiKind.Autorus, "Авторусь: Неверный логин или пароль (код 102).")]
     [InlineData(SupplierApiKind.AutoEuro, "АвтоЕвро: API-ключ не подходит (Unauthorized).")]
     [InlineData(SupplierApiKind.FourTochki, "4tochki: логин или пароль не подходят")]
+    [InlineData(SupplierApiKind.ForumAuto, "логин или пароль не подходят — проверьте данные веб-сервиса (не сайта) Форум-Авто")]
     [InlineData(SupplierApiKind.Ixora, "Иксора: ключ безопасности (AuthCode) не принят")]
     public async Task Connection_test_with_a_wrong_password_is_reported_as_the_client_words_it(SupplierApiKind kind, string said)
     {
