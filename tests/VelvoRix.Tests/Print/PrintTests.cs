@@ -68,7 +68,7 @@ public sealed class PrintTests : IAsyncLifetime
     private static string Text(PrintedDocument document) =>
         string.Join("\n", PdfText.Pages(document.ToPdf())).Replace('\u00A0', ' ').Replace('\u202F', ' ');
 
-    private static string Sum(long kopecks) => Money.Format(kopecks).Replace('\u00A0', ' ').Replace('\u202F', ' ');
+    private static string Sum(long kopecks) => VelvoRix.Services.Money.Format(kopecks).Replace('\u00A0', ' ').Replace('\u202F', ' ');
 
     [Fact]
     public async Task WorkOrderAndIntakeActPrintWithPreview()
