@@ -1,5 +1,7 @@
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using VelvoRix.Data;
 using VelvoRix.Services;
 using VelvoRix.Services.Licensing;
 
@@ -22,6 +24,17 @@ public sealed class TestHost : IAsyncDisposable
     public ServiceProvider Services { get; }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public AppDbContext Db() => Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
+
+    /// <summary>Записывает строку в базу напрямую (справочники, которых тест не проверяет); возвращает её Id.</summary>
+    public async Task<int> AddAsync<T>(T row) where T : class
+    {
+        await using var db = Db();
+        db.Add(row);
+        await db.SaveChangesAsync();
+        return (int)db.Entry(row).Property("Id").CurrentValue!;
+    }
 
     /// <param name="configure">What a test adds or replaces after AddVelvoRixCore (stand-ins' addresses and the like).</param>
     public static async Task<TestHost> StartAsync(Action<IServiceCollection>? configure = null)

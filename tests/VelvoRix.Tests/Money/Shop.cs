@@ -13,24 +13,18 @@ namespace VelvoRix.Tests.Money;
 /// реквизиты, клиент, вошедший мастер; касса этого компьютера — замена KkmServer.</summary>
 public sealed class Shop : IAsyncDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "velvorix-" + Guid.NewGuid().ToString("N"));
-    private ServiceProvider _services = null!;
+    private TestHost _host = null!;
 
     public KkmStub Kkm { get; } = new();
     public int MasterId { get; private set; }
     public int ClientId { get; private set; }
 
-    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    public T Get<T>() where T : notnull => _host.Get<T>();
 
     public static async Task<Shop> OpenAsync(bool kkt = true)
     {
         var shop = new Shop();
-        var paths = new AppPaths(shop._dir);
-        paths.EnsureCreated();
-        shop._services = new ServiceCollection().AddLogging().AddVelvoRixCore(paths).BuildServiceProvider();
-        await shop.Get<DatabaseInitializer>().InitializeAsync();
-        await shop.Get<DefaultDataSeeder>().SeedAsync();
-        await shop.Get<LicenseService>().RefreshAsync();
+        shop._host = await TestHost.StartAsync();
 
         await using (var db = shop.Db())
         {
@@ -47,7 +41,7 @@ public sealed class Shop : IAsyncDisposable
         return shop;
     }
 
-    public AppDbContext Db() => Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
+    public AppDbContext Db() => _host.Db();
 
     /// <summary>Касса из начальных данных по её виду.</summary>
     public async Task<int> DeskAsync(CashAccountType type)
@@ -58,9 +52,7 @@ public sealed class Shop : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await _services.DisposeAsync();
+        await _host.DisposeAsync();
         Kkm.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, true);
     }
 }

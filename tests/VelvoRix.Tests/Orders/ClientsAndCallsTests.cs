@@ -15,7 +15,7 @@ public sealed class ClientsAndCallsTests
     [Fact]
     public async Task Client_with_two_cars_is_found_by_phone_and_plate_and_a_car_changes_owner()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var clients = shop.Get<ClientService>();
         var cars = shop.Get<CarService>();
 
@@ -39,7 +39,7 @@ public sealed class ClientsAndCallsTests
     [Fact]
     public async Task A_second_client_with_the_same_phone_is_pointed_out()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var clients = shop.Get<ClientService>();
         await clients.SaveAsync(Person("Иванов Иван", "+7 912 345-67-89"));
 
@@ -50,7 +50,7 @@ public sealed class ClientsAndCallsTests
     [Fact]
     public async Task A_plate_of_another_clients_car_offers_the_change_of_owner()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var clients = shop.Get<ClientService>();
         var cars = shop.Get<CarService>();
         var ivanov = await clients.SaveAsync(Person("Иванов Иван", "+7 912 345-67-89"));
@@ -66,7 +66,7 @@ public sealed class ClientsAndCallsTests
     [Fact]
     public async Task Calls_from_an_unknown_then_a_known_number_land_in_the_journal_with_the_caller()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var calls = shop.Get<CallLogService>();
         var now = shop.Get<VelvoRix.Data.IClock>().Now;
 

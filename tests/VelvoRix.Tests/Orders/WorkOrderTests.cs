@@ -9,10 +9,10 @@ namespace VelvoRix.Tests.Orders;
 
 public sealed class WorkOrderTests
 {
-    private sealed record Setup(Shop Shop, int ClientId, int CarId, int ProductId, int MechanicId, DateTime Now);
+    private sealed record Setup(TestHost Shop, int ClientId, int CarId, int ProductId, int MechanicId, DateTime Now);
 
     /// <summary>Клиент с машиной, механик на 40 % от работ и масляный фильтр в прайсе — без прихода.</summary>
-    private static async Task<Setup> SetupAsync(Shop shop)
+    private static async Task<Setup> SetupAsync(TestHost shop)
     {
         var now = shop.Get<IClock>().Now;
         var client = await shop.Get<ClientService>().SaveAsync(
@@ -45,7 +45,7 @@ public sealed class WorkOrderTests
     [Fact]
     public async Task Order_is_saved_posted_with_parts_written_off_and_salary_accrued_then_reopened()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var s = await SetupAsync(shop);
         await ReceiveAsync(s, 2000);
         var orders = shop.Get<WorkOrderService>();
@@ -73,7 +73,7 @@ public sealed class WorkOrderTests
     [Fact]
     public async Task Posting_with_parts_not_in_stock_is_refused()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var s = await SetupAsync(shop);
         var orders = shop.Get<WorkOrderService>();
         var order = await orders.SaveAsync(Order(s));
@@ -86,7 +86,7 @@ public sealed class WorkOrderTests
     [Fact]
     public async Task Order_numbers_start_from_the_first_number_set_before_the_first_order()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var numbers = shop.Get<OrderNumberService>();
         await numbers.SetFirstAsync(1500);
         var s = await SetupAsync(shop);
@@ -101,7 +101,7 @@ public sealed class WorkOrderTests
     [Fact]
     public async Task Appointment_is_booked_on_a_post_moved_and_becomes_an_order()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var s = await SetupAsync(shop);
         var posts = shop.Get<NamedReferenceService<Post>>();
         var lift = await posts.SaveAsync(0, "Подъёмник", p => p.IsActive = true);
@@ -123,7 +123,7 @@ public sealed class WorkOrderTests
     [Fact]
     public async Task Recommendation_of_the_last_order_shows_in_the_cars_history()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var s = await SetupAsync(shop);
         var order = await shop.Get<WorkOrderService>().SaveAsync(Order(s, "Заменить передние колодки"));
 
@@ -138,7 +138,7 @@ public sealed class WorkOrderTests
     [Fact]
     public async Task Working_hours_with_closing_before_opening_are_refused()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var hours = shop.Get<WorkingHoursService>();
 
         await Assert.ThrowsAsync<ServiceException>(() => hours.SaveAsync(

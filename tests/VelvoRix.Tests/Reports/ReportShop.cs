@@ -21,23 +21,17 @@ public sealed class ShopClock : IClock
 /// </summary>
 public sealed class ReportShop : IAsyncLifetime
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "velvorix-reports-" + Guid.NewGuid().ToString("N"));
-    private ServiceProvider _services = null!;
+    private TestHost _host = null!;
 
     public ShopClock Clock { get; } = new();
     public DateTime Today => Clock.Now.Date;
     public int ClientId { get; private set; }
 
-    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    public T Get<T>() where T : notnull => _host.Get<T>();
 
     public async Task InitializeAsync()
     {
-        var paths = new AppPaths(_dir);
-        paths.EnsureCreated();
-        _services = new ServiceCollection().AddLogging().AddVelvoRixCore(paths).AddSingleton<IClock>(Clock).BuildServiceProvider();
-        await Get<DatabaseInitializer>().InitializeAsync();
-        await Get<DefaultDataSeeder>().SeedAsync();
-        await Get<LicenseService>().RefreshAsync();
+        _host = await TestHost.StartAsync(s => s.AddSingleton<IClock>(Clock));
 
         int unit, supplier, mechanic;
         await using (var db = Get<IDbContextFactory<AppDbContext>>().CreateDbContext())
@@ -75,10 +69,5 @@ public sealed class ReportShop : IAsyncLifetime
         await orders.CloseAsync(order.Id);
     }
 
-    public async Task DisposeAsync()
-    {
-        await _services.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
+    public async Task DisposeAsync() => await _host.DisposeAsync();
 }

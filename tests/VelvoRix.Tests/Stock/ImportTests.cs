@@ -11,11 +11,11 @@ namespace VelvoRix.Tests.Stock;
 public sealed class ImportTests
 {
     /// <summary>Книга .xlsx, записанная программой (XlsxWriter): сверху название, ниже шапка и строки.</summary>
-    private static string Xlsx(Shop shop, (string Header, Kind Kind)[] columns, params object?[][] rows)
+    private static string Xlsx(TestHost shop, (string Header, Kind Kind)[] columns, params object?[][] rows)
     {
         var table = new ReportTable("Выгрузка", "", columns.Select(c => new ReportColumn(c.Header, c.Kind)).ToArray());
         foreach (var row in rows) table.Add(row);
-        var path = Path.Combine(shop.Dir, $"{Guid.NewGuid():N}.xlsx");
+        var path = Path.Combine(shop.Paths.DataDir, $"{Guid.NewGuid():N}.xlsx");
         XlsxWriter.Save(table, path);
         return path;
     }
@@ -24,7 +24,7 @@ public sealed class ImportTests
         [("Артикул", Kind.Text), ("Бренд", Kind.Text), ("Наименование", Kind.Text), ("Группа", Kind.Text),
          ("Цена", Kind.Money), ("Остаток", Kind.Quantity), ("Закупочная цена", Kind.Money)];
 
-    private static async Task<TableImportResult> ImportProductsAsync(Shop shop, params object?[][] rows)
+    private static async Task<TableImportResult> ImportProductsAsync(TestHost shop, params object?[][] rows)
     {
         var file = TableImportService.ReadProducts(Xlsx(shop, ProductColumns, rows));
         return await shop.Get<TableImportService>().ProductsAsync(file, TableImportService.Guess(file, TableImportService.ProductFieldOf));
@@ -33,7 +33,7 @@ public sealed class ImportTests
     [Fact]
     public async Task A_product_table_imports_with_prices_groups_and_stock_and_a_row_without_a_name_is_reported()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
 
         var result = await ImportProductsAsync(shop,
             ["OC90", "Knecht", "Фильтр масляный", "Фильтры", 45_000L, 3_000L, 30_000L],
@@ -53,7 +53,7 @@ public sealed class ImportTests
     [Fact]
     public async Task A_known_product_is_not_changed_and_its_repeated_rows_add_up_to_one_stock_at_the_average_cost()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         await using (var db = await shop.Get<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
         {
             var unit = (await db.Units.FirstAsync(u => u.Name == "шт")).Id;
@@ -79,7 +79,7 @@ public sealed class ImportTests
     [Fact]
     public async Task An_AutoDealer_client_file_imports_clients_with_their_cars_once()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var path = Xlsx(shop, AutoDealerColumns.Select(c => (c, Kind.Text)).ToArray(),
             ["101", "ФЛ", "Петров", "Петров", "Пётр", "Мобильный", "+7 912 000-11-22",
              "c1", "TOYOTA", "CAMRY", "А123ВС96", "XW7BF4FK10S123456", "c2", "KIA", "RIO", "В456ОР96"],

@@ -12,7 +12,7 @@ public sealed class StockTests
     private const int Oil = 0, Filter = 1;
 
     /// <summary>Поставщик, два товара и их приход: масло 10 шт по 500 ₽, фильтр 4 шт по 300 ₽. Возвращает Id: поставщик, товары, приход.</summary>
-    private static async Task<(int Supplier, int[] Products, int Receipt)> ReceiveAsync(Shop shop, bool post = true)
+    private static async Task<(int Supplier, int[] Products, int Receipt)> ReceiveAsync(TestHost shop, bool post = true)
     {
         await using var db = await shop.Get<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
         var unit = (await db.Units.FirstAsync(u => u.Name == "шт")).Id;
@@ -30,18 +30,18 @@ public sealed class StockTests
         return (supplier, ids, receipt.Id);
     }
 
-    private static DateTime Now(Shop shop) => shop.Get<IClock>().Now;
+    private static DateTime Now(TestHost shop) => shop.Get<IClock>().Now;
 
-    private static async Task<ProductStockItem> StockOf(Shop shop, int product) =>
+    private static async Task<ProductStockItem> StockOf(TestHost shop, int product) =>
         Assert.Single(await shop.Get<ProductService>().StockOfAsync([product]));
 
-    private static WorkOrderData Order(Shop shop, int client, IReadOnlyList<WorkLineData> works, IReadOnlyList<PartLineData> parts) =>
+    private static WorkOrderData Order(TestHost shop, int client, IReadOnlyList<WorkLineData> works, IReadOnlyList<PartLineData> parts) =>
         new(0, Now(shop), client, null, null, "ТО", null, 0, 0, null, works, parts);
 
     [Fact]
     public async Task A_posted_receipt_raises_stock_and_its_cost_and_unposting_lowers_them_back()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (_, ids, receipt) = await ReceiveAsync(shop);
 
         var oil = await StockOf(shop, ids[Oil]);
@@ -56,7 +56,7 @@ public sealed class StockTests
     [Fact]
     public async Task A_write_off_and_a_return_to_the_supplier_lower_the_stock()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (supplier, ids, _) = await ReceiveAsync(shop);
         var employee = await shop.AddAsync(new Employee { FullName = "Сидоров Олег" });
         var returns = shop.Get<SupplierReturnService>();
@@ -73,7 +73,7 @@ public sealed class StockTests
     [Fact]
     public async Task An_inventory_with_a_shortage_and_a_surplus_evens_the_stock()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (_, ids, _) = await ReceiveAsync(shop);
         var inventories = shop.Get<InventoryService>();
 
@@ -89,7 +89,7 @@ public sealed class StockTests
     [Fact]
     public async Task A_work_package_adds_its_works_and_parts_to_an_order()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (_, ids, _) = await ReceiveAsync(shop);
         var client = await shop.AddAsync(new Client { Name = "Иванов Иван", Type = ClientType.Person });
         var work = await shop.AddAsync(new Work { Name = "Замена масла", Price = 150_000 });
@@ -107,7 +107,7 @@ public sealed class StockTests
     [Fact]
     public async Task Parts_reserved_by_an_open_order_are_not_offered_to_another()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (_, ids, _) = await ReceiveAsync(shop);
         var client = await shop.AddAsync(new Client { Name = "Иванов Иван", Type = ClientType.Person });
         var orders = shop.Get<WorkOrderService>();
@@ -125,7 +125,7 @@ public sealed class StockTests
     [Fact]
     public async Task What_orders_lack_lands_in_the_reorder_list_until_an_awaited_receipt_covers_it()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (supplier, ids, _) = await ReceiveAsync(shop);
         var client = await shop.AddAsync(new Client { Name = "Иванов Иван", Type = ClientType.Person });
         var order = await shop.Get<WorkOrderService>().SaveAsync(Order(shop, client, [], [new PartLineData(0, ids[Filter], 6_000, null, false)]));
@@ -141,7 +141,7 @@ public sealed class StockTests
     [Fact]
     public async Task A_receipt_is_posted_once_and_not_unposted_after_its_goods_left()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (_, ids, receipt) = await ReceiveAsync(shop);
         var receipts = shop.Get<ReceiptService>();
 
@@ -154,7 +154,7 @@ public sealed class StockTests
     [Fact]
     public async Task Cash_paid_to_the_supplier_below_the_total_lowers_the_cost_of_the_batches()
     {
-        await using var shop = await Shop.OpenAsync();
+        await using var shop = await TestHost.StartAsync();
         var (_, ids, receipt) = await ReceiveAsync(shop, post: false);
         await using var db = await shop.Get<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
         var cash = (await db.CashAccounts.FirstAsync(a => a.Type == CashAccountType.Cash)).Id;

@@ -12,28 +12,16 @@ namespace VelvoRix.Tests.Suppliers;
 /// <summary>Службы программы, как их собирает AddVelvoRixCore, на новой базе в temp и со стендом поставщиков на loopback.</summary>
 public sealed class SupplierStand : IAsyncDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"velvorix-suppliers-{Guid.NewGuid():N}");
+    private readonly TestHost _host;
 
-    private SupplierStand()
-    {
-        var paths = new AppPaths(_dir);
-        paths.EnsureCreated();
-        var services = new ServiceCollection().AddLogging().AddVelvoRixCore(paths);
-        services.AddSingleton<ISecretProtector, AesSecretProtector>();
-        Services = services.BuildServiceProvider();
-    }
+    private SupplierStand(TestHost host) => _host = host;
 
     public SupplierServer.Server Server { get; } = new();
-    public ServiceProvider Services { get; }
-
-    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+    public T Get<T>() where T : notnull => _host.Get<T>();
 
     public static async Task<SupplierStand> StartAsync()
     {
-        var stand = new SupplierStand();
-        await stand.Get<DatabaseInitializer>().InitializeAsync();
-        await stand.Get<DefaultDataSeeder>().SeedAsync();
-        return stand;
+        return new SupplierStand(await TestHost.StartAsync(s => s.AddSingleton<ISecretProtector, AesSecretProtector>()));
     }
 
     public async Task<AppDbContext> OpenAsync() => await Get<IDbContextFactory<AppDbContext>>().CreateDbContextAsync();
@@ -63,8 +51,6 @@ public sealed class SupplierStand : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         Server.Dispose();
-        await Services.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        await _host.DisposeAsync();
     }
 }
