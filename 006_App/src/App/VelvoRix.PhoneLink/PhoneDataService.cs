@@ -1,0 +1,54 @@
+using VelvoRix.Data.Entities;
+using VelvoRix.Phone.Contracts;
+using VelvoRix.Services;
+using VelvoRix.Services.Orders;
+
+namespace VelvoRix.PhoneLink;
+
+/// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
+public sealed class PhoneDataService(AppointmentService appointments, ClientService clients,
+    WorkingHoursService hours, UserSession session)
+{
+    /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
+    public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
+
+    /// <summary>GET /api/phone/day: часы работы и записи дня.</summary>
+    public async Task<DayDto> DayAsync(DateTime date)
+    {
+        var day = (await hours.GetAsync()).For(date.Date);
+        var list = await appointments.ListAsync(date.Date, date.Date.AddDays(1));
+        return new DayDto(date.Date, day.IsWorking, day.IsWorking ? $"{day.Open:hh\\:mm}–{day.Close:hh\\:mm}" : null,
+            list.Select(ToDto).ToList());
+    }
+
+    /// <summary>PUT /api/phone/appointments/{id}: запись, изменённая или перенесённая на телефоне.</summary>
+    public async Task<AppointmentDto> SaveAppointmentAsync(int id, AppointmentSaveDto dto)
+    {
+        var saved = await appointments.SaveAsync(new AppointmentData(id, dto.PostId, dto.Start, dto.DurationMinutes,
+            dto.ClientId, dto.CarId, dto.ClientName ?? "", dto.Phone ?? "", dto.CarText ?? "", dto.Reason ?? "",
+            dto.EmployeeId, dto.WorkOrderId) { Version = dto.Version is 0 ? null : dto.Version });
+        return ToDto(await appointments.GetAsync(saved.Id));
+    }
+
+    /// <summary>POST /api/clients: новый клиент с телефона; номер, который уже есть у другого, — отказ, пока не «всё равно».</summary>
+    public async Task<ClientListItemDto> AddClientAsync(ClientSaveDto dto)
+    {
+        if (!dto.Anyway && await clients.FindSamePhoneAsync(0, dto.Phone) is [_, ..] same)
+            throw new PhoneRefusal("same-phone", $"Этот номер уже есть у клиента: {string.Join(", ", same)}.");
+        var client = await clients.SaveAsync(new ClientData(0, dto.IsCompany ? ClientType.Company : ClientType.Person,
+            dto.Name, dto.Phone, null, null, null, null, null, null));
+        return new ClientListItemDto(client.Id, client.Name, client.Phone, null);
+    }
+
+    private static AppointmentDto ToDto(Appointment a) => new(a.Id, a.Start, a.DurationMinutes, a.Post?.Name,
+        a.Client?.Name ?? a.ClientName, a.Phone ?? a.Client?.Phone,
+        a.Car is { } car ? $"{car.Make} {car.Model}".Trim() : a.CarText, a.Car?.PlateNumber, a.Reason,
+        a.Employee?.FullName, a.ClientId, a.WorkOrderId)
+    {
+        PostId = a.PostId,
+        EmployeeId = a.EmployeeId,
+        CarId = a.CarId,
+        Version = a.Version,
+        Editable = a.WorkOrderId == null,
+    };
+}
