@@ -155,7 +155,7 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             _discovery = null;
             if (_link is { State: WebSocketState.Open } link)
                 try { await link.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
-                catch (WebSocketException) { }
+                catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or OperationCanceledException) { }
             if (_app != null) { await _app.StopAsync(); await _app.DisposeAsync(); }
             _app = null;
         }
@@ -176,9 +176,9 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
 
         app.MapGet("/api/phone/hello", () => Json(new HelloDto("VelvoRix",
             typeof(PhoneLinkServer).Assembly.GetName().Version?.ToString(3) ?? "0.0.0"))).RequireHost(api);
-        app.MapPost("/api/phone/pair", async (HttpContext http) =>
+        app.MapPost("/api/phone/pair", async (HttpRequest http) =>
         {
-            var request = await http.Request.ReadFromJsonAsync<PairRequest>(PhoneProtocol.Json);
+            var request = await http.ReadFromJsonAsync<PairRequest>(PhoneProtocol.Json);
             if (!secrets.TryConsume(request?.Code))
                 return Json(new ErrorDto("Код привязки неверен или устарел — начните привязку на ПК заново.", "pair-refused"), 403);
             var (device, token) = await devices.PairAsync(request!.DeviceName);
@@ -191,13 +191,13 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
         app.MapGet("/api/phone/session", () => Json(data.Session())).AddEndpointFilter(Paired_).RequireHost(api);
         app.MapGet("/api/phone/day", async (DateTime? date) => Json(await data.DayAsync(date ?? DateTime.Today)))
             .AddEndpointFilter(Paired_).RequireHost(api);
-        app.MapPut("/api/phone/appointments/{id:int}", async (int id, HttpContext http) =>
+        app.MapPut("/api/phone/appointments/{id:int}", async (int id, HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.SaveAppointmentAsync(id,
-                (await http.Request.ReadFromJsonAsync<AppointmentSaveDto>(PhoneProtocol.Json))!))))
+                (await http.ReadFromJsonAsync<AppointmentSaveDto>(PhoneProtocol.Json))!))))
             .AddEndpointFilter(Paired_).RequireHost(api);
-        app.MapPost("/api/clients", async (HttpContext http) =>
+        app.MapPost("/api/clients", async (HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.AddClientAsync(
-                (await http.Request.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))))
+                (await http.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))))
             .AddEndpointFilter(Paired_).RequireHost(api);
         app.Map("/api/phone/link", LinkAsync).AddEndpointFilter(Paired_).RequireHost(api);
     }
@@ -214,11 +214,11 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
     }
 
     /// <summary>Изменение с телефона: повтор с тем же Idempotency-Key получает прежний ответ; отказ служб — ErrorDto.</summary>
-    private async Task<IResult> ChangeAsync(HttpContext http, Func<Task<IResult>> change)
+    private async Task<IResult> ChangeAsync(HttpRequest http, Func<Task<IResult>> change)
     {
         try
         {
-            var result = await _recent.RunAsync(http.Request.Headers["Idempotency-Key"].FirstOrDefault(), change);
+            var result = await _recent.RunAsync(http.Headers["Idempotency-Key"].FirstOrDefault(), change);
             DataChanged?.Invoke();
             return result;
         }

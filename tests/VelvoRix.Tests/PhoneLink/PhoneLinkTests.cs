@@ -1,0 +1,112 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
+using VelvoRix.Data;
+using VelvoRix.Data.Entities;
+using VelvoRix.Phone.Contracts;
+using VelvoRix.PhoneLink;
+using VelvoRix.Services;
+using VelvoRix.Services.Orders;
+
+namespace VelvoRix.Tests.PhoneLink;
+
+public sealed class PhoneLinkTests
+{
+    [Fact]
+    public async Task Phone_pairs_once_with_the_secret_from_the_qr_and_only_its_token_is_let_in()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        var wrong = await phone.Http.PostAsJsonAsync("/api/phone/pair", new PairRequest("0000", "Redmi"), PhoneProtocol.Json);
+        Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
+
+        await phone.PairAsync();
+        Assert.Equal(HttpStatusCode.OK, (await phone.Http.GetAsync("/api/phone/session")).StatusCode);
+        Assert.True(phone.Server.Status.Paired);
+
+        // Секрет годен на одно предъявление; чужой токен — 401.
+        var again = await phone.Http.PostAsJsonAsync("/api/phone/pair", new PairRequest(phone.Invitation.Code, "Другой"), PhoneProtocol.Json);
+        Assert.Equal(HttpStatusCode.Forbidden, again.StatusCode);
+        phone.Http.DefaultRequestHeaders.Authorization = new("Bearer", "not-a-token");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await phone.Http.GetAsync("/api/phone/session")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Day_screen_lists_the_booked_appointment_and_a_move_from_the_phone_lands_in_the_base()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        int postId;
+        await using (var db = await phone.Host.Get<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
+        {
+            var post = db.Posts.Add(new Post { Name = "Подъёмник" }).Entity;
+            await db.SaveChangesAsync();
+            postId = post.Id;
+        }
+        var appointments = phone.Host.Get<AppointmentService>();
+        var start = DateTime.Today.AddHours(10);
+        var booked = await appointments.SaveAsync(new AppointmentData(0, postId, start, 60, null, null,
+            "Сидоров", "+79161234567", "Лада Веста", "Замена масла"));
+
+        var day = await phone.Http.GetFromJsonAsync<DayDto>($"/api/phone/day?date={DateTime.Today:yyyy-MM-dd}", PhoneProtocol.Json);
+        var shown = Assert.Single(day!.Appointments);
+        Assert.Equal(("Сидоров", start), (shown.Client, shown.Start));
+
+        var moved = await phone.Http.PutAsJsonAsync($"/api/phone/appointments/{booked.Id}", new AppointmentSaveDto(booked.Id,
+            shown.Version, postId, start.AddHours(3), 90, null, null, shown.Client, shown.Phone, "Лада Веста", shown.Reason, null), PhoneProtocol.Json);
+        moved.EnsureSuccessStatusCode();
+        Assert.Equal((start.AddHours(3), 90), ((await appointments.GetAsync(booked.Id)).Start, (await appointments.GetAsync(booked.Id)).DurationMinutes));
+
+    }
+
+    [Fact]
+    public async Task Client_added_from_the_phone_is_found_on_the_pc_and_a_taken_number_is_asked_about()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        var added = await phone.Http.PostAsJsonAsync("/api/clients", new ClientSaveDto(false, "Кузнецов Олег", "+79035550011", false), PhoneProtocol.Json);
+        added.EnsureSuccessStatusCode();
+        Assert.Contains(await phone.Host.Get<ClientService>().SearchAsync("Кузнецов"), c => c.Client.Name == "Кузнецов Олег");
+
+        var same = await phone.Http.PostAsJsonAsync("/api/clients", new ClientSaveDto(false, "Олег", "+79035550011", false), PhoneProtocol.Json);
+        Assert.Equal("same-phone", (await same.Content.ReadFromJsonAsync<ErrorDto>(PhoneProtocol.Json))!.Code);
+    }
+
+    [Fact]
+    public async Task Pc_dial_reaches_the_phone_over_the_link_and_the_reported_call_lands_in_the_journal()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        Assert.Equal(DialOutcome.NoPhone, (await phone.Server.DialAsync("+79161234567", "Иванов")).Outcome);
+        using var link = await phone.LinkAsync(await phone.PairAsync());
+        await LinkedPhone.SendAsync(link, new LinkMessage("ping"));
+        Assert.Equal("pong", (await LinkedPhone.ReceiveAsync(link)).Type);
+
+        var dial = phone.Server.DialAsync("+79161234567", "Иванов");
+        var asked = await LinkedPhone.ReceiveAsync(link);
+        Assert.Equal(("dial", "+79161234567"), (asked.Type, asked.Dial!.Number));
+        await LinkedPhone.SendAsync(link, new LinkMessage("dial-result") { Result = new DialResultDto(asked.Dial.Id, true, null) });
+        Assert.Equal(DialOutcome.Dialing, (await dial).Outcome);
+
+        var started = DateTime.Now.AddSeconds(-40);
+        await LinkedPhone.SendAsync(link, new LinkMessage("call")
+        {
+            Call = new CallDto("c-1", false, "+79161234567", started, CallState.Ended, true, 35),
+        });
+        Assert.Equal("c-1", (await LinkedPhone.ReceiveAsync(link)).Ack);
+        var journal = await phone.Host.Get<CallLogService>().ListAsync(started.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+        var call = Assert.Single(journal).Call;
+        Assert.Equal((CallDirection.Outgoing, true, 35), (call.Direction, call.Answered, call.DurationSeconds));
+    }
+
+    [Fact]
+    public async Task Apk_is_served_from_the_app_folder_on_the_download_port()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        using var http = new HttpClient();
+        var link = Assert.Single(phone.Server.DownloadLinks());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(link)).StatusCode);
+
+        byte[] apk = [0x50, 0x4B, 3, 4, 42];
+        await File.WriteAllBytesAsync(Path.Combine(phone.Options.AppFolder, "Phone-App.apk"), apk);
+        Assert.Equal(apk, await http.GetByteArrayAsync(link));
+    }
+}
