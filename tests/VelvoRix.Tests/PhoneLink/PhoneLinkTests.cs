@@ -91,7 +91,8 @@ public sealed class PhoneLinkTests
         {
             Call = new CallDto("c-1", false, "+79161234567", started, CallState.Ended, true, 35),
         });
-        Assert.Equal("c-1", (await LinkedPhone.ReceiveAsync(link)).Ack);
+        var ack = await LinkedPhone.ReceiveAsync(link);
+        Assert.Equal(("call-ack", "c-1"), (ack.Type, ack.Ack));
         var journal = await phone.Host.Get<CallLogService>().ListAsync(started.AddMinutes(-1), DateTime.Now.AddMinutes(1));
         var call = Assert.Single(journal).Call;
         Assert.Equal((CallDirection.Outgoing, true, 35), (call.Direction, call.Answered, call.DurationSeconds));
@@ -108,5 +109,15 @@ public sealed class PhoneLinkTests
         byte[] apk = [0x50, 0x4B, 3, 4, 42];
         await File.WriteAllBytesAsync(Path.Combine(phone.Options.AppFolder, "Phone-App.apk"), apk);
         Assert.Equal(apk, await http.GetByteArrayAsync(link));
+    }
+
+    [Fact]
+    public async Task Pc_answers_the_lan_search_with_its_https_port()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        using var udp = new System.Net.Sockets.UdpClient();
+        await udp.SendAsync("VelvoRix?"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, phone.Options.DiscoveryPort));
+        var answer = await udp.ReceiveAsync(new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+        Assert.Contains($"\"port\":{phone.Options.HttpsPort}", System.Text.Encoding.UTF8.GetString(answer.Buffer));
     }
 }

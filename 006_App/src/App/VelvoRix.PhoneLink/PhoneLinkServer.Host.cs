@@ -94,19 +94,31 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
     /// <summary>Просит телефон набрать номер и ждёт его ответа.</summary>
     public async Task<DialResult> DialAsync(string number, string? name, CancellationToken cancel = default)
     {
+        var id = Guid.NewGuid().ToString("N");
+        return await AskAsync(new LinkMessage(LinkTypes.Dial) { Dial = new DialDto(id, number, name) }, id, DialOutcome.Dialing, cancel);
+    }
+
+    /// <summary>Просит телефон показать во весь экран QR подписки клиента на MAX.</summary>
+    public async Task<DialResult> ShowQrAsync(int clientId, string client, CancellationToken cancel = default)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        return await AskAsync(new LinkMessage(LinkTypes.ShowQr) { Qr = new ShowQrDto(id, clientId, client) }, id, DialOutcome.Shown, cancel);
+    }
+
+    private async Task<DialResult> AskAsync(LinkMessage message, string id, DialOutcome done, CancellationToken cancel)
+    {
         if (_device == null) return new DialResult(DialOutcome.NoPhone, "Телефон приёмки не привязан.");
         if (_link is not { State: WebSocketState.Open } link)
             return new DialResult(DialOutcome.NotConnected, "Телефон приёмки не на связи.");
-        var id = Guid.NewGuid().ToString("N");
         var answer = new TaskCompletionSource<DialResultDto>(TaskCreationOptions.RunContinuationsAsynchronously);
         _dials[id] = answer;
         try
         {
-            await SendAsync(link, new LinkMessage("dial") { Dial = new DialDto(id, number, name) }, cancel);
+            await SendAsync(link, message, cancel);
             var result = await answer.Task.WaitAsync(DialWait, cancel);
             return result.Ok
-                ? new DialResult(DialOutcome.Dialing) { Note = result.Note }
-                : new DialResult(DialOutcome.Failed, result.Error ?? "Телефон не смог позвонить.");
+                ? new DialResult(done) { Note = result.Note }
+                : new DialResult(DialOutcome.Failed, result.Error ?? "Телефон не смог выполнить просьбу.");
         }
         catch (TimeoutException) { return new DialResult(DialOutcome.NoAnswer, "Телефон не ответил."); }
         catch (WebSocketException) { return new DialResult(DialOutcome.NotConnected, "Телефон приёмки не на связи."); }
@@ -229,7 +241,7 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
         }
     }
 
-    /// <summary>Живая связь: один телефон на связи; он отвечает на «dial» и сообщает «call».</summary>
+    /// <summary>Живая связь: один телефон на связи; он отвечает на «dial» и «show-qr» и сообщает «call».</summary>
     private async Task LinkAsync(HttpContext http)
     {
         if (!http.WebSockets.IsWebSocketRequest) { http.Response.StatusCode = 400; return; }
@@ -242,16 +254,16 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             {
                 switch (message.Type)
                 {
-                    case "dial-result" when message.Result is { } result:
+                    case LinkTypes.DialResult when message.Result is { } result:
                         if (_dials.TryGetValue(result.Id, out var waiting)) waiting.TrySetResult(result);
                         break;
-                    case "call" when message.Call is { } call:
+                    case LinkTypes.Call when message.Call is { } call:
                         var saved = await calls.RecordAsync(PhoneLine.Report(call));
                         CallReported?.Invoke(saved, call);
-                        await SendAsync(socket, new LinkMessage("ack") { Ack = call.Id }, CancellationToken.None);
+                        await SendAsync(socket, new LinkMessage(LinkTypes.CallAck) { Ack = call.Id }, CancellationToken.None);
                         break;
-                    case "ping":
-                        await SendAsync(socket, new LinkMessage("pong") { SentAt = DateTime.Now }, CancellationToken.None);
+                    case LinkTypes.Ping:
+                        await SendAsync(socket, new LinkMessage(LinkTypes.Pong) { SentAt = DateTime.Now }, CancellationToken.None);
                         break;
                 }
             }
