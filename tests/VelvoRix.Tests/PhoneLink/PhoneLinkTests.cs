@@ -96,6 +96,16 @@ public sealed class PhoneLinkTests
         var journal = await phone.Host.Get<CallLogService>().ListAsync(started.AddMinutes(-1), DateTime.Now.AddMinutes(1));
         var call = Assert.Single(journal).Call;
         Assert.Equal((CallDirection.Outgoing, true, 35), (call.Direction, call.Answered, call.DurationSeconds));
+
+        // Входящий от клиента из базы: телефону приходит карточка звонящего.
+        await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Иванов Иван", "+79161234567",
+            null, null, null, null, null, null));
+        await LinkedPhone.SendAsync(link, new LinkMessage("call")
+        {
+            Call = new CallDto("c-2", true, "+79161234567", DateTime.Now, CallState.Ringing, false, 0),
+        });
+        Assert.Equal("call-ack", (await LinkedPhone.ReceiveAsync(link)).Type);
+        Assert.Equal("Иванов Иван", (await LinkedPhone.ReceiveAsync(link)).Caller!.Name);
     }
 
     [Fact]

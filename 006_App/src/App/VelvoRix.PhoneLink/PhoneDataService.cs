@@ -1,3 +1,4 @@
+using VelvoRix.Data;
 using VelvoRix.Data.Entities;
 using VelvoRix.Phone.Contracts;
 using VelvoRix.Services;
@@ -7,7 +8,7 @@ namespace VelvoRix.PhoneLink;
 
 /// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
 public sealed class PhoneDataService(AppointmentService appointments, ClientService clients,
-    WorkingHoursService hours, UserSession session)
+    WorkingHoursService hours, CallLogService calls, IClock clock, UserSession session)
 {
     /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
     public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
@@ -38,6 +39,25 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
         var client = await clients.SaveAsync(new ClientData(0, dto.IsCompany ? ClientType.Company : ClientType.Person,
             dto.Name, dto.Phone, null, null, null, null, null, null));
         return new ClientListItemDto(client.Id, client.Name, client.Phone, null);
+    }
+
+    /// <summary>Карточка звонящего для телефона: кто это, его машина, открытые наряды и записи на сегодня.</summary>
+    public async Task<CallerCardDto?> CallerAsync(string number)
+    {
+        var caller = await calls.CallerAsync(number);
+        if (caller.Client == null) return null;
+        return new CallerCardDto(caller.Client.Name, caller.Cars.FirstOrDefault() ?? "",
+            [.. caller.OpenOrders.Select(o => $"{o.Order.Title}: {o.CarName ?? o.Car}"),
+             .. caller.Today.Select(a => $"Запись на {a.Start:HH:mm}: {a.Reason}")]);
+    }
+
+    /// <summary>GET /api/phone/calls: журнал звонков за неделю, свежие сверху.</summary>
+    public async Task<List<CallDto>> CallsAsync()
+    {
+        var list = await calls.ListAsync(clock.Now.AddDays(-7), clock.Now.AddMinutes(1));
+        return list.Select(c => new CallDto(c.Call.CallKey, c.Call.Direction == CallDirection.Incoming, c.Call.Number,
+            c.Call.StartedAt, c.Call.Ended ? CallState.Ended : c.Call.Answered ? CallState.Talking : CallState.Ringing,
+            c.Call.Answered, c.Call.DurationSeconds)).ToList();
     }
 
     private static AppointmentDto ToDto(Appointment a) => new(a.Id, a.Start, a.DurationMinutes, a.Post?.Name,

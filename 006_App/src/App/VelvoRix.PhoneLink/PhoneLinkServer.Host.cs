@@ -211,6 +211,7 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             await ChangeAsync(http, async () => Json(await data.AddClientAsync(
                 (await http.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))))
             .AddEndpointFilter(Paired_).RequireHost(api);
+        app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(Paired_).RequireHost(api);
         app.Map("/api/phone/link", LinkAsync).AddEndpointFilter(Paired_).RequireHost(api);
     }
 
@@ -261,6 +262,9 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
                         var saved = await calls.RecordAsync(PhoneLine.Report(call));
                         CallReported?.Invoke(saved, call);
                         await SendAsync(socket, new LinkMessage(LinkTypes.CallAck) { Ack = call.Id }, CancellationToken.None);
+                        // Входящий звонит: телефону — карточка звонящего, если номер в базе.
+                        if (call is { Incoming: true, State: CallState.Ringing } && await data.CallerAsync(call.Number) is { } card)
+                            await SendAsync(socket, new LinkMessage(LinkTypes.Caller) { Caller = card }, CancellationToken.None);
                         break;
                     case LinkTypes.Ping:
                         await SendAsync(socket, new LinkMessage(LinkTypes.Pong) { SentAt = DateTime.Now }, CancellationToken.None);
