@@ -130,4 +130,20 @@ public sealed class PhoneLinkTests
         var answer = await udp.ReceiveAsync(new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
         Assert.Contains($"\"port\":{phone.Options.HttpsPort}", System.Text.Encoding.UTF8.GetString(answer.Buffer));
     }
+
+    [Fact]
+    public async Task Phone_gets_the_max_qr_of_a_client_once_the_bot_is_known()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        var client = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Иванов Иван", null,
+            null, null, null, null, null, null));
+        var url = $"/api/phone/clients/{client.Id}/max-qr";
+        Assert.NotEmpty((await phone.Http.GetFromJsonAsync<MaxQrDto>(url, PhoneProtocol.Json))!.Problem);
+
+        await phone.Host.Get<SettingsService>().SetAsync("Messages.Bot", "autopost_bot|АвтоПост");
+        var qr = await phone.Http.GetFromJsonAsync<MaxQrDto>(url, PhoneProtocol.Json);
+        Assert.Contains("?start=", qr!.Link);
+        Assert.StartsWith("data:image/png;base64,", qr.Png);
+    }
 }

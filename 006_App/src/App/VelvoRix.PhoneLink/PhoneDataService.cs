@@ -2,13 +2,15 @@ using VelvoRix.Data;
 using VelvoRix.Data.Entities;
 using VelvoRix.Phone.Contracts;
 using VelvoRix.Services;
+using VelvoRix.Services.Messages;
 using VelvoRix.Services.Orders;
+using QRCoder;
 
 namespace VelvoRix.PhoneLink;
 
 /// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
 public sealed class PhoneDataService(AppointmentService appointments, ClientService clients,
-    WorkingHoursService hours, CallLogService calls, IClock clock, UserSession session)
+    WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session)
 {
     /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
     public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
@@ -58,6 +60,18 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
         return list.Select(c => new CallDto(c.Call.CallKey, c.Call.Direction == CallDirection.Incoming, c.Call.Number,
             c.Call.StartedAt, c.Call.Ended ? CallState.Ended : c.Call.Answered ? CallState.Talking : CallState.Ringing,
             c.Call.Answered, c.Call.DurationSeconds)).ToList();
+    }
+
+    /// <summary>QR подписки клиента на бота «Макс» — телефон показывает его во весь экран (link-сообщение show-qr).</summary>
+    public async Task<MaxQrDto> MaxQrAsync(int clientId)
+    {
+        var client = await clients.GetAsync(clientId);
+        if (await messages.SubscribeLinkAsync(clientId) is not { } link)
+            return new MaxQrDto("", "", "Бот «Макс» не подключён: Настройки → «Сообщения» на ПК.", client.MaxUserId != null);
+        using var generator = new QRCodeGenerator();
+        using var code = generator.CreateQrCode(link, QRCodeGenerator.ECCLevel.M);
+        return new MaxQrDto(link, "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(code).GetGraphic(8)),
+            "", client.MaxUserId != null);
     }
 
     private static AppointmentDto ToDto(Appointment a) => new(a.Id, a.Start, a.DurationMinutes, a.Post?.Name,

@@ -212,6 +212,8 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
                 (await http.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))))
             .AddEndpointFilter(Paired_).RequireHost(api);
         app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(Paired_).RequireHost(api);
+        app.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))))
+            .AddEndpointFilter(Paired_).RequireHost(api);
         app.Map("/api/phone/link", LinkAsync).AddEndpointFilter(Paired_).RequireHost(api);
     }
 
@@ -226,15 +228,18 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
         return await next(context);
     }
 
-    /// <summary>Изменение с телефона: повтор с тем же Idempotency-Key получает прежний ответ; отказ служб — ErrorDto.</summary>
-    private async Task<IResult> ChangeAsync(HttpRequest http, Func<Task<IResult>> change)
+    /// <summary>Изменение с телефона: повтор с тем же Idempotency-Key получает прежний ответ.</summary>
+    private Task<IResult> ChangeAsync(HttpRequest http, Func<Task<IResult>> change) => AnswerAsync(async () =>
     {
-        try
-        {
-            var result = await _recent.RunAsync(http.Headers["Idempotency-Key"].FirstOrDefault(), change);
-            DataChanged?.Invoke();
-            return result;
-        }
+        var result = await _recent.RunAsync(http.Headers["Idempotency-Key"].FirstOrDefault(), change);
+        DataChanged?.Invoke();
+        return result;
+    });
+
+    /// <summary>Отказ служб — телефону ErrorDto с текстом как есть.</summary>
+    private static async Task<IResult> AnswerAsync(Func<Task<IResult>> answer)
+    {
+        try { return await answer(); }
         catch (ServiceException ex)
         {
             return Json(new ErrorDto(ex.Message, ex is PhoneRefusal refusal ? refusal.Code : "refused"),
