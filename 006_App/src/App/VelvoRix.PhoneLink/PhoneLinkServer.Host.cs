@@ -200,25 +200,25 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             return Json(new PairResponse(token));
         }).RequireHost(api);
 
-        app.MapGet("/api/phone/session", () => Json(data.Session())).AddEndpointFilter(Paired_).RequireHost(api);
+        app.MapGet("/api/phone/session", () => Json(data.Session())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/day", async (DateTime? date) => Json(await data.DayAsync(date ?? DateTime.Today)))
-            .AddEndpointFilter(Paired_).RequireHost(api);
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapPut("/api/phone/appointments/{id:int}", async (int id, HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.SaveAppointmentAsync(id,
                 (await http.ReadFromJsonAsync<AppointmentSaveDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(Paired_).RequireHost(api);
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapPost("/api/clients", async (HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.AddClientAsync(
                 (await http.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(Paired_).RequireHost(api);
-        app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(Paired_).RequireHost(api);
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))))
-            .AddEndpointFilter(Paired_).RequireHost(api);
-        app.Map("/api/phone/link", LinkAsync).AddEndpointFilter(Paired_).RequireHost(api);
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.Map("/api/phone/link", LinkAsync).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
     }
 
     /// <summary>Только привязанный телефон: токен в заголовке Authorization: Bearer.</summary>
-    private async ValueTask<object?> Paired_(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
+    private async ValueTask<object?> OnlyPairedAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
     {
         var header = context.HttpContext.Request.Headers.Authorization.ToString();
         var device = header.StartsWith("Bearer ", StringComparison.Ordinal) ? await devices.FindAsync(header[7..]) : null;
