@@ -1,0 +1,88 @@
+using VelvoRix.Data;
+using VelvoRix.Data.Entities;
+using VelvoRix.Phone.Contracts;
+using VelvoRix.Services;
+using VelvoRix.Services.Messages;
+using VelvoRix.Services.Orders;
+using QRCoder;
+
+namespace VelvoRix.PhoneLink;
+
+/// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
+public sealed class PhoneDataService(AppointmentService appointments, ClientService clients,
+    WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session)
+{
+    /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
+    public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
+
+    /// <summary>GET /api/phone/day: часы работы и записи дня.</summary>
+    public async Task<DayDto> DayAsync(DateTime date)
+    {
+        var day = (await hours.GetAsync()).For(date.Date);
+        var list = await appointments.ListAsync(date.Date, date.Date.AddDays(1));
+        return new DayDto(date.Date, day.IsWorking, day.IsWorking ? $"{day.Open:hh\\:mm}–{day.Close:hh\\:mm}" : null,
+            list.Select(ToDto).ToList());
+    }
+
+    /// <summary>PUT /api/phone/appointments/{id}: запись, изменённая или перенесённая на телефоне.</summary>
+    public async Task<AppointmentDto> SaveAppointmentAsync(int id, AppointmentSaveDto dto)
+    {
+        var saved = await appointments.SaveAsync(new AppointmentData(id, dto.PostId, dto.Start, dto.DurationMinutes,
+            dto.ClientId, dto.CarId, dto.ClientName ?? "", dto.Phone ?? "", dto.CarText ?? "", dto.Reason ?? "",
+            dto.EmployeeId, dto.WorkOrderId) { Version = dto.Version is 0 ? null : dto.Version });
+        return ToDto(await appointments.GetAsync(saved.Id));
+    }
+
+    /// <summary>POST /api/clients: новый клиент с телефона; номер, который уже есть у другого, — отказ, пока не «всё равно».</summary>
+    public async Task<ClientListItemDto> AddClientAsync(ClientSaveDto dto)
+    {
+        if (!dto.Anyway && await clients.FindSamePhoneAsync(0, dto.Phone) is [_, ..] same)
+            throw new PhoneRefusal("same-phone", $"Этот номер уже есть у клиента: {string.Join(", ", same)}.");
+        var client = await clients.SaveAsync(new ClientData(0, dto.IsCompany ? ClientType.Company : ClientType.Person,
+            dto.Name, dto.Phone, null, null, null, null, null, null));
+        return new ClientListItemDto(client.Id, client.Name, client.Phone, null);
+    }
+
+    /// <summary>Карточка звонящего для телефона: кто это, его машина, открытые наряды и записи на сегодня.</summary>
+    public async Task<CallerCardDto?> CallerAsync(string number)
+    {
+        var caller = await calls.CallerAsync(number);
+        if (caller.Client == null) return null;
+        return new CallerCardDto(caller.Client.Name, caller.Cars.FirstOrDefault() ?? "",
+            [.. caller.OpenOrders.Select(o => $"{o.Order.Title}: {o.CarName ?? o.Car}"),
+             .. caller.Today.Select(a => $"Запись на {a.Start:HH:mm}: {a.Reason}")]);
+    }
+
+    /// <summary>GET /api/phone/calls: журнал звонков за неделю, свежие сверху.</summary>
+    public async Task<List<CallDto>> CallsAsync()
+    {
+        var list = await calls.ListAsync(clock.Now.AddDays(-7), clock.Now.AddMinutes(1));
+        return list.Select(c => new CallDto(c.Call.CallKey, c.Call.Direction == CallDirection.Incoming, c.Call.Number,
+            c.Call.StartedAt, c.Call.Ended ? CallState.Ended : c.Call.Answered ? CallState.Talking : CallState.Ringing,
+            c.Call.Answered, c.Call.DurationSeconds)).ToList();
+    }
+
+    /// <summary>QR подписки клиента на бота «Макс» — телефон показывает его во весь экран (link-сообщение show-qr).</summary>
+    public async Task<MaxQrDto> MaxQrAsync(int clientId)
+    {
+        var client = await clients.GetAsync(clientId);
+        if (await messages.SubscribeLinkAsync(clientId) is not { } link)
+            return new MaxQrDto("", "", "Бот «Макс» не подключён: Настройки → «Сообщения» на ПК.", client.MaxUserId != null);
+        using var generator = new QRCodeGenerator();
+        using var code = generator.CreateQrCode(link, QRCodeGenerator.ECCLevel.M);
+        return new MaxQrDto(link, "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(code).GetGraphic(8)),
+            "", client.MaxUserId != null);
+    }
+
+    private static AppointmentDto ToDto(Appointment a) => new(a.Id, a.Start, a.DurationMinutes, a.Post?.Name,
+        a.Client?.Name ?? a.ClientName, a.Phone ?? a.Client?.Phone,
+        a.Car is { } car ? $"{car.Make} {car.Model}".Trim() : a.CarText, a.Car?.PlateNumber, a.Reason,
+        a.Employee?.FullName, a.ClientId, a.WorkOrderId)
+    {
+        PostId = a.PostId,
+        EmployeeId = a.EmployeeId,
+        CarId = a.CarId,
+        Version = a.Version,
+        Editable = a.WorkOrderId == null,
+    };
+}
