@@ -14,7 +14,7 @@ public sealed record DocumentAction(string Caption, IAsyncRelayCommand Command,
     public bool HasMenu => Menu != null && Menu.Count > 0;
 }
 
-public abstract class DocumentViewModel : ObservableObject
+public abstract partial class DocumentViewModel : ObservableObject
 {
     public abstract string Title { get; }
 

@@ -38,7 +38,7 @@ public sealed partial class MarkingScanViewModel : ObservableObject
             return null;
 
         var parts = order.Parts
-            .Where(p => p.Product?.Marking == MarkingKind.PieceCounted)
+            .Where(p => p.Product?.Marking == MarkingKind.Piece)
             .Select(p =>
             {
                 var view = new MarkedPartView(p.Id, p.Product.Name,
