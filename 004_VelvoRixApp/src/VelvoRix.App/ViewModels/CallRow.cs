@@ -32,5 +32,5 @@ public sealed record CallRow(
         Employee.Length == 0 ? "" : PersonNames.Short(Employee);
 
     public string Glyph => Missed ? "\uE717"
-        : Call.Direction != CallDirection.In ? "\uE74A" : "\uE74B";
+        : Call.Direction != CallDirection.Incoming ? "\uE74A" : "\uE74B";
 }

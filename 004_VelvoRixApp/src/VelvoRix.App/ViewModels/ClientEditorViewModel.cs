@@ -52,7 +52,7 @@ public partial class ClientEditorViewModel : EditorViewModel
         Kpp = client?.Kpp;
         Address = client?.Address;
         Comment = client?.Comment;
-        SelectedDocs = DocsChoices.First(d => d.Value == (client?.ClosingDocs ?? ClosingDocs.NotAccepted));
+        SelectedDocs = DocsChoices.First(d => d.Value == (client?.ClosingDocs ?? ClosingDocs.Upd));
         Messenger = ClientMessengerViewModel.For(client);
     }
 

@@ -50,7 +50,7 @@ public partial class ContractEditorViewModel : EditorViewModel
     {
         var client = await ClientSelectViewModel.PickAsync(_clients);
         if (client is null) return;
-        if (client.Type != ClientType.Organization)
+        if (client.Type != ClientType.Company)
         {
             Error = $"«{client.Name}» — частное лицо. Договор автопарка — с организацией или ИП: поменяйте тип клиента в его карточке.";
             return;

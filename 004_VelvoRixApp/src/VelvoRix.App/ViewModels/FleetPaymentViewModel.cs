@@ -18,7 +18,7 @@ public partial class FleetPaymentViewModel : EditorViewModel
         _fleet = fleet;
         _row = row;
         CashAccounts = cash;
-        SelectedCash = cash.FirstOrDefault(c => c.Type == CashAccountType.Checking) ?? cash.FirstOrDefault();
+        SelectedCash = cash.FirstOrDefault(c => c.Type == CashAccountType.Bank) ?? cash.FirstOrDefault();
 
         var debt = Math.Max(0, row.Debt - row.Advance);
         Amount = debt > 0 ? Money.ToInput(debt) : "";

@@ -61,7 +61,7 @@ public partial class RequisitesEditorViewModel : ObservableObject
         public void Load(Organization? org)
         {
             _original = org;
-            SelectedVat = VatModes.First(c => c.Value == (org?.VatMode ?? VatMode.NotApplicable));
+            SelectedVat = VatModes.First(c => c.Value == (org?.VatMode ?? VatMode.None));
             if (org == null) return;   // null → значения по умолчанию.
             IsPrivate = org.IsPrivate; OwnerName = org.OwnerName; Name = org.Name; Inn = org.Inn; Kpp = org.Kpp; Ogrn = org.Ogrn; Address = org.Address;
             Phone = org.Phone; Email = org.Email; DirectorName = org.DirectorName; BankName = org.BankName;
@@ -80,7 +80,7 @@ public partial class RequisitesEditorViewModel : ObservableObject
             o.Phone = Phone; o.Email = Email; o.DirectorName = DirectorName; o.BankName = BankName;
             o.Bik = Bik; o.SettlementAccount = SettlementAccount; o.CorrespondentAccount = CorrespondentAccount;
             o.DirectorPosition = DirectorPosition; o.ChiefAccountantName = ChiefAccountantName;
-            o.OgrnDate = OgrnDate?.Date; o.VatMode = SelectedVat?.Value ?? VatMode.NotApplicable;
+            o.OgrnDate = OgrnDate?.Date; o.VatMode = SelectedVat?.Value ?? VatMode.None;
             return o;
         }
     }

@@ -62,6 +62,6 @@ public partial class ShiftFillViewModel : EditorViewModel
         }
 
         return shifts.FillAsync(
-            employee.Id, from, to, Clear ? ShiftFill.Remove : ShiftFill.ByServiceDays, 2, 2);
+            employee.Id, from, to, Clear ? ShiftFill.Remove : ShiftFill.ServiceDays, 2, 2);
     }
 }

@@ -35,7 +35,7 @@ public sealed class TireRowView(TireStorageRow row)
     public string StateText => Row.State switch
     {
         TireState.Overdue => "просрочено " + Row.OverdueText,
-        TireState.Due => (Storage.Until.Date - DateTime.Today).Days is var days && days > 0
+        TireState.EndingSoon => (Storage.Until.Date - DateTime.Today).Days is var days && days > 0
             ? "ещё " + LicenseState.Days(days + 1)
             : "сегодня последний день",
         TireState.Issued => $"выдано {Storage.IssuedAt:dd.MM.yyyy}",

@@ -81,7 +81,7 @@ public sealed partial class UnprintedChecksViewModel : EditorViewModel
             return Task.CompletedTask;
         }
 
-        return SettleAsync(CardVerdict.Completed);
+        return SettleAsync(CardVerdict.Approved);
     }
 
     [RelayCommand]
@@ -147,7 +147,7 @@ public sealed partial class UnprintedChecksViewModel : EditorViewModel
             Status = result.State switch
             {
                 FiscalCheckState.Pending => result.Error,
-                FiscalCheckState.Printed => $"Чек № {result.Number} пробит.",
+                FiscalCheckState.Done => $"Чек № {result.Number} пробит.",
                 _ => "Не пробит: " + result.Error
             };
         }

@@ -11,7 +11,7 @@ public sealed record SalaryPart(DateTime From, DateTime To, string Caption, stri
 }
 
 /// <summary>Выдача/аванс по сотруднику — из его карточки.</summary>
-public class SalaryPayoutEditorViewModel : EditorViewModel
+public partial class SalaryPayoutEditorViewModel : EditorViewModel
 {
     private readonly MoneyService _money;
     private readonly Employee _employee;

@@ -14,7 +14,7 @@ public sealed class MessageJournalRow(ClientMessageRow row)
     public string Client => row.Client ?? "—";
 
     /// <summary>Что уходило: у исходящего — название вида, у входящего — его текст.</summary>
-    public string What => Message.IsIncoming || Message.Kind == ClientMessageKind.Inbox
+    public string What => Message.IsIncoming || Message.Kind == ClientMessageKind.Incoming
         ? Message.Text
         : ClientMessageService.CaptionOf(Message.Kind);
 

@@ -45,7 +45,7 @@ public partial class PartRow : ObservableObject
     public bool PriceIsManual { get; private set; }
 
     /// <summary>Товар маркируется — под позицию собирают коды.</summary>
-    public bool IsMarked => Product.Marking == VelvoRix.Data.Entities.MarkingKind.Catalog;
+    public bool IsMarked => Product.Marking == VelvoRix.Data.Entities.MarkingKind.Piece;
 
     /// <summary>Коды, отсканированные под эту позицию, по одному на штуку.</summary>
     public List<string> Codes { get; private set; }

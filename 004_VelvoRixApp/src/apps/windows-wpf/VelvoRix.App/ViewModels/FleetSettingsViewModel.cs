@@ -107,7 +107,7 @@ public partial class FleetSettingsViewModel : ObservableObject
             await _fleet.SaveSettingsAsync(new FleetSettings(
                 SelectedPc == AnyPc ? null : SelectedPc,
                 Monthly ? FleetDocsMode.Monthly : FleetDocsMode.PerOrder,
-                Warn ? FleetLimitMode.Warn : FleetLimitMode.Block,
+                Warn ? FleetLimitMode.Warn : FleetLimitMode.Forbid,
                 CarsAtReception));
             await LoadAsync();
             Status = "Сохранено: " + (Monthly ? "закрывающие документы по договорам — сводные за месяц" : "закрывающие документы — по каждому наряду")
