@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using VelvoRix.App.Infrastructure;
 using VelvoRix.App.ViewModels;
-using VelvoRix.Data.Models;
 
 namespace VelvoRix.App.Views;
 
