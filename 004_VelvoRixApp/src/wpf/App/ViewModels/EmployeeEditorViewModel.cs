@@ -89,7 +89,7 @@ public partial class EmployeeEditorViewModel : EditorViewModel
     public partial Position SelectedPosition { get; set; }
 
     /// <summary>Почасовая оплата у выбранной должности.</summary>
-    public bool IsHourPay => SelectedPosition.PayScheme == PayScheme.Hourly && SelectedPosition.Id != 0;
+    public bool IsHourPay => SelectedPosition.PayScheme == PayScheme.PerHour && SelectedPosition.Id != 0;
 
     public string HourPayHint => "Пусто — как в должности: " + Money.FormatRub(SelectedPosition.HourPay.GetValueOrDefault()) + " за нормо-час.";
 
@@ -162,7 +162,7 @@ public partial class EmployeeEditorViewModel : EditorViewModel
             IsActive, CanLogin, ShowPin ? Pin : null, IsCashResponsible, pin, LimitedLogin && !CanLogin,
             IsHourPay ? Money.ParseOptional(HourPay, "Своя ставка за нормо-час") : null)
         { Inn = Inn ?? "", HiredOn = HiredOn, LastDay = IsActive ? null : LastDay,
-          TermsSince = TermsSince, GrantsAdded = Grants.Ticked() & ~PositionGrants, GrantsRemoved = PositionGrants & ~Grants.Ticked() });
+          TermsSince = TermsSince, GrantsAdded = GrantChoice.Ticked(Grants) & ~PositionGrants, GrantsRemoved = PositionGrants & ~GrantChoice.Ticked(Grants) });
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ public partial class EmployeeEditorViewModel : EditorViewModel
         if (Grants is null)
             return; // вызов из конструктора — до сборки списка
 
-        var ticked = Grants.Ticked();
+        var ticked = GrantChoice.Ticked(Grants);
         var newAdded = ticked & ~PositionGrants;
         var newRemoved = PositionGrants & ~ticked;
 
