@@ -1,6 +1,6 @@
 // Стенд поставщиков: один HTTP-сервер на loopback (127.0.0.1, свободный порт). Отвечает на вызовы клиентов
 // Шате-М (api/v1/…), АвтоЕвро (api/v2/json/…), Иксоры (soap/ApiService.asmx/…), 4tochki (WCF/ClientService.svc),
-// Форум-Авто (v2/…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
+// Форум-Авто (v2/…), Армтека (api/ws_…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
 // Адрес сервера (Address) ставится клиентам адресом API в карточке поставщика.
 using System.Collections.Specialized;
 using System.Net;
@@ -42,6 +42,7 @@ public sealed class Server : IDisposable
     public Shop AutoEuro { get; } = new("АвтоЕвро");
     public Shop FourTochki { get; } = new("4tochki");
     public Shop ForumAuto { get; } = new("Форум-Авто");
+    public Shop Armtek { get; } = new("Армтек");
 
     private async Task LoopAsync()
     {
@@ -67,6 +68,7 @@ public sealed class Server : IDisposable
                 : call.Path.StartsWith(IxoraApi.Prefix, StringComparison.Ordinal) ? IxoraApi.Answer(Ixora, call)
                 : call.Path == FourTochkiApi.Path ? FourTochkiApi.Answer(FourTochki, call)
                 : call.Path.StartsWith(ForumAutoApi.Prefix, StringComparison.Ordinal) ? ForumAutoApi.Answer(ForumAuto, call)
+                : call.Path.StartsWith(ArmtekApi.Prefix, StringComparison.Ordinal) ? ArmtekApi.Answer(Armtek, call)
                 : AbcpApi.Answer(Abcp, call);
         var bytes = Encoding.UTF8.GetBytes(reply.Body);
         context.Response.StatusCode = reply.Status;

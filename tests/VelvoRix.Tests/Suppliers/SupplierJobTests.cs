@@ -17,27 +17,30 @@ public sealed class SupplierJobTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _stand.DisposeAsync();
 
-    [Fact]
-    public async Task Article_is_searched_at_two_suppliers_and_the_fastest_covering_offer_is_chosen()
+    [Theory]
+    [InlineData(SupplierApiKind.Autorus)]
+    [InlineData(SupplierApiKind.Armtek)]
+    public async Task Article_is_searched_at_two_suppliers_and_the_fastest_covering_offer_is_chosen(SupplierApiKind kind)
     {
         var shate = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
-        var abcp = await _stand.SupplierAsync("Авторусь", SupplierApiKind.Autorus);
+        var other = await _stand.SupplierAsync("Другой", kind);
+        var shop = _stand.Shop(kind);
         var product = await _stand.ProductAsync("OC 90", "KNECHT", "Фильтр масляный");
         _stand.Server.ShateM.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 2);
         _stand.Server.ShateM.Add("OC 90", "KNECHT", "Фильтр", 800m, 5, 2);
         _stand.Server.ShateM.Add("OC90", "KNECHT", "Фильтр", 500m, 5, 9);
-        _stand.Server.Abcp.Add("OC 90", "KNECHT", "Фильтр", 600m, 1, 1);      // одной штуки мало
-        _stand.Server.Abcp.Add("OC 90", "KNECHT", "Фильтр", 700m, 10, 4);
-        _stand.Server.Abcp.Add("OC 90", "MAHLE", "Фильтр", 100m, 10, 1);      // чужая марка
+        shop.Add("OC 90", "KNECHT", "Фильтр", 600m, 1, 1);      // одной штуки мало
+        shop.Add("OC 90", "KNECHT", "Фильтр", 700m, 10, 4);
+        shop.Add("OC 90", "MAHLE", "Фильтр", 100m, 10, 1);      // чужая марка
 
         var ordering = _stand.Get<SupplierOrderingService>();
         var atShate = (await ordering.OffersAsync(shate, [new OrderWish(product, 2000)])).Rows.Single();
-        var atAbcp = (await ordering.OffersAsync(abcp, [new OrderWish(product, 2000)])).Rows.Single();
+        var atOther = (await ordering.OffersAsync(other, [new OrderWish(product, 2000)])).Rows.Single();
 
         Assert.Equal(3, atShate.Offers.Count);
         Assert.Equal(80000, atShate.Chosen.Offer.Price);
-        Assert.Equal(2, atAbcp.Offers.Count);
-        Assert.Equal(70000, atAbcp.Chosen.Offer.Price);
+        Assert.Equal(2, atOther.Offers.Count);
+        Assert.Equal(70000, atOther.Chosen.Offer.Price);
     }
 
     [Fact]
@@ -135,6 +138,7 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [InlineData(SupplierApiKind.FourTochki, "4tochki: логин или пароль не подходят")]
     [InlineData(SupplierApiKind.ForumAuto, "логин или пароль не подходят — проверьте данные веб-сервиса (не сайта) Форум-Авто")]
     [InlineData(SupplierApiKind.Ixora, "Иксора: ключ безопасности (AuthCode) не принят")]
+    [InlineData(SupplierApiKind.Armtek, "Армтек: логин или пароль не подходят (Неверный логин или пароль)")]
     public async Task Connection_test_with_a_wrong_password_is_reported_as_the_client_words_it(SupplierApiKind kind, string said)
     {
         var api = _stand.Get<SupplierApiService>();

@@ -39,6 +39,13 @@ public sealed class SupplierStand : IAsyncDisposable
         return supplier.Id;
     }
 
+    /// <summary>Склад стенда, который отвечает клиенту этого вида.</summary>
+    public SupplierServer.Shop Shop(SupplierApiKind kind) => kind switch
+    {
+        SupplierApiKind.Armtek => Server.Armtek,
+        _ => Server.Abcp,
+    };
+
     public SupplierApiForm Form(SupplierApiKind kind, string? login, string? secret) => new(kind, Server.Address, login!, secret!, null!);
 
     public async Task<Product> ProductAsync(string article, string brand, string name)
