@@ -1,6 +1,6 @@
 // Стенд поставщиков: один HTTP-сервер на loopback (127.0.0.1, свободный порт). Отвечает на вызовы клиентов
 // Шате-М (api/v1/…), АвтоЕвро (api/v2/json/…), Иксоры (soap/ApiService.asmx/…), 4tochki (WCF/ClientService.svc),
-// Форум-Авто (v2/…), Армтека (api/ws_…) и сайтов на ABCP (остальные пути) — из их складов в памяти.
+// Форум-Авто (v2/…), Армтека (api/ws_…), Автотрейда (корень, «?json») и сайтов на ABCP (остальные пути) — из их складов в памяти.
 // Адрес сервера (Address) ставится клиентам адресом API в карточке поставщика.
 using System.Collections.Specialized;
 using System.Net;
@@ -43,6 +43,8 @@ public sealed class Server : IDisposable
     public Shop FourTochki { get; } = new("4tochki");
     public Shop ForumAuto { get; } = new("Форум-Авто");
     public Shop Armtek { get; } = new("Армтек");
+    /// <summary>Ключ API Автотрейда — 32 знака.</summary>
+    public Shop Autotrade { get; } = new("Автотрейд") { Password = "secret".PadRight(32, '0') };
 
     private async Task LoopAsync()
     {
@@ -69,6 +71,7 @@ public sealed class Server : IDisposable
                 : call.Path == FourTochkiApi.Path ? FourTochkiApi.Answer(FourTochki, call)
                 : call.Path.StartsWith(ForumAutoApi.Prefix, StringComparison.Ordinal) ? ForumAutoApi.Answer(ForumAuto, call)
                 : call.Path.StartsWith(ArmtekApi.Prefix, StringComparison.Ordinal) ? ArmtekApi.Answer(Armtek, call)
+                : call.Path.Length == 0 ? AutotradeApi.Answer(Autotrade, call)
                 : AbcpApi.Answer(Abcp, call);
         var bytes = Encoding.UTF8.GetBytes(reply.Body);
         context.Response.StatusCode = reply.Status;

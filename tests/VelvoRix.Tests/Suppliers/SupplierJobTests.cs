@@ -20,6 +20,7 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [Theory]
     [InlineData(SupplierApiKind.Autorus)]
     [InlineData(SupplierApiKind.Armtek)]
+    [InlineData(SupplierApiKind.Autotrade)]
     public async Task Article_is_searched_at_two_suppliers_and_the_fastest_covering_offer_is_chosen(SupplierApiKind kind)
     {
         var shate = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
@@ -139,13 +140,14 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [InlineData(SupplierApiKind.ForumAuto, "логин или пароль не подходят — проверьте данные веб-сервиса (не сайта) Форум-Авто")]
     [InlineData(SupplierApiKind.Ixora, "Иксора: ключ безопасности (AuthCode) не принят")]
     [InlineData(SupplierApiKind.Armtek, "Армтек: логин или пароль не подходят (Неверный логин или пароль)")]
+    [InlineData(SupplierApiKind.Autotrade, "Автотрейд: Неверный ключ авторизации (код 1001). Проверьте API-ключ")]
     public async Task Connection_test_with_a_wrong_password_is_reported_as_the_client_words_it(SupplierApiKind kind, string said)
     {
         var api = _stand.Get<SupplierApiService>();
         var supplier = await _stand.SupplierAsync("Поставщик", kind);
 
         var saved = await api.TestAsync(supplier, "Поставщик", _stand.Form(kind, "client", null));
-        var wrong = await api.TestAsync(supplier, "Поставщик", _stand.Form(kind, "client", "wrong"));
+        var wrong = await api.TestAsync(supplier, "Поставщик", _stand.Form(kind, "client", "wrong".PadRight(32, '0')));
 
         Assert.True(saved.Ok, saved.Message);
         Assert.False(wrong.Ok);

@@ -32,9 +32,9 @@ public sealed class SupplierStand : IAsyncDisposable
         await using var db = await OpenAsync();
         var supplier = db.Suppliers.Add(new Supplier { Name = name }).Entity;
         await db.SaveChangesAsync();
-        await Get<SupplierApiService>().SaveAsync(supplier.Id, Form(kind, login, secret));
+        await Get<SupplierApiService>().SaveAsync(supplier.Id, Form(kind, login, kind == SupplierApiKind.Autotrade ? Server.Autotrade.Password : secret));
         await Get<SupplierOrderingService>().SaveOptionsAsync(supplier.Id,
-            new SupplierOrderOptions(DeliveryId: "1", AddressId: "7", CashPaymentId: "-", CashlessPaymentId: "-",
+            new SupplierOrderOptions(DeliveryId: kind == SupplierApiKind.Autotrade ? "2:1" : "1", AddressId: "7", CashPaymentId: "-", CashlessPaymentId: "-",
                 RequisiteId: "A1", ContactName: "Иван", ContactPhone: "+79990000000"));
         return supplier.Id;
     }
@@ -43,6 +43,7 @@ public sealed class SupplierStand : IAsyncDisposable
     public SupplierServer.Shop Shop(SupplierApiKind kind) => kind switch
     {
         SupplierApiKind.Armtek => Server.Armtek,
+        SupplierApiKind.Autotrade => Server.Autotrade,
         _ => Server.Abcp,
     };
 
