@@ -32,12 +32,20 @@ public sealed class SupplierStand : IAsyncDisposable
         await using var db = await OpenAsync();
         var supplier = db.Suppliers.Add(new Supplier { Name = name }).Entity;
         await db.SaveChangesAsync();
-        await Get<SupplierApiService>().SaveAsync(supplier.Id, Form(kind, login, secret));
+        await Get<SupplierApiService>().SaveAsync(supplier.Id, Form(kind, login, kind == SupplierApiKind.Autotrade ? Server.Autotrade.Password : secret));
         await Get<SupplierOrderingService>().SaveOptionsAsync(supplier.Id,
-            new SupplierOrderOptions(DeliveryId: "1", AddressId: "7", CashPaymentId: "-", CashlessPaymentId: "-",
+            new SupplierOrderOptions(DeliveryId: kind == SupplierApiKind.Autotrade ? "2:1" : "1", AddressId: "7", CashPaymentId: "-", CashlessPaymentId: "-",
                 RequisiteId: "A1", ContactName: "Иван", ContactPhone: "+79990000000"));
         return supplier.Id;
     }
+
+    /// <summary>Склад стенда, который отвечает клиенту этого вида.</summary>
+    public SupplierServer.Shop Shop(SupplierApiKind kind) => kind switch
+    {
+        SupplierApiKind.Armtek => Server.Armtek,
+        SupplierApiKind.Autotrade => Server.Autotrade,
+        _ => Server.Abcp,
+    };
 
     public SupplierApiForm Form(SupplierApiKind kind, string? login, string? secret) => new(kind, Server.Address, login!, secret!, null!);
 
