@@ -9,8 +9,8 @@ using QRCoder;
 namespace VelvoRix.PhoneLink;
 
 /// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
-public sealed class PhoneDataService(AppointmentService appointments, ClientService clients,
-    WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session)
+public sealed class PhoneDataService(AppointmentService appointments, ClientService clients, CarService cars,
+    CarCatalogService catalog, WorkOrderService orders, WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session)
 {
     /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
     public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
@@ -43,6 +43,44 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
         return new ClientListItemDto(client.Id, client.Name, client.Phone, null);
     }
 
+    /// <summary>GET /api/phone/orders: наряды дня, свежие сверху.</summary>
+    public async Task<OrderListDto> OrdersAsync(DateTime date)
+    {
+        var list = await orders.ListAsync(new WorkOrderFilter(date.Date, date.Date.AddDays(1).AddTicks(-1)));
+        return new OrderListDto(list.Select(ToDto).ToList(), list.Count >= WorkOrderService.ListLimit);
+    }
+
+    /// <summary>GET /api/clients/{id}: карточка клиента с машинами и последними 10 нарядами.</summary>
+    public async Task<ClientDto> ClientAsync(int id)
+    {
+        var client = await clients.GetAsync(id);
+        var owned = await clients.GetCarsAsync(id);
+        var last = await orders.ListAsync(new WorkOrderFilter(DateTime.MinValue, DateTime.MaxValue, ClientId: id));
+        return new ClientDto(client.Id, client.Name, client.Type == ClientType.Company, client.Phone, client.Phone2,
+            client.Email, client.Comment,
+            owned.Select(c => new CarDto(c.Id, $"{c.Make} {c.Model}".Trim(), c.Year, c.PlateNumber, c.Vin)).ToList(),
+            last.Take(10).Select(ToDto).ToList());
+    }
+
+    /// <summary>POST /api/clients/{id}/cars: машина клиента с телефона; чужая по номеру/VIN — отказ, пока не «передать».</summary>
+    public async Task<CarDto> AddCarAsync(int clientId, CarSaveDto dto)
+    {
+        var data = new CarData(0, dto.Make, dto.Model ?? "", dto.Year, dto.Plate ?? "", dto.Vin ?? "", "", "", "");
+        Car car;
+        try { car = await cars.SaveAsync(data, clientId); }
+        catch (CarBelongsToAnotherClientException taken) when (dto.Transfer)
+        { car = await cars.TransferAndUpdateAsync(taken.CarId, clientId, data); }
+        catch (CarBelongsToAnotherClientException taken)
+        { throw new PhoneRefusal("car-taken", taken.Message); }
+        return new CarDto(car.Id, $"{car.Make} {car.Model}".Trim(), car.Year, car.PlateNumber, car.Vin);
+    }
+
+    /// <summary>GET /api/phone/catalog: марки с моделями для подсказок при вводе машины.</summary>
+    public async Task<List<CatalogMakeDto>> CatalogAsync() =>
+        (await catalog.ListMakesAsync(includeModels: true))
+            .Select(m => new CatalogMakeDto(m.Name, m.Models.Select(x => x.Name).Order(StringComparer.CurrentCultureIgnoreCase).ToList()))
+            .ToList();
+
     /// <summary>Карточка звонящего для телефона: кто это, его машина, открытые наряды и записи на сегодня.</summary>
     public async Task<CallerCardDto?> CallerAsync(string number)
     {
@@ -73,6 +111,10 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
         return new MaxQrDto(link, "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(code).GetGraphic(8)),
             "", client.MaxUserId != null);
     }
+
+    private static OrderListItemDto ToDto(WorkOrderListItem i) => new(i.Order.Id, i.Order.Date, (OrderState)i.Order.Status,
+        i.Client, i.Phone ?? "", i.CarName ?? i.Car, i.Plate ?? "", i.Order.Total, i.Order.PaidTotal,
+        i.Parts is { Tone: PartsTone.Waiting or PartsTone.Coming });
 
     private static AppointmentDto ToDto(Appointment a) => new(a.Id, a.Start, a.DurationMinutes, a.Post?.Name,
         a.Client?.Name ?? a.ClientName, a.Phone ?? a.Client?.Phone,

@@ -211,6 +211,15 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             await ChangeAsync(http, async () => Json(await data.AddClientAsync(
                 (await http.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/orders", async (DateTime? date) => Json(await data.OrdersAsync(date ?? DateTime.Today)))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/clients/{id:int}", async (int id) => await AnswerAsync(async () => Json(await data.ClientAsync(id))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapPost("/api/clients/{id:int}/cars", async (int id, HttpRequest http) =>
+            await ChangeAsync(http, async () => Json(await data.AddCarAsync(id,
+                (await http.ReadFromJsonAsync<CarSaveDto>(PhoneProtocol.Json))!))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/catalog", async () => Json(await data.CatalogAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
