@@ -146,4 +146,33 @@ public sealed class PhoneLinkTests
         Assert.Contains("?start=", qr!.Link);
         Assert.StartsWith("data:image/png;base64,", qr.Png);
     }
+
+    [Fact]
+    public async Task Phone_adds_a_car_to_the_client_and_the_card_and_the_day_show_it_with_its_order()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        var client = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Петров Пётр", "+79260001122",
+            null, null, null, null, null, null));
+        var added = await phone.Http.PostAsJsonAsync($"/api/clients/{client.Id}/cars",
+            new CarSaveDto("Лада", "Веста", 2020, "А123ВС777", null, false), PhoneProtocol.Json);
+        var car = (await added.Content.ReadFromJsonAsync<CarDto>(PhoneProtocol.Json))!;
+        var order = await phone.Host.Get<WorkOrderService>().SaveAsync(new WorkOrderData(0, DateTime.Now, client.Id, car.Id, null,
+            "Стучит спереди", null, 0, 0, null, [new WorkLineData(0, null, "Диагностика", 100000, 100000, 1000, [])], []));
+
+        var day = await phone.Http.GetFromJsonAsync<OrderListDto>($"/api/phone/orders?date={DateTime.Today:yyyy-MM-dd}", PhoneProtocol.Json);
+        Assert.Equal((order.Id, "Петров Пётр", "А123ВС777"), (day!.Orders[0].Id, day.Orders[0].Client, day.Orders[0].Plate));
+        var card = await phone.Http.GetFromJsonAsync<ClientDto>($"/api/clients/{client.Id}", PhoneProtocol.Json);
+        Assert.Equal(("Лада Веста", order.Id), (Assert.Single(card!.Cars).Name, Assert.Single(card.Orders).Id));
+
+        // Тот же госномер другому клиенту — отказ, пока телефон не попросит передать машину.
+        var other = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Сидоров", null,
+            null, null, null, null, null, null));
+        var taken = await phone.Http.PostAsJsonAsync($"/api/clients/{other.Id}/cars",
+            new CarSaveDto("Лада", "Веста", 2020, "А123ВС777", null, false), PhoneProtocol.Json);
+        Assert.Equal("car-taken", (await taken.Content.ReadFromJsonAsync<ErrorDto>(PhoneProtocol.Json))!.Code);
+        await phone.Http.PostAsJsonAsync($"/api/clients/{other.Id}/cars",
+            new CarSaveDto("Лада", "Веста", 2020, "А123ВС777", null, true), PhoneProtocol.Json);
+        Assert.Equal(car.Id, Assert.Single(await phone.Host.Get<ClientService>().GetCarsAsync(other.Id)).Id);
+    }
 }
