@@ -164,6 +164,9 @@ public sealed class PhoneLinkTests
         Assert.Equal((order.Id, "Петров Пётр", "А123ВС777"), (day!.Orders[0].Id, day.Orders[0].Client, day.Orders[0].Plate));
         var card = await phone.Http.GetFromJsonAsync<ClientDto>($"/api/clients/{client.Id}", PhoneProtocol.Json);
         Assert.Equal(("Лада Веста", order.Id), (Assert.Single(card!.Cars).Name, Assert.Single(card.Orders).Id));
+        await phone.Host.Get<WorkCatalogService>().SaveAsync(new WorkData(0, "ТО", "Замена масла", 150000, true, null));
+        var works = await phone.Http.GetFromJsonAsync<WorkCatalogDto>($"/api/phone/clients/{client.Id}/work-catalog", PhoneProtocol.Json);
+        Assert.Equal(("Замена масла", 150000L), (Assert.Single(works!.Works).Name, works.Works[0].Price));
 
         // Тот же госномер другому клиенту — отказ, пока телефон не попросит передать машину.
         var other = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Сидоров", null,

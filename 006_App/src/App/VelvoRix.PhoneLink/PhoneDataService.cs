@@ -10,7 +10,7 @@ namespace VelvoRix.PhoneLink;
 
 /// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
 public sealed class PhoneDataService(AppointmentService appointments, ClientService clients, CarService cars,
-    CarCatalogService catalog, WorkOrderService orders, WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session)
+    CarCatalogService catalog, WorkOrderService orders, WorkCatalogService works, WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session)
 {
     /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
     public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
@@ -80,6 +80,16 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
         (await catalog.ListMakesAsync(includeModels: true))
             .Select(m => new CatalogMakeDto(m.Name, m.Models.Select(x => x.Name).Order(StringComparer.CurrentCultureIgnoreCase).ToList()))
             .ToList();
+
+    /// <summary>GET /api/phone/clients/{id}/work-catalog: работы прайса с ценой и исполнителями по умолчанию.</summary>
+    public async Task<WorkCatalogDto> WorkCatalogAsync(int clientId)
+    {
+        await clients.GetAsync(clientId);
+        var list = (await works.ListAsync()).Where(w => w.IsActive);
+        return new WorkCatalogDto(list.Select(w => new WorkPickDto(w.Id, w.Name, w.WorkGroup?.Name, w.Price, w.NormHours,
+            w.WorkGroup?.HourRate, (w.DefaultExecutors.Count > 0 ? w.DefaultExecutors.Select(e => e.EmployeeId)
+                : w.WorkGroup?.DefaultExecutors.Select(e => e.EmployeeId) ?? []).ToList()) { Units = w.DefaultQuantity }).ToList(), false);
+    }
 
     /// <summary>Карточка звонящего для телефона: кто это, его машина, открытые наряды и записи на сегодня.</summary>
     public async Task<CallerCardDto?> CallerAsync(string number)

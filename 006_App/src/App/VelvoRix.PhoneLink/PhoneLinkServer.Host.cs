@@ -220,6 +220,8 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
                 (await http.ReadFromJsonAsync<CarSaveDto>(PhoneProtocol.Json))!))))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/catalog", async () => Json(await data.CatalogAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/clients/{id:int}/work-catalog", async (int id) =>
+            await AnswerAsync(async () => Json(await data.WorkCatalogAsync(id)))).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
