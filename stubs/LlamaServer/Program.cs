@@ -2,7 +2,10 @@
 // Слушает 127.0.0.1:--port, отвечает на GET /health и POST /v1/chat/completions. Ответ собирается по JSON-схеме
 // из response_format и по тексту вопроса: строки «— …» вопроса — предложения, слова в «…» — сказанное;
 // поле, которое вопрос описывает как фамилию или имя, получает слова сказанного с большой буквы, прочее — пусто.
-using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text;
@@ -22,26 +25,28 @@ if (Arg("--model") is not { } model || !File.Exists(model))
     return 1;
 }
 
-using var listener = new HttpListener();
-listener.Prefixes.Add($"http://{Arg("--host") ?? "127.0.0.1"}:{Arg("--port") ?? "8080"}/");
-listener.Start();
-Console.Error.WriteLine("server is listening");
-while (true)
+// Kestrel, а не HttpListener: тот падает, если /health стучится в самый миг запуска.
+var builder = WebApplication.CreateSlimBuilder();
+builder.Logging.ClearProviders();
+var app = builder.Build();
+app.Urls.Add($"http://{Arg("--host") ?? "127.0.0.1"}:{Arg("--port") ?? "8080"}");
+app.Run(async context =>
 {
-    var context = await listener.GetContextAsync();
-    var (code, body) = context.Request.Url!.AbsolutePath switch
+    var (code, body) = context.Request.Path.Value switch
     {
         "/health" => (200, new JsonObject { ["status"] = "ok" }),
-        "/v1/chat/completions" when context.Request.HttpMethod == "POST" => Complete(
-            JsonNode.Parse(await new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEndAsync())!),
+        "/v1/chat/completions" when context.Request.Method == "POST" => Complete(
+            JsonNode.Parse(await new StreamReader(context.Request.Body, Encoding.UTF8).ReadToEndAsync())!),
         _ => (404, new JsonObject { ["error"] = new JsonObject { ["message"] = "File Not Found" } }),
     };
-    var bytes = Encoding.UTF8.GetBytes(body.ToJsonString(Plain));
     context.Response.StatusCode = code;
     context.Response.ContentType = "application/json; charset=utf-8";
-    await context.Response.OutputStream.WriteAsync(bytes);
-    context.Response.Close();
-}
+    await context.Response.Body.WriteAsync(Encoding.UTF8.GetBytes(body.ToJsonString(Plain)));
+});
+await app.StartAsync();
+Console.Error.WriteLine("server is listening");
+await app.WaitForShutdownAsync();
+return 0;
 
 static (int, JsonObject) Complete(JsonNode request)
 {
