@@ -1,5 +1,6 @@
 namespace VelvoRix.App.Infrastructure;
 
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
