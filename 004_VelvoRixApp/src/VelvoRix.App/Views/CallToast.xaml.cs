@@ -76,20 +76,20 @@ public partial class CallToast : Window
 
         var (headline, detail, fade) = result.Outcome switch
         {
-            DialOutcome.Sent => ("Телефон набирает номер", who, 4),
+            DialOutcome.Dialing => ("Телефон набирает номер", who, 4),
 
-            DialOutcome.NotLinked => (
+            DialOutcome.NoPhone => (
                 "Телефон приёмки не привязан",
                 "Настройки → «Телефон приёмки».", 10),
 
-            DialOutcome.PhoneOffline => (
+            DialOutcome.NotConnected => (
                 "Телефон приёмки не на связи",
                 $"Наберите вручную: {number}. " +
                 "Проверьте, что телефон включён и в той же сети Wi-Fi.", 15),
 
             // Телефон на связи, но приложение не ответило — проверять нужно не Wi-Fi,
             // а само приложение на телефоне.
-            DialOutcome.PhoneUnresponsive => (
+            DialOutcome.NoAnswer => (
                 "Телефон не ответил",
                 $"Наберите вручную: {number}. Проверьте, что приложение АвтоПост на телефоне открыто или работает в фоне.",
                 15),
