@@ -81,7 +81,7 @@ public static class CallActions
 	public static void NewClient(string number)
 	{
 		BringToFront();
-		var editor = new ClientEditorViewModel(App.Services.GetRequiredService<ClientService>()) { Phone = number };
+		var editor = new ClientEditorViewModel(App.Services.GetRequiredService<ClientService>(), null) { Phone = number };
 		if (EditDialog.Open(editor) && editor.Saved is { } client) OpenClient(client.Id);
 	}
 

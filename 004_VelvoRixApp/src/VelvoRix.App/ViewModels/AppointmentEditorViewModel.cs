@@ -281,7 +281,7 @@ public partial class AppointmentEditorViewModel : EditorViewModel
 
     private static int? Minutes(string text)
     {
-        try { return (int)WorkingHours.ParseTime(text).TotalMinutes; }
+        try { return (int)WorkingHours.ParseTime(text, "Время").TotalMinutes; }
         catch (ServiceException) { return null; }
     }
 
@@ -457,6 +457,3 @@ public partial class AppointmentEditorViewModel : EditorViewModel
         { Version = _appointment?.Version });
     }
 }
-
-/// <summary>Строка выбора мастера; Id = null — не назначен.</summary>
-public record EmployeeChoice(int? Id, string Text);

@@ -191,7 +191,7 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
     public bool HasAdvances => AdvanceBalance != 0;
 
     public string AdvanceCaption =>
-        Client?.Type == ClientType.Legal ? "Предоплата по безналу на балансе (ляжет на следующие наряды)"
+        Client?.Type == ClientType.Company ? "Предоплата по безналу на балансе (ляжет на следующие наряды)"
                                         : "Аванс на балансе (принят раньше)";
 
     [ObservableProperty] private string? _accountText;
@@ -217,12 +217,12 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
     [RelayCommand] private async Task NewOrder()
     {
         if (Client is not { } client) return;
-        await OrderPages.OpenAsync(_orderService, client: client, firstCar: SelectedCar);
+        await OrderPages.OpenAsync(_orderService, null, client, SelectedCar);
     }
 
     [RelayCommand] private async Task OpenOrder()
     {
-        if (SelectedOrder is { } row) await OrderPages.OpenAsync(_orderService, orderId: row.Order.Id);
+        if (SelectedOrder is { } row) await OrderPages.OpenAsync(_orderService, id: row.Order.Id);
         else Dialogs.Warning("Выберите наряд в истории.");
     }
 
@@ -335,7 +335,7 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
         if (!_history.Is(number)) return;
         History = history;
 
-        var conducted = History.Where(h => h.Order.Status == WorkOrderStatus.Completed).ToList();
+        var conducted = History.Where(h => h.Order.Status == WorkOrderStatus.Closed).ToList();
         HistorySummary = History.Count == 0 ? "Нарядов ещё не было."
             : conducted.Count == 0 ? $"Нарядов: {History.Count}, проведённых пока нет."
             : $"Нарядов: {History.Count}, проведено {conducted.Count} на {Money.FormatRub(conducted.Sum(h => h.Order.Total))}. Последний визит: {conducted.Max(h => h.Order.ClosedAt ?? h.Order.Date):dd.MM.yyyy}.";
@@ -368,7 +368,7 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
     {
         if (Client is not { } client || SelectedAdvance is not { IsCanceled: false } payment)
         { Dialogs.Warning("Выберите действующую строку в списке авансов."); return; }
-        if (payment.Kind == PaymentKind.Setoff) { Dialogs.Warning($"Зачёт удаляют в наряде № {payment.WorkOrderId}, на вкладке «Оплаты»."); return; }
+        if (payment.Kind == PaymentKind.AdvanceOffset) { Dialogs.Warning($"Зачёт удаляют в наряде № {payment.WorkOrderId}, на вкладке «Оплаты»."); return; }
 
         var problem = await _orderService.Payments.WhyNotDeleteAsync(payment.Id);
         if (problem is not null) { Dialogs.Warning(problem); return; }

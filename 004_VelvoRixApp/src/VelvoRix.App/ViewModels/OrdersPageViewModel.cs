@@ -4,7 +4,6 @@ using VelvoRix.Data.Entities;
 using VelvoRix.Services;
 using VelvoRix.App;
 using VelvoRix.App.Infrastructure;
-using VelvoRix.Services.Clients;
 using VelvoRix.Services.Documents;
 using VelvoRix.Services.Orders;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -32,7 +31,7 @@ public partial class OrdersPageViewModel : ObservableObject, ILoadable
             new("Все", null),
             new("Новые", WorkOrderStatus.New),
             new("Оплаченные", WorkOrderStatus.Paid),
-            new("Проведённые", WorkOrderStatus.Posted),
+            new("Проведённые", WorkOrderStatus.Closed),
         ];
     }
 
@@ -116,7 +115,7 @@ public partial class OrdersPageViewModel : ObservableObject, ILoadable
             Dialogs.Warning("Выберите наряд в списке.");
             return;
         }
-        await OrderPages.OpenAsync(_s, orderId: Selected.Order.Id);
+        await OrderPages.OpenAsync(_s, id: Selected.Order.Id);
     }
 
     [RelayCommand]
@@ -168,7 +167,7 @@ public partial class OrdersPageViewModel : ObservableObject, ILoadable
         }
 
         var prefill = new AppointmentPrefill(order.Client, order.Car, order.Complaint,
-            orderId: order.Status == WorkOrderStatus.Posted ? null : order.Id);
+            WorkOrderId: order.Status == WorkOrderStatus.Closed ? null : order.Id, EmployeeId: null);
         string who = string.Join(", ", new[] { order.Client?.Name, order.Car?.Title }
             .Where(t => !string.IsNullOrWhiteSpace(t)));
         return new NavigateMessage("Запись", 0,
@@ -190,7 +189,7 @@ public partial class OrdersPageViewModel : ObservableObject, ILoadable
             return;
         }
         if (!Dialogs.Confirm(
-                $"Удалить «{Selected.Order.Title}»? Он уйдёт в корзину, запчасти освободятся из резерва.", danger: false))
+                $"Удалить «{Selected.Order.Title}»? Он уйдёт в корзину, запчасти освободятся из резерва."))
             return;
         await _s.Orders.DeleteAsync(Selected.Order.Id);
         await LoadAsync();
@@ -213,3 +212,6 @@ public partial class OrdersPageViewModel : ObservableObject, ILoadable
 
     partial void OnSearchChanged(string? value) => _debouncer.Run(LoadAsync);
 }
+
+/// <summary>Вкладка статуса в журнале нарядов; «В работе» — все открытые наряды.</summary>
+public sealed record StatusFilter(string Caption, WorkOrderStatus? Status, bool OnlyOpen = false, string? Tooltip = null);

@@ -35,7 +35,7 @@ public partial class PaymentChoice : ObservableObject
     public static System.Collections.ObjectModel.ObservableCollection<PaymentChoice> Of(IEnumerable<CashAccount> accounts)
     {
         var all = accounts.OrderBy(a => a.Type).ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-        var shifts = all.Where(a => a != null && a.Type == CashAccountType.Shifts && a.IsActive).OrderBy(a => a.Id).FirstOrDefault();
+        var shifts = all.Where(a => a != null && a.Type == CashAccountType.Cash && a.IsActive).OrderBy(a => a.Id).FirstOrDefault();
 
         return new System.Collections.ObjectModel.ObservableCollection<PaymentChoice>(
             all.Select(a => new PaymentChoice(a, a == shifts)));

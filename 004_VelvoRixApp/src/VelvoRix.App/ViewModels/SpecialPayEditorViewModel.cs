@@ -21,6 +21,24 @@ public partial class SpecialPayEditorViewModel : EditorViewModel
     private readonly long _workHours;
     private bool _removing;
 
+    public SpecialPayEditorViewModel(string workName, Employee employee, long workSum, decimal share,
+        SpecialPayData? current, long workHours)
+    {
+        _workName = workName;
+        _employee = employee;
+        _workSum = workSum;
+        _share = share;
+        _workHours = workHours;
+        HasCurrent = current is not null;
+        SetByText = current?.SetBy is { } by
+            ? $"Выставил {by}" + (current.SetAt is { } at ? $" {at:dd.MM.yyyy HH:mm}" : "") + $": {current.Reason}"
+            : "";
+        ByAmount = current?.Amount is not null;
+        PercentText = current?.Percent is { } p ? Percent.Format(p) : null;
+        AmountText = current?.Amount is { } a ? Money.ToInput(a) : null;
+        Reason = current?.Reason;
+    }
+
     /// <summary>
     /// Обычная (не особая) доля работы с этого сотрудника: процент по должности.
     /// </summary>

@@ -69,7 +69,7 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
 
         WorkSuggestions = [.. remembered.Select(w => new WorkPick(w, !byWords.Contains(w))),
             .. byWords.Where(w => !remembered.Contains(w)).Select(w => new WorkPick(w, false)),
-            .. proposal is null ? [] : [new WorkPick(null, true, proposal)],
+            .. proposal is null ? [] : new[] { new WorkPick(null, true, proposal) },
             .. forDone.Select(w => new WorkPick(w, true)),
             new WorkPick(null, false, SmartSearchService.OfferName(value, [])) { IsPreferred = SmartSearchService.NamesAWork(value) && byWords.Count == 0 && remembered.Count == 0 }];
     }

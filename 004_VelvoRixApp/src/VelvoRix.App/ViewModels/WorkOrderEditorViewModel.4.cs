@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using VelvoRix.App.Kkt.UI;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
 using VelvoRix.Services.Kkt;
@@ -12,6 +11,11 @@ namespace VelvoRix.App.ViewModels;
 // Заказ-наряд: открытие нового и загрузка сохранённого.
 public partial class WorkOrderEditorViewModel : DocumentViewModel
 {
+    /// <summary>Наряд по номеру или новый — на клиента и машину; черновик ложится поверх.</summary>
+    public static Task<WorkOrderEditorViewModel> CreateAsync(OrderServices services, int? id, Client? client = null,
+        Car? car = null, int? carId = null, OrderDraft? draft = null) =>
+        ForAsync(services, draft, id, client, car, carId);
+
     public static async Task<WorkOrderEditorViewModel> ForAsync(OrderServices services,
         OrderDraft? draft = null, int? id = null, Client? client = null, Car? car = null, int? carId = null)
     {
@@ -56,7 +60,7 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         return vm;
     }
 
-    private async Task LoadAsync(int id)
+    private async Task ReadAsync(int id)
     {
         _loading = true;
         WorkOrder o = await _s.Orders.GetAsync(id);
@@ -78,7 +82,7 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         PartsDiscountInRubles = o.PartsDiscountAmount is not null || (o.PartsDiscountPercent == 0 && partsIsMoney);
         WorksDiscountText = o.WorksDiscountAmount is { } r ? Money.ToInput(r)
             : o.WorksDiscountPercent == 0 ? "" : Percent.Format(o.WorksDiscountPercent);
-        PartsDiscountText = o.PartsDiscountAmount is { } p ? Money.ToInput(p)
+        PartsDiscountText = o.PartsDiscountAmount is { } pr ? Money.ToInput(pr)
             : o.PartsDiscountPercent == 0 ? "" : Percent.Format(o.PartsDiscountPercent);
         MasterName = o.Master?.FullName;
         _photoCount = await _s.Photos.CountAsync(o.Id);
@@ -117,4 +121,20 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         OnPropertyChanged(nameof(HistoryHint));
         OnTotalsChanged();
     }
+
+    /// <summary>Наряд, каким его открыли: по нему сводятся правки, если тем временем его сохранили на другом компьютере.</summary>
+    private static WorkOrderData OpenedOf(WorkOrder o) =>
+        new(o.Id, o.Date, o.ClientId, o.CarId, o.Mileage, o.Complaint ?? "", o.Recommendations,
+            o.WorksDiscountPercent, o.PartsDiscountPercent, o.Comment,
+            [.. o.Works.Select(w => new WorkLineData(w.Id, w.WorkId, w.Name, w.CatalogPrice, w.Price, w.Quantity,
+                [.. w.Executors.Select(e => new ExecutorData(e.EmployeeId, e.SharePercent,
+                    e.HasSpecialPay ? new SpecialPayData(e.PayPercent, e.PayAmount, e.PayReason ?? "") : null))],
+                w.NormHours, w.HourRate))],
+            [.. o.Parts.Select(p => new PartLineData(p.Id, p.ProductId, p.Quantity, p.Price, p.PriceIsManual) { Codes = PartCodes.Of(p) })])
+        {
+            Intake = new IntakeData(o.DueDate, o.Completeness, o.Damages, o.ClientParts),
+            WorksDiscountAmount = o.WorksDiscountAmount,
+            PartsDiscountAmount = o.PartsDiscountAmount,
+            Version = o.Version,
+        };
 }

@@ -2,7 +2,7 @@ using VelvoRix.App.Infrastructure;
 using VelvoRix.App.Views;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
-using VelvoRix.Services.Clients;
+using VelvoRix.Services.Ai;
 using VelvoRix.Services.Fleet;
 using VelvoRix.Services.Licensing;
 using VelvoRix.Services.Orders;
@@ -25,7 +25,7 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         _monthlyDocs = fleetSettings.Docs == FleetDocsMode.Monthly;
         ContractLine = info?.Contract is null ? null
             : $"Автопарк, договор № {info.Value.Contract.Number}: отсрочка {info.Value.Contract.PaymentDays} дн., " +
-              $"долг {Money.FormatRub(info.Value.DebtKop)}{(info.Value.Contract.DebtLimit is { } lim ? " из " + Money.FormatRub(lim) : "")}" +
+              $"долг {Money.FormatRub(info.Value.Debt)}{(info.Value.Contract.DebtLimit is { } lim ? " из " + Money.FormatRub(lim) : "")}" +
               (OrderStatus == WorkOrderStatus.Closed ? "." : ". Проводится и без оплаты — в долг.");
     }
 
@@ -116,18 +116,18 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         var isCompany = Client?.Type == ClientType.Company;
         var print = Command(nameof(PrintAsync), PrintAsync);
         var printGroup = isCompany
-            ? new DocumentAction("Печать", print, highlight: true)
-            : new DocumentAction("Печать", print, highlight: true, children:
+            ? new DocumentAction("Печать", print, IsAccent: true)
+            : new DocumentAction("Печать", print, IsAccent: true, Menu:
             [
                 new DocumentAction("Заказ-наряд", print),
                 new DocumentAction("Приёмо-сдаточный акт", Command(nameof(IntakeActAsync), IntakeActAsync)),
             ]);
         var documents = isCompany && !_s.Organizations.IsPrivate
-            ? new[] { new DocumentAction("Документы", Command(nameof(DocumentsAsync), DocumentsAsync), highlight: true) }
+            ? new[] { new DocumentAction("Документы", Command(nameof(DocumentsAsync), DocumentsAsync), IsAccent: true) }
             : [];
         var photos = CanPhotos
             ? new[] { new DocumentAction(_photoCount > 0 ? $"Фото при приёмке ({_photoCount})" : "Фото при приёмке",
-                Command(nameof(OpenPhotosAsync), OpenPhotosAsync), highlight: true, badge: _photoCount > 0 ? _photoCount.ToString() : null) }
+                Command(nameof(OpenPhotosAsync), OpenPhotosAsync), IsAccent: true, Badge: _photoCount > 0 ? _photoCount.ToString() : null) }
             : [];
 
         if (IsOfficePc)
@@ -147,17 +147,17 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         var highlighted = IsDirty ? "Сохранить"
             : _isContract ? "Провести"
             : Due > 0 ? "Принять оплату"
-            : OrderStatus == WorkOrderStatus.Assigned ? "Провести" : null;
+            : OrderStatus == WorkOrderStatus.Paid ? "Провести" : null;
         var ready = CanNotifyReady
             ? new[] { new DocumentAction("Сообщить: машина готова", Command(nameof(NotifyReadyAsync), NotifyReadyAsync)) }
             : [];
         var qr = CanQrOnPhone
-            ? new[] { new DocumentAction("QR для МАКС на телефон", Command(nameof(QrOnPhoneAsync), QrOnPhoneAsync), highlight: true) }
+            ? new[] { new DocumentAction("QR для МАКС на телефон", Command(nameof(QrOnPhoneAsync), QrOnPhoneAsync), IsAccent: true) }
             : [];
         Actions =
         [
             printGroup, .. documents, .. photos, .. qr, .. ready,
-            new DocumentAction("Записать на ремонт", Command(nameof(BookAsync), BookAsync), twoLine: true),
+            new DocumentAction("Записать на ремонт", Command(nameof(BookAsync), BookAsync)),
             new DocumentAction("Сохранить", Command("Save", () => RunAsync(SaveCoreAsync, "Сохранено.")), highlighted == "Сохранить"),
             new DocumentAction("Принять оплату", Command(nameof(TakePaymentAsync), TakePaymentAsync), highlighted == "Принять оплату"),
             new DocumentAction("Провести", Command(nameof(CloseOrderAsync), CloseOrderAsync), highlighted == "Провести"),
@@ -269,7 +269,7 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         if (!IsEditable) return;
         var pick = await ClientSelectViewModel.PickWithCarAsync(_s.Clients);
         if (pick is null) return;
-        await SetClientAsync(pick.Value.client, pick.Value.carId);
+        await SetClientAsync(pick.Value.Client, pick.Value.CarId);
         MarkDirty();
     }
 }

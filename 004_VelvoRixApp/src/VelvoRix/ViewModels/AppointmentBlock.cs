@@ -74,6 +74,7 @@ public sealed partial class AppointmentBlock : ObservableObject
 
     public string CardDetails => string.Join(", ", new[] { CarText, Appointment.Reason }.Where(s => !string.IsNullOrWhiteSpace(s)));
     public string ColumnText { get; }
+    public bool HasOrder => Appointment.WorkOrderId is not null;
     public string OrderText => HasOrder ? $"наряд № {Appointment.WorkOrderId}" : "";
     public bool HasFooter => !string.IsNullOrEmpty(ColumnText) || HasOrder;
     public string OrderPart => HasOrder ? (string.IsNullOrEmpty(ColumnText) ? "" : " · ") + OrderText : "";

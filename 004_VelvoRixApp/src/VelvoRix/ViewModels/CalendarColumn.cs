@@ -24,4 +24,4 @@ public sealed record OffHours(double Top, double Height);
 public sealed record AppointmentRef(DateTime Day, int Id);
 
 /// <summary>Создание записи, ждущее ввода модели авто (через диалог «свободный автомобиль»).</summary>
-public sealed record PendingBooking(Services.Appointments.AppointmentPrefill Prefill, string Caption);
+public sealed record PendingBooking(AppointmentPrefill Prefill, string Caption);

@@ -551,7 +551,7 @@ public partial class CalendarPageViewModel(OrderServices s, NamedReferenceServic
         if (!EditDialog.Open(editor) || editor.Saved is not { } client)
             return null; // cancelled — the record stays with no tied client
         // The car card comes right after, filled from the car text of the record.
-        var carEditor = await CarEditorViewModel.CreateAsync(_s.Cars, _s.Catalog, client);
+        var carEditor = await CarEditorViewModel.CreateAsync(_s.Cars, _s.Catalog, client, null);
         await carEditor.PrefillAsync(appointment.CarText);
         EditDialog.Open(carEditor);
         var carId = (await _s.Clients.GetCarsAsync(client.Id)).FirstOrDefault()?.Id;
@@ -590,7 +590,7 @@ public partial class CalendarPageViewModel(OrderServices s, NamedReferenceServic
         if (car is null && !string.IsNullOrWhiteSpace(appointment.CarText))
         {
             // An unknown car — we add it from the record's text; the new one is the car that was not there before.
-            var carEditor = await CarEditorViewModel.CreateAsync(_s.Cars, _s.Catalog, client);
+            var carEditor = await CarEditorViewModel.CreateAsync(_s.Cars, _s.Catalog, client, null);
             await carEditor.PrefillAsync(appointment.CarText);
             if (EditDialog.Open(carEditor))
                 car = (await _s.Clients.GetCarsAsync(client.Id)).FirstOrDefault(c => cars.All(old => old.Id != c.Id));
@@ -603,7 +603,7 @@ public partial class CalendarPageViewModel(OrderServices s, NamedReferenceServic
     // The record is saved again with the client and the car, the rest as it was.
     private Task<Appointment> TieAsync(Appointment appointment, int clientId, int? carId) =>
         _s.Appointments.SaveAsync(new AppointmentData(appointment.Id, appointment.PostId, appointment.Start, appointment.DurationMinutes,
-            clientId, carId, Reason: appointment.Reason, EmployeeId: appointment.EmployeeId) { Version = appointment.Version });
+            clientId, carId, ClientName: null, Phone: null, CarText: null, Reason: appointment.Reason, EmployeeId: appointment.EmployeeId) { Version = appointment.Version });
 
     private async Task OpenEditorAsync(Appointment? appointment, Post post, DateTime start, AppointmentPrefill? prefill = null)
     {

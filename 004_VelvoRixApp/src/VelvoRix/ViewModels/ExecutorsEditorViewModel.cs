@@ -1,7 +1,6 @@
 using System.Globalization;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
-using VelvoRix.Services.Employees;
 using VelvoRix.Services.Orders;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -52,7 +52,7 @@ public partial class StockLinesEditorViewModel : EditorViewModel
     [RelayCommand]
     private async Task AddLine()
     {
-        var product = await ProductPickerViewModel.PickAsync(_products, _units, _groups, withPrice: true, withBarcode: true);
+        var product = await ProductPickerViewModel.PickAsync(_products, _units, _groups, onlyInStock: true);
         if (product == null) return;
         var row = new StockLineRow(product);
         Lines.Add(row);

@@ -134,7 +134,7 @@ public partial class TireSelectionViewModel : EditorViewModel
                     ?? throw new ServiceException("Размер шины — как «205/55 R16» (можно «205 55 16»).");
                 SizeText = TireSizes.Normalize(SizeText); // полный вид в поле, не сырая «куча чисел»
                 var studsOnly = Studs == StudsChoices[1] ? true : Studs == StudsChoices[2] ? false : (bool?)null;
-                var query = new TyreQuery(parsed.Width, parsed.Profile, parsed.R, studsOnly);
+                var query = new TyreQuery(parsed.Width, parsed.Profile, parsed.Rim, studsOnly);
                 (found, _) = await _tires.FindTyresAsync(supplier.Id, query, quantity);
             }
 

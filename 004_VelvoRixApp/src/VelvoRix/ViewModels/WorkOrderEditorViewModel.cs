@@ -1,8 +1,6 @@
+using VelvoRix.App.Infrastructure;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
-using VelvoRix.Services.Cars;
-using VelvoRix.Services.Catalog;
-using VelvoRix.Services.Clients;
 using VelvoRix.Services.Orders;
 using CommunityToolkit.Mvvm.Input;
 
@@ -10,7 +8,7 @@ namespace VelvoRix.App.ViewModels;
 
 public partial class WorkOrderEditorViewModel : DocumentViewModel
 {
-    private async System.Threading.Tasks.Task SaveAsync()
+    private async System.Threading.Tasks.Task SaveCoreAsync()
     {
         if (_unread)
         {
@@ -52,5 +50,26 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         _unread = true;
         await LoadAsync(wo.Id);
         await MarkTakenAsync();
+    }
+
+    /// <summary>
+    /// Наряд тем временем сохранили на другом компьютере: поля сводятся по открытому,
+    /// о спорном спрашиваем, взятое оттуда показываем.
+    /// </summary>
+    private async System.Threading.Tasks.Task<WorkOrder> MergeAndSaveAsync(WorkOrderData mine)
+    {
+        var theirs = OpenedOf(await _s.Orders.GetAsync(_id));
+        var names = MergeNames.Plain with
+        {
+            Product = id => Parts.FirstOrDefault(p => p.Product.Id == id)?.Product.Name ?? $"товар № {id}",
+            Employee = id => _employeeNames.GetValueOrDefault(id, $"сотрудник № {id}"),
+        };
+        var merged = OrderMerge.Merge(_opened!, mine, theirs, q => Dialogs.Choose(
+            $"Наряд изменили и на другом компьютере. {q.What}:\n\nздесь — {q.Mine}\nтам — {q.Theirs}\n\nЧто оставить?",
+            "Здесь", "Там") == 0, names);
+        var saved = await _s.Orders.SaveAsync(merged.Order);
+        if (merged.TakenFromThere.Count > 0)
+            Dialogs.Info("С другого компьютера взято:\n\n• " + string.Join("\n• ", merged.TakenFromThere));
+        return saved;
     }
 }

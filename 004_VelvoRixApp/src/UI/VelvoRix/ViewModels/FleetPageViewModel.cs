@@ -149,7 +149,7 @@ public partial class FleetPageViewModel : ObservableObject, ILoadable
 
     [RelayCommand] private Task Add() => RunAsync(async () =>
     {
-        var editor = new ContractEditorViewModel(_fleet, _s.Clients);
+        var editor = new ContractEditorViewModel(_fleet, _s.Clients, null);
         if (!EditDialog.Open(editor)) { throw new OperationCanceledException(); }
         await RefreshAsync();
         Selected = Rows.FirstOrDefault(r => r.Contract.Id == editor.Saved?.Id) ?? Selected;

@@ -1,9 +1,7 @@
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using VelvoRix.App.Services;
 using VelvoRix.App.Views;
-using VelvoRix.App.Views.Pages;
 using VelvoRix.Services;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services.Orders;

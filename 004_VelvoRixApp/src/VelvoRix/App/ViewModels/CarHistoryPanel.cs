@@ -42,12 +42,12 @@ public sealed partial class HistoryRecommendationItem
         ? "в этом наряде — отметится, когда наряд сохранится"
         : Row.State switch
     {
-        RecommendationState.Hit => Row.DoneOrderId is { } d && d == _currentOrderId && _currentOrderId != 0
+        RecommendationState.DoneHere => Row.DoneOrderId is { } d && d == _currentOrderId && _currentOrderId != 0
             ? "в этом наряде"
             : Row.DoneOrderId is { } n
                 ? $"сделано у нас: ЗН № {n}"
                 : "сделано у нас",
-        RecommendationState.Elsewhere =>
+        RecommendationState.DoneElsewhere =>
             "сделано не у нас" + (Row.MarkedAt is { } m ? $" (отмечено {m:dd.MM.yyyy})" : ""),
         RecommendationState.Declined =>
             "клиент отказался" + (Row.MarkedAt is { } s ? $" {s:dd.MM.yyyy}" : "") + " — не напоминаем",
@@ -58,7 +58,7 @@ public sealed partial class HistoryRecommendationItem
     private Task Take() => _panel.TakeAsync(this);
 
     [RelayCommand]
-    private Task Elsewhere() => _panel.MarkAsync(this, RecommendationState.Elsewhere);
+    private Task Elsewhere() => _panel.MarkAsync(this, RecommendationState.DoneElsewhere);
 
     [RelayCommand]
     private Task Decline() => _panel.MarkAsync(this, RecommendationState.Declined);

@@ -227,7 +227,7 @@ public partial class SupplierPurchaseViewModel : EditorViewModel
         }
     }
 
-    private List<OfferLineRow> Chosen => [.. Lines.Where(l => l.Wanted)];
+    private List<OfferLineRow> Chosen => [.. Lines.Where(l => l.Take)];
 
     /// <summary>Самый поздний из заказываемых: позже этой даты по заказу не придёт ничего.</summary>
     private DateTime? Arrives => Chosen.Max(l => l.SelectedOffer.Arrives);

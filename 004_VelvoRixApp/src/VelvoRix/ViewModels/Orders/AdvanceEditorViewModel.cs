@@ -16,7 +16,7 @@ public partial class AdvanceEditorViewModel : EditorViewModel
         _payments = payments;
         _client = client;
         Desks = desks;
-        SelectedDesk = desks.FirstOrDefault(d => d.Type == CashAccountType.Desk) ?? desks.FirstOrDefault();
+        SelectedDesk = desks.FirstOrDefault(d => d.Type == CashAccountType.Cash) ?? desks.FirstOrDefault();
         BalanceText = "На балансе клиента: " + Money.FormatRub(balance);
         if (balance > 0) AmountText = Money.ToInput(balance);
     }

@@ -1,5 +1,4 @@
 using VelvoRix.App.Infrastructure;
-using VelvoRix.App.Navigation;
 using VelvoRix.App.Views;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
@@ -69,7 +68,7 @@ public sealed partial class CarHistoryPanel : ObservableObject
     public static string TakenKey(int orderId, string text) => $"{orderId}|{RecommendationLines.Key(text)}";
     public void CloseWindow() => WindowCloseRequested?.Invoke();
 
-    public void Refresh() => _ = _refresh.Run(RefreshNowAsync);
+    public void Refresh() => _refresh.Run(RefreshNowAsync);
 
     public async Task RefreshNowAsync()
     {
@@ -99,7 +98,7 @@ public sealed partial class CarHistoryPanel : ObservableObject
         HasHistory = history.Maintenance.Count > 0 || history.Visits > 0 || history.Recommendations.Count > 0;
         Header = history.Visits == 0 ? "у нас ещё не была"
             : $"{Visits(history.Visits)} · с {history.FirstVisit:MM.yyyy}";
-        MaintenanceRow? last = history.LastVisit;
+        CarVisit? last = history.LastVisit;
         LastVisit = last is null ? null
             : $"Последний раз — {last.Date:dd.MM.yyyy}"
             + (last.Mileage is { } m ? " на " + MaintenanceSchedule.Km(m) : "")
@@ -116,7 +115,7 @@ public sealed partial class CarHistoryPanel : ObservableObject
         OkSummary = ok.Count == 0 ? null
             : $"В норме ({ok.Count}): " + string.Join(", ", ok.Take(4).Select(m => m.Item.Name.ToLowerInvariant()))
             + (ok.Count > 4 ? "…" : "");
-        List<MaintenanceRow> never = [.. history.Maintenance.Where(m => m.Due == MaintenanceDue.NoData)];
+        List<MaintenanceRow> never = [.. history.Maintenance.Where(m => m.Due == MaintenanceDue.Unknown)];
         NoDataSummary = never.Count == 0 ? null
             : $"У нас не делали ({never.Count}): " + string.Join(", ", never.Take(4).Select(m => m.Item.Name.ToLowerInvariant()))
             + (never.Count > 4 ? "…" : "");
@@ -134,7 +133,7 @@ public sealed partial class CarHistoryPanel : ObservableObject
                 + (order[0].OrderMileage is { } km ? " · на " + MaintenanceSchedule.Km(km) : "");
             RecommendationGroups.Add(new HistoryRecommendationGroup(title,
                 order.Select(row => TakenHere(row)
-                    ? new HistoryRecommendationItem(row with { State = RecommendationState.Done, DoneOrderId = request.OrderId }, this, request.OrderId, request.CanEdit, true)
+                    ? new HistoryRecommendationItem(row with { State = RecommendationState.DoneHere, DoneOrderId = request.OrderId }, this, request.OrderId, request.CanEdit, true)
                     : new HistoryRecommendationItem(row, this, request.OrderId, request.CanEdit)).ToList()));
             open += order.Count(r => r.IsOpen && !TakenHere(r));
         }

@@ -38,6 +38,9 @@ public partial class WorkRow : ObservableObject
     /// <summary>Ставка нормо-часа — задаёт связку цены и нормо-часов; null — часов нет.</summary>
     public long? HourRate { get; }
 
+    /// <summary>Работа по нормо-часам: у неё есть ставка.</summary>
+    public bool HasHours => HourRate is not null;
+
     public bool IsCustom => WorkId is null;
 
     public string CatalogPriceText => IsCustom ? "" : Money.FormatShort(CatalogPrice);

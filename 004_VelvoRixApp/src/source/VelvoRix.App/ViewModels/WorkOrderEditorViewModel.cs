@@ -211,7 +211,7 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         try
         {
             foreach (var item in _taken)
-                await _s.CarHistory.MarkRecommendationAsync(item.Row.OrderId, item.Row.Text, RecommendationState.Taken, _id);
+                await _s.CarHistory.MarkRecommendationAsync(item.Row.OrderId, item.Row.Text, RecommendationState.DoneHere, _id);
         }
         catch (ServiceException ex) { Dialogs.Warning(ex.Message); }
         _taken.Clear();

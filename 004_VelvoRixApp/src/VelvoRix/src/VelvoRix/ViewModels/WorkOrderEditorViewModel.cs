@@ -33,6 +33,10 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
         if (needAi) _smartSearch.Run(() => SearchWorksByAiAsync(value!));
     }
 
+    /// <summary>Умный поиск по набранному: к найденному по словам — подсказки ИИ.</summary>
+    private System.Threading.Tasks.Task SearchWorksByAiAsync(string value) =>
+        RefineWorkQueryAsync(value, [.. (WorkSuggestions ?? []).Select(p => p.Work).OfType<Work>()], value == _pieceQuery);
+
     partial void OnPartSearchChanged(string value)
     {
         if (string.IsNullOrWhiteSpace(value)) { PartSuggestions = []; return; }
@@ -83,6 +87,9 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
                 await ClosingDocumentsViewModel.OpenAsync(_s.Documents, _s.Print, _s.Settings, _id);
         }, "Наряд проведён.");
     }
+
+    /// <summary>Принять оплату: наряд сперва сохраняется; о чеке — в строке состояния.</summary>
+    private System.Threading.Tasks.Task TakePaymentAsync() => RunMoneyAsync(OpenPaymentAsync, "Оплата принята.");
 
     [RelayCommand] private async Task<string?> OpenPaymentAsync()
     {

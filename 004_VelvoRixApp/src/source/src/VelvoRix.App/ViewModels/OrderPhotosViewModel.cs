@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Media.Imaging;
 using VelvoRix.App.Infrastructure;
 using VelvoRix.Data.Entities;
