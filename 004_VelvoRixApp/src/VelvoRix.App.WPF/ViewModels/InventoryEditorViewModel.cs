@@ -12,6 +12,14 @@ namespace VelvoRix.App.ViewModels;
 /// <summary>Строка учётного листа инвентаризации: полки — «факт».</summary>
 public partial class InventoryRow : ObservableObject
 {
+    public InventoryRow(InventoryLine line)
+    {
+        LineId = line.Id;
+        Product = line.Product;
+        Book = line.BookQuantity;
+        actualText = line.ActualQuantity is { } actual ? Qty.Format(actual) : null;
+    }
+
     public int LineId { get; }
     public Product Product { get; }
     public string UnitName => Product.Unit?.Name ?? "";

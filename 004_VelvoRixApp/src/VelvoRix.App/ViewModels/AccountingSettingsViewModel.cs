@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using VelvoRix.Data;
 using VelvoRix.Data.Entities;
@@ -341,7 +342,7 @@ public partial class AccountingSettingsViewModel : ObservableObject, ILoadable
     private static string Caption(CashAccountType type) => type switch
     {
         CashAccountType.Cash => "наличные",
-        CashAccountType.Terminal => "терминал",
+        CashAccountType.Card => "терминал",
         CashAccountType.Bank => "расчётный счёт",
         _ => "переводы",
     };

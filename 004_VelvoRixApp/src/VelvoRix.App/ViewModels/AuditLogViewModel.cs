@@ -52,15 +52,15 @@ public partial class AuditLogViewModel : ObservableObject, ILoadable
         List<AuditAction> selected = [];
         if (OnlyCreated)
         {
-            selected.Add(AuditAction.Created);
+            selected.Add(AuditAction.Create);
         }
         if (OnlyUpdated)
         {
-            selected.Add(AuditAction.Updated);
+            selected.Add(AuditAction.Update);
         }
         if (OnlyDeleted)
         {
-            selected.Add(AuditAction.Deleted);
+            selected.Add(AuditAction.Delete);
         }
         Rows = await _audit.QueryAsync(f, t, Search, selected, 5000);
     }

@@ -37,28 +37,28 @@ public sealed record BriefRow(BriefItem Item)
 
     public string Glyph => Item.Kind switch
     {
-        BriefKind.Missed => "\uE7BA",
-        BriefKind.Ready or BriefKind.Stock => "\uE7B8",
+        BriefKind.MissedCall => "\uE7BA",
+        BriefKind.PartsArrived or BriefKind.Delivery => "\uE7B8",
         BriefKind.Unpaid => "\uE717",
         _ => "\uE804",
     };
 
     public string Tone => Item.Kind switch
     {
-        BriefKind.Missed => "Bad",
-        BriefKind.Ready when Item.Title.Contains("можно работать") => "Good",
+        BriefKind.MissedCall => "Bad",
+        BriefKind.PartsArrived when Item.Title.Contains("можно работать") => "Good",
         BriefKind.Unpaid => "Warning",
-        BriefKind.Overdue when Item.Title.StartsWith("Срок выдачи прошёл") => "Bad",
-        BriefKind.Stock when Item.Detail?.Contains("опаздывает") == true => "Warning",
+        BriefKind.Due when Item.Title.StartsWith("Срок выдачи прошёл") => "Bad",
+        BriefKind.Delivery when Item.Detail?.Contains("опаздывает") == true => "Warning",
         _ => "Plain",
     };
 
     /// <summary>Куда ведёт нажатие на строку.</summary>
     public string Action => Item.Kind switch
     {
-        BriefKind.Missed => "Открыть наряд",
+        BriefKind.MissedCall => "Открыть наряд",
         BriefKind.Unpaid => Item.Phone is { Length: > 0 } ? "Перезвонить" : "Открыть",
-        BriefKind.Stock => "Склад",
+        BriefKind.Delivery => "Склад",
         _ => "Открыть",
     };
 }
@@ -121,6 +121,9 @@ public sealed class BriefNoteRow
 
     /// <summary>Выбирать есть из чего, пока наряд не привязан, а кандидаты есть.</summary>
     public bool HasChoices => Item.OrderId is null && Note.Choices.Count > 0;
+
+    /// <summary>Наряд привязан — его можно открыть.</summary>
+    public bool HasOrder => Item.OrderId is not null;
 
     public IReadOnlyList<BriefChoice> Choices => Note.Choices;
 

@@ -116,7 +116,7 @@ public partial class InventoryEditorViewModel : DocumentViewModel
         Actions = _inventory.IsPosted ? [] :
         [
             new DocumentAction("Сохранить", new AsyncRelayCommand(() => RunAsync(SaveCountsAsync, "Сохранено."))),
-            new DocumentAction("Провести", new AsyncRelayCommand(PostAsync), IsPrimary: true),
+            new DocumentAction("Провести", new AsyncRelayCommand(PostAsync), IsAccent: true),
         ];
         OnPropertyChanged(nameof(Title));
         OnPropertyChanged(nameof(IsEditable));

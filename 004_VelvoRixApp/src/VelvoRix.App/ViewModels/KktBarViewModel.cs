@@ -66,8 +66,8 @@ public sealed partial class KktBarViewModel : ObservableObject
     {
         try
         {
-            var place = await _kkt.KktPlaceAsync().ConfigureAwait(true);
-            if (!place.HasMachine)
+            var place = await _kkt.HereAsync().ConfigureAwait(true);
+            if (place is null)
             {
                 IsHere = false;
                 return;
@@ -75,10 +75,10 @@ public sealed partial class KktBarViewModel : ObservableObject
 
             var state = await _kkt.StateAsync().ConfigureAwait(true);
             var unprinted = await _kkt.UnprintedAsync().ConfigureAwait(true);
-            var today = await Payments.CardOperationsAsync(DateOnly.FromDateTime(DateTime.Today), DateOnly.FromDateTime(DateTime.Today)).ConfigureAwait(true);
+            var today = await Payments.UnsettledCardsAsync().ConfigureAwait(true);
 
             IsHere = true;
-            HasTerminal = place.HasTerminal;
+            HasTerminal = place.Terminal is not null;
             StateText = KktFormat.StateText(state);
             Unprinted = unprinted.Count;
             Status = "";

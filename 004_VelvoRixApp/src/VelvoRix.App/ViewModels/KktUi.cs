@@ -38,7 +38,7 @@ internal static class KktUi
                 return "Чек не пробит — он ждёт в «Деньги» → «Непробитые чеки».";
         }
 
-        return check?.State == FiscalCheckState.Printed
+        return check?.State == FiscalCheckState.Done
             ? $"{(check.Kind == FiscalCheckKind.Return ? "Чек возврата" : "Чек")} № {check.Number} пробит."
             : null;
     }
@@ -49,7 +49,7 @@ internal static class KktUi
     /// </summary>
     public static async Task<FiscalCheck> TryPrintAsync(KktService kkt, FiscalCheck check)
     {
-        var result = await kkt.PrintAsync(check.Id, repeat: false);
+        var result = await kkt.PrintAsync(check.Id, anew: false);
         if (!result.OutcomeUnknown) return result;
         switch (Dialogs.Choose(
             $"{result.Error}\n\nВышел ли этот чек?",
@@ -70,7 +70,7 @@ internal static class KktUi
                 return EditDialog.Open(form) && marked is not null ? marked : result;
             }
             case 1:
-                return await kkt.PrintAsync(check.Id, repeat: true);
+                return await kkt.PrintAsync(check.Id, anew: true);
             default:
                 return result;
         }
@@ -79,8 +79,8 @@ internal static class KktUi
     /// <summary>
     /// Подпись чека рядом с оплатой в наряде: номер, «не пробит» или ничего, если чека нет.
     /// </summary>
-    public static string? Text(FiscalCheck? check) => check is null || check.State == FiscalCheckState.Cancelled ? null
-        : check.State == FiscalCheckState.Printed
+    public static string? Text(FiscalCheck? check) => check is null || check.State == FiscalCheckState.Dropped ? null
+        : check.State == FiscalCheckState.Done
             ? check.Kind == FiscalCheckKind.Return ? $"возврат № {check.Number}" : $"№ {check.Number}"
             : "не пробит";
 

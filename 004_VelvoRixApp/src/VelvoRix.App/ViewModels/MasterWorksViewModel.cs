@@ -142,6 +142,7 @@ public partial class WorksViewModel : ListViewModel<Work>
         if (group is null) { Dialogs.Warning("Выберите группу в списке слева."); return; }
 
         GroupHourRateEditorViewModel editor = new(group, Pricing.HourRate,
+            group.HourRate is { } own ? Money.ToInput(own) : null,
             rate => normHours.SetGroupRateAsync(group.Id, rate));
         if (EditDialog.Open(editor)) await LoadAsync();
     }

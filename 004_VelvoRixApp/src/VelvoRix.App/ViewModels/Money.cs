@@ -69,7 +69,7 @@ public sealed class MoneyRow
     /// <summary>Строка журнала: заголовок до тире, подробность после тире и сумма.</summary>
     public static MoneyRow Of(MoneyJournalRow row, MoneyDay day, string account, bool merged)
     {
-        var perepisKind = row.OperationKind is CashOperationKind.PerepisNal or CashOperationKind.PerepisBank;
+        var perepisKind = row.OperationKind is CashOperationKind.TransferOut or CashOperationKind.TransferIn;
         var what = row.What;
         var cut = what.IndexOf(" — ", StringComparison.Ordinal);
         var title = cut < 0 ? what : what[..cut];

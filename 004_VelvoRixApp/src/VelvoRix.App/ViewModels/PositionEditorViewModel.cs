@@ -25,10 +25,10 @@ public partial class PositionEditorViewModel : EditorViewModel
         Grants = GrantChoice.Of(position?.Grants ?? Grant.None);
 
         Schemes = [.. Enum.GetValues<PayScheme>()
-            .Where(s => s != PayScheme.ByHours || byHours || position?.PayScheme == PayScheme.ByHours)
+            .Where(s => s != PayScheme.PerHour || byHours || position?.PayScheme == PayScheme.PerHour)
             .Select(s => new Choice<PayScheme>(s, AuditFormatter.EnumCaption(s)))];
         Name = position?.Name ?? "";
-        SelectedScheme = Schemes.First(c => c.Value == (position?.PayScheme ?? PayScheme.Percent));
+        SelectedScheme = Schemes.First(c => c.Value == (position?.PayScheme ?? PayScheme.PercentOfWorks));
         WorkPercent = Percent.Format(position?.WorkPercent);
         MonthlySalary = position?.MonthlySalary is { } salary ? Money.ToInput(salary) : "";
         RevenuePercent = Percent.Format(position?.RevenuePercent);
@@ -78,9 +78,9 @@ public partial class PositionEditorViewModel : EditorViewModel
         nameof(HasShiftMinimum))]
     public partial Choice<PayScheme> SelectedScheme { get; set; }
 
-    public bool IsPercentScheme => SelectedScheme.Value == PayScheme.Percent;
-    public bool IsMasterScheme => SelectedScheme.Value == PayScheme.Master;
-    public bool IsHourScheme => SelectedScheme.Value == PayScheme.ByHours;
+    public bool IsPercentScheme => SelectedScheme.Value == PayScheme.PercentOfWorks;
+    public bool IsMasterScheme => SelectedScheme.Value == PayScheme.MasterSalary;
+    public bool IsHourScheme => SelectedScheme.Value == PayScheme.PerHour;
 
     public bool HasShiftMinimum => !IsMasterScheme;
 

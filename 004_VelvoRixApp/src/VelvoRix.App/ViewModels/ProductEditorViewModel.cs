@@ -47,7 +47,7 @@ public partial class ProductEditorViewModel : EditorViewModel
         ManualPrice = product?.ManualPrice is { } price ? Money.ToInput(price) : null;
         Comment = product?.Comment;
 
-        IsMarked = product?.Marking == MarkingKind.Marked;
+        IsMarked = product?.Marking == MarkingKind.Piece;
         Gtin = product?.Gtin;
     }
 
@@ -83,7 +83,7 @@ public partial class ProductEditorViewModel : EditorViewModel
             Money.ParseOptional(ManualPrice, "Ручная цена"), Comment)
         {
             Version = _product?.Version,
-            Marking = ShowMarking ? IsMarked ? MarkingKind.Marked : MarkingKind.Unmarked : null,
+            Marking = ShowMarking ? IsMarked ? MarkingKind.Piece : MarkingKind.None : null,
             Gtin = Gtin,
         });
     }

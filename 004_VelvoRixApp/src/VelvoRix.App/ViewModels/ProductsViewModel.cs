@@ -120,7 +120,7 @@ public partial class ProductsViewModel : ObservableObject, ILoadable
     [RelayCommand]
     private async Task Add()
     {
-        var editor = await ProductEditorViewModel.CreateAsync(_products, _units, _productGroups);
+        var editor = await ProductEditorViewModel.CreateAsync(_products, _units, _productGroups, null);
         if (EditDialog.Open(editor)) await LoadAsync();
     }
 

@@ -77,7 +77,7 @@ public partial class ReceiptEditorViewModel : DocumentViewModel
         }
         if (_id == 0 && !Dialogs.Confirm(
                 $"Есть несохранённый новый приход от {draft.SavedAt:dd.MM HH:mm} (строк: {draft.Lines.Count}). Продолжить его?",
-                destructive: false))
+                false))
         {
             DropDraft(0);
             return;
@@ -154,7 +154,7 @@ public partial class ReceiptEditorViewModel : DocumentViewModel
     public override bool CanClose()
     {
         if (_dirty && !IsPosted
-            && !Dialogs.Confirm("В приходе есть несохранённые изменения. Закрыть без сохранения? Черновик будет удалён.", destructive: false))
+            && !Dialogs.Confirm("В приходе есть несохранённые изменения. Закрыть без сохранения? Черновик будет удалён.", false))
             return false;
 
         _closed = true;
@@ -239,7 +239,7 @@ public partial class ReceiptEditorViewModel : DocumentViewModel
         if (stock > 0 && ReferenceEquals(row.SelectedUnit, unit)
             && !Dialogs.Confirm(
                 $"«{row.Product.Name}»: на складе {Qty.Format(stock)} {row.OwnUnit?.Name}. Единица сменится у всего товара, " +
-                $"и остаток станет {Qty.Format(stock)} {unit.Name}: сам он не пересчитается.\n\nСменить единицу?", destructive: false))
+                $"и остаток станет {Qty.Format(stock)} {unit.Name}: сам он не пересчитается.\n\nСменить единицу?", false))
             row.SelectedUnit = row.OwnUnit;
     }
 
@@ -247,7 +247,7 @@ public partial class ReceiptEditorViewModel : DocumentViewModel
         ? [new DocumentAction("Распровести", new AsyncRelayCommand(UnpostAsync))]
         : [
             new DocumentAction("Сохранить черновик", new AsyncRelayCommand(() => RunAsync(SaveDraftAsync, "Черновик сохранён."))),
-            new DocumentAction("Провести", new AsyncRelayCommand(PostAsync), Primary: true)
+            new DocumentAction("Провести", new AsyncRelayCommand(PostAsync), IsAccent: true)
         ];
 
     [RelayCommand]
@@ -276,7 +276,7 @@ public partial class ReceiptEditorViewModel : DocumentViewModel
     {
         if (!CanLoadFromSupplier || await SupplierOrdersViewModel.ByApiAsync(_supplierApi, _products, _units, _groups, SelectedSupplier?.Id) is not { } window)
             return;
-        if (Lines.Count > 0 && !Dialogs.Confirm("Строки, набранные в этом приходе, заменятся позициями заказа поставщика. Продолжить?", destructive: false))
+        if (Lines.Count > 0 && !Dialogs.Confirm("Строки, набранные в этом приходе, заменятся позициями заказа поставщика. Продолжить?", false))
             return;
         if (!EditDialog.Open(window) || window.Created is not { Count: >= 1 } created)
             return;

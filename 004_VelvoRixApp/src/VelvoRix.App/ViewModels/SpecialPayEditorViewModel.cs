@@ -25,7 +25,7 @@ public partial class SpecialPayEditorViewModel : EditorViewModel
     /// Обычная (не особая) доля работы с этого сотрудника: процент по должности.
     /// </summary>
     public static decimal UsualPercent(Employee employee) =>
-        employee.Position is { PayScheme: PayScheme.Fixed, WorkPercent: { } p } ? p : 0m;
+        employee.Position is { PayScheme: PayScheme.PercentOfWorks, WorkPercent: { } p } ? p : 0m;
 
     public override string Title => $"Особая оплата: {_employee.FullName}";
     public override string SubmitCaption => "Применить";
@@ -46,7 +46,7 @@ public partial class SpecialPayEditorViewModel : EditorViewModel
     {
         get
         {
-            if (_employee.Position?.PayScheme != PayScheme.HourlyCustom)
+            if (_employee.Position?.PayScheme != PayScheme.PerHour)
                 return null;
             return _employee.HourPay ?? _employee.Position.HourPay.GetValueOrDefault();
         }

@@ -147,7 +147,7 @@ public partial class SummaryWindowViewModel : DocumentViewModel, IPeriodSteps
             .ToList();
         if (figures.Expenses != 0)
             cash.Add(new("из них расходы", Signed(-figures.Expenses), SummaryTone.Bad));
-        cash.Add(new(from == to ? "Итого за день" : "Итого за период", Signed(figures.CashIn - figures.CashOut), Emphasis: true));
+        cash.Add(new(from == to ? "Итого за день" : "Итого за период", Signed(figures.CashIn - figures.CashOut), IsTotal: true));
         Cash = cash;
         Orders =
         [
@@ -188,7 +188,7 @@ public partial class SummaryWindowViewModel : DocumentViewModel, IPeriodSteps
         Output = figures.Output.Count == 0
             ? [new("Выработки за период нет", "")]
             : [.. figures.Output.Select(o => new SummaryRow(o.Name, Rub(o.Amount))),
-                new("Итого по работам", Rub(figures.Works), Emphasis: true)];
+                new("Итого по работам", Rub(figures.Works), IsTotal: true)];
     });
 
     /// <param name="kopecks">Сумма в копейках; выводится в рублях без копеек: «11 235 ₽».</param>
@@ -224,7 +224,7 @@ public partial class SummaryWindowViewModel : DocumentViewModel, IPeriodSteps
     private static string Cars(int count) => (count % 10, count % 100) switch
     {
         (1, not 11) => $"{count} машина",
-        (2 or 3 or 4, less) when less is not (12 or 13 or 14) => $"{count} машины",
+        (2 or 3 or 4, var less) when less is not (12 or 13 or 14) => $"{count} машины",
         _ => $"{count} машин",
     };
 

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using VelvoRix.Data;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
@@ -97,8 +98,8 @@ public partial class SupplierEditorViewModel : EditorViewModel
                 SupplierApiKind.Armtek => "Логин и пароль от ЭТП Армтек (etp.armtek.ru). Доступ к веб-сервисам для этого логина " +
                                           "включает менеджер Армтека.",
                 SupplierApiKind.Autotrade => "API-ключ Автотрейда (32 знака) — его даёт менеджер. Пароль от сайта sklad.autotrade.su сюда не подходит.",
-                SupplierApiKind.Forum => "Логин и пароль веб-сервиса Форум-Авто — их выдают при подключении к сервису (попросите менеджера); это не вход на сайт.",
-                SupplierApiKind.Shate => "Ключ API Шате-М — его выдаёт менеджер (он же включает доступ к WebApi). Отправляя заказ из программы, вы соглашаетесь " +
+                SupplierApiKind.ForumAuto => "Логин и пароль веб-сервиса Форум-Авто — их выдают при подключении к сервису (попросите менеджера); это не вход на сайт.",
+                SupplierApiKind.ShateM => "Ключ API Шате-М — его выдаёт менеджер (он же включает доступ к WebApi). Отправляя заказ из программы, вы соглашаетесь " +
                                           "с условиями поставок и политикой обработки персональных данных Шате-М — так требует их API.",
                 SupplierApiKind.Autopiter => "Логин — номер клиента на сайте autopiter.ru, пароль — от сайта. Доступ к веб-сервису, " +
                                              "если его нет, включает менеджер Автопитера.",
@@ -123,12 +124,12 @@ public partial class SupplierEditorViewModel : EditorViewModel
         {
             SupplierApiKind.Armtek => "Обычно ws.armtek.ru (в Беларуси — ws.armtek.by).",
             SupplierApiKind.Autotrade => "Обычно api2.autotrade.su.",
-            SupplierApiKind.Forum => "Обычно api.forum-auto.ru.",
-            SupplierApiKind.Shate => "Обычно api.shate-m.ru.",
+            SupplierApiKind.ForumAuto => "Обычно api.forum-auto.ru.",
+            SupplierApiKind.ShateM => "Обычно api.shate-m.ru.",
             SupplierApiKind.Autopiter => "Обычно service.autopiter.ru.",
             SupplierApiKind.Ixora => "Обычно ws.ixora-auto.ru.",
             SupplierApiKind.FourTochki => "Обычно api-b2b.4tochki.ru.",
-            SupplierApiKind.LegionAuto => "Обычно autorus.public.api.abcp.ru (Авторусь Логистика, b2b.autorus.ru). Заказ через API — только с постоянного IP, " +
+            SupplierApiKind.Autorus => "Обычно autorus.public.api.abcp.ru (Авторусь Логистика, b2b.autorus.ru). Заказ через API — только с постоянного IP, " +
                                           "который вы сообщили Авторусь.",
             _ => IsAbcp ? "Адрес API вида …public.api.abcp.ru — его даёт менеджер поставщика вместе с доступом. Поставщик может пускать в API только с постоянного " +
                           "IP — сообщите ему IP этого компьютера."

@@ -108,7 +108,7 @@ public partial class TireStorageEditorViewModel : EditorViewModel
     private async Task ChooseClient()
     {
         var picked = await ClientSelectViewModel.PickWithCarAsync(_s.Clients);
-        if (picked is { } r) await SetClientAsync(r.client, r.carId);
+        if (picked is { } r) await SetClientAsync(r.Client, r.CarId);
     }
 
     private async Task SetClientAsync(Client? client, int? carId)
@@ -209,7 +209,7 @@ public partial class TireStorageEditorViewModel : EditorViewModel
     [ObservableProperty]
     private string? comment;
 
-    public bool ByMonths => _settings.Mode == TireStorageMode.ByMonths;
+    public bool ByMonths => _settings.Mode == TireStorageMode.Days;
 
     [ObservableProperty]
     private string? months;

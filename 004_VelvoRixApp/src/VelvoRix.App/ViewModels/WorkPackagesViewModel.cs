@@ -141,7 +141,7 @@ public partial class WorkPackageEditorViewModel : EditorViewModel
     private async Task AddProduct()
     {
         var picked = await ProductPickerViewModel.PickAsync(_products, _units, _groups, allowCreate: false,
-            nomenclatureOnly: true);
+            onlyInStock: false);
         if (picked == null) return;
         var row = new PackageItemRow(null, picked.Product, 1000, null);
         Items.Add(row);

@@ -20,9 +20,9 @@ public static class MaxQrOnPhone
         return result.Outcome switch
         {
             VelvoRix.PhoneLink.DialOutcome.Shown => (true, result.Note ?? "QR открыт на телефоне приёмки во весь экран — клиент наводит камеру и нажимает «Начать»."),
-            VelvoRix.PhoneLink.DialOutcome.NotPaired => (false, "Телефон приёмки не привязан: Настройки → «Телефон приёмки»."),
-            VelvoRix.PhoneLink.DialOutcome.Offline => (false, "Телефон приёмки не на связи — проверьте, что он включён и в той же сети Wi-Fi. Или «Показать QR» на экране ПК."),
-            VelvoRix.PhoneLink.DialOutcome.RefusedDevice => (false, "Телефон не ответил — откройте на нём АвтоПост. Или «Показать QR» на экране ПК."),
+            VelvoRix.PhoneLink.DialOutcome.NoPhone => (false, "Телефон приёмки не привязан: Настройки → «Телефон приёмки»."),
+            VelvoRix.PhoneLink.DialOutcome.NotConnected => (false, "Телефон приёмки не на связи — проверьте, что он включён и в той же сети Wi-Fi. Или «Показать QR» на экране ПК."),
+            VelvoRix.PhoneLink.DialOutcome.NoAnswer => (false, "Телефон не ответил — откройте на нём АвтоПост. Или «Показать QR» на экране ПК."),
             _ => (false, result.Error ?? "Телефон не смог показать QR."),
         };
     }

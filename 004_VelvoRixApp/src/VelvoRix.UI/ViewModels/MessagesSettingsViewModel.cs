@@ -38,7 +38,7 @@ public partial class MessagesSettingsViewModel(ClientMessageService messages, IM
         MessageSettings settings = _loaded = await _messages.GetSettingsAsync();
         Kinds.Clear();
         foreach (ClientMessageKind kind in MessageSettings.Settable)
-            Kinds.Add(new MessageKindRow(kind, settings, DateTime.Today));
+            Kinds.Add(new MessageKindRow(kind, settings.Of(kind), DateTime.Today));
         QuietFrom = settings.QuietFrom.ToString();
         QuietTo = settings.QuietTo.ToString();
         QrOnOrder = settings.QrOnOrder;

@@ -32,7 +32,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         Filters = new[]
         {
             new TireFilter(null, "На хранении"),
-            new TireFilter(TireState.DueSoon, "Срок кончается (≤ 14 дней)"),
+            new TireFilter(TireState.EndingSoon, "Срок кончается (≤ 14 дней)"),
             new TireFilter(TireState.Overdue, "Просрочено"),
             new TireFilter(TireState.Issued, "Выданные"),
         };
@@ -81,7 +81,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         // Сводка говорит и о сезонном фильтре (2409): иначе список на полке выглядит пустым без причины.
         var settings = await _tires.GetSettingsAsync();
         var month = DateTime.Today.Month;
-        var season = settings.Mode == TireStorageMode.Monthly ? "хранение по месяцам"
+        var season = settings.Mode == TireStorageMode.Days ? "хранение по месяцам"
             : month >= settings.SummerFrom && month <= settings.SummerTo ? $"сейчас летний сезон хранения ({settings.SummerText})"
             : $"сейчас зимний сезон хранения ({settings.WinterText})";
         Summary = $"На хранении {counters.Stored}" +
@@ -120,7 +120,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         Selected = Rows.FirstOrDefault(r => r.Number == saved.Id);
         Status = $"Принято на хранение: № {saved.Id}, место {saved.Place}, до {saved.Until:dd.MM.yyyy}"
             + (saved.WorkOrderId is { } n ? paid ? $"; оплачено, наряд № {n}." : $"; оплата — вместе с нарядом № {n}." : ".");
-        await PrintPreviewWindow.ShowAsync(() => _print.AcceptActAsync(saved.Id, captionClient: true));
+        await PrintPreviewWindow.ShowAsync(() => _print.AcceptActAsync(saved.Id));
     }
 
     /// <summary>Оплата наряда: пока не оплачено и действие не отменено — снова окно платежа.
@@ -132,10 +132,10 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         {
             var order = await _s.Orders.GetAsync(orderId);
             var dialog = new PaymentEditorViewModel(_s.Payments, orderId, Math.Max(0, order.Total - order.PaidTotal),
-                accounts, order.Client?.Type == ClientType.Company, allowUnpaid: true);
+                accounts, order.Client?.Type == ClientType.Company);
             if (EditDialog.Open(dialog))
             {
-                try { await _s.Orders.CloseAsync(orderId, printCheck: false); }
+                try { await _s.Orders.CloseAsync(orderId); }
                 catch (ServiceException) { } // чек — не повод срывать приём
                 return true;
             }
@@ -179,7 +179,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
     private async Task Edit()
     {
         if (Selected is not { } row) return;
-        if (EditDialog.Open(await TireStorageEditorViewModel.CreateAsync(_tires, _s, row.Storage)))
+        if (EditDialog.Open(await TireStorageEditorViewModel.CreateAsync(_tires, _s, row.Storage, null)))
             await LoadAsync();
     }
 
@@ -187,7 +187,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
 
     /// <summary>Акт приёма на хранение — по выбранной записи, включая выданную (2405).</summary>
     [RelayCommand(CanExecute = nameof(HasSelected))]
-    private Task PrintAct() => PrintPreviewWindow.ShowAsync(() => _print.AcceptActAsync(Selected!.Number, captionClient: true));
+    private Task PrintAct() => PrintPreviewWindow.ShowAsync(() => _print.AcceptActAsync(Selected!.Number));
 
     [RelayCommand(CanExecute = nameof(HasSelected))]
     private Task PrintTags() => PrintPreviewWindow.ShowAsync(() => _print.TagsAsync(Selected!.Number));

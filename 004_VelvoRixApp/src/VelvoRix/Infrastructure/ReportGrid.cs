@@ -78,7 +78,7 @@ public static class ReportGrid
 
         int? elastic = Enumerable.Range(0, table.Columns.Count)
             .Where(i => !table.Columns[i].IsNumeric)
-            .Select(i => (Index: i, Width: table.Rows.Where(r => r.Style == ReportRowStyle.Data)
+            .Select(i => (Index: i, Width: table.Rows.Where(r => r.Style == ReportRowStyle.Normal)
                 .Select(r => r.Cells[i].Length).DefaultIfEmpty().Average()))
             .OrderByDescending(c => c.Width).ThenBy(c => c.Index)
             .Select(c => (int?)c.Index).FirstOrDefault();
@@ -192,7 +192,7 @@ public static class ReportGrid
 
     private static DataGridTemplateColumn ShareColumn(ReportTable table, int index, Style number)
     {
-        var best = table.Rows.Where(r => r.Style == ReportRowStyle.Data)
+        var best = table.Rows.Where(r => r.Style == ReportRowStyle.Normal)
             .Select(r => r.Values[index] switch { null or string => 0d, var v => Convert.ToDouble(v, CultureInfo.InvariantCulture) })
             .DefaultIfEmpty(0).Max();
 
@@ -227,7 +227,7 @@ public static class ReportGrid
         ReportRow? previous = null;
         foreach (var row in table.Rows)
         {
-            if (row.Style == ReportRowStyle.Data && previous is { Style: ReportRowStyle.Data } && previous.Cells[0] == row.Cells[0])
+            if (row.Style == ReportRowStyle.Normal && previous is { Style: ReportRowStyle.Normal } && previous.Cells[0] == row.Cells[0])
                 repeats.Add(row);
             previous = row;
         }

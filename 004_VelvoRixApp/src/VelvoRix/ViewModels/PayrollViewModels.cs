@@ -26,7 +26,7 @@ public partial class SalaryPayoutEditorViewModel : EditorViewModel
         _money = money; _employee = employee; _debt = debt; _overpay = overpay;
         Desks = desks;
         // Сотруднику — из рабочей кассы, если она есть: с личной он денег не снимает.
-        SelectedDesk = desks.FirstOrDefault(d => d.Type == CashAccountType.DailyAdvances) ?? desks.FirstOrDefault();
+        SelectedDesk = desks.FirstOrDefault(d => d.Type == CashAccountType.Cash) ?? desks.FirstOrDefault();
         AmountText = debt > 0 ? Money.ToInput(debt) : "";
         DebtText = debt >= 0 ? $"Долг перед сотрудником сейчас: {Money.FormatRub(debt)}" : $"Сотрудник получил больше начисленного на {Money.FormatRub(-debt)}";
     }

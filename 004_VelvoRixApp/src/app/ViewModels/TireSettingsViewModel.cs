@@ -115,7 +115,7 @@ public partial class TireSettingsViewModel : ObservableObject
                 Money.Parse(p.OverdueOnRims, "Просрочка на дисках"))).ToList();
             var racks = Racks.Select(r => new TireRack(r.Name, Int(r.Shelves, "Полок"), Int(r.Places, "Мест на полке"))).ToList();
             await _tires.SaveSettingsAsync(new TireSettings(
-                BySeasons ? TireStorageMode.Seasons : TireStorageMode.ByMonths,
+                BySeasons ? TireStorageMode.Seasons : TireStorageMode.Days,
                 SummerFrom, SummerTo,
                 Int(DefaultMonths, "Месяцев по умолчанию"),
                 Step, prices, racks));

@@ -90,7 +90,7 @@ public partial class ReceiptsViewModel : ObservableObject, ILoadable
     private async Task New()
     {
         var dlg = await ReceiptEditorViewModel.CreateAsync(
-            _receipts, _suppliers, _products, _units, _groups, _payments, _supplierApi);
+            _receipts, _suppliers, _products, _units, _groups, _payments, _supplierApi, null);
 
         if (DocumentWindow.Open(dlg))
             await LoadAsync();

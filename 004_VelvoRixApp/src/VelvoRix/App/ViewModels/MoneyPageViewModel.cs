@@ -184,13 +184,13 @@ public partial class MoneyPageViewModel : ObservableObject, ILoadable, ITabbedPa
     /// </summary>
     private List<MoneyRow> Journal(List<MoneyJournalRow> rows, bool merge)
     {
-        var inById = merge ? rows.Where(r => r.OperationKind == CashOperationKind.Transfer).ToDictionary(r => r.OperationId!.Value) : [];
+        var inById = merge ? rows.Where(r => r.OperationKind == CashOperationKind.TransferIn).ToDictionary(r => r.OperationId!.Value) : [];
         var done = new HashSet<MoneyJournalRow>();
         var shaped = new List<(MoneyJournalRow Row, string Account, bool Transfer)>();
         foreach (var r in rows)
         {
             if (done.Contains(r)) continue;
-            if (r.OperationKind == CashOperationKind.Transfer && r.PairId is int id && inById.TryGetValue(id, out var part))
+            if (r.OperationKind == CashOperationKind.TransferOut && r.PairId is int id && inById.TryGetValue(id, out var part))
             {
                 done.Add(part);
                 shaped.Add((r, r.CashAccount + " → " + part.CashAccount, true));

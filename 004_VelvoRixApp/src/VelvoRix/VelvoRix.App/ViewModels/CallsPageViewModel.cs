@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Windows;
 using VelvoRix.App.Infrastructure;
 using VelvoRix.Data;
+using VelvoRix.Data.Entities;
 using VelvoRix.Services;
 using VelvoRix.Services.Documents;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -110,6 +111,24 @@ public partial class CallsPageViewModel(CallLogService calls, PhoneLinkUi phone,
         SummaryMissedLead = handled > 0 ? ", не перезвонили: " : "";
         SummaryMissed = handled > 0 ? handled.ToString() : "";
         SummaryNote = Rows.Count >= 1000 ? ". Показаны последние 1000 — сузьте период или поиск" : "";
+    }
+
+    /// <summary>A table row for a call of the journal, under the heading of its day.</summary>
+    private CallRow Row(CallListItem item)
+    {
+        var call = item.Call;
+        var who = item.ClientName ?? call.Number;
+        var kind = call.Missed ? "Пропущенный" : call.Direction == CallDirection.Incoming ? "Входящий" : "Исходящий";
+        return new CallRow(call, item.ClientId, who, call.StartedAt.ToString("dd.MM.yy HH:mm", Ru), kind,
+            call.Missed, call.HandledAt is not null,
+            call.DurationSeconds > 0 ? $"{call.DurationSeconds / 60}:{call.DurationSeconds % 60:00}" : "",
+            item.Handler ?? "")
+        {
+            Day = DayOf(call.StartedAt.Date),
+            Title = who,
+            Subtitle = item.ClientName is null ? "" : call.Number,
+            KindText = kind,
+        };
     }
 
     private string PeriodWords(DateTime? from, DateTime? to) =>

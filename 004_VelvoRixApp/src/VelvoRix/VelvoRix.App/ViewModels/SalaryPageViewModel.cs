@@ -148,7 +148,7 @@ public partial class SalaryPageViewModel : ObservableObject, ILoadable, IPeriodS
 		_periods = await _periodsSettings.GetAsync();
 		CurrentPart = _periods.PartOf(Today);
 		PreviousPart = _periods.Step(CurrentPart, -1);
-		var partBefore = _periods.Step(PreviousPart, -1);
+		(DateTime From, DateTime To) partBefore = _periods.Step(PreviousPart, -1);
 		Parts = new[] { partBefore, PreviousPart, CurrentPart }.Select(p => new SalaryPart(p.From, p.To, SalaryPeriods.Caption(p.From, p.To, Today), $"{p.From:dd.MM.yyyy} — {p.To:dd.MM.yyyy}. Части месяца — Настройки → «Зарплата».")).ToList();
 		OnPropertyChanged(nameof(SelectedPart));
 

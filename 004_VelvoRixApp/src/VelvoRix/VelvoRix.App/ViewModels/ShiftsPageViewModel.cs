@@ -127,7 +127,7 @@ public partial class ShiftsPageViewModel : ObservableObject, ILoadable
     private async void Reload() => await LoadAsync();
 
     [RelayCommand]
-    private Task Print() => App.Views.PrintPreviewWindow.ShowAsync(() => _print.CreateAsync(Month));
+    private Task Print() => Views.PrintPreviewWindow.ShowAsync(() => _print.CreateAsync(Month));
 
     [RelayCommand]
     private void PreviousMonth() => Month = Month.AddMonths(-1);
@@ -208,7 +208,7 @@ public partial class ShiftsPageViewModel : ObservableObject, ILoadable
             return;
         }
 
-        if (App.Views.EditDialog.Open(new ShiftFillViewModel(_shifts, row.Employee, Month, Month.AddMonths(1).AddDays(-1))))
+        if (Views.EditDialog.Open(new ShiftFillViewModel(_shifts, row.Employee, Month, Month.AddMonths(1).AddDays(-1))))
         {
             await LoadAsync();
         }

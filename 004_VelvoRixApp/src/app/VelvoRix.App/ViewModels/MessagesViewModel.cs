@@ -17,10 +17,9 @@ public sealed partial class MessageKindRow : ObservableObject
     {
         _today = today;
         Kind = kind;
-        var s = ClientMessageService.Normalize(kind, settings);
+        var s = settings ?? MessageSettings.Default.Of(kind);
         Enabled = s.Enabled;
         Text = s.Text;
-        IsOpen = s.IsOpen;
         Days = s.Days?.ToString() ?? "";
         At = s.At?.ToString("HH\\:mm") ?? "";
         Hours = s.HoursBefore?.ToString() ?? "";
@@ -34,19 +33,19 @@ public sealed partial class MessageKindRow : ObservableObject
     /// таблица одна, чтобы вид в переписке, в журнале и в доске не разошёлся.</summary>
     public string Caption => ClientMessageService.CaptionOf(Kind);
 
-    public bool IsTimed => Kind is ClientMessageKind.Reminder
-        or ClientMessageKind.StorageEnd or ClientMessageKind.StorageOverdue;
+    public bool IsTimed => Kind is ClientMessageKind.RecordReminder
+        or ClientMessageKind.TiresEnding or ClientMessageKind.TiresOverdue;
 
     /// <summary>Напоминание о записи — по часам ИЛИ по дню и времени.</summary>
-    public bool IsReminder => Kind == ClientMessageKind.Reminder;
+    public bool IsReminder => Kind == ClientMessageKind.RecordReminder;
 
     public bool IsTires => IsTimed && !IsReminder;
 
     /// <summary>Без настроек уходит само: сразу при записи или когда готово.</summary>
     public string? FixedWhen => Kind switch
     {
-        ClientMessageKind.Booking => "сразу, как только клиента записали",
-        ClientMessageKind.Ready => "когда в наряде нажмут «Сообщить: машина готова»",
+        ClientMessageKind.RecordConfirmed => "сразу, как только клиента записали",
+        ClientMessageKind.CarReady => "когда в наряде нажмут «Сообщить: машина готова»",
         _ => null
     };
 
@@ -55,12 +54,12 @@ public sealed partial class MessageKindRow : ObservableObject
     public string FixedWhenTail => FixedWhen is { } tail ? "  ·  " + tail : "";
 
     /// <summary>Слово перед числом дней: после конца срока — «через», иначе «за».</summary>
-    public string DaysWord => Kind == ClientMessageKind.StorageOverdue ? "через" : "за";
+    public string DaysWord => Kind == ClientMessageKind.TiresOverdue ? "через" : "за";
 
     public string DaysCaption => Kind switch
     {
-        ClientMessageKind.StorageEnd => "дн. до конца срока хранения, в",
-        ClientMessageKind.StorageOverdue => "дн. после конца срока, в",
+        ClientMessageKind.TiresEnding => "дн. до конца срока хранения, в",
+        ClientMessageKind.TiresOverdue => "дн. после конца срока, в",
         _ => "дн. до дня записи, в"
     };
 
@@ -123,8 +122,8 @@ public sealed partial class MessageKindRow : ObservableObject
 
             var sample = Kind switch
             {
-                ClientMessageKind.Reminder => $"Например: запись на {Day(Record)} → напоминание {Day(Record.Date.AddDays(-n2).Add(t.ToTimeSpan()))}",
-                ClientMessageKind.StorageEnd => $"Например: срок хранения до {Term:dd.MM} → напоминание {Day(Term.AddDays(-n2).Add(t.ToTimeSpan()))}",
+                ClientMessageKind.RecordReminder => $"Например: запись на {Day(Record)} → напоминание {Day(Record.Date.AddDays(-n2).Add(t.ToTimeSpan()))}",
+                ClientMessageKind.TiresEnding => $"Например: срок хранения до {Term:dd.MM} → напоминание {Day(Term.AddDays(-n2).Add(t.ToTimeSpan()))}",
                 _ => $"Например: срок хранения до {Term:dd.MM} → сообщение {Day(Term.AddDays(n2).Add(t.ToTimeSpan()))}"
             };
             return sample;

@@ -42,11 +42,11 @@ public partial class SetupViewModel : ObservableObject
         _settings = settings;
         Requisites = new RequisitesEditorViewModel { CanChooseKind = true };
         Vehicles = new ServiceVehiclesChoice();
-        Week = new([
+        Week = [
             new WeekPart("Будни, пн–пт", [DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday]),
             new WeekPart("Суббота", [DayOfWeek.Saturday]),
             new WeekPart("Воскресенье", [DayOfWeek.Sunday])
-        ]);
+        ];
         Salary = new SalaryPeriodsEditor(clock.Now);
         Backup = backup;
     }

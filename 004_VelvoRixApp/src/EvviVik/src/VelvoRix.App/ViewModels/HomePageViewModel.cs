@@ -524,7 +524,7 @@ namespace VelvoRix.App.ViewModels
 
             // The orders behind today's records, in the order of the records.
             List<WorkOrderListItem> todayOrders = todayIds.Count == 0 ? [] : (await _workOrders.ListAsync(
-                new WorkOrderFilter(DateTime.MinValue, DateTime.MaxValue, OrderIds: todayIds)))
+                new WorkOrderFilter(DateTime.MinValue, DateTime.MaxValue, Ids: todayIds)))
                 .OrderBy(o => o.RecordTodayStart ?? DateTime.MaxValue)
                 .ThenBy(o => o.Order.Id)
                 .ToList();
@@ -577,7 +577,7 @@ namespace VelvoRix.App.ViewModels
         [RelayCommand]
         private async Task ChooseCloudFolder()
         {
-            var folder = BackupSettingsViewModel.AskCloudFolder();
+            var folder = BackupSettingsViewModel.AskCloudFolder(null);
             if (folder is null) return;
             await _settings.SetAsync("Backup.CloudFolder", folder);
             CloudWarning = null;
@@ -586,7 +586,7 @@ namespace VelvoRix.App.ViewModels
         [RelayCommand]
         private async Task NewRecord()
         {
-            await CallActions.BookAsync();
+            await CallActions.BookAsync(null, "");
             await LoadAsync();
         }
 

@@ -26,6 +26,9 @@ public partial class SupplierOrderRow : ObservableObject
     /// <summary>Приход уже есть — чекбокса нет, переделать такой order в новом окне нельзя (S7.1-2).</summary>
     public bool CanCheck => !IsLoaded;
 
+    /// <summary>По этому заказу уже есть приход.</summary>
+    public bool IsLoaded => View.ReceiptId is not null;
+
     public string LoadedText => View.ReceiptId is { } r ? $"уже в приходе № {r}" : "";
 
     [ObservableProperty]

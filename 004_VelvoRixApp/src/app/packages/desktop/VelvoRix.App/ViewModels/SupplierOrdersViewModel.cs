@@ -1,6 +1,6 @@
 using System.IO;
 using VelvoRix.App.Infrastructure;
-using VelvoRix.App.Infrastructure.Dialogs;
+using static VelvoRix.App.Infrastructure.Dialogs;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
 using VelvoRix.Services.Stock;
@@ -315,7 +315,7 @@ public partial class SupplierOrdersViewModel : EditorViewModel
             Error = "Выберите позицию в нижней таблице.";
             return;
         }
-        var picked = await ProductPickerViewModel.PickAsync(_products, _units, _groups, markedOnly: false, activeOnly: true);
+        var picked = await ProductPickerViewModel.PickAsync(_products, _units, _groups, onlyInStock: false);
         if (picked is not null)
             line.Product = picked.Product;
     }

@@ -1,0 +1,9 @@
+namespace VelvoRix.App.ViewModels;
+
+/// <summary>Направление движения в денежном журнале: приход, расход или перепись (перемещение между кассами).</summary>
+public enum MoneyDirection
+{
+    In,
+    Out,
+    Perepis,
+}
