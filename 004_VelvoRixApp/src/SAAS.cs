@@ -26,7 +26,7 @@ public partial class MarkupRuleEditorViewModel : EditorViewModel
     [ObservableProperty] private Choice<long> selectedRounding;
 
     public IReadOnlyList<Choice<long>> Roundings { get; } = MarkupService.RoundingSteps
-        .Select(s => new Choice<long>(s.RoundTo, s.Display)).ToList();
+        .Select(s => new Choice<long>(s.Step, s.Label)).ToList();
 
     protected override Task SaveAsync() => _markup.SaveRuleAsync(
         _rule?.Id ?? 0,

@@ -10,7 +10,7 @@ public sealed record UpdateSettings(UpdateSourceKind Kind, string Folder, Update
 
     // Человеческий вид для вопросов и сообщений пользователю.
     public string Where =>
-        Kind == UpdateSourceKind.Site
+        Kind == UpdateSourceKind.Web
             ? $"сайт обновлений, {(Channel == UpdateChannel.Test ? "проверочный" : "основной")} канал"
             : Folder ?? "";
 }

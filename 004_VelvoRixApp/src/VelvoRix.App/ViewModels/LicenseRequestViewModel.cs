@@ -45,22 +45,22 @@ public partial class LicenseRequestViewModel : EditorViewModel
         _organizations = organizations;
         _wanted = wanted;
         Action = action;
-        var edition = action == LicenseAction.Extend && Key is { } key ? key.Edition
+        var edition = action == LicenseAction.Renew && Key is { } key ? key.Edition
             : Editions.For(organizations.IsPrivate);
         _edition = edition;
         Terms = KeyTerms.Offered(edition).Select(t => new TermChoice(t,
-            LicensePrices.TermText(edition, t, action == LicenseAction.Extend))).ToList();
+            LicensePrices.TermText(edition, t, action == LicenseAction.Renew))).ToList();
         foreach (var term in Terms)
             term.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(TermChoice.IsChecked) && term.IsChecked) TermChanged(); };
     }
 
     public override string Title => Action switch
     {
-        LicenseAction.Extend => $"Продлить лицензию № {Key?.LicenseNumber}",
-        LicenseAction.More => $"Докупить пакет дополнений — лицензия № {Key?.LicenseNumber}",
-        LicenseAction.Upgrade => $"Перейти на «Мульти» — лицензия № {Key?.LicenseNumber}",
+        LicenseAction.Renew => $"Продлить лицензию № {Key?.LicenseNumber}",
+        LicenseAction.AddModules => $"Докупить пакет дополнений — лицензия № {Key?.LicenseNumber}",
+        LicenseAction.Multi => $"Перейти на «Мульти» — лицензия № {Key?.LicenseNumber}",
         LicenseAction.Move => $"Перенести лицензию № {Key?.LicenseNumber} на этот компьютер",
-        LicenseAction.Take => $"Переоформить лицензию № {Key?.LicenseNumber} на ИНН",
+        LicenseAction.ToInn => $"Переоформить лицензию № {Key?.LicenseNumber} на ИНН",
         _ => "Купить лицензию"
     };
 
@@ -75,16 +75,16 @@ public partial class LicenseRequestViewModel : EditorViewModel
     [ObservableProperty]
     public partial string? Intro { get; set; } = "";
 
-    public bool ShowsEdition => Action == LicenseAction.Buy;
-    public bool ShowsTerm => Action is LicenseAction.Buy or LicenseAction.Extend;
-    public bool ShowsModules => Action is LicenseAction.Buy or LicenseAction.More;
+    public bool ShowsEdition => Action == LicenseAction.New;
+    public bool ShowsTerm => Action is LicenseAction.New or LicenseAction.Renew;
+    public bool ShowsModules => Action is LicenseAction.New or LicenseAction.AddModules;
 
     /// <summary>Контакты нужны только новой покупке: у остальных заявок
     /// ключ уже есть.</summary>
-    public bool ShowsContacts => Action == LicenseAction.Buy;
+    public bool ShowsContacts => Action == LicenseAction.New;
 
     /// <summary>Переоформление на ИНН — заявке нужны новый ИНН и название.</summary>
-    public bool ShowsInn => Action == LicenseAction.Take;
+    public bool ShowsInn => Action == LicenseAction.ToInn;
 
     [ObservableProperty]
     private string? newInn;
@@ -101,7 +101,7 @@ public partial class LicenseRequestViewModel : EditorViewModel
 
     /// <summary>Подпись к пакетам: докупить — отдельная цена, при покупке
     /// вместе с лицензией пакет дешевле.</summary>
-    public string PackagesCaption => Action == LicenseAction.More
+    public string PackagesCaption => Action == LicenseAction.AddModules
         ? "Что докупить — пакет отдельно от лицензии: "
           + LicensePrices.Rubles(7000)
         : "Пакеты дополнений — по желанию: вместе с лицензией "
@@ -115,7 +115,7 @@ public partial class LicenseRequestViewModel : EditorViewModel
     private string? phone;
 
     /// <summary>Куда придёт ключ — на почту из нынешнего ключа.</summary>
-    public string? MailTo => Action != LicenseAction.Buy && Key is { } key
+    public string? MailTo => Action != LicenseAction.New && Key is { } key
         ? $"Ключ придёт на {key.Email}." : null;
 
     [ObservableProperty] public partial string RequestText { get; set; } = "";
@@ -131,8 +131,8 @@ public partial class LicenseRequestViewModel : EditorViewModel
     {
         var state = _license.Current ?? await _license.RefreshAsync();
         var key = state.Key;
-        var had = Action == LicenseAction.More && key is not null ? key.Modules : [];
-        var price = LicensePrices.Package(Action == LicenseAction.Buy);
+        var had = Action == LicenseAction.AddModules && key is not null ? key.Modules : [];
+        var price = LicensePrices.Package(Action == LicenseAction.New);
         var wanted = LicensePackages.Of(_wanted);
         Packages = LicensePackages.All
             .Where(p => !_organizations.IsPrivate || !p.ForCompaniesOnly)
@@ -149,30 +149,30 @@ public partial class LicenseRequestViewModel : EditorViewModel
             ? "«Соло» — лицензия частного мастера: один компьютер, до 2 работающих сотрудников вместе с вами. "
               + "Нужно больше компьютеров или сотрудников — напишите в поддержку."
             : "«Мульти» — лицензия организации или ИП: сколько угодно компьютеров в локальной сети и сотрудников.";
-        var term = Action == LicenseAction.Extend && key is not null
-            ? KeyTerms.Guess(key.IssuedOn, key.Until) : KeyTerm.Years;
+        var term = Action == LicenseAction.Renew && key is not null
+            ? KeyTerms.Guess(key.IssuedOn, key.Until) : KeyTerm.Year;
         (Terms.FirstOrDefault(t => t.Term == term) ?? Terms[0]).IsChecked = true;
 
         Intro = Action switch
         {
-            LicenseAction.Buy => "Выберите срок и дополнения. Заявка уйдёт продавцу, ключ придёт на вашу почту — его вводят здесь же, в «Лицензии».",
-            LicenseAction.Extend => $"Сейчас: «{key!.EditionName}», {Term(key!, state!)}. " + (key.IsOverOn(state.Today)
+            LicenseAction.New => "Выберите срок и дополнения. Заявка уйдёт продавцу, ключ придёт на вашу почту — его вводят здесь же, в «Лицензии».",
+            LicenseAction.Renew => $"Сейчас: «{key!.EditionName}», {Term(key!, state!)}. " + (key.IsOverOn(state.Today)
                     ? "Новый срок считается с сегодняшнего дня."
                     : "Новый срок считается со дня после конца нынешнего — ни один день не пропадёт.")
                 + (LicenseModules.Names(key.Modules) is { Length: > 0 } modules
                     ? $" {modules} — остаётся, платить за дополнения снова не нужно." : ""),
-            LicenseAction.More => $"Срок и редакция не меняются: «{key!.EditionName}», {Term(key, state)}. Пакет покупается навсегда: "
+            LicenseAction.AddModules => $"Срок и редакция не меняются: «{key!.EditionName}», {Term(key, state)}. Пакет покупается навсегда: "
                 + "при продлении лицензии его дополнения остаются без доплаты.",
-            LicenseAction.Upgrade => "«Мульти» — несколько компьютеров в локальной сети, база на сервере. Срок и дополнения не меняются: "
+            LicenseAction.Multi => "«Мульти» — несколько компьютеров в локальной сети, база на сервере. Срок и дополнения не меняются: "
                 + $"{Term(key!, state)}"
                 + (LicenseModules.Names(key!.Modules) is { Length: > 0 } all ? $", {all}." : "."),
-            LicenseAction.Take => "Стали ИП или открыли организацию? Лицензия перейдёт на ИНН и станет «Мульти» — у организации она одна; срок и дополнения те же. Придёт ключ: введите его, и программа станет программой организации — с ИНН в реквизитах и закрывающими документами (адрес, банк и остальное заполните потом в «Реквизитах»).",
+            LicenseAction.ToInn => "Стали ИП или открыли организацию? Лицензия перейдёт на ИНН и станет «Мульти» — у организации она одна; срок и дополнения те же. Придёт ключ: введите его, и программа станет программой организации — с ИНН в реквизитах и закрывающими документами (адрес, банк и остальное заполните потом в «Реквизитах»).",
             _ => $"Лицензия выдана для другого компьютера ({key!.PcCode}). Придёт ключ для этого компьютера с тем же сроком; "
                 + $"до {state.MoveEnds:dd.MM.yyyy} программа работает по прежнему ключу."
         };
         // Имя организации — заготовка из «Реквизитов»: его можно поправить.
         // У ИП — «ИП» и имя владельца.
-        if (Action == LicenseAction.Take)
+        if (Action == LicenseAction.ToInn)
             NewName = org is null ? null : org.OwnerName is { } fio ? $"ИП {fio}" : org.Name;
         await PreviewAsync();
     }
@@ -181,11 +181,11 @@ public partial class LicenseRequestViewModel : EditorViewModel
         ? $"срок закончился {key.Until:dd.MM.yyyy}" : key.Term;
 
     private KeyTerm? ChosenTerm => ShowsTerm
-        ? (Terms.FirstOrDefault(t => t.IsChecked)?.Term ?? KeyTerm.Years) : null;
+        ? (Terms.FirstOrDefault(t => t.IsChecked)?.Term ?? KeyTerm.Year) : null;
 
     private void TermChanged()
     {
-        if (Action == LicenseAction.Extend && Key is { } key && _license.Current is { } state
+        if (Action == LicenseAction.Renew && Key is { } key && _license.Current is { } state
             && ChosenTerm is { } term)
             UntilText = KeyTerms.Until(term, KeyTerms.NextStart(key.Until, state.Today))
                 is { } until ? $"Будет: до {until:dd.MM.yyyy} включительно." : "Будет: бессрочно.";
@@ -201,11 +201,11 @@ public partial class LicenseRequestViewModel : EditorViewModel
         var each = chosen.Count > 0 ? LicensePrices.Rubles(chosen[0].Price) : "";
         TotalText = Action switch
         {
-            LicenseAction.Buy when ChosenTerm is { } term && LicensePrices.Of(_edition, term) is { } licence =>
+            LicenseAction.New when ChosenTerm is { } term && LicensePrices.Of(_edition, term, false) is { } licence =>
                 chosen.Count == 0 ? $"Итого: {LicensePrices.Rubles(licence)} — лицензия без дополнений."
                     : $"Итого: {LicensePrices.Rubles(licence + packages)} — лицензия {LicensePrices.Rubles(licence)} и {count} {each}.",
-            LicenseAction.More when chosen.Count > 1 => $"Итого: {LicensePrices.Rubles(packages)} — {count} {each}.",
-            LicenseAction.More when chosen.Count == 1 => $"Итого: {LicensePrices.Rubles(packages)}.",
+            LicenseAction.AddModules when chosen.Count > 1 => $"Итого: {LicensePrices.Rubles(packages)} — {count} {each}.",
+            LicenseAction.AddModules when chosen.Count == 1 => $"Итого: {LicensePrices.Rubles(packages)}.",
             _ => null
         };
     }

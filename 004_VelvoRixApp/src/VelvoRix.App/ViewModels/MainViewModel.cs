@@ -62,6 +62,80 @@ namespace VelvoRix.App.ViewModels
 
         public event Action<object> PageDropped;
 
+        public MainViewModel(OrganizationService organizations, AuthService auth, CashShiftService cashShifts,
+            SettingsService settings, AppPaths paths, PhoneLinkUi phone, ShiftService schedule, IClock clock,
+            AppUpdater updater, UserSession session, WorkOrderService orders, LicenseService license,
+            VelvoRix.Services.CarCatalogService catalog, SupplierTrackingService tracking, OrderServices services)
+        {
+            _organizations = organizations;
+            _auth = auth;
+            _cashShifts = cashShifts;
+            _settings = settings;
+            _paths = paths;
+            _phone = phone;
+            _schedule = schedule;
+            _clock = clock;
+            _updater = updater;
+            _session = session;
+            _orders = orders;
+            _license = license;
+            _catalog = catalog;
+            _tracking = tracking;
+            _openOrders = new Dictionary<NavItem, WorkOrderEditorViewModel>();
+
+            MasterName = session.EmployeeName;
+            Finder = new FinderViewModel(services, phone);
+
+            // Every section is known by its title; the tires and the fleet open from the tiles of the home page
+            // and have no place in the menu.
+            _sections = new Dictionary<string, NavItem>();
+            Section<HomePageViewModel>("Главная", "Работа", "\uE80F");
+            Section<OrdersPageViewModel>("Заказ-наряды", "Работа", "\uE8A5");
+            Section<CalendarPageViewModel>("Запись", "Работа", "\uE787");
+            Section<CallsPageViewModel>("Звонки", "Работа", "\uE717");
+            Section<ShiftsPageViewModel>("График смен", "Работа", "\uE8BF");
+            Section<StockPageViewModel>("Склад", "Учёт", "\uE7B8");
+            Section<MoneyPageViewModel>("Деньги", "Учёт", "\uE8C7");
+            Section<SalaryPageViewModel>("Зарплата", "Учёт", "\uE716");
+            Section<ReportsPageViewModel>("Отчёты", "Учёт", "\uE9D2");
+            Section<ReferencesPageViewModel>("Справочники", "Программа", "\uE8F1");
+            Section<SettingsPageViewModel>("Настройки", "Программа", "\uE713");
+            Section<TireStoragePageViewModel>(TireStoragePageViewModel.Title, "Работа", "\uE7C1");
+            Section<FleetPageViewModel>(FleetPageViewModel.Title, "Работа", "\uE804");
+
+            // A limited login sees only the records and its own orders.
+            string[] menu = session.IsLimited
+                ? ["Заказ-наряды", "Запись"]
+                : ["Главная", "Заказ-наряды", "Запись", "Звонки", "График смен", "Склад", "Деньги", "Зарплата", "Отчёты", "Справочники", "Настройки"];
+            NavItems = new ObservableCollection<NavItem>(menu.Select(title => _sections[title]));
+
+            _baseTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            _trackingTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(20) };
+            _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+            _supportTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+            _reminderTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+            _reminderTimer.Tick += OnReminderTick;
+            _reminderTimer.Start();
+
+            WeakEventManager<PhoneLinkUi, EventArgs>.AddHandler(phone, nameof(PhoneLinkUi.Changed), OnPhoneChanged);
+            WeakEventManager<PhoneLinkUi, EventArgs>.AddHandler(phone, nameof(PhoneLinkUi.DataChanged), OnPhoneSaved);
+            WeakEventManager<LicenseService, EventArgs>.AddHandler(license, nameof(LicenseService.Changed), OnLicenseChanged);
+            WeakReferenceMessenger.Default.Register<MainViewModel, NavigateMessage>(this, (me, message) => me.OnNavigate(message));
+
+            RefreshPhone();
+            RefreshLicense();
+        }
+
+        /// <summary>
+        /// A section of the program: its page is made by the container the first time it is opened.
+        /// </summary>
+        private void Section<TPage>(string title, string group, string glyph) where TPage : notnull
+        {
+            var item = new NavItem(title, group, glyph, () => App.Services.GetRequiredService<TPage>());
+            item.Today = Today;
+            _sections[title] = item;
+        }
+
         [ObservableProperty]
         private bool phonePaired;
 
@@ -571,8 +645,8 @@ namespace VelvoRix.App.ViewModels
                 IsOrder = true,
                 Ready = true, // the editor is already loaded when it is handed over
                 Marked = editor.HasUnsaved,
+                ReturnTo = _shownItem is { IsOrder: false } ? _shownItem : orders,
             };
-            item.ReturnTo = _shownItem is { IsOrder: false } ? _shownItem : orders;
 
             page.Back = () => LeaveOrder(item, editor);
             page.Close = () => CloseOrder(item, editor);

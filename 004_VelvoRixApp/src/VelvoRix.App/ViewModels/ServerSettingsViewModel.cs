@@ -128,7 +128,7 @@ public partial class ServerSettingsViewModel(AppPaths paths, SettingsService set
         return "\n\nВнимание: ваш ключ «Соло» — для одного компьютера, с базой на сервере он не действует. Нужен ключ "
             + "«Мульти»: у организации — Настройки → «Лицензия» → «Перейти на «Мульти»…», частному мастеру — через "
             + "поддержку"
-            + (state.Status == LicenseStatus.Missing ? "." : ": до него программа будет только показывать и печатать.");
+            + (state.Status == LicenseStatus.Misfit ? "." : ": до него программа будет только показывать и печатать.");
     }
 
     [RelayCommand(CanExecute = nameof(IsIdle))]

@@ -132,7 +132,7 @@ public partial class AddonsSettingsViewModel(LicenseService license, TireStorage
 
     internal async Task BuyAsync(AddonCard card)
     {
-        var action = license.Current?.Key == null ? LicenseAction.NewLicense : LicenseAction.Buy;
+        var action = license.Current?.Key == null ? LicenseAction.New : LicenseAction.AddModules;
         var done = await LicenseRequestViewModel.OpenAsync(services, action, card.State.Module.Id);
         if (done != null)
         {
@@ -173,15 +173,15 @@ public sealed partial class AddonCard(ModuleState state, AddonsSettingsViewModel
     public string Summary => State.Module.Summary;
     public ModuleStatus Status => State.Status;
 
-    public string? Line => State.Status is ModuleStatus.Trial or ModuleStatus.TrialExpired or ModuleStatus.Expired
+    public string? Line => State.Status is ModuleStatus.ProgramTrial or ModuleStatus.Trial or ModuleStatus.TrialOver
         ? State.Title : null;
 
     public string Badge => State.Status switch
     {
         ModuleStatus.Active => "Подключено",
-        ModuleStatus.Trial => "Пробный период",
-        ModuleStatus.TrialExpired => "Проба",
-        ModuleStatus.Expired => "Проба закончилась",
+        ModuleStatus.ProgramTrial => "Пробный период",
+        ModuleStatus.Trial => "Проба",
+        ModuleStatus.TrialOver => "Проба закончилась",
         _ => "Не подключено"
     };
 
@@ -195,11 +195,11 @@ public sealed partial class AddonCard(ModuleState state, AddonsSettingsViewModel
     public string Hint => State.Status switch
     {
         ModuleStatus.Active => "Куплено навсегда: при продлении лицензии остаётся без доплаты. Работает, пока действует лицензия.",
-        ModuleStatus.Trial => "В пробный период программы работают все дополнения. Потом его можно попробовать ещё 14 дней — "
+        ModuleStatus.ProgramTrial => "В пробный период программы работают все дополнения. Потом его можно попробовать ещё 14 дней — "
                               + "или купить пакет заранее: «Купить пакет…».",
-        ModuleStatus.TrialExpired => "Когда проба закончится, новое начать будет нельзя, а начатое можно будет довести до конца. "
+        ModuleStatus.Trial => "Когда проба закончится, новое начать будет нельзя, а начатое можно будет довести до конца. "
                                      + "Чтобы работать дальше — «Купить пакет…».",
-        ModuleStatus.Expired => "Начатое можно довести до конца, всё сделанное видно и печатается; новое — после покупки: «Купить пакет…».",
+        ModuleStatus.TrialOver => "Начатое можно довести до конца, всё сделанное видно и печатается; новое — после покупки: «Купить пакет…».",
         _ => State.CanTry
             ? "Можно попробовать 14 дней — один раз. «Купить пакет…» — заявка продавцу: придёт новый ключ лицензии "
               + "со всеми дополнениями пакета, срок тот же; его вводят в «Лицензии», и дополнения сразу начинают работать."

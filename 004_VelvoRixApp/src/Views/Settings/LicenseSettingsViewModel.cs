@@ -73,8 +73,28 @@ public partial class LicenseSettingsViewModel(
 
     [ObservableProperty] private bool _canClean;
 
+    //==========================
+    // Состояние лицензии на экране: заголовок, пояснение, плашки модулей и какие заявки сейчас имеют смысл.
+    //==========================
+    private void Show(LicenseState state)
+    {
+        var key = state.Key;
+        Title = state.Title;
+        Details = state.Banner;
+        IsStop = state.BannerIsStop;
+        ModuleChips = state.Modules.Select(m => new ModuleChip(m.Module.Name, m.Title)).ToList();
+        CanBuy = key is null;
+        CanRenew = key?.Until is not null;
+        CanAddModules = key is not null;
+        CanMulti = key is { Edition: LicenseEdition.Solo } && !_isPrivate;
+        SupportHint = key is { Edition: LicenseEdition.Solo } && _isPrivate ? LicenseService.SupportText : null;
+        CanMove = key is not null && state.Status == LicenseStatus.Moving;
+        CanToInn = key is { Inn: null } && _isPrivate;
+        CanClean = license.CleanupAllowed && !session.IsOfficePc;
+    }
+
     [RelayCommand]
-    private Task Buy() => RequestAsync(LicenseAction.Buy);
+    private Task Buy() => RequestAsync(LicenseAction.New);
 
     [RelayCommand]
     private Task Renew() => RequestAsync(LicenseAction.Renew);
@@ -193,3 +213,6 @@ public partial class LicenseSettingsViewModel(
         }
     }
 }
+
+/// <summary>Плашка модуля: название и состояние.</summary>
+public sealed record ModuleChip(string Name, string State);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;

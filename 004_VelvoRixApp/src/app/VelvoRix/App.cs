@@ -156,7 +156,7 @@ public partial class App : Application
             var text =
                 $"Не удалось перенести базу прежней программы ({LegacyData.OldDatabasePath(paths)}).\n\n{ex.Message}\n\n" +
                 $"Ничего не удалено. Подробности — в папке {paths.LogsDir}.";
-            if (ErrorReporting.IsUnexpected(ex)) ErrorReporting.Offer(ex, "startup", text, quitAfterwards: true);
+            if (ErrorReporting.IsUnexpected(ex)) ErrorReporting.Offer(ex, "startup", text, closing: true);
             else Dialogs.Error(text);
             Shutdown(1);
             return;
@@ -275,7 +275,7 @@ public partial class App : Application
                 ? ex.Message
                 : $"{ex.Message}\n\nПодробности — в папке {paths.LogsDir}";
             var text = "Не удалось открыть базу данных.\n\n" + detail;
-            if (ErrorReporting.IsUnexpected(ex)) ErrorReporting.Offer(ex, "startup", text, quitAfterwards: true);
+            if (ErrorReporting.IsUnexpected(ex)) ErrorReporting.Offer(ex, "startup", text, closing: true);
             else Dialogs.Error(text);
             _skipExitBackup = true;
             Shutdown(1);
@@ -557,7 +557,7 @@ public partial class App : Application
         {
             ErrorReporting.Offer(error, "background",
                 "В фоновой работе программы произошла ошибка:\n" + error.GetBaseException().Message +
-                "\n\nРабота программы не прервана. Подробности записаны в журнал программы.", quitAfterwards: false);
+                "\n\nРабота программы не прервана. Подробности записаны в журнал программы.", closing: false);
         }
         finally
         {
@@ -583,7 +583,7 @@ public partial class App : Application
                                 "Последнее действие могло не сохраниться — когда связь вернётся, проверьте и при необходимости повторите.");
             else
                 ErrorReporting.Offer(e.Exception, "ui",
-                    "Произошла ошибка:\n" + e.Exception.Message + "\n\nПодробности записаны в журнал программы.", quitAfterwards: false);
+                    "Произошла ошибка:\n" + e.Exception.Message + "\n\nПодробности записаны в журнал программы.", closing: false);
         }
         finally
         {

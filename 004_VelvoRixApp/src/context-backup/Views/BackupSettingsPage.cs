@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
 using VelvoRix.Services;
 using VelvoRix.App.Infrastructure;
 using VelvoRix.Services.Cloud;

@@ -1,3 +1,4 @@
+using System.IO;
 using VelvoRix.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;

@@ -1,3 +1,4 @@
+using System.IO;
 using VelvoRix.App.Infrastructure;
 using VelvoRix.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
