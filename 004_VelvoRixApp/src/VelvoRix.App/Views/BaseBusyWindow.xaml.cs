@@ -44,6 +44,7 @@ public partial class BaseBusyWindow : Window
         try
         {
             var check = await _recheck();
+            if (!IsVisible) return; // closed while the base was asked
             if (check.BusyBy == null) DialogResult = true;
             else Tell(check);
         }
