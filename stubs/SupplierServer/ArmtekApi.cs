@@ -1,5 +1,6 @@
 // Стенд поставщиков: веб-сервисы Армтека (api/ws_…, Basic-авторизация, ответ {STATUS, MESSAGES, RESP}) — сбытовые организации,
-// структура покупателя, склады (KEYZAK — номер предложения), поиск по PIN, заказ (createOrder) и отчёт по позициям заказов.
+// структура покупателя, склады (KEYZAK — номер предложения), поиск по PIN, заказ (createOrder), заказ по номеру (getOrder),
+// отклонение позиции (editOrder с KWMENG = 0) и отчёт по позициям заказов.
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Text;
@@ -33,6 +34,8 @@ internal static class ArmtekApi
                 RVALUE = i.Stock.ToString(CultureInfo.InvariantCulture), RDPRF = "1", DLVDT = DateTime.Today.AddDays(i.Days).ToString("yyyyMMdd", CultureInfo.InvariantCulture),
             })),
             "ws_order/createOrder" => Place(shop, form),
+            "ws_order/getOrder" => shop.OrderOf(form["ORDER"]) is { } order ? Resp(View(order)) : Error($"Заказ {form["ORDER"]} не найден"),
+            "ws_order/editOrder" => Edit(shop, form),
             "ws_reports/getOrderPositionsReportByDate" => Resp(new { DATA = shop.Orders.SelectMany(o => o.Lines.Select(l => new
             {
                 ORDER = o.Number, ORDER_DATE = o.Date.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture),
@@ -45,6 +48,41 @@ internal static class ArmtekApi
     }
 
     private static string Zak(Item item) => "Z" + item.Id;
+
+    /// <summary>Номер позиции в заказе, как в SAP: 000010, 000020…</summary>
+    private static string Posnr(int index) => ((index + 1) * 10).ToString("000000", CultureInfo.InvariantCulture);
+
+    /// <summary>Заказ с позициями (ITEMS) и справочником причин отклонения (ABGRU_ITEMS).</summary>
+    private static object View(Order order) => new
+    {
+        HEADER = new { ORDER = order.Number, ORDER_STATUS = order.Status },
+        ITEMS = order.Lines.Select((l, i) => new
+        {
+            POSNR = Posnr(i), PIN = l.Item.Article, BRAND = l.Item.Brand, NAME = l.Item.Name, PRICE = l.Price.ToString(CultureInfo.InvariantCulture),
+            KWMENG = l.Quantity.ToString(CultureInfo.InvariantCulture), KWMENG_REJ = (l.Cancelled ? l.Quantity : 0).ToString(CultureInfo.InvariantCulture),
+            STATUS = l.Cancelled ? "Позиция полностью отклонена" : l.Status,
+        }),
+        ABGRU_ITEMS = new[] { new { ABGRU = "Z1", BEZEI = "Отказ клиента", DEFAULT = "X" }, new { ABGRU = "Z2", BEZEI = "Ошибка в заказе", DEFAULT = "" } },
+    };
+
+    /// <summary>POSITION_INPUT[i][…]: позиция отклоняется целиком (KWMENG = 0 с причиной ABGRU), остаток возвращается на склад.</summary>
+    private static Reply Edit(Shop shop, NameValueCollection form)
+    {
+        if (shop.OrderOf(form["ORDER"]) is not { } order) return Error($"Заказ {form["ORDER"]} не найден");
+        for (var i = 0; form[$"POSITION_INPUT[{i}][POSNR]"] is { } posnr; i++)
+        {
+            var index = Enumerable.Range(0, order.Lines.Count).Where(n => Posnr(n) == posnr).DefaultIfEmpty(-1).First();
+            if (index < 0) return Error($"Позиции {posnr} в заказе {order.Number} нет");
+            if (form[$"POSITION_INPUT[{i}][KWMENG]"] != "0" || string.IsNullOrEmpty(form[$"POSITION_INPUT[{i}][ABGRU]"]))
+                return Error("Позицию можно только отклонить: KWMENG = 0 и причина ABGRU");
+            var line = order.Lines[index];
+            if (!line.Cancelled) line.Item.Stock += line.Quantity;
+            line.Cancelled = true;
+        }
+        return Resp(new { ORDER = order.Number });
+    }
+
+    private static Reply Error(string text) => Json(200, new { STATUS = "200", MESSAGES = new[] { new { TYPE = "E", TEXT = text } }, RESP = new { } });
 
     /// <summary>Позиции ITEMS[i][…]: заказывается то, чего хватает; по каждой — RESULT с номером заказа или ERROR_MESSAGE.</summary>
     private static Reply Place(Shop shop, NameValueCollection form)

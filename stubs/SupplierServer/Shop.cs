@@ -36,7 +36,7 @@ public sealed class Shop(string name)
 
     public string Name { get; } = name;
     public string Login { get; set; } = "client";
-    /// <summary>Пароль, у Шате-М и Иксоры — ключ API.</summary>
+    /// <summary>Пароль, у Шате-М и Иксоры — ключ API, у Росско — оба ключа, KEY1 и KEY2.</summary>
     public string Password { get; set; } = "secret";
     public List<Item> Catalog { get; } = [];
     public List<Order> Orders { get; } = [];

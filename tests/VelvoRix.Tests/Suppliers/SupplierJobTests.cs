@@ -21,6 +21,8 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [InlineData(SupplierApiKind.Autorus)]
     [InlineData(SupplierApiKind.Armtek)]
     [InlineData(SupplierApiKind.Autotrade)]
+    [InlineData(SupplierApiKind.Rossko)]
+    [InlineData(SupplierApiKind.Autopiter)]
     public async Task Article_is_searched_at_two_suppliers_and_the_fastest_covering_offer_is_chosen(SupplierApiKind kind)
     {
         var shate = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
@@ -44,19 +46,23 @@ public sealed class SupplierJobTests : IAsyncLifetime
         Assert.Equal(70000, atOther.Chosen.Offer.Price);
     }
 
-    [Fact]
-    public async Task Order_placed_with_a_supplier_becomes_a_receipt_and_is_tracked_to_delivered()
+    [Theory]
+    [InlineData(SupplierApiKind.ShateM)]
+    [InlineData(SupplierApiKind.Rossko)]
+    [InlineData(SupplierApiKind.Autopiter)]
+    public async Task Order_placed_with_a_supplier_becomes_a_receipt_and_is_tracked_to_delivered(SupplierApiKind kind)
     {
-        var shate = await _stand.SupplierAsync("Шате-М", SupplierApiKind.ShateM);
+        var supplier = await _stand.SupplierAsync("Поставщик", kind);
+        var shop = _stand.Shop(kind);
         var product = await _stand.ProductAsync("OC 90", "KNECHT", "Фильтр масляный");
-        _stand.Server.ShateM.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 3);
+        shop.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 3);
         var ordering = _stand.Get<SupplierOrderingService>();
-        var row = (await ordering.OffersAsync(shate, [new OrderWish(product, 2000)])).Rows.Single();
+        var row = (await ordering.OffersAsync(supplier, [new OrderWish(product, 2000)])).Rows.Single();
 
-        var result = await ordering.OrderAsync(shate, [new PurchaseLine(product, row.Chosen, 2000)], SupplierPaymentMethod.Cash);
+        var result = await ordering.OrderAsync(supplier, [new PurchaseLine(product, row.Chosen, 2000)], SupplierPaymentMethod.Cash);
         var number = Assert.Single(result.Numbers);
-        Assert.Equal(3, _stand.Server.ShateM.Catalog[0].Stock);
-        _stand.Server.ShateM.Deliver(number);
+        Assert.Equal(3, shop.Catalog[0].Stock);
+        shop.Deliver(number);
         Assert.True(await _stand.Get<SupplierTrackingService>().RefreshAsync() > 0);
 
         await using var db = await _stand.OpenAsync();
@@ -141,6 +147,8 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [InlineData(SupplierApiKind.Ixora, "Иксора: ключ безопасности (AuthCode) не принят")]
     [InlineData(SupplierApiKind.Armtek, "Армтек: логин или пароль не подходят (Неверный логин или пароль)")]
     [InlineData(SupplierApiKind.Autotrade, "Автотрейд: Неверный ключ авторизации (код 1001). Проверьте API-ключ")]
+    [InlineData(SupplierApiKind.Rossko, "Росско: Неверная пара ключей KEY1 и KEY2")]
+    [InlineData(SupplierApiKind.Autopiter, "Автопитер: номер клиента или пароль не подходят — проверьте их на сайте autopiter.ru.")]
     public async Task Connection_test_with_a_wrong_password_is_reported_as_the_client_words_it(SupplierApiKind kind, string said)
     {
         var api = _stand.Get<SupplierApiService>();

@@ -44,10 +44,15 @@ public sealed class SupplierStand : IAsyncDisposable
     {
         SupplierApiKind.Armtek => Server.Armtek,
         SupplierApiKind.Autotrade => Server.Autotrade,
+        SupplierApiKind.ShateM => Server.ShateM,
+        SupplierApiKind.Rossko => Server.Rossko,
+        SupplierApiKind.Autopiter => Server.Autopiter,
         _ => Server.Abcp,
     };
 
-    public SupplierApiForm Form(SupplierApiKind kind, string? login, string? secret) => new(kind, Server.Address, login!, secret!, null!);
+    /// <summary>У Росско оба ключа, KEY1 и KEY2, — один и тот же пароль склада стенда.</summary>
+    public SupplierApiForm Form(SupplierApiKind kind, string? login, string? secret)
+        => new(kind, Server.Address, login!, secret!, kind == SupplierApiKind.Rossko ? secret! : null!);
 
     public async Task<Product> ProductAsync(string article, string brand, string name)
     {
