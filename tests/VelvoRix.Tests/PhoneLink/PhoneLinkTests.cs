@@ -7,6 +7,8 @@ using VelvoRix.Phone.Contracts;
 using VelvoRix.PhoneLink;
 using VelvoRix.Services;
 using VelvoRix.Services.Orders;
+using VelvoRix.Services.Photos;
+using VelvoRix.Services.Stock;
 
 namespace VelvoRix.Tests.PhoneLink;
 
@@ -177,5 +179,82 @@ public sealed class PhoneLinkTests
         await phone.Http.PostAsJsonAsync($"/api/clients/{other.Id}/cars",
             new CarSaveDto("Лада", "Веста", 2020, "А123ВС777", null, true), PhoneProtocol.Json);
         Assert.Equal(car.Id, Assert.Single(await phone.Host.Get<ClientService>().GetCarsAsync(other.Id)).Id);
+    }
+
+    [Fact]
+    public async Task Order_recorded_from_the_phone_for_an_appointment_offers_the_open_one_then_lands_new_in_the_base()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        var postId = await phone.Host.AddAsync(new Post { Name = "Подъёмник" });
+        var client = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Петров Пётр", "+79260001122",
+            null, null, null, null, null, null));
+        var open = await phone.Host.Get<WorkOrderService>().AddWorkAsync(null, client.Id, null, "Диагностика", 100000);
+        var booked = await phone.Host.Get<AppointmentService>().SaveAsync(new AppointmentData(0, postId, DateTime.Today.AddHours(10), 60,
+            client.Id, null, "Петров Пётр", "+79260001122", "", "Замена масла"));
+
+        async Task<RecordOrderDto> RecordAsync(RecordOrderRequest request) => (await (await phone.Http.PostAsJsonAsync(
+            $"/api/phone/record-order?appointmentId={booked.Id}", request, PhoneProtocol.Json)).Content.ReadFromJsonAsync<RecordOrderDto>(PhoneProtocol.Json))!;
+        var asked = await RecordAsync(new RecordOrderRequest(null, false));
+        Assert.Equal((null, open.Id), (asked.OrderId, Assert.Single(asked.Open).Id));
+
+        var recorded = await RecordAsync(new RecordOrderRequest(null, true));
+        Assert.NotEqual(open.Id, recorded.OrderId);
+        Assert.Equal(recorded.OrderId, (await phone.Host.Get<AppointmentService>().GetAsync(booked.Id)).WorkOrderId);
+        Assert.Equal("Замена масла", (await phone.Host.Get<WorkOrderService>().GetAsync(recorded.OrderId!.Value)).Complaint);
+    }
+
+    [Fact]
+    public async Task Shift_note_from_the_phone_is_seen_on_the_pc()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        Assert.False((await phone.Http.GetFromJsonAsync<ShiftNotesDto>("/api/phone/shift-notes", PhoneProtocol.Json))!.Open);
+        var master = await phone.Host.AddAsync(new Employee { FullName = "Петров Пётр", CanLogin = true, PinHash = PinHasher.Hash("2580") });
+        await phone.Host.Get<AuthService>().SignInAsync(master, "2580");
+        await phone.Host.Get<CashShiftService>().OpenAsync(0, null, "Ключи от Весты у мастера");
+
+        var sent = await phone.Http.PostAsJsonAsync("/api/phone/shift-notes", new VoiceTextDto("Сидоров заберёт Гранту в 18"), PhoneProtocol.Json);
+        sent.EnsureSuccessStatusCode();
+        Assert.Equal("Ключи от Весты у мастера\nСидоров заберёт Гранту в 18", await phone.Host.Get<CashShiftService>().OpenNotesAsync());
+    }
+
+    [Fact]
+    public async Task Phone_dictation_becomes_a_booking_and_an_order_draft_with_the_client_found_by_the_number()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        var client = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Иванов Иван", "+79161234567",
+            null, null, null, null, null, null));
+        const string said = "89161234567 на завтра на десять, пробег 120000, стучит подвеска";
+
+        var booking = await (await phone.Http.PostAsJsonAsync("/api/phone/voice-booking", new VoiceTextDto(said), PhoneProtocol.Json))
+            .Content.ReadFromJsonAsync<VoiceBookingDto>(PhoneProtocol.Json);
+        Assert.Equal((client.Id, DateTime.Today.AddDays(1), TimeSpan.FromHours(10)), (booking!.ClientId, booking.Day, booking.Time));
+        var order = await (await phone.Http.PostAsJsonAsync("/api/phone/voice-order", new VoiceOrderRequestDto(said, null), PhoneProtocol.Json))
+            .Content.ReadFromJsonAsync<VoiceOrderDto>(PhoneProtocol.Json);
+        Assert.Equal((client.Id, 120000, said), (order!.ClientId, order.Mileage, order.Complaint));
+    }
+
+    [Fact]
+    public async Task Phone_finds_the_client_and_the_product_and_its_photo_lands_on_the_order()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        var client = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Кузнецов Олег", "+79035550011",
+            null, null, null, null, null, null));
+        await using var db = phone.Host.Db();
+        var unit = await db.Units.Where(u => u.Name == "шт").Select(u => u.Id).FirstAsync();
+        await phone.Host.Get<ProductService>().SaveAsync(new ProductData(0, "OC 90", "KNECHT", "Фильтр масляный", unit, null, 1_000, null));
+
+        var found = await phone.Http.GetFromJsonAsync<List<ClientListItemDto>>("/api/clients?search=Кузнецов", PhoneProtocol.Json);
+        Assert.Equal(client.Id, Assert.Single(found!).Id);
+        var product = Assert.Single((await phone.Http.GetFromJsonAsync<List<ProductPickDto>>("/api/phone/products?search=фильтр", PhoneProtocol.Json))!);
+        Assert.Equal(("OC 90", "шт"), (product.Article, product.Unit));
+
+        var order = await phone.Host.Get<WorkOrderService>().AddWorkAsync(null, client.Id, null, "Осмотр", 50000);
+        var sent = await phone.Http.PostAsync($"/api/phone/orders/{order.Id}/photos?kind=damage", new ByteArrayContent([0xFF, 0xD8, 0xFF, 0xD9]));
+        Assert.Equal("damage", (await sent.Content.ReadFromJsonAsync<PhotoDto>(PhoneProtocol.Json))!.Kind);
+        Assert.Equal(PhotoKind.Damage, Assert.Single(await phone.Host.Get<OrderPhotoService>().ListAsync(order.Id)).Kind);
     }
 }

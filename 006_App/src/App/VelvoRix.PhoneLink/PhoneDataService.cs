@@ -2,15 +2,19 @@ using VelvoRix.Data;
 using VelvoRix.Data.Entities;
 using VelvoRix.Phone.Contracts;
 using VelvoRix.Services;
+using VelvoRix.Services.Ai;
 using VelvoRix.Services.Messages;
 using VelvoRix.Services.Orders;
+using VelvoRix.Services.Photos;
+using VelvoRix.Services.Stock;
 using QRCoder;
 
 namespace VelvoRix.PhoneLink;
 
 /// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
 public sealed class PhoneDataService(AppointmentService appointments, ClientService clients, CarService cars,
-    CarCatalogService catalog, WorkOrderService orders, WorkCatalogService works, WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session)
+    CarCatalogService catalog, WorkOrderService orders, WorkCatalogService works, WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session,
+    CashShiftService shifts, VoiceBookingService voiceBookings, VoiceOrderService voiceOrders, ProductService products, OrderPhotoService photos)
 {
     /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
     public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
@@ -86,9 +90,62 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
     {
         await clients.GetAsync(clientId);
         var list = (await works.ListAsync()).Where(w => w.IsActive);
-        return new WorkCatalogDto(list.Select(w => new WorkPickDto(w.Id, w.Name, w.WorkGroup?.Name, w.Price, w.NormHours,
-            w.WorkGroup?.HourRate, (w.DefaultExecutors.Count > 0 ? w.DefaultExecutors.Select(e => e.EmployeeId)
-                : w.WorkGroup?.DefaultExecutors.Select(e => e.EmployeeId) ?? []).ToList()) { Units = w.DefaultQuantity }).ToList(), false);
+        return new WorkCatalogDto(list.Select(ToDto).ToList(), false);
+    }
+
+    /// <summary>POST /api/phone/record-order: наряд по записи — уже привязанный, выбранный открытый или новый.
+    /// У клиента есть открытые наряды, а новый не просили — ответ без наряда, со списком открытых: телефон спросит.</summary>
+    public async Task<RecordOrderDto> RecordOrderAsync(int appointmentId, RecordOrderRequest request)
+    {
+        var appointment = await appointments.GetAsync(appointmentId);
+        if (appointment.WorkOrderId is { } tied) return new RecordOrderDto(tied, []);
+        if (request.UseOrderId is { } use)
+        {
+            await appointments.LinkOrderAsync(appointmentId, use);
+            return new RecordOrderDto(use, []);
+        }
+        if (!request.CreateNew && appointment.ClientId is { } clientId
+            && await orders.OpenForAsync(clientId, appointment.CarId) is [_, ..] open)
+            return new RecordOrderDto(null, open.Select(ToDto).ToList());
+        return new RecordOrderDto((await appointments.CreateOrderAsync(appointmentId, clock.Now)).Id, []);
+    }
+
+    /// <summary>GET /api/phone/shift-notes: заметки принятой смены; смена не принята — Open = false.</summary>
+    public async Task<ShiftNotesDto> ShiftNotesAsync() =>
+        await shifts.OpenNotesAsync() is { } notes ? new ShiftNotesDto(notes, true) : new ShiftNotesDto("", false);
+
+    /// <summary>POST /api/phone/shift-notes: строка с телефона — в заметки принятой смены.</summary>
+    public async Task<ShiftNotesDto> AddShiftNoteAsync(VoiceTextDto dto) => new(await shifts.AddNotesAsync(dto.Text), true);
+
+    /// <summary>POST /api/phone/voice-booking: запись со слов мастера — что понято из фразы.</summary>
+    public async Task<VoiceBookingDto> VoiceBookingAsync(VoiceTextDto dto)
+    {
+        var b = await voiceBookings.ParseAsync(dto.Text);
+        return new VoiceBookingDto(b.Heard, b.Day, b.Time, b.ClientId, b.ClientName, b.Phone, b.CarId, b.CarText, b.Reason);
+    }
+
+    /// <summary>POST /api/phone/voice-order: наряд со слов мастера — клиент, машина, жалоба и работы прайса.</summary>
+    public async Task<VoiceOrderDto> VoiceOrderAsync(VoiceOrderRequestDto dto)
+    {
+        var o = await voiceOrders.ParseAsync(dto.Text, dto.ClientId);
+        return new VoiceOrderDto(o.Heard, o.ClientId, o.ClientName, o.Phone, o.CarId, o.CarText, o.Mileage, o.Complaint,
+            o.Works.Select(w => new VoiceWorkDto(w.Said, w.Name, w.Work is { } work ? ToDto(work) : null)).ToList());
+    }
+
+    /// <summary>GET /api/clients?search=: список клиентов — поиск по телефону, госномеру или ФИО.</summary>
+    public async Task<List<ClientListItemDto>> ClientsAsync(string? search) =>
+        (await clients.SearchAsync(search ?? "")).Select(c => new ClientListItemDto(c.Client.Id, c.Client.Name, c.Client.Phone, c.Cars)).ToList();
+
+    /// <summary>GET /api/phone/products?search=: товары для наряда со свободным остатком и ценой продажи.</summary>
+    public async Task<List<ProductPickDto>> ProductsAsync(string? search) =>
+        (await products.SearchAsync(search)).Select(p => new ProductPickDto(p.Product.Id, p.Product.Name, p.Product.Article,
+            p.Product.Brand, p.Product.Unit?.Name, p.Product.Unit?.IsFractional ?? false, p.Free, p.SalePrice)).ToList();
+
+    /// <summary>POST /api/phone/orders/{id}/photos?kind=: снимок JPEG с телефона к наряду.</summary>
+    public async Task<PhotoDto> AddPhotoAsync(int orderId, string? kind, byte[] jpeg)
+    {
+        var row = await photos.AddAsync(orderId, Enum.TryParse<PhotoKind>(kind, true, out var k) ? k : PhotoKind.Damage, jpeg);
+        return new PhotoDto(row.Id, row.Kind.ToString().ToLowerInvariant(), row.TakenAt);
     }
 
     /// <summary>Карточка звонящего для телефона: кто это, его машина, открытые наряды и записи на сегодня.</summary>
@@ -121,6 +178,10 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
         return new MaxQrDto(link, "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(code).GetGraphic(8)),
             "", client.MaxUserId != null);
     }
+
+    private static WorkPickDto ToDto(Work w) => new(w.Id, w.Name, w.WorkGroup?.Name, w.Price, w.NormHours,
+        w.WorkGroup?.HourRate, (w.DefaultExecutors.Count > 0 ? w.DefaultExecutors.Select(e => e.EmployeeId)
+            : w.WorkGroup?.DefaultExecutors.Select(e => e.EmployeeId) ?? []).ToList()) { Units = w.DefaultQuantity };
 
     private static OrderListItemDto ToDto(WorkOrderListItem i) => new(i.Order.Id, i.Order.Date, (OrderState)i.Order.Status,
         i.Client, i.Phone ?? "", i.CarName ?? i.Car, i.Plate ?? "", i.Order.Total, i.Order.PaidTotal,

@@ -225,6 +225,32 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
         app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapPost("/api/phone/record-order", async (int appointmentId, HttpRequest http) =>
+            await ChangeAsync(http, async () => Json(await data.RecordOrderAsync(appointmentId,
+                (await http.ReadFromJsonAsync<RecordOrderRequest>(PhoneProtocol.Json))!))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/shift-notes", async () => Json(await data.ShiftNotesAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapPost("/api/phone/shift-notes", async (HttpRequest http) =>
+            await ChangeAsync(http, async () => Json(await data.AddShiftNoteAsync(
+                (await http.ReadFromJsonAsync<VoiceTextDto>(PhoneProtocol.Json))!))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapPost("/api/phone/voice-booking", async (HttpRequest http) => await AnswerAsync(async () =>
+            Json(await data.VoiceBookingAsync((await http.ReadFromJsonAsync<VoiceTextDto>(PhoneProtocol.Json))!))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapPost("/api/phone/voice-order", async (HttpRequest http) => await AnswerAsync(async () =>
+            Json(await data.VoiceOrderAsync((await http.ReadFromJsonAsync<VoiceOrderRequestDto>(PhoneProtocol.Json))!))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/clients", async (string? search) => Json(await data.ClientsAsync(search))).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/products", async (string? search) => Json(await data.ProductsAsync(search)))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapPost("/api/phone/orders/{id:int}/photos", async (int id, string? kind, HttpRequest http) =>
+            await ChangeAsync(http, async () =>
+            {
+                using var jpeg = new MemoryStream();
+                await http.Body.CopyToAsync(jpeg);
+                return Json(await data.AddPhotoAsync(id, kind, jpeg.ToArray()));
+            }))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.Map("/api/phone/link", LinkAsync).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
     }
 
