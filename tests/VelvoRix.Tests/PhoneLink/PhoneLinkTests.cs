@@ -257,4 +257,25 @@ public sealed class PhoneLinkTests
         Assert.Equal("damage", (await sent.Content.ReadFromJsonAsync<PhotoDto>(PhoneProtocol.Json))!.Kind);
         Assert.Equal(PhotoKind.Damage, Assert.Single(await phone.Host.Get<OrderPhotoService>().ListAsync(order.Id)).Kind);
     }
+
+    [Fact]
+    public async Task Phone_booking_sees_posts_and_staff_on_shift_and_whose_number_it_is_with_the_named_car()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        await phone.Host.AddAsync(new Post { Name = "Подъёмник" });
+        var master = await phone.Host.AddAsync(new Employee { FullName = "Петров Пётр" });
+        var day = DateTime.Today.AddDays(1);
+        await phone.Host.AddAsync(new WorkShift { EmployeeId = master, Date = day });
+        var booking = await phone.Http.GetFromJsonAsync<BookingDto>($"/api/phone/booking?date={day:yyyy-MM-dd}", PhoneProtocol.Json);
+        Assert.Equal(("Подъёмник", "Петров Пётр"), (Assert.Single(booking!.Posts).Name, Assert.Single(booking.OnShift).Name));
+
+        var client = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Иванов Иван", "+79161234567",
+            null, null, null, null, null, null));
+        var vesta = await phone.Host.Get<CarService>().SaveAsync(new CarData(0, "Лада", "Веста", 2020, "А123ВС777", "", "", "", ""), client.Id);
+        await phone.Host.Get<CarService>().SaveAsync(new CarData(0, "Киа", "Рио", 2018, "В456ОР777", "", "", "", ""), client.Id);
+        var owners = await phone.Http.GetFromJsonAsync<List<PhoneOwnerDto>>("/api/phone/owners?phone=%2B79161234567&car=веста", PhoneProtocol.Json);
+        var owner = Assert.Single(owners!);
+        Assert.Equal((client.Id, 2, vesta.Id), (owner.Id, owner.Cars.Count, owner.ToldCarId));
+    }
 }

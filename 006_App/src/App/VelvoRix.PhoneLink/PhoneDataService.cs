@@ -14,7 +14,8 @@ namespace VelvoRix.PhoneLink;
 /// <summary>Данные маршрутов телефона — через те же службы, что у ПК.</summary>
 public sealed class PhoneDataService(AppointmentService appointments, ClientService clients, CarService cars,
     CarCatalogService catalog, WorkOrderService orders, WorkCatalogService works, WorkingHoursService hours, CallLogService calls, ClientMessageService messages, IClock clock, UserSession session,
-    CashShiftService shifts, VoiceBookingService voiceBookings, VoiceOrderService voiceOrders, ProductService products, OrderPhotoService photos)
+    CashShiftService shifts, VoiceBookingService voiceBookings, VoiceOrderService voiceOrders, ProductService products, OrderPhotoService photos,
+    PostOrderService posts, ShiftService staff, EmployeeService employees, NormHoursService norms)
 {
     /// <summary>GET /api/phone/session: кто вошёл в программу на этом ПК.</summary>
     public SessionDto Session() => new(session.EmployeeId, session.EmployeeName);
@@ -24,7 +25,7 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
     {
         var day = (await hours.GetAsync()).For(date.Date);
         var list = await appointments.ListAsync(date.Date, date.Date.AddDays(1));
-        return new DayDto(date.Date, day.IsWorking, day.IsWorking ? $"{day.Open:hh\\:mm}–{day.Close:hh\\:mm}" : null,
+        return new DayDto(date.Date, day.IsWorking, HoursOf(day),
             list.Select(ToDto).ToList());
     }
 
@@ -35,6 +36,33 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
             dto.ClientId, dto.CarId, dto.ClientName ?? "", dto.Phone ?? "", dto.CarText ?? "", dto.Reason ?? "",
             dto.EmployeeId, dto.WorkOrderId) { Version = dto.Version is 0 ? null : dto.Version });
         return ToDto(await appointments.GetAsync(saved.Id));
+    }
+
+    /// <summary>GET /api/phone/booking: день для записи — часы, посты, кто на смене и с какого времени можно записать.</summary>
+    public async Task<BookingDto> BookingAsync(DateTime date)
+    {
+        var week = await hours.GetAsync();
+        var day = week.For(date.Date);
+        return new BookingDto(date.Date, day.IsWorking, HoursOf(day),
+            (await posts.OrderedAsync(onlyActive: true)).Select(p => new PostDto(p.Id, p.Name)).ToList(),
+            (await staff.OnShiftAsync(date.Date)).Select(ToDto).ToList(),
+            week.SuggestStart(date.Date > clock.Now ? date.Date : clock.Now));
+    }
+
+    /// <summary>GET /api/phone/order-form: работающие сотрудники и ставка нормо-часа для формы нового наряда.</summary>
+    public async Task<OrderFormDto> OrderFormAsync() =>
+        new((await employees.GetAllAsync()).Where(e => e.IsActive).Select(ToDto).ToList(),
+            await norms.GetAsync() is { HourRate: > 0 } n ? n.HourRate : null);
+
+    /// <summary>GET /api/phone/owners?phone=&amp;car=: чей это номер — клиенты с ним, их машины и названная словами машина.</summary>
+    public async Task<List<PhoneOwnerDto>> OwnersAsync(string phone, string? car)
+    {
+        var owners = new List<PhoneOwnerDto>();
+        foreach (var client in await clients.FindByPhoneAsync(0, phone))
+            owners.Add(new PhoneOwnerDto(client.Id, client.Name, client.Phone ?? phone,
+                (await clients.GetCarsAsync(client.Id)).Select(c => new CarDto(c.Id, $"{c.Make} {c.Model}".Trim(), c.Year, c.PlateNumber, c.Vin)).ToList(),
+                string.IsNullOrWhiteSpace(car) ? null : await voiceBookings.CarOfAsync(client.Id, car)));
+        return owners;
     }
 
     /// <summary>POST /api/clients: новый клиент с телефона; номер, который уже есть у другого, — отказ, пока не «всё равно».</summary>
@@ -182,6 +210,10 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
     private static WorkPickDto ToDto(Work w) => new(w.Id, w.Name, w.WorkGroup?.Name, w.Price, w.NormHours,
         w.WorkGroup?.HourRate, (w.DefaultExecutors.Count > 0 ? w.DefaultExecutors.Select(e => e.EmployeeId)
             : w.WorkGroup?.DefaultExecutors.Select(e => e.EmployeeId) ?? []).ToList()) { Units = w.DefaultQuantity };
+
+    private static string? HoursOf(DaySchedule day) => day.IsWorking ? $"{day.Open:hh\\:mm}–{day.Close:hh\\:mm}" : null;
+
+    private static EmployeeDto ToDto(Employee e) => new(e.Id, e.FullName, e.Position?.Name ?? "");
 
     private static OrderListItemDto ToDto(WorkOrderListItem i) => new(i.Order.Id, i.Order.Date, (OrderState)i.Order.Status,
         i.Client, i.Phone ?? "", i.CarName ?? i.Car, i.Plate ?? "", i.Order.Total, i.Order.PaidTotal,

@@ -225,6 +225,11 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
         app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/booking", async (DateTime? date) => Json(await data.BookingAsync(date ?? DateTime.Today)))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/order-form", async () => Json(await data.OrderFormAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/owners", async (string phone, string? car) => Json(await data.OwnersAsync(phone, car)))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapPost("/api/phone/record-order", async (int appointmentId, HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.RecordOrderAsync(appointmentId,
                 (await http.ReadFromJsonAsync<RecordOrderRequest>(PhoneProtocol.Json))!))))
