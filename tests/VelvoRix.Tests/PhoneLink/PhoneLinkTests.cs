@@ -278,4 +278,26 @@ public sealed class PhoneLinkTests
         var owner = Assert.Single(owners!);
         Assert.Equal((client.Id, 2, vesta.Id), (owner.Id, owner.Cars.Count, owner.ToldCarId));
     }
+
+    [Fact]
+    public async Task Order_saved_from_the_phone_lands_in_the_base_with_the_executors_split_evenly()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        await phone.PairAsync();
+        var client = await phone.Host.Get<ClientService>().SaveAsync(new ClientData(0, ClientType.Person, "Петров Пётр", "+79260001122",
+            null, null, null, null, null, null));
+        await phone.Host.AddAsync(new Employee { FullName = "Сидоров Сергей" });
+        await phone.Host.AddAsync(new Employee { FullName = "Кузнецов Олег" });
+        var oil = await phone.Host.Get<WorkCatalogService>().SaveAsync(new WorkData(0, "ТО", "Замена масла", 150000, true, null));
+        var form = await phone.Http.GetFromJsonAsync<OrderFormDto>("/api/phone/order-form", PhoneProtocol.Json);
+        var executors = form!.Employees.Select(e => e.Id).ToList();
+
+        var sent = await phone.Http.PostAsJsonAsync("/api/phone/orders", new OrderSaveDto(0, null, client.Id, null, 120000, "Масло чёрное", null,
+            [new WorkSaveDto(0, oil.Id, "Замена масла", 150000, 1000, null, executors)], []), PhoneProtocol.Json);
+        var shown = (await sent.Content.ReadFromJsonAsync<OrderDto>(PhoneProtocol.Json))!;
+        var order = await phone.Host.Get<WorkOrderService>().GetAsync(shown.Id);
+        Assert.Equal((150000L, "Масло чёрное", 120000), (order.Total, order.Complaint, order.Mileage));
+        Assert.Equal([50m, 50m], order.Works[0].Executors.Select(e => e.SharePercent));
+        Assert.False(Assert.Single(shown.Works).ComplexExecutors);
+    }
 }

@@ -82,6 +82,68 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
         return new OrderListDto(list.Select(ToDto).ToList(), list.Count >= WorkOrderService.ListLimit);
     }
 
+    /// <summary>GET /api/phone/orders/{id}: наряд целиком — работы, запчасти, оплаты и снимки.</summary>
+    public async Task<OrderDto> OrderAsync(int id)
+    {
+        var o = await orders.GetAsync(id);
+        var free = (await products.StockOfAsync(o.Parts.Select(p => p.ProductId).ToList())).ToDictionary(p => p.Product.Id, p => p.Free);
+        return new OrderDto(o.Id, o.Date, (OrderState)o.Status, o.ClientId, o.Client.Name, o.Client.Phone ?? "",
+            o.Car is { } car ? $"{car.Make} {car.Model}".Trim() : "", o.Car?.PlateNumber ?? "", o.Car?.Vin ?? "", o.Mileage,
+            o.Master?.FullName ?? "", o.Complaint ?? "", o.Recommendations ?? "", o.WorksTotal, o.PartsTotal, o.DiscountTotal, o.Total, o.PaidTotal,
+            o.Works.Select(w => new WorkLineDto(w.Name, Qty.Format(w.Quantity), w.Price, WorkOrderMath.LineSum(w.Price, w.Quantity),
+                string.Join(", ", w.Executors.Select(e => e.Employee.FullName)))
+            {
+                Id = w.Id, WorkId = w.WorkId, Units = w.Quantity, NormHours = w.NormHours, HourRate = w.HourRate,
+                ExecutorIds = w.Executors.Select(e => e.EmployeeId).ToList(),
+                ComplexExecutors = !Same(w.Executors.Select(e => new ExecutorData(e.EmployeeId, e.SharePercent)).ToList(),
+                    Evenly(w.Executors.Select(e => e.EmployeeId).ToList())) || w.Executors.Any(e => e.HasSpecialPay),
+            }).ToList(),
+            o.Parts.Select(p => new PartLineDto(p.Product.Article, p.Product.Brand ?? "", p.Product.Name, Qty.Format(p.Quantity), p.Price,
+                WorkOrderMath.LineSum(p.Price ?? 0, p.Quantity), o.Status != WorkOrderStatus.Closed && p.Shortage > 0)
+            {
+                Id = p.Id, ProductId = p.ProductId, Units = p.Quantity, Unit = p.Product.Unit?.Name ?? "",
+                Fractional = p.Product.Unit?.IsFractional ?? false, PriceIsManual = p.PriceIsManual,
+                Stock = Qty.Format(free.GetValueOrDefault(p.ProductId)),
+            }).ToList(),
+            o.Payments.Select(p => new PaymentDto(p.Date, p.CashCaption, p.Amount, p.IsCanceled)).ToList())
+        {
+            Version = o.Version,
+            CarId = o.CarId,
+            Discounts = new DiscountsDto(o.WorksDiscountPercent, o.WorksDiscountAmount, o.PartsDiscountPercent, o.PartsDiscountAmount),
+            Editable = o.Status != WorkOrderStatus.Closed,
+            CanRemoveLines = !session.IsLimited,
+            Photos = (await photos.ListAsync(o.Id)).Select(r => new PhotoDto(r.Id, r.Kind.ToString().ToLowerInvariant(), r.TakenAt)).ToList(),
+        };
+    }
+
+    /// <summary>POST /api/phone/orders: наряд с телефона — новый (Id = 0) или изменённый. Чего телефон не шлёт
+    /// (дата, скидки, комментарий, приёмка, особая оплата), остаётся как в наряде; исполнители без долей — поровну, как «Поровну» на ПК.</summary>
+    public async Task<OrderDto> SaveOrderAsync(OrderSaveDto dto)
+    {
+        var was = dto.Id == 0 ? null : await orders.GetAsync(dto.Id);
+        var catalog = (await works.ListAsync()).ToDictionary(w => w.Id);
+        var rates = await norms.GetAsync();
+        var saved = await orders.SaveAsync(new WorkOrderData(dto.Id, was?.Date ?? clock.Now, dto.ClientId, dto.CarId, dto.Mileage,
+            dto.Complaint ?? "", dto.Recommendations, was?.WorksDiscountPercent ?? 0, was?.PartsDiscountPercent ?? 0, was?.Comment,
+            dto.Works.Select(w =>
+            {
+                var line = was?.Works.FirstOrDefault(l => l.Id == w.Id);
+                var kept = line?.Executors.Select(e => new ExecutorData(e.EmployeeId, e.SharePercent,
+                    e.HasSpecialPay ? new SpecialPayData(e.PayPercent, e.PayAmount, e.PayReason ?? "") : null)).ToList();
+                var work = w.WorkId is { } workId ? catalog.GetValueOrDefault(workId) : null;
+                return new WorkLineData(w.Id, w.WorkId, w.Name, line?.CatalogPrice ?? work?.Price ?? w.Price, w.Price, w.Units,
+                    kept != null && kept.Select(e => e.EmployeeId).Order().SequenceEqual(w.ExecutorIds.Order()) ? kept : Evenly(w.ExecutorIds),
+                    w.NormHours, w.NormHours == null ? null : line?.HourRate ?? rates.RateFor(work?.WorkGroup));
+            }).ToList(),
+            dto.Parts.Select(p => new PartLineData(p.Id, p.ProductId, p.Units, p.Price, p.PriceIsManual)).ToList())
+        {
+            Version = dto.Version,
+            WorksDiscountAmount = was?.WorksDiscountAmount,
+            PartsDiscountAmount = was?.PartsDiscountAmount,
+        });
+        return await OrderAsync(saved.Id);
+    }
+
     /// <summary>GET /api/clients/{id}: карточка клиента с машинами и последними 10 нарядами.</summary>
     public async Task<ClientDto> ClientAsync(int id)
     {
@@ -210,6 +272,16 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
     private static WorkPickDto ToDto(Work w) => new(w.Id, w.Name, w.WorkGroup?.Name, w.Price, w.NormHours,
         w.WorkGroup?.HourRate, (w.DefaultExecutors.Count > 0 ? w.DefaultExecutors.Select(e => e.EmployeeId)
             : w.WorkGroup?.DefaultExecutors.Select(e => e.EmployeeId) ?? []).ToList()) { Units = w.DefaultQuantity };
+
+    /// <summary>Доли поровну, остаток округления — первому, как «Поровну» в составе исполнителей на ПК.</summary>
+    private static List<ExecutorData> Evenly(IReadOnlyList<int> ids)
+    {
+        var each = Math.Round(100m / Math.Max(ids.Count, 1), 2);
+        return ids.Select((id, i) => new ExecutorData(id, i == 0 ? 100m - each * (ids.Count - 1) : each)).ToList();
+    }
+
+    private static bool Same(List<ExecutorData> a, List<ExecutorData> b) =>
+        a.OrderBy(e => e.EmployeeId).Select(e => (e.EmployeeId, e.SharePercent)).SequenceEqual(b.OrderBy(e => e.EmployeeId).Select(e => (e.EmployeeId, e.SharePercent)));
 
     private static string? HoursOf(DaySchedule day) => day.IsWorking ? $"{day.Open:hh\\:mm}–{day.Close:hh\\:mm}" : null;
 

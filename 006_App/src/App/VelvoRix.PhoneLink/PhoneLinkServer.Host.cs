@@ -213,6 +213,12 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/phone/orders", async (DateTime? date) => Json(await data.OrdersAsync(date ?? DateTime.Today)))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapGet("/api/phone/orders/{id:int}", async (int id) => await AnswerAsync(async () => Json(await data.OrderAsync(id))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        app.MapPost("/api/phone/orders", async (HttpRequest http) =>
+            await ChangeAsync(http, async () => Json(await data.SaveOrderAsync(
+                (await http.ReadFromJsonAsync<OrderSaveDto>(PhoneProtocol.Json))!))))
+            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapGet("/api/clients/{id:int}", async (int id) => await AnswerAsync(async () => Json(await data.ClientAsync(id))))
             .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
         app.MapPost("/api/clients/{id:int}/cars", async (int id, HttpRequest http) =>
