@@ -200,69 +200,54 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             return Json(new PairResponse(token));
         }).RequireHost(api);
 
-        app.MapGet("/api/phone/session", () => Json(data.Session())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/day", async (DateTime? date) => Json(await data.DayAsync(date ?? DateTime.Today)))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPut("/api/phone/appointments/{id:int}", async (int id, HttpRequest http) =>
+        // Всё дальше — только для сопряжённого телефона, на адресе API.
+        var paired = app.MapGroup("").AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+        paired.MapGet("/api/phone/session", () => Json(data.Session()));
+        paired.MapGet("/api/phone/day", async (DateTime? date) => Json(await data.DayAsync(date ?? DateTime.Today)));
+        paired.MapPut("/api/phone/appointments/{id:int}", async (int id, HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.SaveAppointmentAsync(id,
-                (await http.ReadFromJsonAsync<AppointmentSaveDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/clients", async (HttpRequest http) =>
+                (await http.ReadFromJsonAsync<AppointmentSaveDto>(PhoneProtocol.Json))!))));
+        paired.MapPost("/api/clients", async (HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.AddClientAsync(
-                (await http.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/orders", async (DateTime? date) => Json(await data.OrdersAsync(date ?? DateTime.Today)))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/orders/{id:int}", async (int id) => await AnswerAsync(async () => Json(await data.OrderAsync(id))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/phone/orders", async (HttpRequest http) =>
+                (await http.ReadFromJsonAsync<ClientSaveDto>(PhoneProtocol.Json))!))));
+        paired.MapGet("/api/phone/orders", async (DateTime? date) => Json(await data.OrdersAsync(date ?? DateTime.Today)));
+        paired.MapGet("/api/phone/orders/{id:int}", async (int id) => await AnswerAsync(async () => Json(await data.OrderAsync(id))));
+        paired.MapPost("/api/phone/orders", async (HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.SaveOrderAsync(
-                (await http.ReadFromJsonAsync<OrderSaveDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/clients/{id:int}", async (int id) => await AnswerAsync(async () => Json(await data.ClientAsync(id))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/clients/{id:int}/cars", async (int id, HttpRequest http) =>
+                (await http.ReadFromJsonAsync<OrderSaveDto>(PhoneProtocol.Json))!))));
+        paired.MapGet("/api/clients/{id:int}", async (int id) => await AnswerAsync(async () => Json(await data.ClientAsync(id))));
+        paired.MapPost("/api/clients/{id:int}/cars", async (int id, HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.AddCarAsync(id,
-                (await http.ReadFromJsonAsync<CarSaveDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/catalog", async () => Json(await data.CatalogAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/clients/{id:int}/work-catalog", async (int id) =>
-            await AnswerAsync(async () => Json(await data.WorkCatalogAsync(id)))).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/booking", async (DateTime? date) => Json(await data.BookingAsync(date ?? DateTime.Today)))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/order-form", async () => Json(await data.OrderFormAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/owners", async (string phone, string? car) => Json(await data.OwnersAsync(phone, car)))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/phone/record-order", async (int appointmentId, HttpRequest http) =>
+                (await http.ReadFromJsonAsync<CarSaveDto>(PhoneProtocol.Json))!))));
+        paired.MapGet("/api/phone/catalog", async () => Json(await data.CatalogAsync()));
+        paired.MapGet("/api/phone/clients/{id:int}/work-catalog", async (int id) =>
+            await AnswerAsync(async () => Json(await data.WorkCatalogAsync(id))));
+        paired.MapGet("/api/phone/calls", async () => Json(await data.CallsAsync()));
+        paired.MapGet("/api/phone/clients/{id:int}/max-qr", async (int id) => await AnswerAsync(async () => Json(await data.MaxQrAsync(id))));
+        paired.MapGet("/api/phone/booking", async (DateTime? date) => Json(await data.BookingAsync(date ?? DateTime.Today)));
+        paired.MapGet("/api/phone/order-form", async () => Json(await data.OrderFormAsync()));
+        paired.MapGet("/api/phone/owners", async (string phone, string? car) => Json(await data.OwnersAsync(phone, car)));
+        paired.MapPost("/api/phone/record-order", async (int appointmentId, HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.RecordOrderAsync(appointmentId,
-                (await http.ReadFromJsonAsync<RecordOrderRequest>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/shift-notes", async () => Json(await data.ShiftNotesAsync())).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/phone/shift-notes", async (HttpRequest http) =>
+                (await http.ReadFromJsonAsync<RecordOrderRequest>(PhoneProtocol.Json))!))));
+        paired.MapGet("/api/phone/shift-notes", async () => Json(await data.ShiftNotesAsync()));
+        paired.MapPost("/api/phone/shift-notes", async (HttpRequest http) =>
             await ChangeAsync(http, async () => Json(await data.AddShiftNoteAsync(
-                (await http.ReadFromJsonAsync<VoiceTextDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/phone/voice-booking", async (HttpRequest http) => await AnswerAsync(async () =>
-            Json(await data.VoiceBookingAsync((await http.ReadFromJsonAsync<VoiceTextDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/phone/voice-order", async (HttpRequest http) => await AnswerAsync(async () =>
-            Json(await data.VoiceOrderAsync((await http.ReadFromJsonAsync<VoiceOrderRequestDto>(PhoneProtocol.Json))!))))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/clients", async (string? search) => Json(await data.ClientsAsync(search))).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapGet("/api/phone/products", async (string? search) => Json(await data.ProductsAsync(search)))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.MapPost("/api/phone/orders/{id:int}/photos", async (int id, string? kind, HttpRequest http) =>
+                (await http.ReadFromJsonAsync<VoiceTextDto>(PhoneProtocol.Json))!))));
+        paired.MapPost("/api/phone/voice-booking", async (HttpRequest http) => await AnswerAsync(async () =>
+            Json(await data.VoiceBookingAsync((await http.ReadFromJsonAsync<VoiceTextDto>(PhoneProtocol.Json))!))));
+        paired.MapPost("/api/phone/voice-order", async (HttpRequest http) => await AnswerAsync(async () =>
+            Json(await data.VoiceOrderAsync((await http.ReadFromJsonAsync<VoiceOrderRequestDto>(PhoneProtocol.Json))!))));
+        paired.MapGet("/api/clients", async (string? search) => Json(await data.ClientsAsync(search)));
+        paired.MapGet("/api/phone/products", async (string? search) => Json(await data.ProductsAsync(search)));
+        paired.MapPost("/api/phone/orders/{id:int}/photos", async (int id, string? kind, HttpRequest http) =>
             await ChangeAsync(http, async () =>
             {
                 using var jpeg = new MemoryStream();
                 await http.Body.CopyToAsync(jpeg);
                 return Json(await data.AddPhotoAsync(id, kind, jpeg.ToArray()));
-            }))
-            .AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
-        app.Map("/api/phone/link", LinkAsync).AddEndpointFilter(OnlyPairedAsync).RequireHost(api);
+            }));
+        paired.Map("/api/phone/link", LinkAsync);
     }
 
     /// <summary>Только привязанный телефон: токен в заголовке Authorization: Bearer.</summary>
