@@ -33,4 +33,12 @@ public sealed record CallRow(
 
     public string Glyph => Missed ? "\uE717"
         : Call.Direction != CallDirection.Incoming ? "\uE74A" : "\uE74B";
+
+    /// <summary>Вид звонка словами: пропущенный, входящий или исходящий.</summary>
+    public static string KindOf(PhoneCall call) =>
+        call.Missed ? "Пропущенный" : call.Direction == CallDirection.Incoming ? "Входящий" : "Исходящий";
+
+    /// <summary>Длительность разговора «м:сс»; пусто, если разговора не было.</summary>
+    public static string DurationOf(PhoneCall call) =>
+        call.DurationSeconds > 0 ? $"{call.DurationSeconds / 60}:{call.DurationSeconds % 60:00}" : "";
 }

@@ -66,9 +66,9 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
         if (number is not null && !_card.Is(number.Value)) return;
         Calls = rows.Select(c => new CallLine(
             c.Call.StartedAt.ToString("dd.MM.yy HH:mm"),
-            c.Call.Missed ? "Пропущенный" : c.Call.Direction == CallDirection.Incoming ? "Входящий" : "Исходящий",
+            CallRow.KindOf(c.Call),
             c.Call.Missed, c.Call.Number,
-            c.Call.DurationSeconds > 0 ? $"{c.Call.DurationSeconds / 60}:{c.Call.DurationSeconds % 60:00}" : "",
+            CallRow.DurationOf(c.Call),
             c.EmployeeName ?? "")).ToList();
 
         if (_listening) return;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows;
 using VelvoRix.App.Infrastructure;
 using VelvoRix.Data;
-using VelvoRix.Data.Entities;
 using VelvoRix.Services;
 using VelvoRix.Services.Documents;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -118,10 +117,10 @@ public partial class CallsPageViewModel(CallLogService calls, PhoneLinkUi phone,
     {
         var call = item.Call;
         var who = item.ClientName ?? call.Number;
-        var kind = call.Missed ? "Пропущенный" : call.Direction == CallDirection.Incoming ? "Входящий" : "Исходящий";
+        var kind = CallRow.KindOf(call);
         return new CallRow(call, item.ClientId, who, call.StartedAt.ToString("dd.MM.yy HH:mm", Ru), kind,
             call.Missed, call.HandledAt is not null,
-            call.DurationSeconds > 0 ? $"{call.DurationSeconds / 60}:{call.DurationSeconds % 60:00}" : "",
+            CallRow.DurationOf(call),
             item.Handler ?? "")
         {
             Day = DayOf(call.StartedAt.Date),
