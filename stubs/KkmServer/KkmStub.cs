@@ -3,9 +3,9 @@
 // возврат на карту — только по известной оплате. Каждый ответ запоминается по IdCommand: повтор команды и GetRezult
 // отдают его же.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using Loopback;
 
 namespace KkmServer;
 
@@ -13,11 +13,11 @@ public sealed class KkmStub : IDisposable
 {
     public const int Kkt = 1, Terminal = 2;
 
-    private readonly HttpListener _listener = new();
     private readonly string? _login;
     private readonly Dictionary<string, JsonObject> _answers = [];
     private readonly Dictionary<string, decimal> _paid = [];
     private readonly object _lock = new();
+    private readonly LoopbackListener _http;
     private DateTime? _shiftOpened;
     private int _session, _checkNumber;
 
@@ -25,22 +25,11 @@ public sealed class KkmStub : IDisposable
     /// <param name="user">С логином и паролем пускает только с ними (Basic).</param>
     public KkmStub(int port = 0, string? user = null, string? password = null)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-
         _login = user is null ? null : Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
-        Url = $"http://localhost:{port}";
-        _listener.Prefixes.Add(Url + "/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _http = new(ServeAsync, "localhost", port);
     }
 
-    public string Url { get; }
+    public string Url => _http.Url;
 
     /// <summary>Пробитые чеки — запросы RegisterCheck с присвоенными номерами.</summary>
     public List<JsonObject> Checks { get; } = [];
@@ -50,28 +39,21 @@ public sealed class KkmStub : IDisposable
 
     public bool ShiftOpen => _shiftOpened is not null;
 
-    private async Task ServeAsync()
+    private async Task ServeAsync(HttpListenerContext context)
     {
-        while (_listener.IsListening)
+        HttpListenerResponse response = context.Response;
+        if (_login is not null && context.Request.Headers["Authorization"] != "Basic " + _login)
+            response.StatusCode = 401;
+        else
         {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-
-            HttpListenerResponse response = context.Response;
-            if (_login is not null && context.Request.Headers["Authorization"] != "Basic " + _login)
-                response.StatusCode = 401;
-            else
-            {
-                using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-                JsonObject answer;
-                lock (_lock) answer = Answer(JsonNode.Parse(reader.ReadToEnd())!.AsObject());
-                byte[] body = Encoding.UTF8.GetBytes(answer.ToJsonString());
-                response.ContentType = "application/json";
-                await response.OutputStream.WriteAsync(body);
-            }
-            response.Close();
+            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+            JsonObject answer;
+            lock (_lock) answer = Answer(JsonNode.Parse(reader.ReadToEnd())!.AsObject());
+            byte[] body = Encoding.UTF8.GetBytes(answer.ToJsonString());
+            response.ContentType = "application/json";
+            await response.OutputStream.WriteAsync(body);
         }
+        response.Close();
     }
 
     private JsonObject Answer(JsonObject command)
@@ -225,5 +207,5 @@ public sealed class KkmStub : IDisposable
 
     private static JsonObject Failed(int status, string error) => new() { ["Status"] = status, ["Error"] = error };
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _http.Dispose();
 }

@@ -1,9 +1,9 @@
 // Замена API бота MAX (platform-api.max.ru) для тестов и проб: HTTP на loopback. Бот один, со своим ключом;
 // что бот отправил — в Sent; лента /updates пополняется действиями клиентов (Start, Write, Press) и отдаётся по маркеру.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using Loopback;
 
 namespace MaxBotApi;
 
@@ -12,26 +12,20 @@ public sealed record MaxSent(long UserId, string Text, IReadOnlyList<string> But
 
 public sealed class MaxBotApi : IDisposable
 {
-    private readonly HttpListener _listener = new();
     private readonly string _token, _name, _username;
     private readonly List<JsonObject> _updates = [];
     private readonly List<MaxSent> _sent = [];
     private readonly Lock _lock = new();
+    private readonly LoopbackListener _http;
     private TaskCompletionSource _arrived = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public MaxBotApi(string token, string name = "Автосервис", string username = "service_bot")
     {
         (_token, _name, _username) = (token, name, username);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(Url);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _http = new(AnswerAsync);
     }
 
-    public string Url { get; }
+    public string Url => _http.Url + "/";
 
     public IReadOnlyList<MaxSent> Sent { get { lock (_lock) return [.. _sent]; } }
 
@@ -67,17 +61,6 @@ public sealed class MaxBotApi : IDisposable
         {
             _updates.Add(update);
             _arrived.TrySetResult();
-        }
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => AnswerAsync(context));
         }
     }
 
@@ -144,5 +127,5 @@ public sealed class MaxBotApi : IDisposable
         return new() { ["message"] = new JsonObject { ["recipient"] = new JsonObject { ["user_id"] = userId } } };
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _http.Dispose();
 }

@@ -5,9 +5,9 @@
 // Адрес сервера (Address) ставится клиентам адресом API в карточке поставщика.
 using System.Collections.Specialized;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Web;
+using Loopback;
 
 namespace SupplierServer;
 
@@ -22,22 +22,16 @@ public sealed record Reply(int Status, string Body, string ContentType = "applic
 
 public sealed class Server : IDisposable
 {
-    private readonly HttpListener _listener = new();
     private readonly object _gate = new();
+    private readonly LoopbackListener _http;
 
-    public Server()
+    public Server() => _http = new(context =>
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Address = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(Address + "/");
-        _listener.Start();
-        _ = Task.Run(LoopAsync);
-    }
+        Answer(context);
+        return Task.CompletedTask;
+    });
 
-    public string Address { get; }
+    public string Address => _http.Url;
     public Shop ShateM { get; } = new("Шате-М");
     public Shop Ixora { get; } = new("Иксора");
     public Shop Abcp { get; } = new("Авторусь");
@@ -49,17 +43,6 @@ public sealed class Server : IDisposable
     public Shop Autotrade { get; } = new("Автотрейд") { Password = "secret".PadRight(32, '0') };
     public Shop Rossko { get; } = new("Росско");
     public Shop Autopiter { get; } = new("Автопитер");
-
-    private async Task LoopAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { return; }
-            _ = Task.Run(() => Answer(context));
-        }
-    }
 
     private void Answer(HttpListenerContext context)
     {
@@ -87,5 +70,5 @@ public sealed class Server : IDisposable
         context.Response.Close();
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _http.Dispose();
 }

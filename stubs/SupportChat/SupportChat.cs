@@ -2,9 +2,9 @@
 // установок в памяти; ответ поддержки кладёт в диалог Answer — его программа и прочтёт опросом.
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using Loopback;
 
 namespace SupportChat;
 
@@ -13,24 +13,14 @@ public sealed record ChatMessage(long Id, string Install, bool FromSupport, stri
 
 public sealed class SupportChat : IDisposable
 {
-    private readonly HttpListener _listener = new();
     private readonly List<ChatMessage> _messages = [];
     private readonly Lock _lock = new();
+    private readonly LoopbackListener _http;
 
-    public SupportChat()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        Url = root + "api/chat/app/";
-        _listener.Prefixes.Add(root);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
+    public SupportChat() => _http = new(AnswerAsync);
 
     /// <summary>Адрес API чата, как его ждёт SupportChatClient.</summary>
-    public string Url { get; }
+    public string Url => _http.Url + "/api/chat/app/";
 
     public IReadOnlyList<ChatMessage> Messages { get { lock (_lock) return [.. _messages]; } }
 
@@ -38,17 +28,6 @@ public sealed class SupportChat : IDisposable
     public void Answer(string install, string text)
     {
         lock (_lock) _messages.Add(new ChatMessage(_messages.Count + 1, install, true, text, 0));
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => AnswerAsync(context));
-        }
     }
 
     private async Task AnswerAsync(HttpListenerContext context)
@@ -91,5 +70,5 @@ public sealed class SupportChat : IDisposable
         response.Close();
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _http.Dispose();
 }

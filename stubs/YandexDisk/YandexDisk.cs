@@ -2,33 +2,24 @@
 // Яндекс Диска (/v1/disk/resources: папки, ссылки на загрузку и скачивание, список, удаление), HTTP на loopback.
 // Файлы и папки хранятся в памяти; пускает только с выданным ею ключом.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using Loopback;
 
 namespace YandexDisk;
 
 public sealed class YandexDisk : IDisposable
 {
-    private readonly HttpListener _listener = new();
     private readonly Dictionary<string, (string UserCode, bool Allowed)> _devices = [];
     private readonly HashSet<string> _tokens = [], _refresh = [], _folders = [];
     private readonly Dictionary<string, (byte[] Data, DateTime Created)> _files = [];
     private readonly Lock _lock = new();
+    private readonly LoopbackListener _http;
 
-    public YandexDisk()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        _listener.Prefixes.Add(Url + "/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
+    public YandexDisk() => _http = new(AnswerAsync);
 
     /// <summary>Адрес входа (вместо https://oauth.yandex.ru).</summary>
-    public string Url { get; }
+    public string Url => _http.Url;
 
     /// <summary>Адрес API Диска (вместо https://cloud-api.yandex.net/v1/disk).</summary>
     public string DiskApi => Url + "/v1/disk";
@@ -42,17 +33,6 @@ public sealed class YandexDisk : IDisposable
         lock (_lock)
             foreach (var device in _devices.Where(d => d.Value.UserCode == userCode).ToList())
                 _devices[device.Key] = (userCode, true);
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => AnswerAsync(context));
-        }
     }
 
     private async Task AnswerAsync(HttpListenerContext context)
@@ -157,5 +137,5 @@ public sealed class YandexDisk : IDisposable
         }
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _http.Dispose();
 }
