@@ -23,12 +23,14 @@ public sealed class OrderDraftStore(AppPaths paths)
     /// перенос — огрызок от сбоя при записи не подложится вместо
     /// настоящего файла.
     /// </summary>
-    public bool TrySave(int employeeId, OrderDraft draft)
+    public bool TrySave(int employeeId, OrderDraft draft) => TrySaveFile(FileOf(employeeId, draft.Key), draft);
+
+    /// <summary>Запись черновика в файл; ею же пишет <see cref="Stock.StockDraftStore"/>.</summary>
+    internal static bool TrySaveFile<T>(string path, T draft)
     {
         try
         {
-            Directory.CreateDirectory(Folder(employeeId));
-            var path = FileOf(employeeId, draft.Key);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var temporary = path + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(draft));
             File.Move(temporary, path, overwrite: true);
@@ -41,9 +43,11 @@ public sealed class OrderDraftStore(AppPaths paths)
     }
 
     /// <summary>Убрать использованный черновик.</summary>
-    public void Delete(int employeeId, string key)
+    public void Delete(int employeeId, string key) => DeleteFile(FileOf(employeeId, key));
+
+    internal static void DeleteFile(string path)
     {
-        try { File.Delete(FileOf(employeeId, key)); }
+        try { File.Delete(path); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
