@@ -33,7 +33,7 @@ public sealed partial class ReportService
         {
             products.TryGetValue(s.ProductId, out Product? product);
             long? price = PriceZone.OnDate(product, lastPrices, rules, date);
-            return (product: product!, s.Quantity, s.Cost, price, sum: price * s.Quantity);
+            return (product: product!, s.Quantity, s.Cost, price, sum: price is long p ? Qty.Sum(s.Quantity, p) : (long?)null);
         }).ToList();
 
         string period = $"На конец дня {date:dd.MM.yyyy}";

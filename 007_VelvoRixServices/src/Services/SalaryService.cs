@@ -505,7 +505,7 @@ public sealed class SalaryService
     private static async Task<Dictionary<int, long>> PaidAsync(AppDbContext db, DateTime from, DateTime to)
     {
         var rows = await db.CashOperations
-            .Where(o => PayoutKinds.Contains(o.Kind) && o.EmployeeId != null && o.Date >= from && o.Date < to)
+            .Where(o => PayoutKinds.Contains(o.Kind) && !o.IsCanceled && o.EmployeeId != null && o.Date >= from && o.Date < to)
             .Select(o => new { Id = o.EmployeeId!.Value, o.Amount })
             .ToListAsync();
         return rows.GroupBy(r => r.Id).ToDictionary(g => g.Key, g => -g.Sum(r => r.Amount));

@@ -32,5 +32,14 @@ public sealed class SalaryTests
         // 40 % от 100 000 и от своей половины 200 000; 0,75 н/ч (половина 1,5) × 600 ₽.
         Assert.Equal(80000, period.Rows.Single(r => r.Employee.Id == byPercent).Total);
         Assert.Equal(45000, period.Rows.Single(r => r.Employee.Id == byHour).Total);
+
+        // Удалённая выплата возвращает деньги в кассу и долг перед сотрудником.
+        var money = shop.Get<MoneyService>();
+        var desk = await shop.DeskAsync(CashAccountType.Cash);
+        var payout = await money.PaySalaryAsync(byPercent, desk, 30000, isAdvance: false, null);
+        Assert.Equal(50000, await shop.Get<SalaryService>().DebtAsync(byPercent));
+        await money.CancelOperationAsync(payout.Id, "Выдали не тому");
+        Assert.Equal(80000, await shop.Get<SalaryService>().DebtAsync(byPercent));
+        Assert.Equal(300000, (await money.BalancesAsync()).Single(b => b.Account.Id == desk).Balance);
     }
 }

@@ -16,7 +16,8 @@ public sealed class ShopClock : IClock
 }
 
 /// <summary>
-/// Программа на новой базе (службы как в App), заполненная через службы: приход масла от поставщика (10 шт по 500 ₽, безнал),
+/// Программа на новой базе (службы как в App), заполненная через службы: два прихода масла от поставщика (по 5 шт по 500 ₽,
+/// безнал и из кассы, куда внесли 2 500 ₽),
 /// неделю назад — наряд на работу 1 500 ₽, сегодня — наряд на работу 1 500 ₽ и 4 шт масла по 800 ₽; оба оплачены наличными и проведены.
 /// </summary>
 public sealed class ReportShop : IAsyncLifetime
@@ -46,11 +47,17 @@ public sealed class ReportShop : IAsyncLifetime
         }
 
         var oil = (await Get<ProductService>().SaveAsync(new ProductData(0, "5W40-1", "Shell", "Масло моторное", unit, "Масла", null, null))).Id;
+        Clock.Now = Clock.Now.AddDays(-8);
+        var desk = await DeskAsync();
+        await Get<MoneyService>().DepositAsync(desk, 250_000, null);
         var receipts = Get<ReceiptService>();
-        var receipt = await receipts.SaveAsync(new ReceiptData(0, Clock.Now.AddDays(-8), supplier, "77", null, [new ReceiptLineData(oil, 10_000, 50_000)]));
-        await receipts.PostAsync(receipt.Id, SupplierPaymentData.Cashless);
+        foreach (var (number, payment) in new[] { ("77", SupplierPaymentData.Cashless), ("78", new SupplierPaymentData(SupplierPaymentMethod.Cash, desk)) })
+        {
+            var receipt = await receipts.SaveAsync(new ReceiptData(0, Clock.Now, supplier, number, null, [new ReceiptLineData(oil, 5_000, 50_000)]));
+            await receipts.PostAsync(receipt.Id, payment);
+        }
 
-        Clock.Now = Clock.Now.AddDays(-7);
+        Clock.Now = Clock.Now.AddDays(1);
         await PostAsync(mechanic, []);
         Clock.Now = Clock.Now.AddDays(7);
         await PostAsync(mechanic, [new PartLineData(0, oil, 4_000, 80_000, true)]);
@@ -61,12 +68,14 @@ public sealed class ReportShop : IAsyncLifetime
         var orders = Get<WorkOrderService>();
         var order = await orders.SaveAsync(new WorkOrderData(0, Clock.Now, ClientId, null, null, "ТО", null, 0, 0, null,
             [new WorkLineData(0, null, "Замена масла", 150_000, 150_000, 1_000, [new ExecutorData(mechanic, 100)])], parts));
-        await using (var db = Get<IDbContextFactory<AppDbContext>>().CreateDbContext())
-        {
-            var cash = await db.CashAccounts.Where(c => c.Type == CashAccountType.Cash).Select(c => c.Id).FirstAsync();
-            await Get<PaymentService>().AddAsync(order.Id, order.Total, cash, null);
-        }
+        await Get<PaymentService>().AddAsync(order.Id, order.Total, await DeskAsync(), null);
         await orders.CloseAsync(order.Id);
+    }
+
+    private async Task<int> DeskAsync()
+    {
+        await using var db = Get<IDbContextFactory<AppDbContext>>().CreateDbContext();
+        return await db.CashAccounts.Where(c => c.Type == CashAccountType.Cash).Select(c => c.Id).FirstAsync();
     }
 
     public async Task DisposeAsync() => await _host.DisposeAsync();

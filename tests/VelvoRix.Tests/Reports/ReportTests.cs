@@ -30,6 +30,7 @@ public sealed class ReportTests(ReportShop shop) : IClassFixture<ReportShop>
     [InlineData("Продажи запчастей", 0, "Закупка, ₽", 200_000)]
     [InlineData("Выработка механиков", 0, "Выработка, ₽", 150_000)]
     [InlineData("Остатки на дату", 1, "Сумма по закупке, ₽", 300_000)]
+    [InlineData("Остатки на дату", 1, "Сумма по продаже, ₽", 300_000)]
     [InlineData("Движение товара", 1, "Продано, ₽", 200_000)]
     [InlineData("Закупки по поставщикам", 0, "Сумма по накладным, ₽", 500_000, 8)]
     [InlineData("Движение денег по кассам", 1, "Пришло, ₽", 470_000)]
@@ -94,7 +95,8 @@ public sealed class ReportTests(ReportShop shop) : IClassFixture<ReportShop>
         var lines = sales.SelectMany(s => s.Descendants(ns + "Строка")).ToList();
         Assert.All(lines, l => Assert.Equal("НДС22", l.Element(ns + "СтавкаНДС")!.Value));
         Assert.Equal(export.Sales.Sum(s => s.VatTotal), lines.Sum(l => (long)(decimal.Parse(l.Element(ns + "СуммаНДС")!.Value, System.Globalization.CultureInfo.InvariantCulture) * 100)));
-        Assert.Equal("5000.00", body.Element(ns + "Документ.ПоступлениеТоваровУслуг")!.Element(ns + "Сумма")!.Value);
+        Assert.Equal([("2500.00", "false"), ("2500.00", "true")], body.Elements(ns + "Документ.ПоступлениеТоваровУслуг")
+            .Select(r => (r.Element(ns + "Сумма")!.Value, r.Element(ns + "ОплатаНаличными")!.Value)).Order());
         Assert.Empty(file.Skipped);
     }
 

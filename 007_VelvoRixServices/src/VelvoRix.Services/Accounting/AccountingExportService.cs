@@ -176,7 +176,7 @@ public sealed partial class AccountingExportService(
                 r.Date.Date,
                 party,
                 lines,
-                r.PaymentMethod == SupplierPaymentMethod.Cashless));
+                r.PaymentMethod == SupplierPaymentMethod.Cash));
         }
         return result;
     }

@@ -260,7 +260,7 @@ public sealed class MoneyService(IDbContextFactory<AppDbContext> dbFactory, User
         await using var db = await dbFactory.CreateDbContextAsync();
         var operation = await db.CashOperations.FindAsync(operationId) ?? throw new ServiceException("Операция не найдена.");
         if (operation.IsCanceled) throw new ServiceException("Операция уже удалена.");
-        if (!ManualKinds.Contains(operation.Kind))
+        if (!ManualKinds.Contains(operation.Kind) && operation.Kind is not (CashOperationKind.SalaryAdvance or CashOperationKind.SalaryPayout))
             throw new ServiceException(operation.Kind switch
             {
                 CashOperationKind.SupplierPayment => "Оплата поставщику удаляется вместе с приходом: распроведите приход.",
