@@ -1,8 +1,11 @@
 using Microsoft.EntityFrameworkCore;
+using Npgsql;
 using VelvoRix.Data;
 using VelvoRix.Data.Entities;
 using VelvoRix.Services;
+using VelvoRix.Services.Orders;
 using VelvoRix.Tests.Data;
+using VelvoRix.Tests.Money;
 
 namespace VelvoRix.Tests.Core;
 
@@ -40,6 +43,24 @@ public sealed class StartChainTests
 
         Assert.False(await initializer.NeedsUpdateAsync());
         Assert.False((await host.Get<BaseStateService>().CheckAsync()).ProgramOutdated);
+    }
+
+    [PgFact]
+    public async Task Base_of_this_pc_moves_to_the_server_and_opens_there()
+    {
+        await using var shop = await Shop.OpenAsync(kkt: false);
+        var order = await shop.Get<WorkOrderService>().AddWorkAsync(null, shop.ClientId, null, "Замена масла", 150000);
+        var pg = new NpgsqlConnectionStringBuilder(TestBase.PgServer) { Database = $"velvorix_test_{Guid.NewGuid():N}" };
+        var server = new ServerConnection(pg.Host!, pg.Port, pg.Database, pg.Username!, pg.Password ?? "");
+        await using var there = new CoreHost(server.ConnectionString);
+
+        // Файл подключения шифрует DPAPI — его пишут только на Windows, уже после переноса.
+        var error = await Record.ExceptionAsync(() => shop.Get<ServerTransferService>().MoveAsync(server));
+        Assert.True(error is null or PlatformNotSupportedException, error?.ToString());
+
+        await there.StartAsync();
+        var moved = await there.Get<WorkOrderService>().GetAsync(order.Id);
+        Assert.Equal(("Иванов Иван", "Замена масла", 150000L), (moved.Client.Name, moved.Works.Single().Name, moved.Works.Single().Price));
     }
 
     [Fact]

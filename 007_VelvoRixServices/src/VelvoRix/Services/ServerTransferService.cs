@@ -81,8 +81,10 @@ public sealed partial class ServerTransferService
             if (mismatch.Key != null)
                 throw new ServiceException($"После переноса не сошлось число строк в таблице {mismatch.Key} — ничего не перенесено.");
 
-            // Отмечаем в базе программы, какой версией она собрана.
-            remote.Settings.Add(new AppSetting { Key = "Base.ProgramVersion", Value = BaseStateService.ProgramVersion });
+            // Отмечаем в базе программы, какой версией она собрана: строку версии копия уже могла перенести.
+            var version = await remote.Settings.FindAsync("Base.ProgramVersion")
+                ?? remote.Settings.Add(new AppSetting { Key = "Base.ProgramVersion" }).Entity;
+            version.Value = BaseStateService.ProgramVersion;
 
             await remote.SaveChangesAsync();
             await transaction.CommitAsync();
