@@ -64,6 +64,17 @@ public partial class App : Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
+        // Запуски установщика и обновлений Velopack с его знаками он обрабатывает сам и закрывает программу.
+        global::Velopack.VelopackApp.Build().Run();
+
+        // Копия с правами администратора только ставит сервер базы по запросу из файла (ServerHost) и закрывается.
+        if (e.Args is [ServerHost.SetupArgument, var request])
+        {
+            // Вне потока окон: RunSetup ждёт свою асинхронную работу, а её продолжения ждали бы этот поток.
+            Shutdown(await Task.Run(() => ServerHost.RunSetup(request)));
+            return;
+        }
+
         base.OnStartup(e);
 
         var culture = CultureInfo.GetCultureInfo("ru-RU");
