@@ -493,6 +493,22 @@ namespace VelvoRix.App.ViewModels
                 await SwitchUser();
         }
 
+        /// <summary>
+        /// Hands over the cash shift; the register and the terminal of this workplace, where it has them,
+        /// are closed from the same form.
+        /// </summary>
+        [RelayCommand]
+        private async Task HandOverShift()
+        {
+            await RefreshShiftAsync();
+            if (!HasMyShift || _shift is not { } shift) return;
+
+            var kkt = App.Services.GetRequiredService<KktService>();
+            var place = await kkt.WorksAsync() ? await kkt.HereAsync() : null;
+            if (EditDialog.Open(new CashShiftCloseViewModel(_cashShifts, shift, place is null ? null : kkt, place?.Terminal is not null)))
+                await RefreshShiftAsync();
+        }
+
         private static async Task BreakDownNotesAsync(int shiftId)
         {
             try
