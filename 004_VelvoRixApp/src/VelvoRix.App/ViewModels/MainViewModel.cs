@@ -506,7 +506,10 @@ namespace VelvoRix.App.ViewModels
             var kkt = App.Services.GetRequiredService<KktService>();
             var place = await kkt.WorksAsync() ? await kkt.HereAsync() : null;
             if (EditDialog.Open(new CashShiftCloseViewModel(_cashShifts, shift, place is null ? null : kkt, place?.Terminal is not null)))
+            {
                 await RefreshShiftAsync();
+                _ = BreakDownNotesAsync(shift.Open!.Id);
+            }
         }
 
         private static async Task BreakDownNotesAsync(int shiftId)
