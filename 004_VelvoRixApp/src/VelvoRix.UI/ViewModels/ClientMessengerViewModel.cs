@@ -37,7 +37,7 @@ public partial class ClientMessengerViewModel(ClientMessageService messages, Cli
     {
         return client is not null && App.Current is App
             ? App.Services.GetRequiredService<VelvoRix.Services.Licensing.LicenseGate>().Works("messages")
-                ? new ClientMessengerViewModel(App.Services.GetRequiredService<ClientMessageService>(), client)
+                ? new ClientMessengerViewModel(App.Services.GetRequiredService<ClientMessageService>(), client) { Subscribed = client.MaxUserId is not null }
                 : null
             : null;
     }
