@@ -33,7 +33,7 @@ public sealed class PhoneLinkTests
     }
 
     [Fact]
-    public async Task Day_screen_lists_the_booked_appointment_and_a_move_from_the_phone_lands_in_the_base()
+    public async Task Day_screen_lists_the_booked_appointment_and_a_move_from_the_phone_lands_in_the_base_but_not_from_a_stale_copy()
     {
         await using var phone = await LinkedPhone.StartAsync();
         await phone.PairAsync();
@@ -58,6 +58,10 @@ public sealed class PhoneLinkTests
         moved.EnsureSuccessStatusCode();
         Assert.Equal((start.AddHours(3), 90), ((await appointments.GetAsync(booked.Id)).Start, (await appointments.GetAsync(booked.Id)).DurationMinutes));
 
+        // Копия с прежней версией устарела: её правка не затирает новую.
+        var stale = await phone.Http.PutAsJsonAsync($"/api/phone/appointments/{booked.Id}", new AppointmentSaveDto(booked.Id,
+            shown.Version, postId, start, 60, null, null, shown.Client, shown.Phone, "Лада Веста", shown.Reason, null), PhoneProtocol.Json);
+        Assert.Equal((HttpStatusCode.Conflict, start.AddHours(3)), (stale.StatusCode, (await appointments.GetAsync(booked.Id)).Start));
     }
 
     [Fact]
@@ -108,6 +112,19 @@ public sealed class PhoneLinkTests
         });
         Assert.Equal("call-ack", (await LinkedPhone.ReceiveAsync(link)).Type);
         Assert.Equal("Иванов Иван", (await LinkedPhone.ReceiveAsync(link)).Caller!.Name);
+    }
+
+    [Fact]
+    public async Task Stop_does_not_hang_on_a_connected_phone_that_does_not_answer()
+    {
+        await using var phone = await LinkedPhone.StartAsync();
+        using var link = await phone.LinkAsync(await phone.PairAsync());
+        await LinkedPhone.SendAsync(link, new LinkMessage("ping"));
+        Assert.Equal("pong", (await LinkedPhone.ReceiveAsync(link)).Type);
+
+        // Телефон на связи, но больше не читает и не отвечает на закрытие.
+        await phone.Server.StopAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(phone.Server.Status.Connected);
     }
 
     [Fact]

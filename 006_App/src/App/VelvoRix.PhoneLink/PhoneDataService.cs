@@ -34,7 +34,7 @@ public sealed class PhoneDataService(AppointmentService appointments, ClientServ
     {
         var saved = await appointments.SaveAsync(new AppointmentData(id, dto.PostId, dto.Start, dto.DurationMinutes,
             dto.ClientId, dto.CarId, dto.ClientName ?? "", dto.Phone ?? "", dto.CarText ?? "", dto.Reason ?? "",
-            dto.EmployeeId, dto.WorkOrderId) { Version = dto.Version is 0 ? null : dto.Version });
+            dto.EmployeeId, dto.WorkOrderId) { Version = id == 0 ? null : dto.Version });
         return ToDto(await appointments.GetAsync(saved.Id));
     }
 

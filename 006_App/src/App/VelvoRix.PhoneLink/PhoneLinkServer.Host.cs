@@ -32,6 +32,9 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
     /// <summary>Сколько ждать, пока телефон ответит на просьбу позвонить.</summary>
     private static readonly TimeSpan DialWait = TimeSpan.FromSeconds(10);
 
+    /// <summary>Сколько ждать, пока телефон ответит на закрытие связи; молчащему связь обрывается.</summary>
+    private static readonly TimeSpan CloseWait = TimeSpan.FromSeconds(2);
+
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly ConcurrentDictionary<string, TaskCompletionSource<DialResultDto>> _dials = new();
     private readonly RecentChanges _recent = new(TimeSpan.FromMinutes(2));
@@ -166,8 +169,8 @@ public sealed class PhoneLinkServer(PhoneLinkOptions options, PhoneDeviceService
             _discovery?.Dispose();
             _discovery = null;
             if (_link is { State: WebSocketState.Open } link)
-                try { await link.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
-                catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or OperationCanceledException) { }
+                try { await link.CloseAsync(WebSocketCloseStatus.NormalClosure, null, new CancellationTokenSource(CloseWait).Token); }
+                catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or OperationCanceledException) { link.Abort(); }
             if (_app != null) { await _app.StopAsync(); await _app.DisposeAsync(); }
             _app = null;
         }
