@@ -1,5 +1,6 @@
 // Стенд поставщиков: API Автотрейда (POST на «?json», поле data = {auth_key, method, params}; ответ с code и message) —
-// склады, договоры, поиск по артикулу с остатками склада 1, заказ (createDocUnconfirmedOrder) и позиции заказов.
+// склады, договоры, поиск по артикулу с остатками склада 1, заказ (createDocUnconfirmedOrder, самовывоз из магазина —
+// createDocRealization) и позиции заказов.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using static SupplierServer.ShateMApi;
@@ -19,7 +20,7 @@ internal static class AutotradeApi
         switch ((string?)data["method"])
         {
             case "getStoragesList":
-                return Json(200, new Dictionary<string, object> { [Storage] = new { id = Storage, name = "Склад Москва", for_realization = "0", for_stocks = "1", for_delivery = "0" } });
+                return Json(200, new Dictionary<string, object> { [Storage] = new { id = Storage, name = "Склад Москва", for_realization = "1", for_stocks = "1", for_delivery = "0" } });
             case "getBalance":
                 return Json(200, new { code = 0, firmdefault = "C1", contracts = new { C1 = new { id = "C1", name = "Основной договор", balance = "0.00" } } });
             case "getItemsByQuery":
@@ -33,10 +34,10 @@ internal static class AutotradeApi
                         stocks = new[] { new { id = Storage, name = "Склад Москва", quantity_unpacked = i.Stock.ToString(CultureInfo.InvariantCulture), quantity_packed = "0" } },
                     }),
                 });
-            case "createDocUnconfirmedOrder":
+            case "createDocUnconfirmedOrder" or "createDocRealization":
                 var order = shop.Place(parameters["items"]!.AsArray().Select(n =>
                 {
-                    var quantity = (int?)n!["quantity_unpacked"] ?? (int?)n["quantity_packed"] ?? 0;
+                    var quantity = (int?)n!["quantity_unpacked"] ?? (int?)n["quantity_packed"] ?? (int?)n["amount"] ?? 0;
                     // из одинаковых артикула и марки берётся самое дешёвое предложение, которого хватает
                     var item = shop.Find((string?)n["article"], (string?)n["brand"]).Where(i => i.Stock >= quantity).MinBy(i => i.Price);
                     return (item, quantity);

@@ -50,6 +50,7 @@ public sealed class SupplierJobTests : IAsyncLifetime
     [InlineData(SupplierApiKind.ShateM)]
     [InlineData(SupplierApiKind.Rossko)]
     [InlineData(SupplierApiKind.Autopiter)]
+    [InlineData(SupplierApiKind.FourTochki)]
     public async Task Order_placed_with_a_supplier_becomes_a_receipt_and_is_tracked_to_delivered(SupplierApiKind kind)
     {
         var supplier = await _stand.SupplierAsync("Поставщик", kind);
@@ -138,6 +139,19 @@ public sealed class SupplierJobTests : IAsyncLifetime
 
         Assert.Equal([("Cordiant", 450000L), ("Nokian", 600000L)], items.Select(i => (i.Item.Brand, i.Best.Price)));
         Assert.Equal(12000, items[0].Available);
+    }
+
+    [Fact]
+    public async Task Disks_are_found_at_4tochki_by_diameter_bolt_pattern_and_offset()
+    {
+        var supplier = await _stand.SupplierAsync("4tochki", SupplierApiKind.FourTochki);
+        _stand.Server.FourTochki.Add("D1", "Replay", "TY105", 7000m, 8, 1, "6.5x16 5x114.3 ET45 D60.1");
+        _stand.Server.FourTochki.Add("D2", "Replay", "TY106", 6000m, 8, 1, "6.5x16 5x100 ET45 D56.1");     // другая разболтовка
+        _stand.Server.FourTochki.Add("D3", "K&K", "Кастор", 5000m, 8, 1, "7x17 5x114.3 ET45 D67.1");        // другой диаметр
+
+        var (items, _) = await _stand.Get<TireSupplierService>().FindDisksAsync(supplier, new DiskQuery(null, 16, 5, 114.3m, 45), 4000);
+
+        Assert.Equal(("D1", 700000L), (Assert.Single(items).Item.Code, items[0].Best.Price));
     }
 
     [Theory]

@@ -47,6 +47,7 @@ public sealed class SupplierStand : IAsyncDisposable
         SupplierApiKind.ShateM => Server.ShateM,
         SupplierApiKind.Rossko => Server.Rossko,
         SupplierApiKind.Autopiter => Server.Autopiter,
+        SupplierApiKind.FourTochki => Server.FourTochki,
         _ => Server.Abcp,
     };
 
