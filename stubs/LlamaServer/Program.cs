@@ -1,7 +1,9 @@
 // Простая замена llama-server (llama.cpp) для тестов: языковой модели здесь нет.
 // Слушает 127.0.0.1:--port, отвечает на GET /health и POST /v1/chat/completions. Ответ собирается по JSON-схеме
-// из response_format и по тексту вопроса: строки «— …» вопроса — предложения, слова в «…» — сказанное;
-// поле, которое вопрос описывает как фамилию или имя, получает слова сказанного с большой буквы, прочее — пусто.
+// из response_format и по тексту вопроса: строки «— …» вопроса (или части сказанного через запятую и с новой строки) —
+// строки массива, массив объектов — объект на строку; слова в «…» — сказанное; поле, которое вопрос описывает как
+// фамилию или имя, получает слова сказанного с большой буквы, поле, которого вопрос не описывает, — само сказанное
+// (у объекта массива — его строку), прочее — пусто.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
@@ -77,10 +79,11 @@ static JsonNode? Fill(JsonNode schema, string prompt, string name = "")
             foreach (var (key, property) in schema["properties"]?.AsObject() ?? [])
                 result[key] = Fill(property!, prompt, key);
             return result;
-        case "array" when items == "string":
+        case "array" when items is "string" or "object":
             var lines = prompt.Split('\n').Where(l => l.StartsWith("— ")).Select(l => l[2..].Trim() + ".").ToList();
-            if (lines.Count == 0) lines = said.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-            return new JsonArray(lines.Take((int?)schema["maxItems"] ?? lines.Count).Select(l => (JsonNode)l!).ToArray());
+            if (lines.Count == 0) lines = said.Split(',', '\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            return new JsonArray(lines.Take((int?)schema["maxItems"] ?? lines.Count)
+                .Select(l => items == "string" ? l : Fill(schema["items"]!, l)).ToArray());
         case "array":
             return new JsonArray();
         case "integer" or "number":
@@ -90,7 +93,8 @@ static JsonNode? Fill(JsonNode schema, string prompt, string name = "")
                 ?? values[^1]!.DeepClone();
         default:
             var described = Regex.Match(prompt, Regex.Escape(name) + @" — ([^;]*)");
-            if (name.Length == 0 || !described.Success || !Regex.IsMatch(described.Groups[1].Value, "фамили|имя")) return "";
+            if (name.Length > 0 && !described.Success) return said;
+            if (name.Length == 0 || !Regex.IsMatch(described.Groups[1].Value, "фамили|имя")) return "";
             return string.Join(' ', Regex.Matches(said, @"\p{L}+").Skip(1).Select(m => m.Value).Where(w => char.IsUpper(w[0])));
     }
 }

@@ -34,6 +34,26 @@ public sealed class SummaryTests
     }
 
     [Fact]
+    public async Task ShiftNotesAreBrokenDownIntoItemsAndTheNamedCarIsMatchedToItsOpenOrder()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        TinyModels.InstallLanguage(dir);
+        await using var services = await TinyModels.ServicesAsync(dir);
+        var order = new WorkOrder { Date = DateTime.Now, Client = new Client { Name = "Сидоров Сергей" }, Car = new Car { Make = "Лада", Model = "Гранта" } };
+        var shift = new CashShift { Employee = new Employee { FullName = "Петров Пётр" }, CashAccount = new CashAccount { Name = "Наличные" },
+            OpenedAt = DateTime.Now, Notes = "Ключи от Весты у мастера\nСидоров заберёт Гранту в 18" };
+        await using (var db = await services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
+        {
+            db.AddRange(order, shift);
+            await db.SaveChangesAsync();
+        }
+
+        var breakdown = await services.GetRequiredService<ShiftNotesService>().BreakDownAsync(shift.Id);
+
+        Assert.Equal([null, order.Id], breakdown!.Items.Select(i => i.OrderId));
+    }
+
+    [Fact]
     public void SentencesWithNumbersNotInTheFactsAreDropped()
     {
         SummaryFact[] facts = [new("Выручка", "12 000 ₽"), new("Не оплачено", "№ 45 Лада Веста, 3 000 ₽")];
