@@ -1,5 +1,6 @@
 // Стенд поставщиков: веб-сервис Форум-Авто (v2/…, логин и пароль в адресе) — clientinfo, поиск предложений (listgoods),
-// заказы (listorders, по did — один), заказ позиции (addgoodstoorder); отказ — {"errors":[{FaultCode, FaultString}]}.
+// заказы (listorders, по did — один), заказ позиции (addgoodstoorder), её снятие (addgoodstoorder с eid и num=0);
+// отказ — {"errors":[{FaultCode, FaultString}]}.
 using System.Globalization;
 using static SupplierServer.ShateMApi;
 
@@ -28,6 +29,8 @@ internal static class ForumAutoApi
                 if (call.Query["did"] is { } did)
                     return shop.OrderOf(did) is { } one ? Json(200, View(one)) : Error(21, "Заказ не найден");
                 return shop.Orders.Count == 0 ? Error(26, "Нет активных заказов") : Json(200, shop.Orders.Select(View));
+            case "addgoodstoorder" when call.Query["eid"] is not null:
+                return Remove(shop, call);
             case "addgoodstoorder":
                 var item = int.TryParse(call.Query["tid"], out var tid) ? shop.ItemById(tid) : null;
                 return shop.Place([(item, int.Parse(call.Query["num"] ?? "0", CultureInfo.InvariantCulture))]) is { } order
@@ -44,9 +47,21 @@ internal static class ForumAutoApi
         arTovs = order.Lines.Select(l => new
         {
             gid = l.Item.Id.ToString(CultureInfo.InvariantCulture), nr = l.Item.Article, brand = l.Item.Brand, tovname = l.Item.Name,
-            k1 = l.Quantity, price = l.Price,
+            eid = l.Id.ToString(CultureInfo.InvariantCulture), k1 = l.Cancelled ? 0 : l.Quantity, price = l.Price,
         }),
     };
+
+    /// <summary>Позиция заказа (eid из listorders, tid — её gid) снимается целиком: num = 0, остаток возвращается на склад.</summary>
+    private static Reply Remove(Shop shop, Call call)
+    {
+        if (call.Query["num"] != "0") return Error(31, "Позицию можно только убрать: num = 0");
+        var line = shop.Orders.SelectMany(o => o.Lines).FirstOrDefault(l => l.Id.ToString(CultureInfo.InvariantCulture) == call.Query["eid"]
+            && l.Item.Id.ToString(CultureInfo.InvariantCulture) == call.Query["tid"]);
+        if (line is null) return Error(22, "Позиция не найдена");
+        if (!line.Cancelled) line.Item.Stock += line.Quantity;
+        line.Cancelled = true;
+        return Json(200, View(shop.Orders.First(o => o.Lines.Contains(line))));
+    }
 
     private static Reply Error(int code, string text) => Json(200, new { errors = new[] { new { FaultCode = code, FaultString = text } } });
 }

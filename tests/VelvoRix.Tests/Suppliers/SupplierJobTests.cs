@@ -72,24 +72,27 @@ public sealed class SupplierJobTests : IAsyncLifetime
         Assert.Equal((product.Id, 2000L, 100000L, true), (receipt.Lines[0].ProductId, receipt.Lines[0].Quantity, receipt.Lines[0].Price, receipt.Lines[0].IsDelivered));
     }
 
-    [Fact]
-    public async Task Cheaper_offer_for_a_part_already_ordered_is_found_at_another_supplier_and_the_old_position_is_cancelled()
+    [Theory]
+    [InlineData(SupplierApiKind.Armtek, "Армтек отклонил позицию OC 90 KNECHT")]
+    [InlineData(SupplierApiKind.ForumAuto, "Форум-Авто убрал позицию OC 90 KNECHT")]
+    public async Task Cheaper_offer_for_a_part_already_ordered_is_found_at_another_supplier_and_the_old_position_is_cancelled(SupplierApiKind kind, string said)
     {
-        var armtek = await _stand.SupplierAsync("Армтек", SupplierApiKind.Armtek);
+        var shop = _stand.Shop(kind);
+        var first = await _stand.SupplierAsync(shop.Name, kind);
         await _stand.SupplierAsync("Авторусь", SupplierApiKind.Autorus);
         var product = await _stand.ProductAsync("OC 90", "KNECHT", "Фильтр масляный");
-        _stand.Server.Armtek.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 5);
+        shop.Add("OC 90", "KNECHT", "Фильтр", 1000m, 5, 5);
         _stand.Server.Abcp.Add("OC 90", "KNECHT", "Фильтр", 300m, 5, 2);
         var ordering = _stand.Get<SupplierOrderingService>();
-        var row = (await ordering.OffersAsync(armtek, [new OrderWish(product, 1000)])).Rows.Single();
-        await ordering.OrderAsync(armtek, [new PurchaseLine(product, row.Chosen, 1000)], SupplierPaymentMethod.Cash);
+        var row = (await ordering.OffersAsync(first, [new OrderWish(product, 1000)])).Rows.Single();
+        await ordering.OrderAsync(first, [new PurchaseLine(product, row.Chosen, 1000)], SupplierPaymentMethod.Cash);
 
         var cheaper = _stand.Get<CheaperReorderService>();
         Assert.Equal(1, await cheaper.CheckFollowedAsync());
         var suggestion = Assert.Single(await cheaper.SuggestionsAsync());
         Assert.Equal(("Авторусь", 30000L, 70000L), (suggestion.ToSupplierName, suggestion.Price, suggestion.Saving));
-        Assert.StartsWith("Армтек отклонил позицию OC 90 KNECHT", await cheaper.CancelOldAsync(suggestion));
-        Assert.True(_stand.Server.Armtek.Orders.Single().Lines.Single().Cancelled);
+        Assert.StartsWith(said, await cheaper.CancelOldAsync(suggestion));
+        Assert.True(shop.Orders.Single().Lines.Single().Cancelled);
     }
 
     [Fact]

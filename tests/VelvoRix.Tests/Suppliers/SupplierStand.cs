@@ -48,6 +48,7 @@ public sealed class SupplierStand : IAsyncDisposable
         SupplierApiKind.Rossko => Server.Rossko,
         SupplierApiKind.Autopiter => Server.Autopiter,
         SupplierApiKind.FourTochki => Server.FourTochki,
+        SupplierApiKind.ForumAuto => Server.ForumAuto,
         _ => Server.Abcp,
     };
 
