@@ -55,12 +55,12 @@ internal static class ForumAutoApi
     private static Reply Remove(Shop shop, Call call)
     {
         if (call.Query["num"] != "0") return Error(31, "Позицию можно только убрать: num = 0");
-        var line = shop.Orders.SelectMany(o => o.Lines).FirstOrDefault(l => l.Id.ToString(CultureInfo.InvariantCulture) == call.Query["eid"]
-            && l.Item.Id.ToString(CultureInfo.InvariantCulture) == call.Query["tid"]);
+        var (order, line) = shop.Orders.SelectMany(o => o.Lines, (o, l) => (o, l)).FirstOrDefault(p => p.l.Id.ToString(CultureInfo.InvariantCulture) == call.Query["eid"]
+            && p.l.Item.Id.ToString(CultureInfo.InvariantCulture) == call.Query["tid"]);
         if (line is null) return Error(22, "Позиция не найдена");
         if (!line.Cancelled) line.Item.Stock += line.Quantity;
         line.Cancelled = true;
-        return Json(200, View(shop.Orders.First(o => o.Lines.Contains(line))));
+        return Json(200, View(order));
     }
 
     private static Reply Error(int code, string text) => Json(200, new { errors = new[] { new { FaultCode = code, FaultString = text } } });
