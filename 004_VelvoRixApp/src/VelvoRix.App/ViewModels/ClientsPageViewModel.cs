@@ -362,6 +362,7 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
         var crypto = await KktUi.AfterAsync(model.Saved?.Id);
         if (crypto is not null) Dialogs.Info(crypto);
         await ShowAdvancesAsync(client.Id);
+        await ShowAccountAsync(client.Id);
     }
 
     [RelayCommand] private async Task CancelAdvance()
@@ -382,5 +383,6 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
         var crypto = await KktUi.AfterAsync(payment.Id);
         if (crypto is not null) Dialogs.Info(crypto);
         await ShowAdvancesAsync(client.Id);
+        await ShowAccountAsync(client.Id);
     }
 }
