@@ -84,7 +84,7 @@ public partial class WorksViewModel : ListViewModel<Work>
                     $"В таблице работ с нормой: {file.Rows.Count}. Есть в прайсе: {file.Known} — норма встанет им. " +
                     $"Нет в прайсе: {file.Unknown}.\n\n{how}{Skipped(file)}",
                     "Поставить нормы и добавить новые работы", "Только поставить нормы", "Отмена");
-                if (choice == 2) return;
+                if (choice < 0 || choice == 2) return;
                 replace = choice == 0;
             }
 
