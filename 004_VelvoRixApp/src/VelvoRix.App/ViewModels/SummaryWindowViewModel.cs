@@ -250,14 +250,16 @@ public partial class SummaryWindowViewModel : DocumentViewModel, IPeriodSteps
         TextTitle = AuditFormatter.EnumCaption(task);
         TextSentences = [];
         TextNote = null;
+        var facts = _facts;
         try
         {
-            var result = await _s.Text.WriteAsync(task, _facts);
+            var result = await _s.Text.WriteAsync(task, facts);
+            if (!ReferenceEquals(facts, _facts)) return;
             TextSentences = result.Sentences;
             TextNote = "Написал ИИ-помощник по цифрам этой сводки; все числа в тексте сверены с ними"
                 + (result.Dropped > 0 ? $"; убрано фраз с числами не из сводки: {result.Dropped}." : ".");
         }
-        catch (ServiceException ex) { TextError = ex.Message; }
+        catch (ServiceException ex) { if (ReferenceEquals(facts, _facts)) TextError = ex.Message; }
         finally { IsWriting = false; }
     }
 
