@@ -242,7 +242,9 @@ public sealed partial class SupportViewModel(SupportChatService support) : Obser
         try
         {
             var message = await _support.SendAsync(Draft, Attachments.Select(a => a.Image).ToList());
+            var last = _last;
             Add([message]);
+            _last = last;
             Draft = "";
             Attachments.Clear();
             AttachmentsChanged();
