@@ -80,8 +80,14 @@ public partial class ShiftsPageViewModel : ObservableObject, ILoadable
             try { await _shifts.ExtendAheadAsync(); } catch (Exception exception) { Serilog.Log.Warning(exception, "The schedule was not extended"); }
         }
 
-        var month = await _shifts.MonthAsync(Month);
+        var shown = Month;
+        var month = await _shifts.MonthAsync(shown);
         var hours = await _hours.GetAsync();
+        if (shown != Month)
+        {
+            return;
+        }
+
         var today = _clock.Now.Date;
         var dates = Enumerable.Range(0, DateTime.DaysInMonth(Month.Year, Month.Month)).Select(d => Month.AddDays(d)).ToList();
         _dates = dates;
