@@ -104,7 +104,7 @@ public partial class CalendarPageViewModel(OrderServices s, NamedReferenceServic
     {
         var minutes = (_gridEnd - _gridStart).TotalMinutes;
         if (_gridHeight > 0 && minutes > 0)
-            PixelsPerMinute = Math.Clamp(_gridHeight * 2 / minutes, MinPixelsPerMinute, MaxPixelsPerMinute);
+            PixelsPerMinute = Math.Clamp(_gridHeight / minutes, MinPixelsPerMinute, MaxPixelsPerMinute);
     }
 
     /// <summary>The width of the column, as the view measures it.</summary>
