@@ -99,7 +99,8 @@ public partial class UpdateSettingsViewModel : ObservableObject, ILoadable
         FromFolder = true;              // указали папку — источник «из папки»
         FromWeb = false;
         _loading = false;
-        await _updater.SaveAsync(Current());
+        try { await _updater.SaveAsync(Current()); }
+        catch (ServiceException ex) { Status = ex.Message; return; }
         await Check();
     }
 
