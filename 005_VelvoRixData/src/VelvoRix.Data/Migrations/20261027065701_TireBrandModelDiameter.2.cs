@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace VelvoRix.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261027065701_TireBrandModelDiameter")]
     public partial class TireBrandModelDiameter : Migration
     {
     }
