@@ -122,6 +122,9 @@ public sealed class PaymentService
             return atTheSameTime ? null : "Возврат уже отдан клиенту и попал в кассу своего дня — удалить его нельзя.";
         }
 
+        if (await db.Payments.AnyAsync(p => p.RefundOfId == payment.Id && !p.IsCanceled))
+            return "По этой оплате уже оформлен возврат клиенту — удалить её нельзя. Сначала удалите возврат.";
+
         string back = payment.Kind == PaymentKind.Advance
             ? "Деньги клиенту возвращаются в его карточке: «Вернуть аванс…»."
             : "Деньги клиенту возвращаются кнопкой «Вернуть деньги…» — возврат запишется сегодняшним днём.";
