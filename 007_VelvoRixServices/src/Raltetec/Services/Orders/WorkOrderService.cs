@@ -324,6 +324,8 @@ public sealed class WorkOrderService(
             throw new ServiceException($"Наряд № {id} уже проведён — выберите другой или новый наряд.");
         if (order.ClientId != clientId)
             throw new ServiceException($"Наряд № {id} — другого клиента.");
+        if (session.IsLimited && order.MasterId != session.EmployeeId)
+            throw new ServiceException("Этот наряд создал другой мастер — при урезанном входе его можно только смотреть.");
 
         order.Works.Add(new WorkOrderWork
         {
