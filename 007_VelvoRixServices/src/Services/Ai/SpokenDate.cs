@@ -50,7 +50,7 @@ public static class SpokenDate
 
     private static readonly Regex MonthDay = new(@"(?<![\d.])(\d{1,2})\s+(январ|феврал|март|апрел|ма[йя]|июн|июл|август|сентябр|октябр|ноябр|декабр)\w*");
     private static readonly Regex OrdinalDay = new($@"(?:^|\s)({Alternatives(Ordinals)})\s+(январ|феврал|март|апрел|ма[йя]|июн|июл|август|сентябр|октябр|ноябр|декабр)\w*");
-    private static readonly Regex NumericDay = new(@"(?<![\d.:])(\d{1,2})[./](\d{1,2})(?:[./](\d{2,4}))?(?![\d:])");
+    private static readonly Regex NumericDay = new(@"(?<![\d.:])(?!(?<=(?:^|\s)в\s+)(?:[01]?\d|2[0-3])\.\d{2}(?![./\d:]))(\d{1,2})[./](\d{1,2})(?:[./](\d{2,4}))?(?![\d:])");
     private static readonly Regex WeekDay = new($@"(?:^|\s)(?:в|во|на)?\s*({string.Join('|', Weekdays)})\w*");
     private static readonly Regex InDays = new(@"через\s+(\d+\s+(?:дня|дней|день)|(?:два|три|четыре|пять|шесть)\s+(?:дня|дней)|день|неделю|две\s+недели)(?=\s|$)");
 
