@@ -42,8 +42,9 @@ public static class OrderMerge
             (mine.PartsDiscountPercent, mine.PartsDiscountAmount), (theirs.PartsDiscountPercent, theirs.PartsDiscountAmount), (a, b) => a == b, ShowDiscount);
 
         IntakeData? intake = null;
-        if (opened.Intake is { } oi && mine.Intake is { } mi && theirs.Intake is { } ti)
+        if (mine.Intake is { } mi && theirs.Intake is { } ti)
         {
+            var oi = opened.Intake ?? new IntakeData(null, null, null, null);
             intake = new IntakeData(
                 Pick("Срок выполнения", oi.DueDate, mi.DueDate, ti.DueDate, (a, b) => a == b,
                     static d => d?.ToString("dd.MM.yyyy") ?? "(пусто)"),
