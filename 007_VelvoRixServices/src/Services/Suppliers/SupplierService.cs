@@ -122,7 +122,7 @@ public sealed class SupplierOrderingService(
                 var link = links.FirstOrDefault(l => l.ProductId == product.Id);
                 var article = link?.ArticleKey ?? product.ArticleKey;
                 var brand = link?.BrandKey ?? product.BrandKey;
-                var asklArticle = string.IsNullOrWhiteSpace(product.Article) ? article : product.Article;
+                var asklArticle = string.IsNullOrWhiteSpace(product.Article) || article != product.ArticleKey ? article : product.Article;
                 var asklKey = asklArticle + "|" + product.Brand;
                 if (!asked.TryGetValue(asklKey, out var parts))
                 {
@@ -310,7 +310,7 @@ public sealed class SupplierOrderingService(
         if (ordered.Count == 0)
         {
             // ничего не принято — пустой черновик не нужен
-            if (receipt.Lines.All(unsure.Contains) || receipt.Lines.Count == 0)
+            if (receipt.Lines.All(l => unsure.Contains(l) || db.Entry(l).State == EntityState.Deleted) || receipt.Lines.Count == 0)
                 db.Receipts.Remove(receipt);
             await SaveQuietlyAsync(db);
             if (unsure.Count > 0)
