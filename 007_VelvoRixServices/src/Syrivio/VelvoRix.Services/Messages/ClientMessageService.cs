@@ -406,7 +406,7 @@ public sealed class ClientMessageService
                         : "запись уже началась — напоминание не отправлено";
                     continue;
                 }
-                var userId = message.Client?.MaxUserId ?? message.MaxUserId;
+                var userId = message.Client is null ? message.MaxUserId : message.Client.MaxUserId;
                 if (userId is null) { message.State = ClientMessageState.NotSubscribed; continue; }
                 try
                 {
