@@ -165,7 +165,7 @@ public sealed class TextEmbedder
             }
             else
             {
-                word.Append(rune.ToString());
+                word.Append(Rune.ToLowerInvariant(rune).ToString());
             }
         }
 
