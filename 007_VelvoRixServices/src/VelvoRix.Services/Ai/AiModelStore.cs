@@ -256,6 +256,7 @@ public sealed class AiModelStore
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             entry.ExtractToFile(dest, true);
         }
+        zip.Dispose();
         File.Delete(part);
     }
 
