@@ -200,7 +200,17 @@ public sealed class LanguageModelService
                 var job = await TakeAsync();
                 if (job is not null)
                 {
-                    await AnswerAsync(job, stop);
+                    using var answering = CancellationTokenSource.CreateLinkedTokenSource(stop);
+                    var beating = PulseWhileAsync(answering.Token);
+                    try
+                    {
+                        await AnswerAsync(job, stop);
+                    }
+                    finally
+                    {
+                        answering.Cancel();
+                        await beating;
+                    }
                 }
                 else
                 {
@@ -437,6 +447,26 @@ public sealed class LanguageModelService
 
     private Task BeatAsync() =>
         _settings.SetAsync("Ai.MachineSeen", _clock.Now.ToString("o", CultureInfo.InvariantCulture));
+
+    private async Task PulseWhileAsync(CancellationToken done)
+    {
+        while (!done.IsCancellationRequested)
+        {
+            try
+            {
+                await Task.Delay(Beat, done);
+                await BeatAsync();
+            }
+            catch (OperationCanceledException) when (done.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                _log.LogWarning(ex, "The PC of the model: a pulse failed");
+            }
+        }
+    }
 
     private async Task<DateTime?> SeenAsync() =>
         DateTime.TryParse(await _settings.GetAsync("Ai.MachineSeen"), CultureInfo.InvariantCulture,
