@@ -54,7 +54,7 @@ public sealed class BaseStateService(IDbContextFactory<AppDbContext> dbFactory, 
         var who = Busy(values.GetValueOrDefault(BusyKey));
         return new BaseCheck(
             who?.who, who?.what,
-            string.Compare(values.GetValueOrDefault("Base.ProgramVersion"), ProgramVersion, StringComparison.Ordinal) > 0,
+            IsNewer(values.GetValueOrDefault("Base.ProgramVersion"), ProgramVersion),
             values.GetValueOrDefault("Base.ProgramVersion") ?? "неизвестно",
             values.GetValueOrDefault("Base.Restored") != null);
     }
@@ -116,6 +116,14 @@ public sealed class BaseStateService(IDbContextFactory<AppDbContext> dbFactory, 
     {
         try { return Encoding.UTF8.GetString(Convert.FromBase64String(applicationName[ApplicationPrefix.Length..])); }
         catch (FormatException) { return null; }
+    }
+
+    static bool IsNewer(string? baseVersion, string program)
+    {
+        if (Version.TryParse(baseVersion?.Split('-')[0], out var a)
+            && Version.TryParse(program.Split('-')[0], out var b) && a != b)
+            return a > b;
+        return string.Compare(baseVersion, program, StringComparison.Ordinal) > 0;
     }
 
     static string ReadVersion()
