@@ -121,8 +121,6 @@ public sealed class CarService
     /// </summary>
     public async Task<Car> TransferAndUpdateAsync(int carId, int newClientId, CarData typed, bool toPark = false)
     {
-        await TransferAsync(carId, newClientId, toPark);
-
         // Пусто в поле — поле не трогается.
         var current = await GetAsync(carId);
         var merged = new CarData(
@@ -135,6 +133,11 @@ public sealed class CarService
             Pick(typed.Color, current.Color),
             Pick(typed.Engine, current.Engine),
             Pick(typed.Comment, current.Comment));
+        var normalized = Normalize(merged);
+        await using (var db = await dbFactory.CreateDbContextAsync())
+            await CheckDuplicatesAsync(db, carId, newClientId, normalized);
+
+        await TransferAsync(carId, newClientId, toPark);
         // Владельца НЕ перезаписываем: машина уже у нужного клиента.
         return await SaveAsync(merged, newClientId);
     }
