@@ -139,6 +139,7 @@ public sealed class AppointmentService(IDbContextFactory<AppDbContext> dbFactory
         session.DemandReception("связывать запись с нарядом");
         await using var db = await dbFactory.CreateDbContextAsync();
         var appointment = await db.Appointments.FindAsync(id) ?? throw new ServiceException("Запись не найдена.");
+        CheckOwn(appointment);
         if (await db.WorkOrders.FindAsync(orderId) is null)
             throw new ServiceException("Заказ-наряд не найден.");
         appointment.WorkOrderId = orderId;
@@ -160,6 +161,7 @@ public sealed class AppointmentService(IDbContextFactory<AppDbContext> dbFactory
     {
         await using var db = await dbFactory.CreateDbContextAsync();
         var appointment = await db.Appointments.FindAsync(id) ?? throw new ServiceException("Запись не найдена.");
+        CheckOwn(appointment);
         if (appointment.WorkOrderId is int existing)
             throw new ServiceException($"По этой записи уже открыт наряд № {appointment.WorkOrderId}.");
         // Наряд заводится только на клиента из базы, а не на записанного со слов.
