@@ -69,7 +69,7 @@ public sealed class OrderDraftStore(AppPaths paths)
                 var draft = JsonSerializer.Deserialize<OrderDraft>(File.ReadAllText(file.FullName));
                 if (draft is not null) drafts.Add(draft);
             }
-            catch (JsonException) { file.Delete(); }
+            catch (JsonException) { DeleteFile(file.FullName); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
         return drafts;
