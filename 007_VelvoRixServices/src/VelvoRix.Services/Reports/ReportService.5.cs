@@ -74,7 +74,8 @@ public sealed partial class ReportService
         var query = db.StockMovements.AsNoTracking()
             .Where(m => m.Date >= from && m.Date <= to && m.DocumentType == DocumentType.SalesOrder && m.Quantity < 0);
         var products = await ProductsAsync(db, query.Select(m => m.ProductId));
-        var movements = await query.ToListAsync();
+        var movements = await query.Include(m => m.ProductionOrder!).ThenInclude(o => o!.Workspace)
+            .Include(m => m.ProductionOrder!).ThenInclude(o => o!.Client).ToListAsync();
         var rows = movements
             .GroupBy(m => (Document: byOperation ? m.ProductionOrder!.Id : m.ProductionOrder!.Workspace!.Id,
                 Product: m.ProductId))
@@ -105,8 +106,8 @@ public sealed partial class ReportService
         foreach (var r in rows)
             table.Add($"Расходный кассовый ордер {r.order.Date:dd.MM.yyyy} № {r.order.Number}".Trim(), r.order.Workspace?.Name, r.order.Client?.Name, r.product.Article, r.product.Brand, r.product.Name,
                 r.product.ProductGroup?.Name, r.product.Unit?.Name,
-                r.qty, r.revenue, r.cost, r.revenue - r.cost, (decimal?)(r.revenue - r.cost) / r.revenue);
-        table.AddTotals(null, null, null, null, null, null, null, null, table.Sum(8), table.Sum(9), table.Sum(10), table.Sum(11), (decimal?)table.Sum(11) / table.Sum(9));
+                r.qty, r.revenue, r.cost, r.revenue - r.cost, r.revenue == 0 ? null : (decimal?)(r.revenue - r.cost) / r.revenue);
+        table.AddTotals(null, null, null, null, null, null, null, null, table.Sum(8), table.Sum(9), table.Sum(10), table.Sum(11), table.Sum(9) == 0 ? null : (decimal?)table.Sum(11) / table.Sum(9));
         return table;
     }
 
