@@ -13,6 +13,7 @@ public sealed partial class ReportService
         await using var db = await _dbFactory.CreateDbContextAsync();
 
         var rows = await db.Expenses.AsNoTracking()
+            .Include(e => e.Operation)
             .Where(e => e.At >= start && e.At < end && e.Operation.Kind == ExpenseOperationKind.Expense)
             .OrderBy(e => e.At)
             .ToListAsync();
@@ -33,7 +34,7 @@ public sealed partial class ReportService
             }
             else
                 table.Add(values);
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < values.Length - 1; i++)
                 totals[i] += Convert.ToDecimal(values[i + 1]);
         }
         table.AddTotals("Итого", totals[0], totals[1], totals[2], totals[3], totals[4]);
