@@ -98,7 +98,7 @@ public sealed class AutotradeClient : ISupplierOrdersClient, ISupplierOrderingCl
             var positions = Groups(data.Property("items") ?? default);
             rows.AddRange(positions.SelectMany(o => o));
             var total = SupplierParsing.Number(data.Str("amount"));
-            if (positions.Count < PageSize || total is not null && page * PageSize >= total)
+            if (positions.Sum(o => o.Count) < PageSize || total is not null && page * PageSize >= total)
                 break;
         }
 
