@@ -246,7 +246,8 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
         foreach (var item in imports.Where(i => i.Lines.Count > 0))
         {
             var number = item.Order.Number;
-            if (await db.Receipts.AnyAsync(r => r.SupplierId == supplierId && r.ExternalOrderId == number))
+            if ((await db.Receipts.Where(r => r.SupplierId == supplierId && r.ExternalOrderId != null && r.ExternalOrderId.Contains(number))
+                    .Select(r => r.ExternalOrderId).ToListAsync()).Any(e => Numbers(e).Contains(number)))
                 continue;
             var order = item.Order;
             if (order.File is null && UnsureFor(unsure, order) is { } draft)
