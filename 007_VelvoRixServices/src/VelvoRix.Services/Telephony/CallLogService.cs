@@ -229,7 +229,9 @@ public sealed class CallLogService
             _ => q
         };
 
-        var calls = await q.OrderByDescending(c => c.StartedAt).Take(ListLimit).ToListAsync();
+        // With a search the cap is applied after matching, so older matching calls are not lost.
+        var ordered = q.OrderByDescending(c => c.StartedAt);
+        var calls = await (string.IsNullOrWhiteSpace(search) ? ordered.Take(ListLimit) : ordered).ToListAsync();
 
         // Calls whose number matches a client that was entered afterwards: the
         // call still names the right person, the foreign key was just never set.
@@ -255,7 +257,7 @@ public sealed class CallLogService
                     var key = Key(text);
                     return (key.Length >= 3 && i.Call.NumberKey.Contains(key, StringComparison.Ordinal))
                            || TypedSearch.Has(i.ClientName, text);
-                });
+                }).Take(ListLimit).ToList();
     }
 
     private static async Task<List<(int Id, string Name, string Phone, string Phone2)>> ClientsByNumbersAsync(AppDbContext db, IReadOnlyCollection<string> keys)
