@@ -16,7 +16,7 @@ public static partial class ErrorScrubber
         return UserFolder().Replace(clean, m => m.Groups[1].Value + "***");
     }
 
-    [GeneratedRegex(@"((?:Password|Pwd)\s*=\s*)[^;""'\s]*", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"((?:Password|Pwd)\s*=\s*)(?:(?:""[^""]*"")+|(?:'[^']*')+|[^;""'\s]*)", RegexOptions.IgnoreCase)]
     private static partial Regex Password();
 
     [GeneratedRegex(@"\\\\[^\\\s""']+")]
