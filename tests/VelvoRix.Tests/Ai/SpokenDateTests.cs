@@ -16,6 +16,7 @@ public sealed class SpokenDateTests
     [InlineData("2 мая в 11", "2027-05-02", "11:00")]               // прошедшее число — в будущем году
     [InlineData("третьего июня", "2026-06-03", null)]
     [InlineData("20.05 на 12", "2026-05-20", "12:00")]
+    [InlineData("в 9.05", null, "09:05")]                           // «в» с точкой — время, не 9 мая
     [InlineData("через 3 дня", "2026-05-16", null)]
     [InlineData("пробег 120 км, в 300 км", null, null)]
     public void FindsTheDayAndTheHourSaid(string said, string? day, string? time)
