@@ -143,7 +143,7 @@ public partial class OrderPhotosViewModel : EditorViewModel
         };
         if (dialog.ShowDialog() != true) return;
         var kind = Dialogs.Choose("Что на снимках?", "Повреждения", "Панель приборов", "Отмена");
-        if (kind == 2) return;
+        if (kind < 0 || kind == 2) return;
         await RunAsync(async () =>
         {
             foreach (var file in dialog.FileNames)
