@@ -7,6 +7,7 @@ public sealed class CoreRulesTests
 {
     [Theory]
     [InlineData("Host=srv;Password=Secret1;Database=velvorix", "Host=srv;Password=***;Database=velvorix")]
+    [InlineData("Host=srv;Password=\"Se;cret 1\";Database=velvorix", "Host=srv;Password=***;Database=velvorix")]
     [InlineData(@"Нет доступа к \\office\share\base.db", @"Нет доступа к \\***\share\base.db")]
     [InlineData(@"C:\Users\ivanov.a\AppData\x.log", @"C:\Users\***\AppData\x.log")]
     public void Error_text_leaves_without_personal_data(string text, string sent) =>

@@ -61,6 +61,23 @@ public sealed class PaymentTests
     }
 
     [Fact]
+    public async Task Refunded_payment_is_deleted_only_after_its_refund()
+    {
+        await using var shop = await Shop.OpenAsync(kkt: false);
+        var order = await OrderAsync(shop, 100000);
+        var payments = shop.Get<PaymentService>();
+        var paid = await payments.AddAsync(order.Id, 100000, await shop.DeskAsync(CashAccountType.Cash), null);
+        var refund = await payments.RefundAsync(paid.Id, "клиент отказался от работ");
+
+        await Assert.ThrowsAsync<ServiceException>(() => payments.CancelAsync(paid.Id, "ошиблись при вводе"));
+        Assert.Equal(0, (await shop.Get<WorkOrderService>().GetAsync(order.Id)).PaidTotal);
+
+        await payments.CancelAsync(refund.Id, "возврат по ошибке");
+        await payments.CancelAsync(paid.Id, "ошиблись при вводе");
+        Assert.Equal(0, (await shop.Get<WorkOrderService>().GetAsync(order.Id)).PaidTotal);
+    }
+
+    [Fact]
     public async Task Advance_is_taken_with_its_check_and_offset_against_an_order()
     {
         await using var shop = await Shop.OpenAsync();

@@ -64,6 +64,21 @@ public sealed class ClientsAndCallsTests
     }
 
     [Fact]
+    public async Task Change_of_owner_refused_for_the_typed_plate_leaves_the_car_with_its_owner()
+    {
+        await using var shop = await TestHost.StartAsync();
+        var clients = shop.Get<ClientService>();
+        var cars = shop.Get<CarService>();
+        var ivanov = await clients.SaveAsync(Person("Иванов Иван", "+7 912 345-67-89"));
+        var petrov = await clients.SaveAsync(Person("Петров Пётр", "8 900 111-22-33"));
+        var camry = await cars.SaveAsync(Car("Toyota", "Camry", "М777РУ66"), ivanov.Id);
+        await cars.SaveAsync(Car("Kia", "Rio", "А123ВС96"), petrov.Id);
+
+        await Assert.ThrowsAsync<ServiceException>(() => cars.TransferAndUpdateAsync(camry.Id, petrov.Id, Car("", "", "А123ВС96")));
+        Assert.Equal(["Иванов Иван"], (await cars.GetOwnersAsync(camry.Id)).Select(o => o.ClientName));
+    }
+
+    [Fact]
     public async Task Calls_from_an_unknown_then_a_known_number_land_in_the_journal_with_the_caller()
     {
         await using var shop = await TestHost.StartAsync();

@@ -71,6 +71,19 @@ public sealed class WorkOrderTests
     }
 
     [Fact]
+    public void Intake_filled_on_two_computers_is_merged_field_by_field()
+    {
+        var opened = new WorkOrderData(7, new DateTime(2026, 5, 13), 1, null, null, "Замена масла", null, 0, 0, null, [], []);
+
+        var merged = OrderMerge.Merge(opened,
+            opened with { Intake = new IntakeData(null, "запаска", null, null) },
+            opened with { Intake = new IntakeData(null, null, "скол на капоте", null) }, _ => true);
+
+        Assert.Equal(new IntakeData(null, "запаска", "скол на капоте", null), merged.Order.Intake);
+        Assert.Equal(["Повреждения и дефекты"], merged.TakenFromThere);
+    }
+
+    [Fact]
     public async Task Posting_with_parts_not_in_stock_is_refused()
     {
         await using var shop = await TestHost.StartAsync();
