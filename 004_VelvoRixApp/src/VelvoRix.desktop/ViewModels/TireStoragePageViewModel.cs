@@ -78,7 +78,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         Selected = Rows.FirstOrDefault(r => r.Number == keep);
         var counters = await _tires.CountersAsync();
 
-        // Сводка говорит и о сезонном фильтре (2409): иначе список на полке выглядит пустым без причины.
+        // Сводка говорит и о сезонном фильтре: иначе список на полке выглядит пустым без причины.
         var settings = await _tires.GetSettingsAsync();
         var month = DateTime.Today.Month;
         var season = settings.Mode == TireStorageMode.Days ? "хранение по месяцам"
@@ -102,7 +102,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         var dialog = await TireStorageEditorViewModel.CreateAsync(_tires, _s, null, from);
         if (!EditDialog.Open(dialog) || dialog.Saved is not { } saved) return;
 
-        // «Оплатил — принял» (2622): наряд на услугу открывается в оплату, шины — после.
+        // «Оплатил — принял»: наряд на услугу открывается в оплату, шины — после.
         var paid = false;
         if (dialog.NewOrder && saved.WorkOrderId is { } newOrder)
         {
@@ -154,7 +154,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         var dialog = await TireIssueViewModel.CreateAsync(_tires, _s, row.Row);
         if (!EditDialog.Open(dialog) || dialog.Issued is not { } issued) return;
 
-        // Просрочка тарифицируется (2601): без выбранного наряда доплата идёт отдельным нарядом в оплату;
+        // Просрочка тарифицируется: без выбранного наряда доплата идёт отдельным нарядом в оплату;
         // отказ от оплаты отменяет выдачу и снимает наряд — шины остаются на хранении.
         var feeOrder = dialog.SelectedOrder is null ? issued.IssueOrderId : null;
         if (feeOrder is { } fee && !await PayAsync(fee, "выдать шины с просроченным хранением", "Отменить выдачу"))
@@ -170,7 +170,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
         // Акт — после выдачи, как у приёма.
         await PrintPreviewWindow.ShowAsync(() => _print.IssueActAsync(issued.Id));
 
-        // Сезонная смена (2621): новый приём на основе выданной записи.
+        // Сезонная смена: новый приём на основе выданной записи.
         if (dialog.SeasonChange && CanAccept)
             await AcceptAsync(row.Storage);
     }
@@ -185,7 +185,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
 
     private bool HasSelected => Selected != null;
 
-    /// <summary>Акт приёма на хранение — по выбранной записи, включая выданную (2405).</summary>
+    /// <summary>Акт приёма на хранение — по выбранной записи, включая выданную.</summary>
     [RelayCommand(CanExecute = nameof(HasSelected))]
     private Task PrintAct() => PrintPreviewWindow.ShowAsync(() => _print.AcceptActAsync(Selected!.Number));
 
