@@ -1,0 +1,4 @@
+namespace VelvoRix.Services.Cloud;
+
+public sealed record YandexBackupState(
+    bool Connected, DateTime? ConnectedAt, DateTime? LastAt, string LastFile, string? Error);
