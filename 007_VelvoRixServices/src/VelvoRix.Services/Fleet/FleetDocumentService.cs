@@ -12,13 +12,13 @@ namespace VelvoRix.Services.Fleet;
 public sealed class FleetDocumentService
 {
     private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
-    private readonly IDbContextFactory<AppDbContext> esk;
-    private readonly VelvoRix.Services.Orders.WorkOrderService esl;
-    private readonly VelvoRix.Services.Printing.PrintSettingsService esm;
-    private readonly FleetRules esn;
+    private readonly IDbContextFactory<AppDbContext> _dbFactory;
+    private readonly VelvoRix.Services.Orders.WorkOrderService _orders;
+    private readonly VelvoRix.Services.Printing.PrintSettingsService _printSettings;
+    private readonly FleetRules _rules;
     private readonly LicenseGate eso;
-    private readonly UserSession esp;
-    private readonly IClock esq;
+    private readonly UserSession _session;
+    private readonly IClock _clock;
 
     public FleetDocumentService(
         IDbContextFactory<AppDbContext> dbFactory,
@@ -29,20 +29,20 @@ public sealed class FleetDocumentService
         UserSession session,
         IClock clock)
     {
-        esk = dbFactory;
-        esl = orders;
-        esm = printSettings;
-        esn = rules;
+        _dbFactory = dbFactory;
+        _orders = orders;
+        _printSettings = printSettings;
+        _rules = rules;
         eso = license;
-        esp = session;
-        esq = clock;
+        _session = session;
+        _clock = clock;
     }
 
     public async Task<List<FleetDocumentRow>> DocumentsAsync(int contractId, DateTime? from = null,
         DateTime? to = null)
     {
         (DateTime start, DateTime end) = FleetService.Period(from, to);
-        await using AppDbContext db = await esk.CreateDbContextAsync();
+        await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         List<FleetDocument> list = await db.FleetDocuments.AsNoTracking()
             .Where(d => d.ContractId == contractId && d.Date >= start && d.Date < end)
             .OrderByDescending(d => d.Date).ThenByDescending(d => d.Number)
@@ -59,8 +59,8 @@ public sealed class FleetDocumentService
 
     public async Task<FleetDocument> MakeMonthlyAsync(int contractId, DateTime month)
     {
-        esp.Demand("делать сводные документы");
-        FleetPlace place = await esn.PlaceAsync();
+        _session.Demand("делать сводные документы");
+        FleetPlace place = await _rules.PlaceAsync();
         if (!place.Here)
         {
             throw new ServiceException("Сводные документы делаются на компьютере «" + place.Pc +
@@ -69,26 +69,25 @@ public sealed class FleetDocumentService
 
         DateTime from = new(month.Year, month.Month, 1);
         DateTime to = from.AddMonths(1).AddDays(-1);
-        DateTime today = esq.Now.Date;
+        DateTime today = _clock.Now.Date;
         if (from > today)
         {
             throw new ServiceException("Этот месяц ещё не начался.");
         }
 
-        await DocumentNumbers.EnsureCounterAsync(esk);
-        await using AppDbContext db = await esk.CreateDbContextAsync();
+        await DocumentNumbers.EnsureCounterAsync(_dbFactory);
+        await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         db.AllowedWhenReadOnly = true;
         await using IDbContextTransaction transaction = await db.BeginWorkAsync();
         FleetContract contract = await db.FleetContracts.Include(c => c.Client)
                 .FirstOrDefaultAsync(c => c.Id == contractId)
                                  ?? throw new ServiceException("Договор не найден.");
         await ClosingDocumentService.SellerAsync(db);
-        DateTime month0 = from;
         DateTime monthEnd = to.AddDays(1);
         List<VelvoRix.Data.Entities.WorkOrder> orders = await db.WorkOrders.Where(o =>
             o.ContractId == contractId
             && o.Status == WorkOrderStatus.Closed
-            && o.ClosedAt >= month0 && o.ClosedAt < monthEnd
+            && o.ClosedAt >= from && o.ClosedAt < monthEnd
             && o.FleetDocumentId == null
             && o.DocNumber == null).ToListAsync();
         if (orders.Count == 0)
@@ -122,7 +121,7 @@ public sealed class FleetDocumentService
 
     public async Task<ClosingDocument> SummaryDocumentAsync(int fleetDocumentId)
     {
-        await using AppDbContext db = await esk.CreateDbContextAsync();
+        await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         FleetDocument doc = await db.FleetDocuments.AsNoTracking().Include(d => d.Contract)
                                 .FirstOrDefaultAsync(d => d.Id == fleetDocumentId)
                             ?? throw new ServiceException("Сводный документ не найден.");
@@ -132,7 +131,7 @@ public sealed class FleetDocumentService
         List<VelvoRix.Data.Entities.WorkOrder> full = new();
         foreach (int id in ids)
         {
-            full.Add(await esl.GetAsync(id));
+            full.Add(await _orders.GetAsync(id));
         }
 
         return ClosingDocumentBuilder.BuildSummary(full, seller, doc.Number, doc.Date, doc.Contract);
@@ -154,13 +153,13 @@ public sealed class FleetDocumentService
             throw new ServiceException(string.Join(Environment.NewLine, problems));
         }
 
-        return UpdXml.Create(document, function, program, esq.Now, Guid.NewGuid());
+        return UpdXml.Create(document, function, program, _clock.Now, Guid.NewGuid());
     }
 
     public async Task<PrintedDocument> InvoiceAsync(int contractId,
         IReadOnlyCollection<int>? orderIds = null)
     {
-        await using AppDbContext db = await esk.CreateDbContextAsync();
+        await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         db.AllowedWhenReadOnly = true;
         FleetContract contract = await db.FleetContracts.AsNoTracking()
                                      .FirstOrDefaultAsync(c => c.Id == contractId)
@@ -181,35 +180,35 @@ public sealed class FleetDocumentService
         List<VelvoRix.Data.Entities.WorkOrder> full = new();
         foreach (int id in unpaid)
         {
-            full.Add(await esl.GetAsync(id));
+            full.Add(await _orders.GetAsync(id));
         }
 
-        DateTime today = esq.Now.Date;
-        AppSetting? sp = await db.Settings.FindAsync("Fleet.InvoiceNumber");
-        string? previous = sp?.Value;
+        DateTime today = _clock.Now.Date;
+        AppSetting? setting = await db.Settings.FindAsync("Fleet.InvoiceNumber");
+        string? previous = setting?.Value;
         int number = previous?.Split('-') is [var year, var last] && year == today.Year.ToString(CultureInfo.InvariantCulture)
                      && int.TryParse(last, out int n)
             ? n + 1
             : 1;
-        if (sp is null)
+        if (setting is null)
         {
             db.Settings.Add(new AppSetting { Key = "Fleet.InvoiceNumber", Value = $"{today.Year}-{number}" });
         }
         else
         {
-            sp.Value = $"{today.Year}-{number}";
+            setting.Value = $"{today.Year}-{number}";
         }
 
         await db.SaveChangesAsync();
         long paid = full.Sum(o => o.PaidTotal);
-        long fact = await VelvoRix.Services.Orders.PaymentService.BalanceAsync(db, contract.ClientId);
-        long avans = Math.Max(0, fact);
+        long balance = await VelvoRix.Services.Orders.PaymentService.BalanceAsync(db, contract.ClientId);
+        long advance = Math.Max(0, balance);
         ClosingDocument doc = ClosingDocumentBuilder.BuildSummary(full, seller, number, today, contract) with
         {
-            PaidBefore = paid + Math.Min(avans,
+            PaidBefore = paid + Math.Min(advance,
                 Math.Max(0, full.Sum(o => o.Total) - paid))
         };
-        VelvoRix.Services.Printing.PrintSettings print = await esm.GetAsync();
+        VelvoRix.Services.Printing.PrintSettings print = await _printSettings.GetAsync();
         return new PrintedDocument(new PaymentInvoiceForm(doc, print.Logo),
             $"Счёт на оплату № {number} от {today:dd.MM.yyyy}", 1, false);
     }
@@ -223,7 +222,7 @@ public sealed class FleetDocumentService
             throw new ServiceException("Конец периода раньше начала.");
         }
 
-        await using AppDbContext db = await esk.CreateDbContextAsync();
+        await using AppDbContext db = await _dbFactory.CreateDbContextAsync();
         FleetContract contract = await db.FleetContracts.AsNoTracking().Include(c => c.Client)
                                      .FirstOrDefaultAsync(c => c.Id == contractId)
                                  ?? throw new ServiceException("Договор не найден.");
@@ -238,7 +237,7 @@ public sealed class FleetDocumentService
                 .ToListAsync())
             .Select(o =>
             {
-                DateTime date = (o.DocDate ?? o.ClosedAt ?? esq.Now.Date).Date;
+                DateTime date = (o.DocDate ?? o.ClosedAt ?? _clock.Now.Date).Date;
                 string doc = o.DocNumber is int number
                     ? $"Реализация (УПД/акт № {number} от {date:dd.MM.yyyy}), заказ-наряд № {o.Id}"
                     : $"Реализация, заказ-наряд № {o.Id} от {date:dd.MM.yyyy}";
@@ -285,9 +284,9 @@ public sealed class FleetDocumentService
                     ? new ReconciliationLine(g.Key.Day, what, 0, sum)
                     : new ReconciliationLine(g.Key.Day, what, -sum, 0);
             });
-        List<ReconciliationLine> few = sides.Concat(pays).OrderBy(l => l.Date).ThenBy(l => l.Credit).ToList();
-        long opening = few.Where(l => l.Date < from).Sum(l => l.Debit - l.Credit);
-        List<ReconciliationLine> inside = few.Where(l => l.Date >= from && l.Date <= to).ToList();
+        List<ReconciliationLine> all = sides.Concat(pays).OrderBy(l => l.Date).ThenBy(l => l.Credit).ToList();
+        long opening = all.Where(l => l.Date < from).Sum(l => l.Debit - l.Credit);
+        List<ReconciliationLine> inside = all.Where(l => l.Date >= from && l.Date <= to).ToList();
         ClosingDocument sign = ClosingDocumentBuilder.Build(
             new VelvoRix.Data.Entities.WorkOrder { Client = contract.Client }, seller, 0, to, null);
         return new Reconciliation(contract, sign.Seller, sign.Buyer, from, to, opening, inside)
