@@ -239,6 +239,6 @@ public sealed class SalaryCalendar
         public string Title => SalaryPeriods.Caption(From, To, DateTime.Today);
 
         /// <summary>The day the month is paid: the one after its last day.</summary>
-        public DateTime? PayedOn => To.AddDays(1);
+        public DateTime? PaidOn => To.AddDays(1);
     }
 }

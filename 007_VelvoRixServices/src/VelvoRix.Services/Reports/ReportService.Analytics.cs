@@ -48,10 +48,10 @@ public sealed partial class ReportService
             if (total) table.AddTotals(values); else table.Add(values);
         }
 
-        var fact = (end.AddDays(-1) < Today ? end.AddDays(-1) : Today);
-        if (fact >= start)
-            foreach (var bucketStart in Buckets(start, fact, grouping))
-                add(false, BucketCaption(bucketStart, grouping, start, fact),
+        var lastDay = (end.AddDays(-1) < Today ? end.AddDays(-1) : Today);
+        if (lastDay >= start)
+            foreach (var bucketStart in Buckets(start, lastDay, grouping))
+                add(false, BucketCaption(bucketStart, grouping, start, lastDay),
                     [.. orders.Where(o => BucketOf(o.ClosedAt!.Value.Date, grouping) == bucketStart)],
                     bucketStart < start ? start : bucketStart);
         if (orders.Count > 0)

@@ -20,14 +20,8 @@ public sealed partial class ReportService
 
         {
 
-            global::System.ValueTuple<System.DateTime, System.DateTime> _tuple_19 = Range(from, to);
-
-            var start = _tuple_19.Item1;
-
-            var end = _tuple_19.Item2;
+            var (start, end) = Range(from, to);
             System.Collections.Generic.List<VelvoRix.Data.Entities.PhoneCall> calls;
-
-            ReportTable result;
 
             await using (var db = await _dbFactory.CreateDbContextAsync())
 
@@ -49,15 +43,13 @@ public sealed partial class ReportService
             var contacts = reportCalls.Where(c => c.Missed)
 
                 .ToDictionary(c => c.Id, c => Contact(c, calls));
-            System.Func<VelvoRix.Data.Entities.PhoneCall, bool> lost = c => contacts[c.Id] is not { } k || k.StartedAt - c.StartedAt > System.TimeSpan.FromMinutes(30);
+            System.Func<VelvoRix.Data.Entities.PhoneCall, bool> lost = c => contacts[c.Id] is not { } k || k.StartedAt - c.StartedAt > CallLogService.CallBackWindow;
 
-            result = lostOnly
+            return lostOnly
 
                 ? LostCalls(from, to, reportCalls.Where(c => c.Missed && lost(c)).ToList(), contacts)
 
                 : CallsByDay(from, to, reportCalls, lost);
-
-            return result;
         }
 
     }

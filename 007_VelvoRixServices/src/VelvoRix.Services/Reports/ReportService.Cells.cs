@@ -58,7 +58,7 @@ public sealed partial class ReportService
     }
 
     /// <summary>Нормо-часы из тысячных долей часа — в часы.</summary>
-    static decimal Dso(long thousandths) => thousandths / 1000m;
+    static decimal HoursOf(long thousandths) => thousandths / 1000m;
 
     /// <summary>Часы из минут, с десятыми.</summary>
     static decimal Hours(double minutes) => Math.Round((decimal)minutes / 60, 1, MidpointRounding.AwayFromZero);

@@ -37,8 +37,8 @@ public sealed partial class ReportService
 
         var today = Today;
 
-        var r = new ReportTable("План / факт", DspOf(months[0]) + (months.Count == 1 ? ""
-            : " — " + DspOf(months[^1])), new[]
+        var r = new ReportTable("План / факт", MonthCaption(months[0]) + (months.Count == 1 ? ""
+            : " — " + MonthCaption(months[^1])), new[]
         {
             new ReportColumn("Месяц"), new ReportColumn("План из должности"), new ReportColumn("План, ₽", ReportColumnKind.Money),
             new ReportColumn("Факт, ₽", ReportColumnKind.Money), new ReportColumn("Выполнено", ReportColumnKind.Percent),
@@ -52,10 +52,10 @@ public sealed partial class ReportService
             var now = past ? (long?)(month.Covers(today)
                 ? (long)Math.Round((decimal)fact * days / ((today - month.FirstDay).Days + 1), MidpointRounding.AwayFromZero)
                 : fact) : default;
-            foreach (var (reads, names) in plans)
+            foreach (var (plan, names) in plans)
             {
-                r.Add(DspOf(month), names, reads, past ? fact : null, past && reads.HasValue ? Share(fact, reads.Value) : null,
-                    past && reads.HasValue ? fact - reads.Value : null, now);
+                r.Add(MonthCaption(month), names, plan, past ? fact : null, past && plan.HasValue ? Share(fact, plan.Value) : null,
+                    past && plan.HasValue ? fact - plan.Value : null, now);
             }
         }
 
@@ -64,9 +64,9 @@ public sealed partial class ReportService
         r.Notes.Add("«Сверх плана» с минусом — сколько не хватает до плана. План — текущий из должности мастера (Справочники → Должности). Прогноз текущего месяца = факт на сегодня / прошедшие дни × дней в месяце.");
         return r;
 
-        string DspOf(SalaryCalendar.Month month)
+        string MonthCaption(SalaryCalendar.Month month)
         {
-            var tag = month.PayedOn is { } p
+            var tag = month.PaidOn is { } p
                 ? today == p ? "сегодня, " : today == p.AddDays(-1) ? "вчера, " : "" : "";
             return tag + month.Title;
         }

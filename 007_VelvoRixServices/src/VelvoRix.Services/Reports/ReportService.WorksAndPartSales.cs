@@ -50,10 +50,10 @@ public sealed partial class ReportService
                  new ReportColumn("Сумма, ₽", ReportColumnKind.Money),
                  new ReportColumn("Доля", ReportColumnKind.Percent)]);
             foreach (var group in groups)
-                table.Add([group.Key, group.Sum(l => l.Quantity), .. Cell(byHours, Dso(group.Sum(l => l.Hours))), group.Select(l => l.OrderId).Distinct().Count(),
+                table.Add([group.Key, group.Sum(l => l.Quantity), .. Cell(byHours, HoursOf(group.Sum(l => l.Hours))), group.Select(l => l.OrderId).Distinct().Count(),
                     group.Sum(l => l.Sum), Share(group.Sum(l => l.Sum), total)]);
             table.AddTotals(["Итого", null,
-                .. Cell(byHours, Dso(lines.Sum(l => l.Hours))), orders.Count(o => o.Works.Count > 0), total, total == 0 ? null : 100m]);
+                .. Cell(byHours, HoursOf(lines.Sum(l => l.Hours))), orders.Count(o => o.Works.Count > 0), total, total == 0 ? null : 100m]);
         }
         else
         {
@@ -74,12 +74,12 @@ public sealed partial class ReportService
             {
                 var qty = group.Sum(l => l.Quantity);
                 var sum = group.Sum(l => l.Sum);
-                table.Add([group.First().Name, group.First().Group, qty, .. Cell(byHours, Dso(group.Sum(l => l.Hours))),
+                table.Add([group.First().Name, group.First().Group, qty, .. Cell(byHours, HoursOf(group.Sum(l => l.Hours))),
                     group.Select(l => l.OrderId).Distinct().Count(), sum,
                     qty == 0 ? null : (long)Math.Round((decimal)sum * 1000 / qty, MidpointRounding.AwayFromZero), Share(sum, total)]);
             }
             table.AddTotals(["Итого", null, null,
-                .. Cell(byHours, Dso(lines.Sum(l => l.Hours))), orders.Count(o => o.Works.Count > 0), total, null, total == 0 ? null : 100m]);
+                .. Cell(byHours, HoursOf(lines.Sum(l => l.Hours))), orders.Count(o => o.Works.Count > 0), total, null, total == 0 ? null : 100m]);
         }
         table.Notes.Add("Учтены проведённые наряды — по дате проведения. Сумма — по ценам работ в нарядах, без учёта скидки на наряд. «Не из прайса» — работы, вписанные в наряд вручную."
             + (byHours ? " Нормо-часы — часы работ × количество (наряды, оформленные по ценам, часов не имеют)." : ""));
