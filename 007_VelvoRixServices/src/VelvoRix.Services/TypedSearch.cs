@@ -150,13 +150,13 @@ public static class TypedSearch
         this IQueryable<T> query,
         Expression<Func<T, string?>> field, IReadOnlyCollection<string> keys)
     {
-        var efProp = Expression.Property(null, typeof(EF), nameof(EF.Functions));
+        var functions = Expression.Property(null, typeof(EF), nameof(EF.Functions));
         Expression? filter = null;
         foreach (var key in keys)
         {
             var pattern = "%" + key + "%";
-            Expression<Func<string>> key1 = () => pattern;
-            var piece = Expression.Call(LikeMethod, efProp, field.Body, key1.Body);
+            Expression<Func<string>> patternParameter = () => pattern;
+            var piece = Expression.Call(LikeMethod, functions, field.Body, patternParameter.Body);
             filter = filter is null ? piece : Expression.OrElse(filter, piece);
         }
         return filter is null

@@ -180,10 +180,10 @@ public sealed partial class SummaryTextService(LanguageModelService model, Repor
         if (task == SummaryTask.Burning)
         {
             var lists = await brief.MorningListsAsync();
-            var files = new List<SummaryFact>(facts);
-            files.AddRange(await WatchFactsAsync(lists, await AttentionAsync()));
-            files.AddRange(GiveFacts(lists));
-            facts = files;
+            var all = new List<SummaryFact>(facts);
+            all.AddRange(await WatchFactsAsync(lists, await AttentionAsync()));
+            all.AddRange(GiveFacts(lists));
+            facts = all;
         }
         return await WriteTaskAsync(task, facts, await TaskOfServiceAsync(task, facts), cancel);
     }

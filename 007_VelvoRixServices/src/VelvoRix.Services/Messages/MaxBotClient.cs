@@ -31,12 +31,12 @@ public sealed class MaxBotClient : IMaxBot
     /// <param name="address">Where the API answers; <c>null</c> — the MAX host.</param>
     public MaxBotClient(string token, string? address = null)
     {
-        var messenger = new HttpClientHandler
+        var handler = new HttpClientHandler
         {
             ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) =>
                 IsTrusted(request.RequestUri?.Host, certificate, chain, errors),
         };
-        _http = new HttpClient(messenger)
+        _http = new HttpClient(handler)
         {
             BaseAddress = new Uri(address ?? "https://" + Host + "/"),
             Timeout = TimeSpan.FromSeconds(100),

@@ -159,9 +159,9 @@ public sealed class WorkOrderService(
                         "в среднем по резерву");
         }
 
-        var unstocked = (await StockLedger.LastPurchasePricesAsync(db, productIds, byInvoice: false))
+        var direct = (await StockLedger.LastPurchasePricesAsync(db, productIds, byInvoice: false))
             .ToDictionary(p => p.Key, p => new PartPurchase(p.Value, "по последнему приходу"));
-        return (stock, unstocked);
+        return (stock, direct);
     }
 
     /// <summary>Цена за единицу: количество — в тысячных долях.</summary>

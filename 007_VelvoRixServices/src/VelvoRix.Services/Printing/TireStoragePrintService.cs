@@ -25,12 +25,12 @@ public sealed class TireStoragePrintService(
     {
         var (row, organization, master, step) = await LoadAsync(id);
 
-        var subscribe = new TireStorageDocument(row.Storage, organization, master, step, clock.Now,
+        var document = new TireStorageDocument(row.Storage, organization, master, step, clock.Now,
             TireSheets.Act, withTags);
-        subscribe.SubscribeLink = await messages.PrintedLinkAsync(row.Storage.ClientId, false);
+        document.SubscribeLink = await messages.PrintedLinkAsync(row.Storage.ClientId, false);
 
         return new PrintedDocument(
-            subscribe,
+            document,
             $"Акт приёма шин на хранение № {id}",
             Copies: 1,
             IsForm: false);

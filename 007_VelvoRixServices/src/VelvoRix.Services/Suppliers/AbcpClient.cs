@@ -130,13 +130,13 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
         // предложения search/articles только по ним, не больше MaxBrands.
         // Номер сверяем по сравнительной записи (без регистра, пробелов и тире).
         var number = article.Trim();
-        var marki = Items(await GetAsync(settings, "search/brands", [
+        var brands = Items(await GetAsync(settings, "search/brands", [
             ("number", number), ("useOnlineStocks", "1"),
         ], log, cancel), "brand")
             .Where(b => SearchNormalizer.Key(SupplierJson.Str(b, "numberFix", "number")) == SearchNormalizer.Key(number))
             .Select(b => SupplierJson.Str(b, "brand")?.Trim())
             .Where(b => b is { Length: > 0 }).Cast<string>().DistinctBy(SearchNormalizer.Key).ToList();
-        var list = string.IsNullOrWhiteSpace(brand) ? marki : marki.Where(b => SearchNormalizer.Key(b) == SearchNormalizer.Key(brand)).DefaultIfEmpty(brand.Trim()).ToList();
+        var list = string.IsNullOrWhiteSpace(brand) ? brands : brands.Where(b => SearchNormalizer.Key(b) == SearchNormalizer.Key(brand)).DefaultIfEmpty(brand.Trim()).ToList();
 
         var parts = new List<SupplierPart>();
         foreach (var b in list.Take(MaxBrands))
@@ -153,9 +153,9 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
         SupplierApiSettings settings, SupplierOrderOptions options, SupplierPaymentMethod payment,
         IReadOnlyList<SupplierCheckoutLine> lines, SupplierApiLog log, CancellationToken cancel)
     {
-        var ostatok = lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0);
-        if (ostatok is not null)
-            throw new ServiceException($"{Name} принимает только целое количество: {ostatok.Article} — {Qty.Format(ostatok.Quantity)}.");
+        var fractional = lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0);
+        if (fractional is not null)
+            throw new ServiceException($"{Name} принимает только целое количество: {fractional.Article} — {Qty.Format(fractional.Quantity)}.");
 
         // Каждая позиция — своими полями с индексом: у разных предложений номер и марка
         // бывают одинаковыми, различают их supplierCode и itemKey.
@@ -173,9 +173,9 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
                 ($"positions[{i}][quantity]", (line.Quantity / Qty.Scale).ToString(CultureInfo.InvariantCulture)),
             ]);
         }
-        var payment2 = options.PaymentId(payment);
-        if (payment2 is not null && payment2 != AsOnSite)
-            form.Add(("paymentMethod", payment2));
+        var paymentMethod = options.PaymentId(payment);
+        if (paymentMethod is not null && paymentMethod != AsOnSite)
+            form.Add(("paymentMethod", paymentMethod));
         var delivery = options.DeliveryId;
         if (delivery is not null && delivery != AsOnSite)
             form.Add(("shipmentMethod", delivery));
@@ -374,11 +374,11 @@ public sealed class AbcpClient(SupplierHttp http, AbcpSite site) : ISupplierOrde
     /// </summary>
     internal static SupplierCheckoutResult ParseCheckout(JsonElement answer, IReadOnlyList<SupplierCheckoutLine> sent, string name)
     {
-        var dopustimo = SupplierJson.Property(answer, "orders") is { } ordersNode ? Nodes(ordersNode) : [];
+        var orders = SupplierJson.Property(answer, "orders") is { } ordersNode ? Nodes(ordersNode) : [];
         // Номер заказа может прийти и числом, и строкой — читаем как строку.
-        var created = dopustimo.Select(o => SupplierJson.Str(o, "number")?.Trim())
+        var created = orders.Select(o => SupplierJson.Str(o, "number")?.Trim())
             .Where(n => n is { Length: > 0 }).Cast<string>().Distinct().ToList();
-        var taken = dopustimo.SelectMany(Positions).Select(p => new SupplierCheckoutItem(
+        var taken = orders.SelectMany(Positions).Select(p => new SupplierCheckoutItem(
             SupplierJson.Str(p, "number")?.Trim() ?? "", SupplierJson.Str(p, "brand")?.Trim(), null,
             SupplierParsing.Quantity(SupplierJson.Str(p, "quantity")), SupplierParsing.Kopecks(SupplierJson.Str(p, "price")),
             SupplierJson.Str(p, "status")?.Trim())).ToList();

@@ -35,9 +35,9 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
     {
         _structures.TryRemove(StructureKey(settings), out _); // проверять так, как есть у Армтека, а не по кэшу
         var buyers = await BuyersAsync(settings, log, cancel);
-        var default_ = buyers.FirstOrDefault(b => b.IsDefault) ?? buyers[0];
+        var mainBuyer = buyers.FirstOrDefault(b => b.IsDefault) ?? buyers[0];
         var several = buyers.Count > 1 ? $". Покупателей: {buyers.Count}" : "";
-        return $"Подключение к Армтеку есть: {default_.Name} (покупатель {default_.Kunnr}, сбытовая организация {default_.Vkorg}){several}. Адресов доставки и пунктов самовывоза: {buyers.Sum(b => b.Deliveries.Count)}.";
+        return $"Подключение к Армтеку есть: {mainBuyer.Name} (покупатель {mainBuyer.Kunnr}, сбытовая организация {mainBuyer.Vkorg}){several}. Адресов доставки и пунктов самовывоза: {buyers.Sum(b => b.Deliveries.Count)}.";
     }
 
     public async Task<List<SupplierOrder>> OrdersAsync(SupplierApiSettings settings, DateTime since, SupplierApiLog log, CancellationToken cancel)
@@ -181,10 +181,10 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
     private static string BuyerId(Buyer buyer) => buyer.Vkorg + "|" + buyer.Kunnr; // id покупателя — «сбытовая организация|покупатель»
 
     /// <summary>«0|адрес» — доставка на адрес; «1|код» — на пункт самовывоза; null — как настроено.</summary>
-    private static (string Incoterms, string Zink)? Delivery(string? id)
+    private static (string Incoterms, string Address)? Delivery(string? id)
     {
         var parts = id?.Split('|');
-        return parts is [{ } incoterms, { Length: > 0 } zink] ? (incoterms, zink) : null;
+        return parts is [{ } incoterms, { Length: > 0 } address] ? (incoterms, address) : null;
     }
 
     // --- структура покупателя из getUserVkorgList + getUserInfo ---
@@ -289,19 +289,19 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
             throw new ServiceException("Армтек: укажите логин и пароль от ЭТП Армтек (etp.armtek.ru).");
 
         var server = SupplierParsing.Server(settings.Address, DefaultAddress, "https");
-        var parameters_ = new List<(string Name, string Value)>(parameters) { ("format", "json") };
+        var allParameters = new List<(string Name, string Value)>(parameters) { ("format", "json") };
         HttpRequestMessage request;
         if (method == HttpMethod.Get)
         {
-            var uri = new Uri(server, "api/" + service + "?" + string.Join("&", parameters_.Select(p => Uri.EscapeDataString(p.Name) + "=" + Uri.EscapeDataString(p.Value))));
+            var uri = new Uri(server, "api/" + service + "?" + string.Join("&", allParameters.Select(p => Uri.EscapeDataString(p.Name) + "=" + Uri.EscapeDataString(p.Value))));
             log.Add($"Запрос GET {uri}", null);
             request = new HttpRequestMessage(HttpMethod.Get, uri);
         }
         else
         {
             var uri = new Uri(server, "api/" + service);
-            log.Add($"Запрос POST {uri}", string.Join("\n", parameters_.Select(p => p.Name + "=" + p.Value)));
-            request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = new FormUrlEncodedContent(parameters_.Select(p => new KeyValuePair<string, string>(p.Name, p.Value))) };
+            log.Add($"Запрос POST {uri}", string.Join("\n", allParameters.Select(p => p.Name + "=" + p.Value)));
+            request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = new FormUrlEncodedContent(allParameters.Select(p => new KeyValuePair<string, string>(p.Name, p.Value))) };
         }
         using (request)
         {
@@ -412,8 +412,8 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
             else
             {
                 orderNumbers.AddRange(assigned.Select(r => SupplierJson.Str(r, "VBELN")!.Trim()));
-                var confirmed_ = assigned.Sum(r => Amount(SupplierJson.Str(r, "KWMENG")) ?? 0);
-                confirmed.Add(new SupplierCheckoutItem(article, brand, null, confirmed_ > 0 ? confirmed_ : null,
+                var confirmedQuantity = assigned.Sum(r => Amount(SupplierJson.Str(r, "KWMENG")) ?? 0);
+                confirmed.Add(new SupplierCheckoutItem(article, brand, null, confirmedQuantity > 0 ? confirmedQuantity : null,
                     assigned.Select(r => SupplierParsing.Kopecks(SupplierJson.Str(r, "PRICE"))).FirstOrDefault(p => p > 0), null));
                 if (Amount(SupplierJson.Str(position, "REMAIN")) is > 0 and var left)
                     notes.Add($"{article} {brand}: не заказано {Qty.Format(left)} шт" + (refusal is { Length: > 0 } ? " — " + refusal : ""));

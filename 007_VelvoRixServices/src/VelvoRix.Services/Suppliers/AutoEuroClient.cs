@@ -285,14 +285,14 @@ public sealed class AutoEuroClient : ISupplierOrdersClient, ISupplierOrderingCli
         var packing = SupplierParsing.Quantity(SupplierJson.Str(offer, "packing")) is { } p && p > 0 ? p : Stock.Qty.FromUnits(1);
         var rejects = SupplierParsing.Number(SupplierJson.Str(offer, "rejects")) is { } r && r > 0 ? $", отказ {r:0.#} %" : "";
         // Склад — из поля warehouse_name, иначе по признаку stock.
-        var where_ = SupplierJson.Str(offer, "warehouse_name")?.Trim() is { Length: > 0 } w ? w
+        var place = SupplierJson.Str(offer, "warehouse_name")?.Trim() is { Length: > 0 } w ? w
                      : here ? "склад АвтоЕвро" : "под заказ";
         return new SupplierOffer(id, price,
             Available: SupplierParsing.Quantity(SupplierJson.Str(offer, "amount")), // доступно
             Days: availableOn is null ? 0 : null,
             Date: availableOn,
             Multiplicity: packing,
-            Place: where_ + rejects);
+            Place: place + rejects);
     }
 
     /// <summary>

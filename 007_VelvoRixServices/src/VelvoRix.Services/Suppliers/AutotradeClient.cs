@@ -387,8 +387,8 @@ public sealed class AutotradeClient : ISupplierOrdersClient, ISupplierOrderingCl
                     .Where(q => q > 0)
                     .Distinct()
                     .ToList();
-                var dropship = boxes is [var only] ? only : Qty.FromUnits(1);
-                offers.Add(new SupplierOffer($"{storage}:p", price, box, 3, null, dropship,
+                var multiplicity = boxes is [var only] ? only : Qty.FromUnits(1);
+                offers.Add(new SupplierOffer($"{storage}:p", price, box, 3, null, multiplicity,
                     name + ", упаковками" + (boxes is [var size] ? " по " + VelvoRix.Services.Stock.Qty.Format(size) : "") + " — через 2–3 дня", false));
             }
         }

@@ -203,14 +203,14 @@ public sealed class ForumAutoClient(SupplierHttp http) : ISupplierOrdersClient, 
         {
             throw new ServiceException(("Форум-Авто: в заказе № " + orderNumber + " нет позиции " + article + " " + brand).TrimEnd() + ".");
         }
-        var instock = SupplierJson.Str(row, "gid")?.Trim();
+        var gid = SupplierJson.Str(row, "gid")?.Trim();
         var eid = SupplierJson.Str(row, "eid")?.Trim();
-        if (instock is null || eid is null)
+        if (gid is null || eid is null)
         {
             throw new ServiceException("Форум-Авто не прислал код позиции " + article + " в заказе № " + orderNumber + " — уберите её в личном кабинете.");
         }
 
-        await CallAsync(settings, "addgoodstoorder", [("tid", instock), ("eid", eid), ("num", "0")], log, cancel);
+        await CallAsync(settings, "addgoodstoorder", [("tid", gid), ("eid", eid), ("num", "0")], log, cancel);
         if (RowOf(ParseOrderRows(await CallAsync(settings, "listorders", [("did", orderNumber.Trim())], log, cancel))) is not null)
         {
             throw new ServiceException("Форум-Авто принял изменение заказа № " + orderNumber + ", но позиция " + article + " осталась — уберите её в личном кабинете.");

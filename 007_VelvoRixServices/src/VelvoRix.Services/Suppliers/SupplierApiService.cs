@@ -275,7 +275,7 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
                     IsDelivered = line.HandedOver,
                 });
             }
-            var withdrawal = order.File is null && lines.Any(l => !l.IsDelivered);
+            var awaiting = order.File is null && lines.Any(l => !l.IsDelivered);
             var date = order.Date is { } d ? $" от {d:dd.MM.yyyy}" : "";
             var receipt = db.Receipts.Add(new()
             {
@@ -292,9 +292,9 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
                 Lines = lines,
                 // Счёт из файла — электронный документ; заказ по API ждёт у поставщика, пока выдано не всё.
                 Delivery = order.File is not null ? ReceiptDelivery.None
-                    : withdrawal ? ReceiptDelivery.Awaiting : ReceiptDelivery.Delivered,
+                    : awaiting ? ReceiptDelivery.Awaiting : ReceiptDelivery.Delivered,
                 OrderedAt = order.File is null ? order.Date ?? clock.Now : null,
-                DeliveredAt = order.File is { } || withdrawal ? null : clock.Now,
+                DeliveredAt = order.File is { } || awaiting ? null : clock.Now,
             }).Entity;
             await db.SaveChangesAsync();
             created.Add(receipt);

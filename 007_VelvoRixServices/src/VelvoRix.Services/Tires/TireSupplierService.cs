@@ -109,9 +109,9 @@ public sealed class TireSupplierService
         {
             var best = Best(i.Offers, quantity, clock.Now);
             if (best is null) return null;
-            var cells = i.Offers.All(o => o.Available is not null)
+            var available = i.Offers.All(o => o.Available is not null)
                 ? i.Offers.Sum(o => o.Available!.Value) : (long?)null;
-            return new TireFound(i, best, MarkupService.SalePrice(best.Price, rules), cells);
+            return new TireFound(i, best, MarkupService.SalePrice(best.Price, rules), available);
         }).OfType<TireFound>().OrderBy(f => f.Best.Price)
             .ThenBy(f => f.Item.Brand, StringComparer.CurrentCultureIgnoreCase).ToList();
         log.Add("Итог", $"Найдено: {found.Count}");
