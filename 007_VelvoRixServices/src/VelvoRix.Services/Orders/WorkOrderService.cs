@@ -166,7 +166,7 @@ public sealed class WorkOrderService(
 
     /// <summary>Цена за единицу: количество — в тысячных долях.</summary>
     internal static long ChargedPerUnit(long cost, long quantity) =>
-        (long)Math.Round((decimal)cost * ListLimit / quantity, MidpointRounding.AwayFromZero);
+        (long)Math.Round((decimal)cost * Qty.Scale / quantity, MidpointRounding.AwayFromZero);
 
     /// <summary>Счётчики — по всем открытым нарядам, а не по отфильтрованному виду.</summary>
     public async Task<OrderCounters> CountersAsync()

@@ -108,7 +108,7 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
         SupplierPaymentMethod payment, IReadOnlyList<SupplierCheckoutLine> lines,
         SupplierApiLog log, CancellationToken cancel)
     {
-        if (lines.FirstOrDefault(l => l.Quantity % 1000 != 0) is { } bad)
+        if (lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0) is { } bad)
             throw new ServiceException($"Армтек принимает только целое количество: {bad.Article} — {Qty.Format(bad.Quantity)}.");
 
         var buyer = await BuyerAsync(settings, options, log, cancel);
@@ -123,7 +123,7 @@ public sealed partial class ArmtekClient : ISupplierOrdersClient, ISupplierOrder
             [
                 ($"ITEMS[{i}][PIN]", l.Article),
                 ($"ITEMS[{i}][BRAND]", l.Brand ?? ""),
-                ($"ITEMS[{i}][KWMENG]", (l.Quantity / 1000).ToString(System.Globalization.CultureInfo.InvariantCulture)),
+                ($"ITEMS[{i}][KWMENG]", (l.Quantity / Qty.Scale).ToString(System.Globalization.CultureInfo.InvariantCulture)),
                 ($"ITEMS[{i}][KEYZAK]", l.StockId),
                 ($"ITEMS[{i}][COMPL_DLV]", "1"),
             ]);

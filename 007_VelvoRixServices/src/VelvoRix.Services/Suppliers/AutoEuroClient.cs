@@ -177,7 +177,7 @@ public sealed class AutoEuroClient : ISupplierOrdersClient, ISupplierOrderingCli
         SupplierOrderOptions options, VelvoRix.Data.Entities.SupplierPaymentMethod payment,
         IReadOnlyList<SupplierCheckoutLine> lines, SupplierApiLog log, CancellationToken cancel)
     {
-        var bad = lines.FirstOrDefault(l => l.Quantity % 1000 != 0);
+        var bad = lines.FirstOrDefault(l => l.Quantity % Stock.Qty.Scale != 0);
         if (bad is not null)
             throw new ServiceException($"АвтоЕвро принимает только целое количество: {bad.Article} — {Stock.Qty.Format(bad.Quantity)}.");
         var data = await CallAsync(settings, "create_order", new Dictionary<string, object?>
@@ -189,7 +189,7 @@ public sealed class AutoEuroClient : ISupplierOrdersClient, ISupplierOrderingCli
             {
                 ["offer_key"] = l.StockId,
                 ["order_key"] = l.StockId,
-                ["quantity"] = l.Quantity / 1000,
+                ["quantity"] = l.Quantity / Stock.Qty.Scale,
             }).ToList(),
         }, log, cancel);
         return ParseCheckout(data);

@@ -153,7 +153,7 @@ public sealed class AutopiterClient : ISupplierOrdersClient, ISupplierOrderingCl
         SupplierPaymentMethod payment, IReadOnlyList<SupplierCheckoutLine> lines,
         SupplierApiLog log, CancellationToken cancel)
     {
-        SupplierCheckoutLine? fraction = lines.FirstOrDefault(l => l.Quantity % 1000 != 0);
+        SupplierCheckoutLine? fraction = lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0);
         if (fraction != null)
             throw new ServiceException($"Автопитер принимает только целое количество: {fraction.Article} — {Qty.Format(fraction.Quantity)}.");
 
@@ -163,7 +163,7 @@ public sealed class AutopiterClient : ISupplierOrdersClient, ISupplierOrderingCl
             return new XElement("ItemAddCartModel",
                 SoapNs.Field("DetailUid", uid),
                 SoapNs.Field("SalePrice", price),
-                SoapNs.Field("Quantity", (l.Quantity / 1000).ToString(CultureInfo.InvariantCulture)));
+                SoapNs.Field("Quantity", (l.Quantity / Qty.Scale).ToString(CultureInfo.InvariantCulture)));
         }));
 
         XDocument response = await CallAsync(settings, "MakeOrderByItems",

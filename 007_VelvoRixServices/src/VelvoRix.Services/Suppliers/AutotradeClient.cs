@@ -179,7 +179,7 @@ public sealed class AutotradeClient : ISupplierOrdersClient, ISupplierOrderingCl
     /// </summary>
     public async Task<SupplierCheckoutResult> CheckoutAsync(SupplierApiSettings settings, SupplierOrderOptions options, SupplierPaymentMethod payment, IReadOnlyList<SupplierCheckoutLine> lines, SupplierApiLog log, CancellationToken cancel)
     {
-        var fractional = lines.FirstOrDefault(l => l.Quantity % 1000 != 0);
+        var fractional = lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0);
         if (fractional is not null)
             throw new ServiceException($"Автотрейд принимает только целое количество: {fractional.Article} — {VelvoRix.Services.Stock.Qty.Format(fractional.Quantity)}.");
 
@@ -194,7 +194,7 @@ public sealed class AutotradeClient : ISupplierOrdersClient, ISupplierOrderingCl
             {
                 ["article"] = l.Article,
                 ["brand"] = l.Brand ?? "",
-                ["amount"] = l.Quantity / 1000,
+                ["amount"] = l.Quantity / Qty.Scale,
                 ["id_group_stocks"] = StorageOf(l, storage),
             }).ToList();
         }
@@ -207,7 +207,7 @@ public sealed class AutotradeClient : ISupplierOrdersClient, ISupplierOrderingCl
                 Dictionary<string, object?> item = new() { ["article"] = l.Article };
                 item["brand"] = l.Brand ?? "";
                 var key = Packed(l.StockId) ? "quantity_packed" : "quantity_unpacked";
-                item[key] = l.Quantity / 1000;
+                item[key] = l.Quantity / Qty.Scale;
                 item["id_group_stocks"] = StorageOf(l, storage);
                 item["type_receipt_item"] = receipt;
                 return item;

@@ -277,7 +277,7 @@ public sealed class FourTochkiClient(SupplierHttp http) : ISupplierOrdersClient,
         VelvoRix.Data.Entities.SupplierPaymentMethod payment, IReadOnlyList<SupplierCheckoutLine> lines, SupplierApiLog log, CancellationToken cancel)
     {
         // quantity у CreateOrder — целое число штук.
-        SupplierCheckoutLine? rounding = lines.FirstOrDefault(l => l.Quantity % 1000 != 0);
+        SupplierCheckoutLine? rounding = lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0);
         if (rounding is not null)
         {
             throw new ServiceException($"4tochki принимает только целое количество: {rounding.Article} — {Qty.Format(rounding.Quantity)}.");
@@ -295,7 +295,7 @@ public sealed class FourTochkiClient(SupplierHttp http) : ISupplierOrdersClient,
                     var (code, wrh) = Offer(l.StockId);
                     return new XElement(Tag("OrderProduct"),
                         new XElement(Tag("code"), code),
-                        new XElement(Tag("quantity"), (l.Quantity / 1000).ToString(CultureInfo.InvariantCulture)),
+                        new XElement(Tag("quantity"), (l.Quantity / Qty.Scale).ToString(CultureInfo.InvariantCulture)),
                         new XElement(Tag("wrh"), wrh));
                 })));
         return ParseCheckout(await CallAsync(settings, "CreateOrder", [order], log, cancel), lines);

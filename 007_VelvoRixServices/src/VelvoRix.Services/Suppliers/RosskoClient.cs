@@ -179,13 +179,13 @@ public sealed class RosskoClient : ISupplierOrdersClient, ISupplierOrderingClien
         values["delivery_parts"] = "false";
 
         // У Росско количество в штуках — дробное количество не отправляется
-        if (lines.FirstOrDefault(l => l.Quantity % 1000 != 0) is { } part)
+        if (lines.FirstOrDefault(l => l.Quantity % Qty.Scale != 0) is { } part)
             throw new ServiceException(
                 $"Росско принимает только целое количество: {part.Article} — {Qty.Format(part.Quantity)}.");
         var items = lines.Select(l => (IReadOnlyDictionary<string, string>)new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["partnumber"] = l.Article, ["brand"] = l.Brand ?? "",
-            ["stock"] = l.StockId, ["count"] = (l.Quantity / 1000).ToString(CultureInfo.InvariantCulture),
+            ["stock"] = l.StockId, ["count"] = (l.Quantity / Qty.Scale).ToString(CultureInfo.InvariantCulture),
         }).ToList();
 
         var xml = await CallAsync(settings.Address, "GetCheckout", service => service.TreeEnvelope(values, items), log, cancel);

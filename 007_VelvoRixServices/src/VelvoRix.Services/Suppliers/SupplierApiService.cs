@@ -262,7 +262,7 @@ public sealed partial class SupplierApiService(IDbContextFactory<AppDbContext> d
             var lines = new List<ReceiptLine>();
             foreach (var (line, productId) in item.Lines)
             {
-                var unit = UnitNamed(units, line.Unit) ?? (line.Quantity % 1000 == 0 ? piece : meter);
+                var unit = UnitNamed(units, line.Unit) ?? (line.Quantity % Qty.Scale == 0 ? piece : meter);
                 var id = productId
                     ?? await FindOrCreateAsync(db, line, unit,
                         order.File is null ? "Заведён при загрузке заказа поставщика" : "Заведён при загрузке счёта поставщика из файла");
