@@ -29,7 +29,6 @@ public sealed class ReceiptService
         AppDbContext db = await this._dbFactory.CreateDbContextAsync();
         try
         {
-            List<ReceiptListItem> result;
             var rows = await db.Receipts.AsNoTracking()
                 .Where((Receipt r) => r.Date >= from && r.Date <= to)
                 .OrderByDescending((Receipt r) => r.Date).ThenByDescending((Receipt r) => r.Id)
@@ -41,7 +40,7 @@ public sealed class ReceiptService
                     Items = r.Lines.Select((ReceiptLine l) => new { l.Quantity, l.Price }).ToList(),
                     Cancelled = r.Lines.Any((ReceiptLine l) => l.IsCancelled),
                 }).ToListAsync();
-            List<ReceiptListItem> all = rows.Select((r) =>
+            return rows.Select((r) =>
             {
                 var (text, red) = ReceiptListItem.DeliveryOf(r.Receipt, r.Cancelled);
                 return new ReceiptListItem(r.Receipt, r.Supplier, r.Lines,
@@ -49,14 +48,12 @@ public sealed class ReceiptService
                 { DeliveryText = text, DeliveryAlarm = red };
             })
             .ToList();
-            result = all;
-            return result;
         }
         finally
         {
             if (db != null)
             {
-                await ((IAsyncDisposable)db).DisposeAsync();
+                await db.DisposeAsync();
             }
         }
     }
@@ -66,7 +63,7 @@ public sealed class ReceiptService
         AppDbContext db = await this._dbFactory.CreateDbContextAsync();
         try
         {
-            Receipt entity = await db.Receipts.AsNoTracking()
+            return await db.Receipts.AsNoTracking()
                 .Include((Receipt r) => r.Supplier)
                 .Include((Receipt r) => r.CashAccount)
                 .Include((Receipt r) => r.Lines)
@@ -75,13 +72,12 @@ public sealed class ReceiptService
                 .AsSplitQuery()
                 .FirstOrDefaultAsync((Receipt r) => r.Id == id)
                 ?? throw new ServiceException("Приход не найден.");
-            return entity;
         }
         finally
         {
             if (db != null)
             {
-                await ((IAsyncDisposable)db).DisposeAsync();
+                await db.DisposeAsync();
             }
         }
     }
@@ -92,7 +88,6 @@ public sealed class ReceiptService
         AppDbContext db = await this._dbFactory.CreateDbContextAsync();
         try
         {
-            Receipt result;
             if ((await db.Suppliers.FindAsync(data.SupplierId)) == null)
             {
                 throw new ServiceException("Выберите поставщика.");
@@ -123,13 +118,11 @@ public sealed class ReceiptService
             }
             else
             {
-                Receipt found = await db.Receipts.Include((Receipt r) => r.Lines)
+                receipt = await db.Receipts.Include((Receipt r) => r.Lines)
                     .FirstOrDefaultAsync((Receipt r) => r.Id == data.Id)
                     ?? throw new ServiceException("Приход не найден.");
-                receipt = found;
             }
-            Receipt target = receipt;
-            if (target.IsPosted)
+            if (receipt.IsPosted)
             {
                 throw new ServiceException("Проведённый приход менять нельзя. Сначала распроведите его.");
             }
@@ -143,14 +136,14 @@ public sealed class ReceiptService
                 Product product = await db.Products.FindAsync(ld.ProductId);
                 product.UnitId = (int)ld.UnitId!;
             }
-            target.Date = data.Date;
-            target.SupplierId = data.SupplierId;
-            target.SupplierDocNumber = string.IsNullOrWhiteSpace(data.SupplierDocNumber) ? null : data.SupplierDocNumber.Trim();
-            target.Comment = string.IsNullOrWhiteSpace(data.Comment) ? null : data.Comment.Trim();
+            receipt.Date = data.Date;
+            receipt.SupplierId = data.SupplierId;
+            receipt.SupplierDocNumber = string.IsNullOrWhiteSpace(data.SupplierDocNumber) ? null : data.SupplierDocNumber.Trim();
+            receipt.Comment = string.IsNullOrWhiteSpace(data.Comment) ? null : data.Comment.Trim();
 
-            List<ReceiptLine> old = target.Lines.ToList();
-            db.ReceiptLines.RemoveRange(target.Lines);
-            target.Lines = data.Lines.Select((ReceiptLineData l) =>
+            List<ReceiptLine> old = receipt.Lines.ToList();
+            db.ReceiptLines.RemoveRange(receipt.Lines);
+            receipt.Lines = data.Lines.Select((ReceiptLineData l) =>
             {
                 ReceiptLine? existing = old.FirstOrDefault((ReceiptLine o) => o.ProductId == l.ProductId);
                 if (existing != null)
@@ -172,14 +165,13 @@ public sealed class ReceiptService
             })
             .ToList();
             await db.SaveChangesAsync();
-            result = target;
-            return result;
+            return receipt;
         }
         finally
         {
             if (db != null)
             {
-                await ((IAsyncDisposable)db).DisposeAsync();
+                await db.DisposeAsync();
             }
         }
     }
@@ -294,7 +286,7 @@ public sealed class ReceiptService
             {
                 if (transaction != null)
                 {
-                    await ((IAsyncDisposable)transaction).DisposeAsync();
+                    await transaction.DisposeAsync();
                 }
             }
         }
@@ -302,7 +294,7 @@ public sealed class ReceiptService
         {
             if (db != null)
             {
-                await ((IAsyncDisposable)db).DisposeAsync();
+                await db.DisposeAsync();
             }
         }
     }
@@ -363,7 +355,7 @@ public sealed class ReceiptService
             {
                 if (transaction != null)
                 {
-                    await ((IAsyncDisposable)transaction).DisposeAsync();
+                    await transaction.DisposeAsync();
                 }
             }
         }
@@ -371,7 +363,7 @@ public sealed class ReceiptService
         {
             if (db != null)
             {
-                await ((IAsyncDisposable)db).DisposeAsync();
+                await db.DisposeAsync();
             }
         }
     }
@@ -385,14 +377,13 @@ public sealed class ReceiptService
             List<long> sums = await db.CashOperations.Where((CashOperation o) =>
                 o.ReceiptId == id && !o.IsCanceled).Select((CashOperation o) => o.Amount)
                 .ToListAsync();
-            long? result = sums.Count == 0 ? null : -sums.Sum();
-            return result;
+            return sums.Count == 0 ? null : -sums.Sum();
         }
         finally
         {
             if (db != null)
             {
-                await ((IAsyncDisposable)db).DisposeAsync();
+                await db.DisposeAsync();
             }
         }
     }
@@ -415,7 +406,7 @@ public sealed class ReceiptService
         {
             if (db != null)
             {
-                await ((IAsyncDisposable)db).DisposeAsync();
+                await db.DisposeAsync();
             }
         }
     }
