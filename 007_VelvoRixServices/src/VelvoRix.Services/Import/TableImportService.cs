@@ -64,8 +64,7 @@ public sealed partial class TableImportService(Microsoft.EntityFrameworkCore.IDb
     /// <summary>Читает таблицу клиентов; понятные шапки — те, что знает <see cref="ClientFieldOf" />.</summary>
     public static TableFile ReadClients(string path)
     {
-        var file = TableFile.Read(path, h => ClientFieldOf(h) != default);
-        return file;
+        return TableFile.Read(path, h => ClientFieldOf(h) != default);
     }
 
     /// <inheritdoc cref="ReadClients" />

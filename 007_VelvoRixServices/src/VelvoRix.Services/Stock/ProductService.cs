@@ -40,8 +40,7 @@ public sealed class ProductService(IDbContextFactory<AppDbContext> dbFactory, Us
             .Take(SearchLimit)
             .ToListAsync();
 
-        var items = await ItemsAsync(db, products);
-        return items;
+        return await ItemsAsync(db, products);
     }
 
     /// <summary>Товары по штрих-коду (GTIN) с обязательной маркировкой. Может быть несколько строк.</summary>
@@ -53,8 +52,7 @@ public sealed class ProductService(IDbContextFactory<AppDbContext> dbFactory, Us
             .Include(p => p.ProductGroup)
             .Where(p => p.Gtin == gtin && p.Marking == MarkingKind.Piece)
             .ToListAsync();
-        var items = await ItemsAsync(db, products);
-        return items;
+        return await ItemsAsync(db, products);
     }
 
     /// <summary>Складское состояние набора товаров одним запросом.</summary>
@@ -66,8 +64,7 @@ public sealed class ProductService(IDbContextFactory<AppDbContext> dbFactory, Us
             .Include(p => p.ProductGroup)
             .Where(p => productIds.Contains(p.Id))
             .ToListAsync();
-        var items = await ItemsAsync(db, products);
-        return items;
+        return await ItemsAsync(db, products);
     }
 
     private static async Task<List<ProductStockItem>> ItemsAsync(
@@ -119,19 +116,17 @@ public sealed class ProductService(IDbContextFactory<AppDbContext> dbFactory, Us
                 lastInvoices.TryGetValue(p.Id, out var inv) ? inv : (long?)null)
                 { Waiting = waitingBy.GetValueOrDefault(p.Id) };
         }).ToList();
-        var sorted = items.OrderBy(i => i.Product.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-        return sorted;
+        return items.OrderBy(i => i.Product.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
     public async Task<Product> GetAsync(int id)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
-        var product = await db.Products.AsNoTracking()
+        return await db.Products.AsNoTracking()
                           .Include(p => p.Unit)
                           .Include(p => p.ProductGroup)
                           .FirstOrDefaultAsync(p => p.Id == id)
                       ?? throw new ServiceException("Товар не найден.");
-        return product;
     }
 
     public async Task<Product> SaveAsync(ProductData data)
@@ -247,13 +242,12 @@ public sealed class ProductService(IDbContextFactory<AppDbContext> dbFactory, Us
             .Take(1000)
             .ToListAsync();
 
-        var items = movements.Select(m => new MovementItem(
+        return movements.Select(m => new MovementItem(
             m.Date,
             AuditFormatter.EnumCaption(m.Type),
             m.Document,
             m.Quantity,
             m.Cost)).ToList();
-        return items;
     }
 
     private static async Task<ProductGroup?> FindOrCreateGroupAsync(AppDbContext db, string? groupName)
