@@ -1,6 +1,6 @@
 namespace VelvoRix.Phone.Contracts;
 
-/// <summary>QR привязки мессенджера «Макс» (ЮНА-33). <see cref="Link"/>
+/// <summary>QR привязки мессенджера «Макс». <see cref="Link"/>
 /// открывается на телефоне (диплинк/кор). <see cref="Png"/> — изображение
 /// QR (data:image/png;base64,…), пусто если чат не получился.
 /// <see cref="Subscribed"/> — носитель подписан, «Отправить в макс» доступна.</summary>

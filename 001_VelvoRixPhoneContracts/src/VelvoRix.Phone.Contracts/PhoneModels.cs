@@ -4,7 +4,7 @@ namespace VelvoRix.Phone.Contracts;
 
 /// <summary>
 /// Каталог работ по клиенту (для подставки цен в workshop-заказы). Phone-видимый
-/// срез NtxService.Works: активные, 1С-/услуг-позиции. Ответ на
+/// срез WorkCatalogService: активные, 1С-/услуг-позиции. Ответ на
 /// GET /api/phone/clients/{id}/work-catalog.
 /// </summary>
 public sealed record WorkCatalogDto(
@@ -12,7 +12,7 @@ public sealed record WorkCatalogDto(
     /// <summary>Сервер-лимит срезал длинный каталог — UI дисклеймит.</summary>
     bool Truncated);
 
-/// <summary>Позиция справочника в пикере телефона (продукт 3-й фазы).
+/// <summary>Позиция справочника в пикере телефона.
 /// Цены ведёт 1С-«Сайт» (silver); Free — остаток, Price — продажная цена
 /// НОУ (null = позиция не продаётся/не экспортируется).</summary>
 public sealed record ProductPickDto(

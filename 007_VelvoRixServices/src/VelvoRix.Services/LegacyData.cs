@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 namespace VelvoRix.Services;
 
 /// <summary>
-/// Фаза 8: прежняя база (autoservice.db) и следы переименования.
+/// Прежняя база (autoservice.db) и следы переименования.
 /// </summary>
 public static class LegacyData
 {

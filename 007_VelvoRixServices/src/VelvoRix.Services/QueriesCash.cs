@@ -2,7 +2,7 @@ using VelvoRix.Data.Entities;
 
 namespace VelvoRix.Services;
 
-// Касса и журнал денег (AP-153, AP-113, AP-114).
+// Касса и журнал денег.
 
 /// <summary>Остаток по кассе или счёту.</summary>
 public sealed record CashBalance(CashAccount Account, long Balance);

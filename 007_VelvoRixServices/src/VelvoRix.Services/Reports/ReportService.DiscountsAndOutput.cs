@@ -12,7 +12,7 @@ namespace VelvoRix.Services.Reports;
 /// </summary>
 public sealed partial class ReportService
 {
-    /// <summary>Отчёт 5 — скидки: по нарядам (option 0), по клиентам (1) или по мастерам (2).</summary>
+    /// <summary>Скидки: по нарядам (option 0), по клиентам (1) или по мастерам (2).</summary>
     public async Task<ReportTable> DiscountsAsync(DateTime from, DateTime to, int option)
     {
         (DateTime start, DateTime end) = Range(from, to);
@@ -83,7 +83,7 @@ public sealed partial class ReportService
     /// <summary>Ячейка необязательной колонки: пусто, если колонки в отчёте нет.</summary>
     private static IEnumerable<object?> Cell(bool shown, object? value) => shown ? [value] : [];
 
-    /// <summary>Отчёт 4 — выработка механиков: по сотрудникам или по работам, в зависимости от <paramref name="byWork"/>.</summary>
+    /// <summary>Выработка механиков: по сотрудникам или по работам, в зависимости от <paramref name="byWork"/>.</summary>
         /// <returns>Выработка механиков — по работам или по механикам.</returns>
     public async Task<ReportTable> OutputAsync(DateTime from, DateTime to, bool byWork)
     {

@@ -7,7 +7,7 @@ namespace VelvoRix.Services.Reports;
 
 public sealed partial class ReportService
 {
-    // 10.  Отчёт по расходам за период — по статьям либо по операциям.
+    // Отчёт по расходам за период — по статьям либо по операциям.
     public async Task<ReportTable> ExpensesAsync(DateTime from, DateTime to, bool byOperation)
     {
         var (start, end) = Range(from, to);

@@ -8,7 +8,7 @@ namespace VelvoRix.Services.Updates;
 /// с этими пометами (см. VERSIONING.md → «Сайт обновлений → что присылает программа»).
 /// </summary>
 /// <param name="Install">Установка на устройстве — UUID, случайность из ОС; лежит рядом с контекстом лицензии.</param>
-/// <param name="Base">База — бумажка с печатью внутри <c>база.аvtopost</c> (<c>Base.Id</c>): едет с файлом.</param>
+/// <param name="Base">База — бумажка с печатью внутри <c>velvorix.db</c> (<c>Base.Id</c>): едет с файлом.</param>
 /// <param name="License">Номер ключа; пустой, пока пробный период.</param>
 /// <param name="State">Состояние лицензии за последние сутки — длинным словом (<c>trial-over</c>, не кодом состояния).</param>
 public sealed record CheckIn(string Install, string Base, int? License, string State)
