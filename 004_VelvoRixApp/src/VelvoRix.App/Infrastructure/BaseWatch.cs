@@ -29,8 +29,8 @@ public static class BaseWatch
     public static async Task<bool> ConfirmBaseUpdateAsync()
     {
         var session = App.Services.GetRequiredService<UserSession>();
-        var drift = session.IsOfficePc || !await App.Services.GetRequiredService<DatabaseInitializer>().NeedsUpdateAsync();
-        if (drift) return true;
+        var nothingToConfirm = session.IsOfficePc || !await App.Services.GetRequiredService<DatabaseInitializer>().NeedsUpdateAsync();
+        if (nothingToConfirm) return true;
         var others = await State.OtherPcsAsync();
         return others.Count == 0
             || Dialogs.Confirm(

@@ -108,13 +108,13 @@ public static class PageHotkeys
     /// <summary>Кнопка страницы ближе к фокусу; иначе любая с подходящей подписью (первая в дереве).</summary>
     private static Button? Nearest(DependencyObject? from, DependencyObject scope, Func<string, bool> caption)
     {
-        for (var scopeCar = from; scopeCar is not null; scopeCar = TreeWalk.Parent(scopeCar))
+        for (var node = from; node is not null; node = TreeWalk.Parent(node))
         {
-            var found = Find(scopeCar, caption);
+            var found = Find(node, caption);
             if (found is not null)
                 return found;
 
-            if (ReferenceEquals(scopeCar, scope))
+            if (ReferenceEquals(node, scope))
                 break;
         }
         return Find(scope, caption);

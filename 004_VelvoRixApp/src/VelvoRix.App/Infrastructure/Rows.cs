@@ -71,10 +71,10 @@ namespace VelvoRix.App.Infrastructure
             var type = a.GetType();
             if (type != b.GetType()) { return false; }
             if (IsSimple(type)) { return a.Equals(b); }
-            if (a is SolidColorBrush kistaA)
+            if (a is SolidColorBrush brushA)
             {
                 // Кисть сравнивается по цвету и прозрачности, без обхода свойств.
-                return b is SolidColorBrush kistaB && kistaA.Color == kistaB.Color && kistaA.Opacity.Equals(kistaB.Opacity);
+                return b is SolidColorBrush brushB && brushA.Color == brushB.Color && brushA.Opacity.Equals(brushB.Opacity);
             }
             if (a is byte[] bytes) { return bytes.AsSpan().SequenceEqual((byte[])b); }
             if (a is System.Windows.Freezable or Delegate or System.Windows.Input.ICommand or System.Collections.Specialized.INotifyCollectionChanged)

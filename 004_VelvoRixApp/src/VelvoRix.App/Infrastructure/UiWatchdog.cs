@@ -251,8 +251,8 @@ public static class UiWatchdog
             return $"продолжение {method}";
         if (name != null && name.Contains("System.Threading.Tasks"))
             return $"продолжение async-метода ({priority})";
-        var shorted = name == null ? null : string.Join('.', name.Split('.').TakeLast(2));
-        return shorted == null ? priority.ToString() : $"{shorted} ({priority})";
+        var shortName = name == null ? null : string.Join('.', name.Split('.').TakeLast(2));
+        return shortName == null ? priority.ToString() : $"{shortName} ({priority})";
     }
 
     /// <summary>Logs a stall and adds it to the session's tallies (and the panel).</summary>

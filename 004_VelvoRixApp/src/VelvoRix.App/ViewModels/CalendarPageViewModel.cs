@@ -263,11 +263,11 @@ public partial class CalendarPageViewModel(OrderServices s, NamedReferenceServic
         var overlaps = Columns.SelectMany(c => c.Blocks).Count(b => b.HasOverlap);
         var day = _schedule;
         var span = day is { IsWorking: true } ? (day.Close - day.Open).TotalMinutes : 0; // the length of the working day: the denominator of the load
-        var posts2 = ByPerformers ? 0 : _activePosts.Count;
+        var postCount = ByPerformers ? 0 : _activePosts.Count;
         // How busy the posts are in the whole: the time of all the records that stood at a post, out of the number
         // of posts times the day.
-        double booked = posts2 == 0 ? 0 : appointments.Where(a => _activePosts.Any(p => p.Id == a.PostId)).Sum(BookedMinutes);
-        double? load = posts2 > 0 && span > 0 ? Math.Round(booked * 100 / (span * posts2)) : null;
+        double booked = postCount == 0 ? 0 : appointments.Where(a => _activePosts.Any(p => p.Id == a.PostId)).Sum(BookedMinutes);
+        double? load = postCount > 0 && span > 0 ? Math.Round(booked * 100 / (span * postCount)) : null;
         var tail = (appointments.Count == 0 ? "Записей нет." : $"Записей: {appointments.Count}.")
             + (overlaps == 0 ? "" : $" Пересекаются: {overlaps}.") + (load is { } z ? $" Загрузка постов: {z} %." : "");
         Summary = tail;

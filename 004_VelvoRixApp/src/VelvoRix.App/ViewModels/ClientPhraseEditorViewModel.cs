@@ -53,11 +53,11 @@ public partial class ClientPhraseEditorViewModel : EditorViewModel
             : Words.Split('\n').FirstOrDefault()?.Trim() ?? "";
         if (q.Length == 0 || string.IsNullOrWhiteSpace(Meaning)) { Check = ""; return; }
 
-        var df = SmartSearchService.Expand(q,
+        var expanded = SmartSearchService.Expand(q,
             new[] { new ClientPhraseData(ClientPhraseService.CleanWords(WordsLine), Meaning.Trim()) });
-        Check = df == q
+        Check = expanded == q
             ? $"«{q}» — строка не сработает: ни один вариант не совпадает с началом слова."
-            : $"Поиск по «{q}» будет искать: {df}";
+            : $"Поиск по «{q}» будет искать: {expanded}";
     }
 
     protected override async Task SaveAsync()

@@ -359,8 +359,8 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
         var model   = new AdvanceEditorViewModel(_orderService.Payments, client,
             await _orderService.Payments.CashAccountsAsync(), AdvanceBalance);
         if (!EditDialog.Open(model)) return;
-        var crypto = await KktUi.AfterAsync(model.Saved?.Id);
-        if (crypto is not null) Dialogs.Info(crypto);
+        var check = await KktUi.AfterAsync(model.Saved?.Id);
+        if (check is not null) Dialogs.Info(check);
         await ShowAdvancesAsync(client.Id);
         await ShowAccountAsync(client.Id);
     }
@@ -380,8 +380,8 @@ public partial class ClientsPageViewModel : ObservableObject, ILoadable, INaviga
             null,
             editor => _orderService.Payments.CancelAsync(payment.Id, editor.Name)) { SubmitText = "Удалить" };
         if (!EditDialog.Open(model)) return;
-        var crypto = await KktUi.AfterAsync(payment.Id);
-        if (crypto is not null) Dialogs.Info(crypto);
+        var check = await KktUi.AfterAsync(payment.Id);
+        if (check is not null) Dialogs.Info(check);
         await ShowAdvancesAsync(client.Id);
         await ShowAccountAsync(client.Id);
     }

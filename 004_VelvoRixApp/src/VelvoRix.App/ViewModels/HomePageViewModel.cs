@@ -567,9 +567,9 @@ namespace VelvoRix.App.ViewModels
 
         private static HomeRecord RecordLine(Appointment a, DateTime now)
         {
-            var situation = a.Client?.Name ?? a.ClientName;
+            var clientName = a.Client?.Name ?? a.ClientName;
             var car = a.Car?.Title ?? a.CarText;
-            var who = !string.IsNullOrWhiteSpace(situation) ? situation : !string.IsNullOrWhiteSpace(car) ? car : "Без клиента";
+            var who = !string.IsNullOrWhiteSpace(clientName) ? clientName : !string.IsNullOrWhiteSpace(car) ? car : "Без клиента";
             var detail = string.Join(" · ", new[] { who == car ? null : car, a.Reason }.Where(t => !string.IsNullOrWhiteSpace(t)));
             return new HomeRecord(a, $"{a.Start:HH:mm}–{a.End:HH:mm}", who, detail.Length == 0 ? null : detail, a.End <= now, a.Start <= now && now < a.End);
         }

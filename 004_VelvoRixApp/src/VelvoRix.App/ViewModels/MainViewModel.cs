@@ -807,7 +807,7 @@ namespace VelvoRix.App.ViewModels
             var page = item.Page;
             _ = RefreshCountsAsync();
 
-            var displayed = _pendingTab;
+            var tab = _pendingTab;
             var target = _pendingTarget;
             _pendingTab = 0;
             _pendingTarget = null;
@@ -815,7 +815,7 @@ namespace VelvoRix.App.ViewModels
             UiWatchdog.Note($"открывается «{item.Title}»");
 
             // A section already prepared does not wait for the base again.
-            if (item.Ready && target is null && displayed == 0)
+            if (item.Ready && target is null && tab == 0)
             {
                 CurrentPage = page;
                 _shownItem = item;
@@ -829,8 +829,8 @@ namespace VelvoRix.App.ViewModels
 
             var loading = target is not null && page is INavigationTarget aimed
                 ? aimed.OpenAsync(target)
-                : displayed > 0 && page is ITabbedPage tabs && tabs.SelectedTabIndex != displayed
-                    ? ((tabs.SelectedTabIndex = displayed), Task.CompletedTask).Item2
+                : tab > 0 && page is ITabbedPage tabs && tabs.SelectedTabIndex != tab
+                    ? ((tabs.SelectedTabIndex = tab), Task.CompletedTask).Item2
                     : page is ILoadable loadable ? loadable.LoadAsync() : Task.CompletedTask;
 
             if (!loading.IsCompleted)

@@ -55,10 +55,10 @@ public sealed class MoneyRow
 
     public string DeletedText => Row.DeletedText;
 
-    /// <summary>Направление движения: приход, расход или перепись.</summary>
+    /// <summary>Направление движения: приход, расход или перемещение.</summary>
     public required MoneyDirection Direction { get; init; }
 
-    /// <summary>Значок в первом столбике: стрелка для прихода и расхода, иной знак для переписи.</summary>
+    /// <summary>Значок в первом столбике: стрелка для прихода и расхода, иной знак для перемещения.</summary>
     public string Glyph => Direction switch
     {
         MoneyDirection.In => "\uE74B",
@@ -69,7 +69,7 @@ public sealed class MoneyRow
     /// <summary>Строка журнала: заголовок до тире, подробность после тире и сумма.</summary>
     public static MoneyRow Of(MoneyJournalRow row, MoneyDay day, string account, bool merged)
     {
-        var perepisKind = row.OperationKind is CashOperationKind.TransferOut or CashOperationKind.TransferIn;
+        var isTransfer = row.OperationKind is CashOperationKind.TransferOut or CashOperationKind.TransferIn;
         var what = row.What;
         var cut = what.IndexOf(" — ", StringComparison.Ordinal);
         var title = cut < 0 ? what : what[..cut];
@@ -85,7 +85,7 @@ public sealed class MoneyRow
             Detail = detail,
             Account = account,
             IsMerged = merged,
-            Direction = perepisKind ? MoneyDirection.Perepis : row.Amount >= 0 ? MoneyDirection.In : MoneyDirection.Out,
+            Direction = isTransfer ? MoneyDirection.Transfer : row.Amount >= 0 ? MoneyDirection.In : MoneyDirection.Out,
             AmountText = amount,
         };
     }

@@ -1,9 +1,9 @@
 namespace VelvoRix.App.ViewModels;
 
-/// <summary>Направление движения в денежном журнале: приход, расход или перепись (перемещение между кассами).</summary>
+/// <summary>Направление движения в денежном журнале: приход, расход или перемещение между кассами.</summary>
 public enum MoneyDirection
 {
     In,
     Out,
-    Perepis,
+    Transfer,
 }

@@ -35,10 +35,10 @@ public partial class PaymentChoice : ObservableObject
     public static System.Collections.ObjectModel.ObservableCollection<PaymentChoice> Of(IEnumerable<CashAccount> accounts)
     {
         var all = accounts.OrderBy(a => a.Type).ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-        var shifts = all.Where(a => a != null && a.Type == CashAccountType.Cash && a.IsActive).OrderBy(a => a.Id).FirstOrDefault();
+        var shiftCash = all.Where(a => a != null && a.Type == CashAccountType.Cash && a.IsActive).OrderBy(a => a.Id).FirstOrDefault();
 
         return new System.Collections.ObjectModel.ObservableCollection<PaymentChoice>(
-            all.Select(a => new PaymentChoice(a, a == shifts)));
+            all.Select(a => new PaymentChoice(a, a == shiftCash)));
     }
 
     /// <summary>Включённость только кассам, где она изменилась — переключаем по одной.</summary>

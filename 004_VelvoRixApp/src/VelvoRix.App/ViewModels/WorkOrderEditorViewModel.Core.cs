@@ -108,12 +108,12 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
 
     private CarHistoryRequest? HistoryRequest()
     {
-        var authority = SelectedCar;
-        if (authority is null || authority.Id <= 0) return null;
+        var car = SelectedCar;
+        if (car is null || car.Id <= 0) return null;
         var digits = new string([.. (MileageText ?? "").Where(char.IsAsciiDigit)]);
         int? mileage = digits.Length is > 0 and < 8 && int.TryParse(digits, out var n) && n > 0 ? n : null;
         return new(
-            authority.Id,
+            car.Id,
             Id,
             mileage,
             [.. Works.Select(w => w.Name)],

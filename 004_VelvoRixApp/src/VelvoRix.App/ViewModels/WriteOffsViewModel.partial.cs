@@ -53,7 +53,7 @@ public partial class WriteOffsViewModel : ObservableObject, ILoadable
     [ObservableProperty]
     private string? _summary;
 
-    private readonly Latest _lines2 = new();
+    private readonly Latest _linesRead = new();
 
     public async Task LoadAsync()
     {
@@ -70,10 +70,10 @@ public partial class WriteOffsViewModel : ObservableObject, ILoadable
 
     private async void ShowLines(DocumentListItem? item)
     {
-        var number = _lines2.Next();
+        var number = _linesRead.Next();
         var lines = item == null ? new List<WriteOffLine>()
                                    : (await _writeOffs.GetAsync(item.Id)).Lines;
-        if (_lines2.Is(number))
+        if (_linesRead.Is(number))
             Lines = lines;
     }
 

@@ -186,10 +186,10 @@ public partial class PrintPreviewWindow : Window
                 : PageOrientation.Portrait;
 
             var validated = queue.MergeAndValidatePrintTicket(ticket, adjusted);
-            var pack = validated.ValidatedPrintTicket;
+            var printTicket = validated.ValidatedPrintTicket;
 
-            PrintQueue.CreateXpsDocumentWriter(queue).Write(document.DocumentPaginator, pack);
-            return pack.CopyCount ?? copies;
+            PrintQueue.CreateXpsDocumentWriter(queue).Write(document.DocumentPaginator, printTicket);
+            return printTicket.CopyCount ?? copies;
         });
     }
 
