@@ -102,14 +102,13 @@ public static class ReportGrid
             }
             else
             {
-                var bound = new DataGridTextColumn
+                built = new DataGridTextColumn
                 {
                     Binding = c == 0 && repeats is not null
                         ? new Binding { Converter = new FirstCellConverter(repeats) }
                         : new Binding($"Cells[{c}]"),
                     ElementStyle = text ? cell : number
                 };
-                built = bound;
             }
 
             built.Header = header;

@@ -40,8 +40,7 @@ public partial class AdvanceOffsetEditorViewModel : EditorViewModel
 
     protected override async System.Threading.Tasks.Task SaveAsync()
     {
-        var result = await _payments.OffsetAdvanceAsync(_orderId, Money.Parse(AmountText, "Сумма"),
+        Saved = await _payments.OffsetAdvanceAsync(_orderId, Money.Parse(AmountText, "Сумма"),
             Scan?.Codes());
-        Saved = result;
     }
 }

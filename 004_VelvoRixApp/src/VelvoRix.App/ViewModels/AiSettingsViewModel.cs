@@ -124,14 +124,11 @@ public partial class AiSettingsViewModel : ObservableObject, ILoadable
     /// <summary>Открывает черновик на правку; после сохранения список черновиков обновляется.</summary>
     private async Task EditPromptAsync(AiPromptRow row)
     {
-        AiPromptDef def = row.Def;
         string text = await _prompts.TextAsync(row.Def.Key);
         MorningPart parts = await _prompts.MorningPartsAsync();
-        AiPromptService prompts = _prompts;
-        SummaryTextService summary = _summary;
         LlmState state = await _model.StateAsync();
         bool asking = state.CanAsk && row.Def.Key != "phrases";
-        if (EditDialog.Open(new AiPromptEditorViewModel(def, text, parts, prompts, summary, asking)))
+        if (EditDialog.Open(new AiPromptEditorViewModel(row.Def, text, parts, _prompts, _summary, asking)))
         {
             await LoadPromptsAsync();
         }

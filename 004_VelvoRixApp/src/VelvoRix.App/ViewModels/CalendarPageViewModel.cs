@@ -268,9 +268,8 @@ public partial class CalendarPageViewModel(OrderServices s, NamedReferenceServic
         // of posts times the day.
         double booked = postCount == 0 ? 0 : appointments.Where(a => _activePosts.Any(p => p.Id == a.PostId)).Sum(BookedMinutes);
         double? load = postCount > 0 && span > 0 ? Math.Round(booked * 100 / (span * postCount)) : null;
-        var tail = (appointments.Count == 0 ? "Записей нет." : $"Записей: {appointments.Count}.")
+        Summary = (appointments.Count == 0 ? "Записей нет." : $"Записей: {appointments.Count}.")
             + (overlaps == 0 ? "" : $" Пересекаются: {overlaps}.") + (load is { } z ? $" Загрузка постов: {z} %." : "");
-        Summary = tail;
         SummaryCount = appointments.Count == 0 ? "" : appointments.Count.ToString();
         SummaryWord = appointments.Count == 0 ? "Записей нет" : RuWords.Plural(appointments.Count, " запись", " записи", " записей");
         SummaryLoadLead = load is null || appointments.Count == 0 ? "" : ", загрузка постов ";

@@ -65,9 +65,8 @@ public partial class ClientEditorViewModel : EditorViewModel
                 "Клиент с таким телефоном уже есть: " + string.Join(", ", same) + ".\n\nВозможно, это тот же человек. Всё равно сохранить?", false))
             throw new OperationCanceledException();
 
-        var saved = await _clients.SaveAsync(new ClientData(_client?.Id ?? 0, SelectedType.Value, Name, Phone, Phone2,
+        Saved = await _clients.SaveAsync(new ClientData(_client?.Id ?? 0, SelectedType.Value, Name, Phone, Phone2,
             Email, Inn, Kpp, Address, Comment, SelectedDocs.Value) { Version = _client?.Version });
-        Saved = saved;
     }
 
     public Client? Saved { get; private set; }

@@ -25,5 +25,5 @@ public sealed class MessageJournalRow(ClientMessageRow row)
     public ClientMessageState StateValue => Message.State;
 
     private static string AuditFormatterCaption(ClientMessageState state)
-        => VelvoRix.Data.AuditFormatter.EnumCaption((Enum)state);
+        => VelvoRix.Data.AuditFormatter.EnumCaption(state);
 }

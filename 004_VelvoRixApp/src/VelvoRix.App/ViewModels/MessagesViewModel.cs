@@ -120,13 +120,12 @@ public sealed partial class MessageKindRow : ObservableObject
                 return null;
             }
 
-            var sample = Kind switch
+            return Kind switch
             {
                 ClientMessageKind.RecordReminder => $"Например: запись на {Day(Record)} → напоминание {Day(Record.Date.AddDays(-n2).Add(t.ToTimeSpan()))}",
                 ClientMessageKind.TiresEnding => $"Например: срок хранения до {Term:dd.MM} → напоминание {Day(Term.AddDays(-n2).Add(t.ToTimeSpan()))}",
                 _ => $"Например: срок хранения до {Term:dd.MM} → сообщение {Day(Term.AddDays(n2).Add(t.ToTimeSpan()))}"
             };
-            return sample;
         }
     }
 

@@ -208,8 +208,7 @@ public partial class SupplierEditorViewModel : EditorViewModel
             await _api.CheckAsync(_supplier?.Id, ApiForm());
 
         var data = new SupplierData(_supplier?.Id ?? 0, Name, Inn, Phone, Email, ContactPerson, Note);
-        var supplier = await _suppliers.SaveAsync(data);
-        Saved = supplier;
+        Saved = await _suppliers.SaveAsync(data);
         if (_api is not null)
             await _api.SaveAsync(Saved.Id, ApiForm());
     }

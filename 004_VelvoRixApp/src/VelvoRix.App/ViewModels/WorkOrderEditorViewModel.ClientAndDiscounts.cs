@@ -45,8 +45,7 @@ public partial class WorkOrderEditorViewModel : DocumentViewModel
     private async Task EditClient()
     {
         if (Client == null || !CanEditCards) return;
-        var clients = _s.Clients;
-        var editor = new ClientEditorViewModel(clients, await _s.Clients.GetAsync(Client.Id));
+        var editor = new ClientEditorViewModel(_s.Clients, await _s.Clients.GetAsync(Client.Id));
         if (EditDialog.Open(editor))
             Client = await _s.Clients.GetAsync(Client.Id);
     }
