@@ -89,7 +89,7 @@ public static class CallActions
 	public static void OpenClient(int clientId)
 	{
 		BringToFront();
-		WeakReferenceMessenger.Default.Send(new NavigateMessage("Справочники", 0, new ClientRef(clientId)));
+		WeakReferenceMessenger.Default.Send(new NavigateMessage("Справочники", ReferencesPageViewModel.ClientsTab, new ClientRef(clientId)));
 		BehindOpenWindow("Карточка клиента");
 	}
 }

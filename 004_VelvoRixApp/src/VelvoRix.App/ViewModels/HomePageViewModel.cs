@@ -441,7 +441,7 @@ namespace VelvoRix.App.ViewModels
         }
 
         [RelayCommand]
-        private static void GoToEmployees() => WeakReferenceMessenger.Default.Send(new NavigateMessage("Справочники", 1));
+        private static void GoToEmployees() => WeakReferenceMessenger.Default.Send(new NavigateMessage("Справочники", ReferencesPageViewModel.EmployeesTab));
 
         /// <summary>
         /// Who is on the shift today; a click on the tile edits it.
@@ -597,7 +597,7 @@ namespace VelvoRix.App.ViewModels
         }
 
         [RelayCommand]
-        private static void GoToShortages() => WeakReferenceMessenger.Default.Send(new NavigateMessage("Склад", 5));
+        private static void GoToShortages() => WeakReferenceMessenger.Default.Send(new NavigateMessage("Склад", StockPageViewModel.ShortagesTab));
 
         /// <summary>
         /// Opens the record on the calendar.

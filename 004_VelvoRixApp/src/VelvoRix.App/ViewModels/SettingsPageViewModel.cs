@@ -60,7 +60,7 @@ public partial class SalarySettingsViewModel(VelvoRix.Services.SalaryPeriodsServ
     [RelayCommand]
     private static void OpenPositions()
     {
-        WeakReferenceMessenger.Default.Send(new NavigateMessage("Справочники", 2));
+        WeakReferenceMessenger.Default.Send(new NavigateMessage("Справочники", ReferencesPageViewModel.PositionsTab));
     }
 }
 
