@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace VelvoRix.App.ViewModels;
 
 /// <summary>
-/// Один match-блок в okне «запчасти → приход» (Sprint 7.1): строка заказа сверху, ниже — строки
+/// Один match-блок в окне «запчасти → приход»: строка заказа сверху, ниже — строки
 /// по ней, каждая с галочкой включения и выбором товара из автокомплита.
 /// </summary>
 public partial class SupplierOrderRow : ObservableObject
@@ -16,14 +16,14 @@ public partial class SupplierOrderRow : ObservableObject
     {
         View = view;
         Lines = view.Lines.Select(l => new SupplierLineRow(l)).ToList();
-        // отмечаем только незагруженные — галочки у загруженных всё равно нет (S7.1-2)
+        // отмечаем только незагруженные — галочки у загруженных всё равно нет
         IsChecked = check && !IsLoaded;
     }
 
     public SupplierOrderView View { get; }
     public List<SupplierLineRow> Lines { get; }
 
-    /// <summary>Приход уже есть — чекбокса нет, переделать такой order в новом окне нельзя (S7.1-2).</summary>
+    /// <summary>Приход уже есть — чекбокса нет, переделать такой order в новом окне нельзя.</summary>
     public bool CanCheck => !IsLoaded;
 
     /// <summary>По этому заказу уже есть приход.</summary>
@@ -53,7 +53,7 @@ public partial class SupplierLineRow : ObservableObject
     [ObservableProperty]
     private bool _take;
 
-    /// <summary>«Новый» — строку нет в каталоге; товар заведётся сам при проведении (S7.1-4).</summary>
+    /// <summary>«Новый» — строку нет в каталоге; товар заведётся сам при проведении.</summary>
     public bool IsNew => Product is null;
 
     public string ProductText => Product?.Title ?? "новый товар — заведётся сам";
