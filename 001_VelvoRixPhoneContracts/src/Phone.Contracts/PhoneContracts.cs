@@ -58,7 +58,10 @@ public sealed record CallDto(string CallId, DateTime Time, string Phone, string?
 public sealed record AppointmentDto(string Id, DateOnly DateStart, DateOnly DateEnd, int TotalCount, string Status, string Description, string DoctorName, DateOnly LastUpdate, string PatientName, string PatientId, bool InQueue, int? QueueStatus, bool QueueIsResetTime, bool QueueIsJumpIn, string BarCodeId, string BarCodeUrl, string CreatorUser, int? CpTermId, string? CpTermName);
 
 /// <summary>Buyurtma tahrirlash oynasida turadigan katalog.</summary>
-public sealed record OrderFormDto(OrderDto Order, int Multiplicity, IReadOnlyList<WorkCatalogDto> WorkCatalog, IReadOnlyList<ProductPickDto> ProductsPick, IReadOnlyList<string> ClientCars, IReadOnlyList<(string Id, string Name)> Services);
+public sealed record OrderFormDto(OrderDto Order, int Multiplicity, IReadOnlyList<WorkCatalogDto> WorkCatalog, IReadOnlyList<ProductPickDto> ProductsPick, IReadOnlyList<string> ClientCars, IReadOnlyList<ServiceDto> Services);
+
+/// <summary>Buyurtma shaklidagi xizmat: id va nomi.</summary>
+public sealed record ServiceDto(string Id, string Name);
 
 /// <summary>Ish turi katalogidagi bir qator.</summary>
 public sealed record WorkCatalogDto(string Code, decimal SumS, decimal SumB, bool Ex, bool Bp, bool? Norm = null);

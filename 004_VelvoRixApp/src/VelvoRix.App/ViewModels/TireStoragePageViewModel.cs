@@ -156,7 +156,7 @@ public partial class TireStoragePageViewModel : ObservableObject, ILoadable
 
         // Просрочка тарифицируется: без выбранного наряда доплата идёт отдельным нарядом в оплату;
         // отказ от оплаты отменяет выдачу и снимает наряд — шины остаются на хранении.
-        var feeOrder = dialog.SelectedOrder is null ? issued.IssueOrderId : null;
+        var feeOrder = dialog.SelectedOrder?.Id is null ? issued.IssueOrderId : null;
         if (feeOrder is { } fee && !await PayAsync(fee, "выдать шины с просроченным хранением", "Отменить выдачу"))
         {
             await _tires.CancelIssueAsync(issued.Id);
